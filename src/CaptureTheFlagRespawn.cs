@@ -1,0 +1,90 @@
+using Newtonsoft.Json;
+using UnityEngine;
+
+[DisallowMultipleComponent]
+public class CaptureTheFlagRespawn : Modifiable
+{
+    [JsonProperty("JoinDelaySecs")]
+    public float joinDelaySecs = 2.0f;//delay before player comes alive on spawn point
+    [JsonProperty("WaveRespawnSecs")]
+    public float waveRespawnSecs = 5.0f;
+    [JsonProperty("PlayerIncreaseRespawnSecs")]
+    public float playerIncreaseRespawnSecs = 0.5f;
+
+    float lastRespawnTime;
+    Respawning respawning;
+
+    void Awake()
+    {
+        this.respawning = GetComponent<Respawning>();
+        RespawningCommon.setup = new RespawningCommon.Setup
+        {
+            respawning = this.respawning,
+            teams = GetComponent<Teams>(),
+            showWeaponry = true,
+            GetRespawnTime = () => GetRespawnTime()
+        };
+
+        lastRespawnTime = Time.time;
+
+        EventAggregator.AddListener(EventAggregator.Events.GlobalPlayerEvent, OnPlayerJoined);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalDieEvent, OnDied);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalLevelLoadedEvent, OnLevelLoaded);
+    }
+
+    void OnDestroy()
+    {
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalPlayerEvent, OnPlayerJoined);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDieEvent, OnDied);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalLevelLoadedEvent, OnLevelLoaded);
+    }
+
+    void OnPlayerJoined(IGameEvent e)
+    {
+        if ((Object)this == null || !base.gameObject.activeInHierarchy)
+            return;
+
+        RespawningCommon.PlayerJoin((e as GlobalPlayerEvent).Player, joinDelaySecs);
+    }
+
+    void OnLevelLoaded(IGameEvent e)
+    {
+        if ((Object)this == null || !base.gameObject.activeInHierarchy)
+            return;
+
+        // This handler assumes the level-loaded event carries a GlobalPlayerEvent.
+        RespawningCommon.StandardOnJoined((e as GlobalPlayerEvent).Player, joinDelaySecs);
+    }
+
+    void OnDied(IGameEvent e)
+    {
+        if ((Object)this == null || !base.gameObject.activeInHierarchy)
+            return;
+
+        Controls controls = e.Sender.GetComponent<Controls>();
+        if (controls && controls.player)
+        {
+            RespawningCommon.StandardOnDied(controls.player);
+        }
+    }
+
+    float GetRespawnTime()
+    {
+        //Calculate respawn here
+        float elapsedTime = Time.time - lastRespawnTime;
+
+        // The wave length grows with player count. With 8 players: 5 + 0.5 * 8 = 9 s.
+        float playersRespawnSecs = this.waveRespawnSecs + this.playerIncreaseRespawnSecs * Players.instance.GetPlayersCount();
+        // A death late in the wave respawns with the rest of the wave. If the gap since the last
+        // call already exceeds the wave length, a full wave is used. For example, 3 s after the
+        // last call with a 9 s wave, the wait is 6 s.
+        float respawnTime = (elapsedTime > playersRespawnSecs) ? playersRespawnSecs : playersRespawnSecs - elapsedTime;
+
+        // Every call restarts the wave timer, so each death measures from the previous death, not
+        // from a fixed schedule.
+        lastRespawnTime = Time.time;
+
+        //Add a little variation
+        return respawnTime + UnityEngine.Random.Range(0.1f, 0.3f);
+    }
+}

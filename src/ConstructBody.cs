@@ -1,0 +1,326 @@
+using System.Collections;
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.Events;
+
+[DisallowMultipleComponent]
+public class ConstructBody : Modifiable
+{
+	[JsonProperty("Element")]
+	public Construct.Element element;
+
+	[System.NonSerialized]
+	public string prefab;
+
+	[System.NonSerialized]
+	public bool invert;
+
+	[System.NonSerialized]
+	public Constraint constraint;
+
+	[System.NonSerialized]
+	public ParticleSystem[] particles;
+
+	[System.NonSerialized]
+	public UnityEvent OnBuild;
+
+	[System.NonSerialized]
+	public UnityEvent OnDestruct;
+
+	[System.NonSerialized]
+	public bool destructEffect = true;
+
+	[System.NonSerialized]
+	public ConstructBodyFX fx;
+
+	[System.NonSerialized]
+	public Impact impact;
+
+	[System.NonSerialized]
+	public VerletRope rope;
+
+	[System.NonSerialized]
+	public Collider2D collider;
+
+	[System.NonSerialized]
+	public bool poofOnDestruct;
+
+	[System.NonSerialized]
+	public byte team;
+
+	private float angle;
+
+	/// <summary>
+	/// constraint stays null until Init, and UpdateModel does nothing while it is null.
+	/// </summary>
+	private void Awake()
+	{
+		constraint = null;
+		collider = GetComponent<Collider2D>();
+		impact = GetComponentInChildren<Impact>();
+		fx = GetComponentInChildren<ConstructBodyFX>();
+		OnDestruct = new UnityEvent();
+		OnBuild = new UnityEvent();
+	}
+
+	private void Update()
+	{
+	}
+
+	private void FixedUpdate()
+	{
+		UpdateModel(1f);
+	}
+
+	/// <summary>
+	/// Init returns early if either endpoint is missing, leaving the body unbound and never calling
+	/// NewBody.
+	/// </summary>
+	public void Init(Constraint con, ConstructBodyInit serial, bool effects)
+	{
+		if (con == null || con.p1 == null || con.p2 == null)
+		{
+			Debug.LogWarning("ConstructBody: has null constraint or parts");
+			return;
+		}
+		prefab = serial.prefab;
+		team = serial.team;
+		invert = serial.invert;
+		constraint = con;
+		con.body = this;
+		// The interpolated endpoints are seeded from the current positions so the first
+		// UpdateModel does not lerp from zero.
+		con.interP1 = con.p1.pos;
+		con.interP2 = con.p2.pos;
+		UpdateModel(1f);
+		if (effects)
+		{
+			UberAudio.AudioManager.Instance.Play(fx.effects.buildSound, base.gameObject);
+			StartCoroutine(Poof(0.1f));
+		}
+		con.parent.NewBody.Invoke(this);
+		rope = GetComponentInChildren<VerletRope>();
+		if (rope != null)
+		{
+			rope.OnBreak.AddListener(OnRopeBreak);
+		}
+	}
+
+	private IEnumerator Poof(float time)
+	{
+		yield return new WaitForSeconds(time);
+		Poof();
+	}
+
+	private void Poof()
+	{
+		if (FracturedObject.LimitEffects())
+		{
+			return;
+		}
+		particles = GetComponentsInChildren<ParticleSystem>();
+		ParticleSystem[] array = particles;
+		foreach (ParticleSystem particleSystem in array)
+		{
+			GameObject gameObject = Object.Instantiate(particleSystem.gameObject, particleSystem.transform.position, particleSystem.transform.rotation, Map.instance.particlesTemp);
+			if ((bool)gameObject)
+			{
+				gameObject.transform.localScale = particleSystem.transform.lossyScale;
+				ParticleSystem particleSystem2 = gameObject.GetComponent<ParticleSystem>();
+				ParticleSystem.MainModule main = particleSystem2.main;
+				// The copy emits the count of its first burst once, then destroys itself after the
+				// main duration.
+				particleSystem2.Emit((int)particleSystem2.emission.GetBurst(0).maxCount);
+				Object.Destroy(particleSystem2.gameObject, particleSystem2.main.duration);
+			}
+		}
+	}
+
+	/// <summary>
+	/// step is the blend toward the target transform, where 1 snaps. Below 1, sleeping constraints
+	/// are skipped.
+	/// </summary>
+	public void UpdateModel(float step)
+	{
+		Constraint constraint = this.constraint;
+		if (constraint == null || constraint.p1 == null || constraint.p2 == null)
+		{
+			return;
+		}
+		if (!(step >= 1f) && constraint.IsSleeping())
+		{
+			return;
+		}
+		// The ratio deltaTime/fixedDeltaTime is the lerp factor; from FixedUpdate it is 1, so the
+		// endpoints snap.
+		float num = Time.deltaTime / Time.fixedDeltaTime;
+		constraint.interP1 = Vector2.Lerp(constraint.interP1, constraint.p1.pos, num);
+		constraint.interP2 = Vector2.Lerp(constraint.interP2, constraint.p2.pos, num);
+		Vector2 vector = constraint.interP2 - constraint.interP1;
+		Vector3 position = constraint.interP1 + vector * 0.5f;
+		base.transform.position = Vector3.Lerp(base.transform.position, position, step);
+		float z = Mathf.Atan2(constraint.p2.pos.y - constraint.p1.pos.y, constraint.p2.pos.x - constraint.p1.pos.x) * 57.29578f;
+		Quaternion localRotation = base.transform.localRotation;
+		// Inverted beams are flipped 180° on X and Y, mirroring the model while keeping the Z
+		// angle.
+		Quaternion quaternion = Quaternion.Euler(invert ? 180 : 0, invert ? 180 : 0, z);
+		base.transform.localRotation = Quaternion.Lerp(localRotation, quaternion, step);
+		// Scale x tracks the endpoint distance; for example, endpoints 3 units apart give length
+		// 3.
+		float x = Mathf.Lerp(base.transform.localScale.x, vector.magnitude, step);
+		ConstructUtils.SetModelLength(base.gameObject, x);
+		if ((bool)rope)
+		{
+			rope.CalcTension(constraint.difference + 0.1f);
+		}
+	}
+
+	public void Destruct(bool effects, bool destroy = true)
+	{
+		EventAggregator.Publish(EventAggregator.Events.GLOBAL_CONSTRUCT_DESTROYED, new GlobalConstructEvent(base.gameObject, constraint));
+		UpdateModel(1f);
+		if (effects)
+		{
+			Vector2 velocity = constraint.p1.GetVelocity();
+			Vector2 velocity2 = constraint.p2.GetVelocity();
+			FracturedObject[] componentsInChildren = GetComponentsInChildren<FracturedObject>();
+			foreach (FracturedObject fracturedObject in componentsInChildren)
+			{
+				// The explode force grows with constraint stress.
+				fracturedObject.Explode(base.transform.position, element.forces.defaultExplodeForce + element.forces.stressExplodeForce * constraint.GetStress(), 0.2f);
+				FracturedChunk[] listFracturedChunks = fracturedObject.ListFracturedChunks;
+				foreach (FracturedChunk fracturedChunk in listFracturedChunks)
+				{
+					if (!fracturedChunk)
+					{
+						continue;
+					}
+					fracturedChunk.transform.parent = Map.instance.constructTemp;
+					Vector2 vector = fracturedChunk.transform.position.AsVector2() - constraint.p1.pos;
+					// Each chunk takes the endpoint velocities blended by its distance fraction
+					// from p1. For example, 25% along the beam gets 0.75·v1 + 0.25·v2, turned from
+					// per-step displacement into velocity.
+					float num = vector.magnitude / constraint.distance;
+					fracturedChunk.body.velocity += ((velocity * (1f - num) + velocity2 * num) / Time.fixedDeltaTime).AsVector3();
+				}
+			}
+		}
+		if (poofOnDestruct)
+		{
+			Poof();
+		}
+		StandardBullet[] componentsInChildren2 = GetComponentsInChildren<StandardBullet>();
+		foreach (StandardBullet standardBullet in componentsInChildren2)
+		{
+			Object.Destroy(standardBullet.gameObject);
+		}
+		if (destroy)
+		{
+			// With effects on, the object lingers for 5 s so the chunks can play out.
+			Object.Destroy(base.gameObject, effects ? 5f : 0f);
+		}
+		if (rope != null)
+		{
+			rope.Break();
+		}
+		Helper.SetAllColliders(base.gameObject, false);
+		Helper.SetAllBodies2D(base.gameObject, false);
+		base.enabled = false;
+		OnDestruct.Invoke();
+	}
+
+	public void FreeChunkCollision(FracturedChunk.CollisionInfo info)
+	{
+		if ((bool)impact && !FracturedObject.LimitEffects())
+		{
+			impact.HitEffects(info.collisionPoint, 1f, Vector2.up, Quaternion.identity, ImpactEffectMask.Explosion);
+		}
+	}
+
+	private IEnumerator IgnoreCollisions(Collider2D builder, Collider2D bodyCol)
+	{
+		Vector3 expansion = new Vector3(0.5f, 0.5f, 1f);
+		bool intersects = true;
+		while (intersects && bodyCol != null && builder != null)
+		{
+			Bounds bounds = bodyCol.bounds;
+			Bounds bounds2 = builder.bounds;
+			bounds.Expand(expansion);
+			bounds2.Expand(expansion);
+			intersects = bounds.Intersects(bounds2);
+			if (intersects)
+			{
+				Physics2D.IgnoreCollision(builder, bodyCol, ignore: true);
+			}
+			yield return null;
+		}
+		if (bodyCol != null && builder != null)
+		{
+			Physics2D.IgnoreCollision(builder, bodyCol, ignore: false);
+		}
+	}
+
+	private void OnRopeBreak(VerletRope rope)
+	{
+		// A broken rope disables the body but leaves the GameObject alive.
+		Destruct(effects: false, destroy: false);
+	}
+
+	public static void Create(ConstructManager mgr, ConstructBodyInit serial, bool effects, System.Action<GameObject> init = null)
+	{
+		Constraint constraint = ConstructUtils.GetConstraint(mgr.constraints, serial.conId);
+		if (constraint == null)
+		{
+			Debug.LogError("Constraint not found in ConstructBody.Create " + serial.prefab + " id " + serial.conId);
+			return;
+		}
+		// If a body already exists on this constraint the call does nothing, which prevents
+		// duplicate spawns.
+		ConstructBody componentInChildren = constraint.body;
+		if (componentInChildren != null)
+		{
+			return;
+		}
+		// Only the server rebroadcasts, and it does so before the asynchronous instantiation.
+		if ((bool)Net.IsServer && (bool)mgr.syncEnabled)
+		{
+			constraint.parent.sync.Master_SendBody(serial);
+		}
+		System.Action<GameObject> callback = delegate(GameObject model)
+		{
+			model.transform.parent = Map.instance.constructTemp;
+			ConstructBody componentInChildren2 = model.GetComponentInChildren<ConstructBody>();
+			componentInChildren2.Init(constraint, serial, effects);
+			componentInChildren2.OnBuild.Invoke();
+			// The constraint's strength and stiffness come from the spawned element, so they are
+			// valid only after this callback has run.
+			constraint.strength = componentInChildren2.element.forces.strength;
+			constraint.constraint = componentInChildren2.element.forces.constraint;
+			CollisionDamage component = model.GetComponent<CollisionDamage>();
+			if ((bool)component)
+			{
+				component.damageOwner = Players.instance.GetPlayerByID(serial.ownerId);
+			}
+			if (effects && componentInChildren2.element.building.ignoreOnBuilt != 0)
+			{
+				Collider2D collider = constraint.body.GetComponent<Collider2D>();
+				componentInChildren2.StartCoroutine(PhysUtils.IgnoreUntilStoppedColliding(collider, componentInChildren2.element.building.ignoreOnBuilt));
+			}
+			EventAggregator.Publish(EventAggregator.Events.GLOBAL_CONSTRUCT_CREATED, new GlobalConstructEvent(constraint.parent.gameObject, constraint));
+			init?.Invoke(model);
+		};
+		Prefabs.instance.InstantiateFromPrefabName(serial.prefab, Vector3.zero, Vector3.zero, Vector3.zero, callback);
+	}
+
+	public static ConstructBodyInit GetBodyInitializer(Constraint con, string prefab, bool invert, byte team, ushort ownerId)
+	{
+		return new ConstructBodyInit
+		{
+			conId = con.refId,
+			prefab = prefab,
+			invert = invert,
+			team = team,
+			ownerId = ownerId
+		};
+	}
+}

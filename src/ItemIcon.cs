@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class ItemIcon : MonoBehaviour
+{
+	/// <summary>
+	/// Serialized by Unity; stays null until assigned in the Inspector.
+	/// </summary>
+	public Sprite icon;
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using UnityEngine;
+
+[DisallowMultipleComponent]
+public class MapBoundsHandling : MonoBehaviour
+{
+	[JsonProperty("DestroyObjectsOutOfBoundsBottom")]
+	public bool destroyObjectsOutOfBoundsBottom = true;
+
+	[JsonProperty("DestroyObjectsOutOfBoundsTop")]
+	public bool destroyObjectsOutOfBoundsTop = true;
+
+	[JsonProperty("DestroyObjectsOutOfBoundsLeft")]
+	public bool destroyObjectsOutOfBoundsLeft = true;
+
+	[JsonProperty("DestroyObjectsOutOfBoundsRight")]
+	public bool destroyObjectsOutOfBoundsRight = true;
+
+	[JsonProperty("CollideObjectsOutOfBoundsBottom")]
+	public bool collideObjectsOutOfBoundsBottom = true;
+
+	[JsonProperty("CollideObjectsOutOfBoundsTop")]
+	public bool collideObjectsOutOfBoundsTop = true;
+
+	[JsonProperty("CollideObjectsOutOfBoundsLeft")]
+	public bool collideObjectsOutOfBoundsLeft = true;
+
+	[JsonProperty("CollideObjectsOutOfBoundsRight")]
+	public bool collideObjectsOutOfBoundsRight = true;
+
+	[HideInInspector]
+	public List<StandardObject> objects;
+
+	private Map map;
+
+	private void Awake()
+	{
+		map = GetComponent<Map>();
+		objects = new List<StandardObject>();
+		EventAggregator.AddListener(EventAggregator.Events.OnCreateGameObject, OnCreateGameObject);
+		EventAggregator.AddListener(EventAggregator.Events.OnDestroyGameObject, OnDestroyedGameObject);
+	}
+
+	private void OnDestroy()
+	{
+		EventAggregator.RemoveListener(EventAggregator.Events.OnCreateGameObject, OnCreateGameObject);
+		EventAggregator.RemoveListener(EventAggregator.Events.OnDestroyGameObject, OnDestroyedGameObject);
+	}
+
+	private void FixedUpdate()
+	{
+		// Bounds are skipped while a level change is in progress and while they are empty, since
+		// Clear sets the size to zero and every object would then count as outside.
+		if (!GamesCycle.ChangingLevel && !(map == null) && map.bounds.size.sqrMagnitude > 0.1f)
+		{
+			Master_DestroyObjectsOutOfBounds();
+		}
+	}
+
+	private void Master_DestroyObjectsOutOfBounds()
+	{
+		foreach (StandardObject @object in objects)
+		{
+			// Only unparented, living objects with a network link are checked; children follow
+			// their parent instead.
+			if (!(@object.transform.parent != null) && !@object.Dead && (bool)@object.net && !map.bounds.Contains(@object.Center))
+			{
+				// Vertical and horizontal clamps are independent, so an object past a corner is
+				// pulled back on both axes. Clamping runs before the destroy test, which reads the
+				// new centre.
+				if (@object.Center.y < map.bounds.min.y && collideObjectsOutOfBoundsBottom)
+				{
+					Vector3 position = @object.transform.position;
+					position.y = map.bounds.min.y;
+					@object.transform.position = position;
+					Rigidbody2D component = @object.GetComponent<Rigidbody2D>();
+					component.velocity = new Vector2(component.velocity.x, 0f);
+				}
+				else if (@object.Center.y > map.bounds.max.y && collideObjectsOutOfBoundsTop)
+				{
+					Vector3 position2 = @object.transform.position;
+					position2.y = map.bounds.max.y;
+					@object.transform.position = position2;
+					Rigidbody2D component2 = @object.GetComponent<Rigidbody2D>();
+					component2.velocity = new Vector2(component2.velocity.x, 0f);
+				}
+				if (@object.Center.x < map.bounds.min.x && collideObjectsOutOfBoundsLeft)
+				{
+					Vector3 position3 = @object.transform.position;
+					position3.x = map.bounds.min.x;
+					@object.transform.position = position3;
+					Rigidbody2D component3 = @object.GetComponent<Rigidbody2D>();
+					component3.velocity = new Vector2(0f, component3.velocity.y);
+				}
+				else if (@object.Center.x > map.bounds.max.x && collideObjectsOutOfBoundsRight)
+				{
+					Vector3 position4 = @object.transform.position;
+					position4.x = map.bounds.max.x;
+					@object.transform.position = position4;
+					Rigidbody2D component4 = @object.GetComponent<Rigidbody2D>();
+					component4.velocity = new Vector2(0f, component4.velocity.y);
+				}
+				// A side with both collide and destroy set clamps first, so destruction then
+				// depends on whether the clamped centre is still outside.
+				if ((@object.Center.y < map.bounds.min.y && destroyObjectsOutOfBoundsBottom) || (@object.Center.y > map.bounds.max.y && destroyObjectsOutOfBoundsTop) || (@object.Center.x > map.bounds.max.x && destroyObjectsOutOfBoundsRight) || (@object.Center.x < map.bounds.min.x && destroyObjectsOutOfBoundsLeft))
+				{
+					@object.Master_DeathAndDestroy();
+					// On clients with a RigidbodyPump the object is reverted after the destroy
+					// call; the log line appears only on the server or without a pump.
+					if (!Net.IsServer && (bool)@object.GetComponent<RigidbodyPump>())
+					{
+						@object.GetComponent<RigidbodyPump>().Revert();
+					}
+					else
+					{
+						Global.DebugLog(@object.gameObject.name + " out of bounds " + @object.Center);
+					}
+				}
+			}
+		}
+	}
+
+	private bool ShouldBoundHandle(GameObject go)
+	{
+		// Only objects with a Rigidbody2D are tracked, because clamping writes their velocity.
+		return go.GetComponent<Rigidbody2D>();
+	}
+
+	public void OnCreateGameObject(IGameEvent ev)
+	{
+		// The listener can outlive this component, so a destroyed instance ignores the event.
+		if (!(this == null) && ShouldBoundHandle(ev.Sender))
+		{
+			objects.Add(ev.Sender.GetComponent<StandardObject>());
+		}
+	}
+
+	public void OnDestroyedGameObject(IGameEvent ev)
+	{
+		if (!(this == null) && ShouldBoundHandle(ev.Sender))
+		{
+			objects.Remove(ev.Sender.GetComponent<StandardObject>());
+		}
+	}
+}

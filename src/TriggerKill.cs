@@ -1,0 +1,38 @@
+using UnityEngine;
+
+public class TriggerKill : MonoBehaviour
+{
+	public LayerMask killLayer;
+
+	public float takeHealth = 1f;
+
+	public float frequencySecs = 0.5f;
+
+	private float lastTime;
+
+	private void Start()
+	{
+		lastTime = Time.time;
+	}
+
+	private void OnTriggerStay2D(Collider2D col)
+	{
+		// It fires on the very first frame and then at most once per frequencySecs, a gap shared
+		// by every collider inside.
+		if (!((Time.time - lastTime > frequencySecs) | (lastTime == Time.time)))
+		{
+			return;
+		}
+		if (Helper.IsInLayer(killLayer, col.gameObject.layer))
+		{
+			StandardObject componentInParent = col.gameObject.GetComponentInParent<StandardObject>();
+			if ((bool)componentInParent)
+			{
+				componentInParent.Master_SetHealth((float)componentInParent.Health - takeHealth);
+			}
+			// The timer restarts on any matching layer, even when nothing in the parents has
+			// health.
+			lastTime = Time.time;
+		}
+	}
+}
