@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Utilities;
-using Serialization;
+using static Serialization;
 using UnityEngine;
 
 public class AotTypeEnforcer : MonoBehaviour

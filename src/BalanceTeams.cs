@@ -16,8 +16,8 @@ public class BalanceTeams : Modifiable
 	{
 		teams = GetComponent<Teams>();
 
-		EventAggregator.AddListener(EventAggregator.Events.PLAYER_JOIN_SERVER, OnPlayerJoined);
-		EventAggregator.AddListener(EventAggregator.Events.PLAYER_LEAVE_SERVER, OnPlayerLeft);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
 	}
 
 	void Start()
@@ -27,8 +27,8 @@ public class BalanceTeams : Modifiable
 
     void OnDestroy()
     {
-		EventAggregator.RemoveListener(EventAggregator.Events.PLAYER_JOIN_SERVER, OnPlayerJoined);
-		EventAggregator.RemoveListener(EventAggregator.Events.PLAYER_LEAVE_SERVER, OnPlayerLeft);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
     }
 
     void OnPlayerJoined(IGameEvent e)

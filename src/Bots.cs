@@ -3,6 +3,7 @@ using UnityEngine;
 using MEC;
 using Beebyte.Obfuscator;
 using SickDev.CommandSystem;
+using SickDev.DevConsole;
 
 [DisallowMultipleComponent]
 public class Bots : Modifiable
@@ -36,8 +37,8 @@ public class Bots : Modifiable
             instance = this;
         }
 
-        EventAggregator.AddListener(EventAggregator.Events.PlayerJoined, OnPlayerJoin);
-        EventAggregator.AddListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
     }
 
     private void OnDestroy()
@@ -46,8 +47,8 @@ public class Bots : Modifiable
             instance = null;
         }
 
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerJoined, OnPlayerJoin);
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
     }
 
     private void Start()
@@ -115,7 +116,7 @@ public class Bots : Modifiable
         // Only human players are sent the add message.
         foreach (var p in Players.instance.players) {
             if (!p.IsBot()) {
-                GameServer.instance.Send(Net.Events.AddPlayer, data, p.id, Net.SendFlags.Reliable | Net.SendFlags.Secure);
+                GameServer.instance.Send(Net.Events.Add_Player, data, p.id, Net.SendFlags.Reliable | Net.SendFlags.Secure);
             }
         }
     }

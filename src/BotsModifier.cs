@@ -9,12 +9,12 @@ public class BotsModifier : Modifiable
 
     void Awake()
 	{
-        EventAggregator.AddListener(EventAggregator.Events.BOT_ASSIGNED, OnBotAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.BotAssigned, OnBotAssigned);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.BOT_ASSIGNED, OnBotAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.BotAssigned, OnBotAssigned);
     }
 
     void OnBotAssigned(IGameEvent e)

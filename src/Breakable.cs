@@ -125,7 +125,7 @@ public class Break : Modifiable
                 // Mass becomes a quarter of its value plus three quarters of massScale: mass 4
                 // with massScale 1 gives 1.75.
                 body.mass = body.mass * 0.25f + massScale * 0.75f;
-                body.gameObject.layer = (int)LayerManager.Layer.PropDeath;
+                body.gameObject.layer = (int)Layer.PropDeath;
             }
         }
 

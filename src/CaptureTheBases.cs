@@ -72,17 +72,17 @@ public class CaptureTheBases : Modifiable {
         }
 
         CalculateScore();
-        EventAggregator.AddListener(EventAggregator.Events.FLAG_CAPTURED, OnFlagCaptured);
-        EventAggregator.AddListener(EventAggregator.Events.MATCH_ENDED, OnMatchEnded);
-        EventAggregator.AddListener(EventAggregator.Events.CREATE_GAME_OBJECT, OnCreateGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.DESTROY_GAME_OBJECT, OnDestroyGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.BASE_STATE_CHANGED, OnFlagCaptured);
+        EventAggregator.AddListener(EventAggregator.Events.MatchEnd, OnMatchEnded);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
     }
 
     void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.FLAG_CAPTURED, OnFlagCaptured);
-        EventAggregator.RemoveListener(EventAggregator.Events.MATCH_ENDED, OnMatchEnded);
-        EventAggregator.RemoveListener(EventAggregator.Events.CREATE_GAME_OBJECT, OnCreateGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.DESTROY_GAME_OBJECT, OnDestroyGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.BASE_STATE_CHANGED, OnFlagCaptured);
+        EventAggregator.RemoveListener(EventAggregator.Events.MatchEnd, OnMatchEnded);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
     }
 
     void OnFlagCaptured(IGameEvent e) {
@@ -161,7 +161,7 @@ public class CaptureTheBases : Modifiable {
     {
         if (useBarriers)
         {
-            if (match.state == MatchState.Waiting || match.state == MatchState.Ended)
+            if (match.state == MatchState.WaitingForPlayers || match.state == MatchState.Ended)
             {
                 barriers.SetOn(false);
                 return;

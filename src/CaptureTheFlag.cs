@@ -46,24 +46,24 @@ public class CaptureTheFlag : Modifiable
         }
 
         // With no "Soldier" spawn points, players respawn at random spots.
-        GetComponent<TeamRespawning>().SetRespawnType(GetComponent<Respawning>().GetRespawns("Soldier").Count == 0 ? TeamRespawning.RespawnType.Random : TeamRespawning.RespawnType.SpawnPoints);
+        GetComponent<TeamRespawning>().SetRespawnType(GetComponent<Respawning>().GetRespawns("Soldier").Count == 0 ? TeamRespawning.RespawnType.CloseToBase : TeamRespawning.RespawnType.RespawnPoint);
 
-        EventAggregator.AddListener(EventAggregator.Events.GlobalPlayerChangedTeamEvent, OnPlayerChangedTeam);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Team, OnPlayerChangedTeam);
         EventAggregator.AddListener(EventAggregator.Events.GlobalFlagCapturedEvent, OnFlagCaptured);
         EventAggregator.AddListener(EventAggregator.Events.GlobalFlagReturnedEvent, OnFlagReturned);
-        EventAggregator.AddListener(EventAggregator.Events.GlobalFlagGrabbedEvent, OnFlagGrabbed);
-        EventAggregator.AddListener(EventAggregator.Events.GlobalCreateGameObjectEvent, OnCreateGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.GlobalDestroyGameObjectEvent, OnDestroyedGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.FlagPicked, OnFlagGrabbed);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyedGameObject);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalPlayerChangedTeamEvent, OnPlayerChangedTeam);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Team, OnPlayerChangedTeam);
         EventAggregator.RemoveListener(EventAggregator.Events.GlobalFlagCapturedEvent, OnFlagCaptured);
         EventAggregator.RemoveListener(EventAggregator.Events.GlobalFlagReturnedEvent, OnFlagReturned);
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalFlagGrabbedEvent, OnFlagGrabbed);
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalCreateGameObjectEvent, OnCreateGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDestroyGameObjectEvent, OnDestroyedGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.FlagPicked, OnFlagGrabbed);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyedGameObject);
     }
 
     void FixedUpdate()
@@ -278,7 +278,7 @@ public class CaptureTheFlag : Modifiable
         // across quick trigger calls.
         if (flag && !flag.carried && team && so && !so.Dead && Time.time - flag.triggerGuardTime > 0.16f )
         {
-            if (flag.GetComponent<Item>().CanBePicked(player))
+            if (flag.GetComponent<Item>().CanBePicked(player, 1f))
             {
                 if (team.Number != flag.team.Number)
                 {

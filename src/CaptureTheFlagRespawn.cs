@@ -27,16 +27,16 @@ public class CaptureTheFlagRespawn : Modifiable
 
         lastRespawnTime = Time.time;
 
-        EventAggregator.AddListener(EventAggregator.Events.GlobalPlayerEvent, OnPlayerJoined);
-        EventAggregator.AddListener(EventAggregator.Events.GlobalDieEvent, OnDied);
-        EventAggregator.AddListener(EventAggregator.Events.GlobalLevelLoadedEvent, OnLevelLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
+        EventAggregator.AddListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalPlayerEvent, OnPlayerJoined);
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDieEvent, OnDied);
-        EventAggregator.RemoveListener(EventAggregator.Events.GlobalLevelLoadedEvent, OnLevelLoaded);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
     }
 
     void OnPlayerJoined(IGameEvent e)

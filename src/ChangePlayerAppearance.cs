@@ -25,15 +25,15 @@ public class ChangePlayerAppearance : Modifiable {
 
     void Awake() {
         LoadPalettes();
-        EventAggregator.AddListener(EventAggregator.Events.OnPlayerAssigned, OnPlayerAssigned);
-        EventAggregator.AddListener(EventAggregator.Events.OnPlayerUnassigned, OnPlayerUnassigned);
-        EventAggregator.AddListener(EventAggregator.Events.OnPropertiesChanged, OnPropertiesChanged);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Unassign, OnPlayerUnassigned);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalPropertyChangeEvent, OnPropertiesChanged);
     }
 
     void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.OnPlayerAssigned, OnPlayerAssigned);
-        EventAggregator.RemoveListener(EventAggregator.Events.OnPlayerUnassigned, OnPlayerUnassigned);
-        EventAggregator.RemoveListener(EventAggregator.Events.OnPropertiesChanged, OnPropertiesChanged);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Unassign, OnPlayerUnassigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalPropertyChangeEvent, OnPropertiesChanged);
     }
 
     /// <summary>

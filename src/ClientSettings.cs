@@ -12,9 +12,9 @@ public class ClientSettings : ObjectSerializer
 
     public override void Init()
     {
-        this.objectsFile = Helper.GetFilenameInDataPath("client.json");
-        this.headerComment = "CLIENT SETTINGS";
-        this.client = true;
+        this.e.objectsFile = Helper.GetFilenameInDataPath("client.json");
+        this.e.headerComment = "CLIENT SETTINGS";
+        this.e.client = true;
         CallOnAllComponents(clientSettingsHolder, "Create");
     }
 

@@ -342,13 +342,13 @@ public class ConstructAttachment : ButtonsItem
 		}
 		if ((bool)grabber.gostekGrab)
 		{
-			grabber.gostekGrab.Drop(body);
+			grabber.gostekGrab.Drop(body, false);
 			UberAudio.AudioManager.Instance.Play("Attach:Generic", base.gameObject);
 		}
 		SetGrabber(null);
 		// The order matters: collisions with the part are ignored before the body is parented and
 		// moved onto it, so it is not pushed away.
-		ignore.IgnoreConstructCollisions(part, colliders);
+		ignore.IgnoreConstructCollisions(part, colliders, true);
 		base.transform.parent = part.GetGameObject().transform;
 		base.transform.position = part.pos;
 		body.rotation = (fixedAngleAdd = angle);

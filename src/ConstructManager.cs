@@ -106,7 +106,7 @@ public class ConstructManager : MonoBehaviour
         NewBody = new ConstructBodyEvent();
         DelBody = new ConstructBodyEvent();
 
-        EventAggregator.AddListener(EventAggregator.Events.WorldCreated, OnRulesLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
     }
 
     void Start()
@@ -141,7 +141,7 @@ public class ConstructManager : MonoBehaviour
     private void OnDestroy()
     {
         instance = null;
-        EventAggregator.RemoveListener(EventAggregator.Events.WorldCreated, OnRulesLoaded);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
     }
 
     /// <summary>

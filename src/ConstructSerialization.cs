@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
-using FenrelorBandwidthOptimizer.BitPacking;
-using FenrelorBandwidthOptimizer.Compression;
+using ZionBandwidthOptimizer.BitPacking;
+using ZionBandwidthOptimizer.Compression;
 
 public static class ConstructSerialization
 {
@@ -245,7 +245,7 @@ public static class ConstructSerialization
 
         foreach (var serial in pack.bodies)
         {
-            ConstructBody.Create(mgr, serial);
+            ConstructBody.Create(mgr, serial, false);
         }
 
         Dictionary<ushort, ushort> idsMap = new Dictionary<ushort, ushort>();
@@ -287,7 +287,7 @@ public static class ConstructSerialization
         mgr.syncEnabled = true;
 
         // sync info with clients
-        mgr.sync.Master_SyncAll();
+        mgr.sync.Master_SyncAll(Net.All);
         Prefabs.instance.Master_SyncAllObjectsToAll();
     }
 

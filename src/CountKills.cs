@@ -13,14 +13,14 @@ public class CountKills: Modifiable {
 
         // Dedicated servers have no local HUD or player, so the component disables itself there.
         if(!Net.IsDedicated) {
-            EventAggregator.AddListener(EventAggregator.Events.OnMatchEnded, OnMatchEnded);
+            EventAggregator.AddListener(EventAggregator.Events.MatchEnd, OnMatchEnded);
         } else {
             enabled = false;
         }
     }
 
     void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.OnMatchEnded, OnMatchEnded);
+        EventAggregator.RemoveListener(EventAggregator.Events.MatchEnd, OnMatchEnded);
     }
 
     void Update() {

@@ -37,11 +37,11 @@ public class DeathDrops : Modifiable {
 
     void Awake() {
         match = GetComponent<Match>();
-        EventAggregator.AddListener(EventAggregator.Events.OnDied, OnDied);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
     }
 
     void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.OnDied, OnDied);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
     }
 
     void OnDied(IGameEvent e) {

@@ -68,7 +68,7 @@ public class DeathScreen : MonoBehaviour
         // A dedicated server has no screen, so it never listens for these events.
         if (!Net.IsDedicated)
         {
-            EventAggregator.AddListener(EventAggregator.Events.Death, OnDied);
+            EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
             EventAggregator.AddListener(EventAggregator.Events.CameraTargetChanged, OnCameraTargetChanged);
             EventAggregator.AddListener(EventAggregator.Events.CameraCreated, OnCameraCreated);
         }
@@ -78,7 +78,7 @@ public class DeathScreen : MonoBehaviour
     {
         if (!Net.IsDedicated)
         {
-            EventAggregator.RemoveListener(EventAggregator.Events.Death, OnDied);
+            EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
             EventAggregator.RemoveListener(EventAggregator.Events.CameraTargetChanged, OnCameraTargetChanged);
             EventAggregator.RemoveListener(EventAggregator.Events.CameraCreated, OnCameraCreated);
         }

@@ -22,14 +22,14 @@ public class Deathmatch : Modifiable
 
 	void Awake()
 	{
-		EventAggregator.AddListener(EventAggregator.Events.GlobalDieEvent, OnDied);
-		EventAggregator.AddListener(EventAggregator.Events.GlobalImpactEvent, OnImpact);
+		EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
+		EventAggregator.AddListener(EventAggregator.Events.Impact, OnImpact);
     }
 
 	void OnDestroy()
 	{
-		EventAggregator.RemoveListener(EventAggregator.Events.GlobalDieEvent, OnDied);
-		EventAggregator.RemoveListener(EventAggregator.Events.GlobalImpactEvent, OnImpact);
+		EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
+		EventAggregator.RemoveListener(EventAggregator.Events.Impact, OnImpact);
     }
 
 	void Start()

@@ -155,7 +155,7 @@ public class DesignerPrefabs : MonoBehaviour
             Prefabs.instance.InstantiateFromPrefabName(prefabPickName, Vector3.zero, Vector3.zero, Vector3.zero, (r) =>
             {
                 dragPrefab = r;
-                MapObjects.PrepareDesignerObject(r);
+                MapObjects.PrepareDesignerObject(r, null);
             });
         }
     }

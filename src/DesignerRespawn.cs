@@ -24,7 +24,7 @@ public class DesignerRespawn : Modifiable {
 		};
 		// Registered in Awake and removed in OnDestroy so a destroyed designer never keeps
 		// receiving death events.
-		EventAggregator.AddListener(EventAggregator.Events.Died, OnDied);
+		EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
 	}
 
 	void Start() {
@@ -33,7 +33,7 @@ public class DesignerRespawn : Modifiable {
 	}
 
 	void OnDestroy() {
-		EventAggregator.RemoveListener(EventAggregator.Events.Died, OnDied);
+		EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
 	}
 
 	public void Play() {

@@ -442,11 +442,11 @@ public class GameChat : MonoBehaviour
 		bool toSingleClient = toclient != 65535;
 		if (toSingleClient)
 		{
-			GameServer.instance.Send(Net.Events.ChatServer, Pump.temp.Pack(), toclient, Net.SendFlags.Reliable);
+			GameServer.instance.Send(Net.Events.Chat, Pump.temp.Pack(), toclient, Net.SendFlags.Reliable);
 		}
 		else
 		{
-			GameServer.instance.Send(Net.Events.ChatServer, Pump.temp.Pack(), Net.SendFlags.Reliable);
+			GameServer.instance.Send(Net.Events.Chat, Pump.temp.Pack(), Net.SendFlags.Reliable);
 		}
 	}
 
@@ -457,7 +457,7 @@ public class GameChat : MonoBehaviour
 		{
 			// The read order, text then sender id, must match what the server writes.
 			Pump.temp.Unpack(data, data.Length);
-			this.SyncChat(Pump.temp.ReadStringASCII(), Pump.temp.ReadUShort());
+			this.SyncChat(Pump.temp.ReadStringUTF8(), Pump.temp.ReadUShort());
 		}
 		else
 		{
@@ -487,7 +487,7 @@ public class GameChat : MonoBehaviour
 		if (isChat)
 		{
 			Pump.temp.Unpack(data, data.Length);
-			string text = Pump.temp.ReadStringASCII();
+			string text = Pump.temp.ReadStringUTF8();
 			Player playerByID = Players.instance.GetPlayerByID(senderId);
 			Debug.Log(string.Concat(new string[]
 			{
@@ -499,7 +499,7 @@ public class GameChat : MonoBehaviour
 			Pump.temp.Clear();
 			Pump.temp.WriteStringUTF8(text);
 			Pump.temp.WriteUShort(senderId);
-			GameServer.instance.Send(Net.Events.ChatServer, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
+			GameServer.instance.Send(Net.Events.Chat, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
 		}
 		else
 		{
@@ -511,7 +511,7 @@ public class GameChat : MonoBehaviour
 				this.SetPlayersEmoticon(Players.instance.GetPlayerByID(senderId), true);
 				Pump.temp.Clear();
 				Pump.temp.WriteUShort(senderId);
-				GameServer.instance.Send(Net.Events.ChatStartFrom, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
+				GameServer.instance.Send(Net.Events.ChatStart, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
 			}
 			else
 			{
@@ -521,7 +521,7 @@ public class GameChat : MonoBehaviour
 					this.SetPlayersEmoticon(Players.instance.GetPlayerByID(senderId), false);
 					Pump.temp.Clear();
 					Pump.temp.WriteUShort(senderId);
-					GameServer.instance.Send(Net.Events.ChatEndFrom, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
+					GameServer.instance.Send(Net.Events.ChatEnd, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
 				}
 			}
 		}

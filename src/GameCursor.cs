@@ -9,6 +9,8 @@ using UnityEngine;
 [DisallowMultipleComponent]
 public class GameCursor : MonoBehaviour
 {
+	public enum Type { Default, BowAim }   // crosshair ids
+
 	private void Awake()
 	{
 		// Only a lone GameCursor becomes instance; OnDestroy clears it only when it is this one.

@@ -270,7 +270,7 @@ public class GameMenu : MonoBehaviour {
         Player p = GetSelectedPlayer();
         // The host can never kick itself.
         if (p && !p.IsLocal())
-            FindObjectOfType<Kicking>().Master_Kick(p, Kicking.Reason.UserChoice, 100, GameServer.DefaultKickSecs);
+            FindObjectOfType<Kicking>().Master_Kick(p, Kicking.Reason.KickedByMaster, 100, GameServer.DefaultKickSecs);
     }
 
     [Beebyte.Obfuscator.SkipRename]

@@ -70,7 +70,7 @@ public class GameServer : MonoBehaviour
 
 		sv = GetComponent<UnityServer>();
 
-		EventAggregator.AddListener(EventAggregator.Events.MapLoaded, OnLevelLoaded);
+		EventAggregator.AddListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
 
 		if (Net.IsDedicated || Net.IsEditor)
 		{
@@ -84,7 +84,7 @@ public class GameServer : MonoBehaviour
 
 	void OnDestroy()
 	{
-		EventAggregator.RemoveListener(EventAggregator.Events.MapLoaded, OnLevelLoaded);
+		EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
 	}
 
 	void FixedUpdate()

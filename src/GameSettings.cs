@@ -1,15 +1,12 @@
-using SimplePatchTool;
 using DarkRift;
 using DarkRift.Client;
 
-using Com.DALVALIA.Craftworld.DRClientPackages;
 using Newtonsoft.Json;
 using UberAudio;
 using UnityEngine.Networking;
 using Rewired;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Re.ExLocalization;
 using UnityEngine.UI;
 
 public class GameSettings : ClientSettingsComponent

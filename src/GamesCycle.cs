@@ -7,7 +7,7 @@ using System.Linq;
 using System;
 using System.IO;
 using MEC;
-using FenrelorBandwidthOptimizer.BitPacking;
+using ZionBandwidthOptimizer.BitPacking;
 
 
 /// <summary>
@@ -142,7 +142,7 @@ public class GamesCycle : ObjectSerializer
 
         Master_LoadGame(game);
     }
-    public void Master_LoadGame(string rules, string level, List<string> modifiers)
+    public void Master_LoadGame(string rules, string level, List<string> modifiers = null)
     {
         if (!Net.IsServer)
         {
@@ -521,7 +521,7 @@ public class GamesCycle : ObjectSerializer
             return;
         }
         modifiers.ApplyModifiersToObject(go, "Object", game.modifiers);
-        modifiers.ApplyModifiersToObject(go, Prefabs.GetName(go.gameObject), game.modifiers, onlyShared: true);
+        modifiers.ApplyModifiersToObject(go, Prefabs.GetName(go.gameObject), game.modifiers, createComponents: false);
     }
     public void ApplyModifiersToAll()
     {
@@ -532,7 +532,7 @@ public class GamesCycle : ObjectSerializer
         foreach (Transform t in FindObjectsOfType<Transform>())
         {
             modifiers.ApplyModifiersToObject(t.gameObject, "Object", game.modifiers);
-            modifiers.ApplyModifiersToObject(t.gameObject, Prefabs.GetName(t.gameObject), game.modifiers, onlyShared: true);
+            modifiers.ApplyModifiersToObject(t.gameObject, Prefabs.GetName(t.gameObject), game.modifiers, createComponents: false);
         }
     }
 
@@ -712,7 +712,7 @@ public class GamesCycle : ObjectSerializer
             else
             {
                 Debug.LogWarning("Client loaded a different level " + currentLID);
-                Kicking.instance.Master_Kick("l", Kicking.Reason.LevelMismatch, 0, senderId);
+                Kicking.instance.Master_Kick("l", Kicking.Reason.BadInit, 0, 0, senderId);
             }
         }
     }

@@ -140,7 +140,7 @@ public class GenerateWaypoints : MonoBehaviour
 					if (!this.RayHitObstacle(a, diff2, distance, this.nonPassableLayer) || !this.RayHitObstacle(a2, diff2_normal, distance, this.nonPassableLayer)) {
 						// A height change of 2 or less is a walk; otherwise rising means a jump,
 						// dropping means a fall.
-						spawn.connections.Add(new Waypoint.Connection { waypoint = neighbor, mustCollidePrecisely = false, type = (absDiffY <= 2f ? Waypoint.Connection.Type.NORMAL : (diff2.y > 0f ? Waypoint.Connection.Type.JUMP : Waypoint.Connection.Type.FALL)) });
+						spawn.connections.Add(new Waypoint.Connection { waypoint = neighbor, mustCollidePrecisely = false, type = (absDiffY <= 2f ? Waypoint.Connection.Type.Run : (diff2.y > 0f ? Waypoint.Connection.Type.Jump : Waypoint.Connection.Type.Careful)) });
 						// mirror connect
 						if (this.map.mirror && baseSpawns.Count + i < this.wayMgr.waypoints.Count - 1 && baseSpawns.Count + neighbor.refIndex < this.wayMgr.waypoints.Count - 1) {
 							this.wayMgr.waypoints[baseSpawns.Count + i].connections.Add(new Waypoint.Connection { waypoint = this.wayMgr.waypoints[baseSpawns.Count + neighbor.refIndex], mustCollidePrecisely = spawn.connections[spawn.connections.Count - 1].mustCollidePrecisely, type = spawn.connections[spawn.connections.Count - 1].type });

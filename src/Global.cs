@@ -19,7 +19,6 @@ using PlayFab;
 using PlayFab.ClientModels;
 using UnityEngine.Networking;
 using Steamworks;
-using CommandSystem;
 
 
 

@@ -113,8 +113,8 @@ public class GostekAnimation : MonoBehaviour
         // Starts far in the past so no gesture looks active or recent at spawn.
         gestureTime = -100;
 
-        EventAggregator.AddListener(EventAggregator.Events.FlagCaptured, OnFlagCaptured);
-        EventAggregator.AddListener(EventAggregator.Events.MatchEnded, OnMatchEnded);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalFlagCapturedEvent, OnFlagCaptured);
+        EventAggregator.AddListener(EventAggregator.Events.MatchEnd, OnMatchEnded);
     }
 
     private void Start()
@@ -124,8 +124,8 @@ public class GostekAnimation : MonoBehaviour
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.FlagCaptured, OnFlagCaptured);
-        EventAggregator.RemoveListener(EventAggregator.Events.MatchEnded, OnMatchEnded);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalFlagCapturedEvent, OnFlagCaptured);
+        EventAggregator.RemoveListener(EventAggregator.Events.MatchEnd, OnMatchEnded);
     }
 
     private void OnModelLoaded(GameObject m)
@@ -438,7 +438,7 @@ public class GostekAnimation : MonoBehaviour
     {
         // Reads Rest, Melee and ChangeType back from the animator, so it depends on the values the
         // last UpdateAnimationParameters call wrote.
-        return !movement.v.rolling && !standard.Dead && gostekGrenade.step == GostekGrenade.Step.None && !anim.GetBool("Rest") &&
+        return !movement.v.rolling && !standard.Dead && gostekGrenade.step == GostekGrenade.Step.Nothing && !anim.GetBool("Rest") &&
             !anim.GetBool("Melee") && anim.GetInteger("ChangeType") < 0 && !movement.v.stunned && !IsGestureAnimation();
     }
 

@@ -3,7 +3,6 @@ using DarkRift;
 using GraphicDNA;
 using MEC;
 using Newtonsoft.Json;
-using photon;
 using System;
 using UberAudio;
 using UnityEngine;

@@ -2,7 +2,6 @@ using CodeStage.AntiCheat.ObscuredTypes;
 using DarkRift;
 using MEC;
 using Newtonsoft.Json;
-using photon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,7 +66,7 @@ public class GostekBow : Modifiable {
             if (phase == 0 && CanFire() && controls.IsPressed(InputCode.Fire1)) {
                 phase = 1;
 
-                if (weapon.bowType == Weapon.BowType.StandardDraw && drawSound == null && !string.IsNullOrEmpty(weapon.bowDrawSound)) {
+                if (weapon.bowType == Weapon.BowType.Normal && drawSound == null && !string.IsNullOrEmpty(weapon.bowDrawSound)) {
                     drawSound = AudioManager.Instance.Play(weapon.bowDrawSound, this.gameObject);
                 }
             }
@@ -81,7 +80,7 @@ public class GostekBow : Modifiable {
                 float angle = gostekWeapon.GetFireAngle();
 
                 switch (weapon.bowType) {
-                    case Weapon.BowType.StandardDraw:
+                    case Weapon.BowType.Normal:
                         // A full-strength draw gives muzzleVelocity; weaker draws are held at
                         // bowMinStrength, e.g. strength 0.5, velocity 40, minimum 10 gives 20.
                         velocity = Mathf.Max(weapon.bowMinStrength, weapon.muzzleVelocity * strength);
@@ -143,7 +142,7 @@ public class GostekBow : Modifiable {
     //-----------------------------------------------------------------------------
     void LateUpdate() {
         if (controls.IsLocal() && weapon && weapon.action == Weapon.ActionType.Bow && controls.IsPressed(InputCode.Fire1) && CanFire()) {
-            GameCursor.instance.ChangeCursor(GameCursor.Type.BowAim);
+            GameCursor.instance.ChangeCursor((int)GameCursor.Type.BowAim);
             if (IsAddPhase()) GameCursor.instance.Aim();
             bl_UCrosshair.Instance.ScaleLerp = 10.0f;
             bl_UCrosshair.Instance.AimScaleModifier = 1-GetBowStrength();
@@ -180,7 +179,7 @@ public class GostekBow : Modifiable {
     private void OnBulletFire(StandardBullet bullet) {
         if (weapon) {
             // Fly sound only for fast arrows from standard bows, above 80% of muzzle velocity.
-            if (bullet.GetVelocity().magnitude > 0.8f * weapon.muzzleVelocity && weapon.bowType == Weapon.BowType.StandardDraw) {
+            if (bullet.GetVelocity().magnitude > 0.8f * weapon.muzzleVelocity && weapon.bowType == Weapon.BowType.Normal) {
                 AudioManager.Instance.Play("Arrow:Fly", this.gameObject);
             }
         }
@@ -191,7 +190,7 @@ public class GostekBow : Modifiable {
 
     //-----------------------------------------------------------------------------
     void BowStart() {
-        if (weapon == null || weapon.bulletPrefab == null || weapon.bowType != Weapon.BowType.StandardDraw) return;
+        if (weapon == null || weapon.bulletPrefab == null || weapon.bowType != Weapon.BowType.Normal) return;
 
         // Spawns a display-only arrow in the second hand; its projectile and bullet scripts are
         // turned off so it does not fly or hit.

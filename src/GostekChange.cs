@@ -6,7 +6,6 @@ using Rewired;
 using Newtonsoft.Json;
 using DarkRift;
 using DarkRift.Server;
-using photon;
 using UberAudio;
 using CodeStage.AntiCheat.ObscuredTypes;
 

@@ -46,8 +46,8 @@ public class GostekHelp : Modifiable
         standard = GetComponent<StandardObject>();
         standard.Died.AddListener(OnDied);
 
-        EventAggregator.AddListener(EventAggregator.Events.AssignPlayerToEntityGlobal, OnPlayerAssigned);
-        EventAggregator.AddListener(EventAggregator.Events.UnAssignPlayerFromEntityGlobal, OnPlayerUnAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Unassign, OnPlayerUnAssigned);
 
         // Starts disabled; OnPlayerAssigned turns it on only for the local player's own controls,
         // so remote soldiers never drive the shared indicator.
@@ -71,8 +71,8 @@ public class GostekHelp : Modifiable
             RemoveIndicator();
         }
 
-        EventAggregator.RemoveListener(EventAggregator.Events.AssignPlayerToEntityGlobal, OnPlayerAssigned);
-        EventAggregator.RemoveListener(EventAggregator.Events.UnAssignPlayerFromEntityGlobal, OnPlayerUnAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Unassign, OnPlayerUnAssigned);
     }
 
     void OnPlayerAssigned(IGameEvent e)

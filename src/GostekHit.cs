@@ -218,7 +218,7 @@ public class GostekHit : Modifiable
     {
         if (healthBar)
         {
-            healthBar.UpdateHealth(standard.Health, standard.defaultHealth);
+            healthBar.UpdateHealth(standard.Health, standard.defaultHealth, false);
         }
 
         if (deathSound && !stoppedDeathSound && ragdoll.IsDismembered())

@@ -80,12 +80,12 @@ public class GostekMelee : Modifiable
 
     private void FixedUpdate()
     {
-        if (!Locked && !gostekWeapon.weapon && controls.IsLocalAuthority() && !melee.hitting && melee.type != MeleeType.Unarmed &&
+        if (!Locked && !gostekWeapon.weapon && controls.IsLocalAuthority() && !melee.hitting && melee.type != MeleeType.None &&
             !gostekGrenade.IsThrowingGrenade() && !gostekChange.IsChanging() && !gostekUse.IsUI())
         {
             float multiplier = 1 + (gostekMovement.prev.velMag / gostekMovement.maxVelocity);
 
-            if (melee.hit1Key != KeyCode.None && controls.JustPressed(InputCode.Fire1) && !AbuseDetection())
+            if ((KeyCode)melee.hit1Key != KeyCode.None && controls.JustPressed(InputCode.Fire1) && !AbuseDetection())
             {
                 NetworkRPC.Call(this, "RPC_Melee", multiplier);
             }

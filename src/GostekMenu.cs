@@ -43,12 +43,12 @@ public class GostekMenu : Modifiable
 
     void Start()
     {
-        EventAggregator.AddListener(EventAggregator.Events.Died, OnDied);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.Died, OnDied);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
     }
 
     private void Update()

@@ -397,7 +397,7 @@ public class GostekPickup : Modifiable
 
             ItemSlot slot = ItemSlot.GetFirstSlotForItem(itemPickup.slots, item, false);
 
-            if (slot != null && ((slot.IsSlotType(ItemSlotType.Hand1) && allowPrimaryPickup) || allowSecondaryPickup))
+            if (slot != null && ((slot.IsSlotType((int)ItemSlotType.Hand1) && allowPrimaryPickup) || allowSecondaryPickup))
                 return true;
 
         }

@@ -44,13 +44,13 @@ public class GostekShield : Modifiable {
 
     void Start() {
         
-        EventAggregator.AddListener(EventAggregator.Events.HIT, OnHit);
+        EventAggregator.AddListener(EventAggregator.Events.HitEvent, OnHit);
 
     }
 
     void OnDestroy() {
 
-        EventAggregator.RemoveListener(EventAggregator.Events.HIT, OnHit);
+        EventAggregator.RemoveListener(EventAggregator.Events.HitEvent, OnHit);
 
     }
 

@@ -85,7 +85,7 @@ public class GostekWeapon : Modifiable {
 			// The cursor is hidden while reloading, while a slow weapon (interval over 0.25 s) is
 			// not ready, or while the body cannot use a weapon.
 			if((weapon && (weapon.IsReloading() || (weapon.fireIntervalSecs > 0.25F && !weapon.IsReady()))) || !gostekMovement.CanUseWeapon())
-				GameCursor.instance.Disable();
+				GameCursor.instance.Disable(true);
 
 			if(HUD.instance) {
 				if (weapon && GameCursor.instance && GameCursor.instance.IsDefaultCursor() && GameCursor.instance.IsCursorEnabled()) {
@@ -93,7 +93,7 @@ public class GostekWeapon : Modifiable {
 						// Reload time shows in red with one decimal, e.g. "1.3".
 						HUD.instance.SetCursorText(weapon.GetReloadingTimeRemaining().ToString("F1"), new Color(0.9F, 0.1F, 0.1F), 16);
 					} else {
-						HUD.instance.SetCursorText(weapon.GetAmmoCount().ToString(), Color.white);
+						HUD.instance.SetCursorText(weapon.GetAmmoCount().ToString(), Color.white, 10);
 					}
 				} else {
 					HUD.instance.SetCursorText("");

@@ -151,12 +151,12 @@ public class HUD : MonoBehaviour
 		itemModelTransform.rotation = itemModel.transform.localRotation;
 		itemModelTransform.scale = itemModel.transform.localScale;
 
-		EventAggregator.AddListener(EventAggregator.Events.CAMERA_TARGET_CHANGED, OnCameraTargetChanged);
+		EventAggregator.AddListener(EventAggregator.Events.CameraTargetChanged, OnCameraTargetChanged);
 	}
 
 	void OnDestroy()
 	{
-		EventAggregator.RemoveListener(EventAggregator.Events.CAMERA_TARGET_CHANGED, OnCameraTargetChanged);
+		EventAggregator.RemoveListener(EventAggregator.Events.CameraTargetChanged, OnCameraTargetChanged);
 
 		if (instance == this)
 		{

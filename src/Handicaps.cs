@@ -29,14 +29,14 @@ public class Handicaps : Modifiable {
     float lastDecreaseOverDefaultHealthTime;
 
     void Awake() {
-        EventAggregator.AddListener(EventAggregator.Events.OnCreateGameObject, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
         EventAggregator.AddListener(EventAggregator.Events.OnUseWeapon, OnUseWeapon);
         EventAggregator.AddListener(EventAggregator.Events.Impact, OnImpact);
         lastDecreaseOverDefaultHealthTime = Time.time;
     }
 
     void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.OnCreateGameObject, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
         EventAggregator.RemoveListener(EventAggregator.Events.OnUseWeapon, OnUseWeapon);
         EventAggregator.RemoveListener(EventAggregator.Events.Impact, OnImpact);
     }

@@ -65,7 +65,7 @@ public static class Hit
             if (hit.collider == null || ((onlyCollider != null) && (hit.collider != onlyCollider)))
                 continue;
             // Triggers are ignored except for those on the Platforms layer.
-            if (hit.collider.isTrigger && hit.collider.gameObject.layer != (int)CommonLayers.Platforms)
+            if (hit.collider.isTrigger && hit.collider.gameObject.layer != (int)Layer.Platform)
                 continue;
             bool skip = false;
             // Consecutive hits on colliders under the same recorded parent are reported once.

@@ -19,7 +19,7 @@ public static class Hit3D
 
         int hitCount = Physics.RaycastNonAlloc(origin, direction, hits, distance, collisionLayer);
         if (hitCount > 0)
-            hits.OrderBy(h => h.distance).ToArray();
+            System.Array.Sort(hits, 0, hitCount, System.Collections.Generic.Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
         for (int i = 0; i < hitCount; i++)
         {
             RaycastHit hit = hits[i];
@@ -102,14 +102,14 @@ public static class Hit3D
 
     public static void HitRagdollWhileAlive(GameObject go, Vector2 hitPos, float damage, ImpactEffectMask effectsMask)
     {
-        int mask = (int)ImpactEffectMask.NinePlot & (int)effectsMask;
+        int mask = (int)ImpactEffectMask.Bullet & (int)effectsMask;
         int explo = (int)ImpactEffectMask.Explosion & (int)effectsMask;
         if (mask != 0)
         {
             var limb = GetClosestLimb(go, hitPos);
             if (limb)
             {
-                // A NinePlot hit doubles the damage on the closest limb only.
+                // A bullet hit doubles the damage on the closest limb only.
                 damage *= 2;
                 limb.HealthHit(damage, hitPos);
             }

@@ -123,7 +123,7 @@ public class Impact : MonoBehaviour
             }
 
             int flagFamilyFriendly = maskInt & (int)ImpactEffectMask.FamilyFriendly;
-            int flagAdult = maskInt & (int)ImpactEffectMask.Adult;
+            int flagAdult = maskInt & (int)ImpactEffectMask.FamilyUnfriendly;
             int flagDead = maskInt & (int)ImpactEffectMask.Dead;
             // Delay varies by up to ±variancePercent of delaySecs, as a fraction: 2 s with 0.25
             // gives 1.5 to 2.5 s. A zero delaySecs always stays zero.

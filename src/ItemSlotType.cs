@@ -3,6 +3,7 @@ using System;
 [Flags]
 public enum ItemSlotType
 {
+	None = 0,
 	Hand1 = 1,
 	/// <summary>
 	/// Hand2 implicitly gets the value 2, so every slot stays a distinct single bit.

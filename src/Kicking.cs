@@ -11,6 +11,10 @@ public class Kicking : MonoBehaviour {
         MaxPlayers,
         BadInit,
     }
+    public enum By : byte {
+        Master,
+        Server,
+    }
 
     public struct KickData {
         public float timeOfKick;
@@ -51,6 +55,7 @@ public class Kicking : MonoBehaviour {
         Pump.temp2.Clear();
         Pump.temp2.WriteByte((byte)reason);
         Pump.temp2.WriteByte(code);
+        Pump.temp2.WriteUShort(senderId);
         Pump.temp2.WriteShortFloat(secs);
         if (senderId != ushort.MaxValue) {
             GameServer.instance.Send(Net.Events.Kick, Pump.temp2.Pack(), senderId, Net.SendFlags.Reliable);
@@ -70,7 +75,7 @@ public class Kicking : MonoBehaviour {
             Debug.LogWarning("Master_Kick: player not found");
             return;
         }
-        Master_Kick((string)player.props["account"], reason, code, secs);
+        Master_Kick((string)player.props["account"], reason, code, secs, player.id);
     }
 
     public bool IsKicked(string id) {

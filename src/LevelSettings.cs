@@ -175,7 +175,7 @@ public class LevelSettings : ObjectSerializer
                 || MultiTagsHelperMethods.HasTag(go, mod.meta.tag))
             {
                 Serialization.DictObject newValue = mod.objects[objectName];
-                Serialization.CopyJsonObjectToGameObject(go, newValue, onlyShared: true);
+                Serialization.CopyJsonObjectToGameObject(go, newValue, createComponents: false);
             }
         }
     }
@@ -225,7 +225,7 @@ public class LevelSettings : ObjectSerializer
         {
             e.objectsFile = path + "/" + t.name + ".json";
             Debug.Log("Saving " + e.objectsFile);
-            SaveObjectsToFile(e, objectsList: new List<Transform> { t });
+            SaveObjectsToFile(e, null, new List<Transform> { t });
         }
     }
 

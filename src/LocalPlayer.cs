@@ -4,10 +4,10 @@ public class LocalPlayer : MonoBehaviour {
     private Authenticator auth;
     private void Awake() {
         auth = GetComponent<Authenticator>();
-        EventAggregator.AddListener(EventAggregator.Events.PlayerJoin, OnPlayerJoin);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
     }
     private void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerJoin, OnPlayerJoin);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
     }
     private void OnPlayerJoin(IGameEvent e) {
         if (this == null) {

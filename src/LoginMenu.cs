@@ -1,5 +1,4 @@
 using System;
-using HenSys;
 using UnityEngine;
 using UnityEngine.UI;
 using PlayFab;

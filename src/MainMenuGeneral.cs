@@ -1,5 +1,4 @@
 using Beebyte.Obfuscator;
-using CommandSystem;
 using DarkRift;
 using DarkRift.Client.Unity;
 using MEC;
@@ -346,7 +345,7 @@ public class MainMenuGeneral : MonoBehaviour
     [SkipRename]
     public void OnLevelDesignerClicked()
     {
-        Popup.instance.ShowYesNo("The Level Designer is meant for preview. It's still early in development and buggy. Are you sure?", OnLevelDesignerYes);
+        Popup.instance.ShowYesNo("The Level Designer is meant for preview. It's still early in development and buggy. Are you sure?", OnLevelDesignerYes, null);
     }
 
     private void OnLevelDesignerYes()

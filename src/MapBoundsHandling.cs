@@ -39,14 +39,14 @@ public class MapBoundsHandling : MonoBehaviour
 	{
 		map = GetComponent<Map>();
 		objects = new List<StandardObject>();
-		EventAggregator.AddListener(EventAggregator.Events.OnCreateGameObject, OnCreateGameObject);
-		EventAggregator.AddListener(EventAggregator.Events.OnDestroyGameObject, OnDestroyedGameObject);
+		EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+		EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyedGameObject);
 	}
 
 	private void OnDestroy()
 	{
-		EventAggregator.RemoveListener(EventAggregator.Events.OnCreateGameObject, OnCreateGameObject);
-		EventAggregator.RemoveListener(EventAggregator.Events.OnDestroyGameObject, OnDestroyedGameObject);
+		EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+		EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyedGameObject);
 	}
 
 	private void FixedUpdate()

@@ -53,10 +53,10 @@ public class Match : Modifiable
 	{
 		teams = GetComponent<Teams>();
 
-		EventAggregator.AddListener(EventAggregator.Events.GlobalPlayerJoin, OnPlayerJoined);
-		EventAggregator.AddListener(EventAggregator.Events.GlobalPlayerLeave, OnPlayerLeft);
-		EventAggregator.AddListener(EventAggregator.Events.SceneLoaded, OnLevelLoaded);
-		EventAggregator.AddListener(EventAggregator.Events.GlobalImpact, OnImpact);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
+		EventAggregator.AddListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
+		EventAggregator.AddListener(EventAggregator.Events.Impact, OnImpact);
 
 		GameClient.instance.Messaged.AddListener(OnMessageFromServer);
 	}
@@ -67,10 +67,10 @@ public class Match : Modifiable
 		// frozen time.
 		Time.timeScale = 1f;
 
-		EventAggregator.RemoveListener(EventAggregator.Events.GlobalPlayerJoin, OnPlayerJoined);
-		EventAggregator.RemoveListener(EventAggregator.Events.GlobalPlayerLeave, OnPlayerLeft);
-		EventAggregator.RemoveListener(EventAggregator.Events.SceneLoaded, OnLevelLoaded);
-		EventAggregator.RemoveListener(EventAggregator.Events.GlobalImpact, OnImpact);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
+		EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
+		EventAggregator.RemoveListener(EventAggregator.Events.Impact, OnImpact);
 
 		GameClient.instance.Messaged.RemoveListener(OnMessageFromServer);
 	}

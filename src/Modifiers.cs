@@ -124,7 +124,7 @@ public class Modifiers : ObjectSerializer
         return result;
     }
 
-    public void ApplyModifiersToObject(GameObject obj, string objectName, List<string> modifierNames, bool createComponents)
+    public void ApplyModifiersToObject(GameObject obj, string objectName, List<string> modifierNames, bool createComponents = true)
     {
         foreach (var modName in modifierNames)
         {

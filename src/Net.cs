@@ -4,6 +4,7 @@ using ByteBuffer = System.Collections.Generic.List<byte>;
 
 [Beebyte.Obfuscator.SkipRenameAttribute]
 public static class Net {
+    public const ushort All = 65535;    // all players, or no owner
     public enum Events : ushort {   // reads in reverse order to process in given order
         None,
         Spawn,
@@ -105,7 +106,7 @@ public static class Net {
     }
     public static bool IsDedicated {
         get {
-            return false;
+            return Application.isBatchMode;
         }
     }
     public static bool IsDedicatedNotInEditor {

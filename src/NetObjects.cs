@@ -15,6 +15,7 @@ public class NetworkObject : MonoBehaviour {
     public NetworkObjectEvent OnReadData = new NetworkObjectEvent();
     [System.NonSerialized]
     public Dictionary<ushort, CachedMethod> cachedRPCs = new Dictionary<ushort, CachedMethod>();
+    public const ushort INVALID_ID = 0;   // ids start at 1; 0 is no object
     public static Dictionary<ushort, NetworkObject> objs = new Dictionary<ushort, NetworkObject>();
     private static ushort _id_counter = 0;
     private ushort id;

@@ -139,7 +139,7 @@ public class NewConnection : MonoBehaviour
             {
                 kicking.Master_Kick(
                     IPAddress,
-                    Kicking.Reason.BanFromGame,
+                    Kicking.Reason.Kicked,
                     (byte)Kicking.By.Master,
                     kicking.GetRemainingKickedTime(IPAddress),
                     id
@@ -912,7 +912,7 @@ public class NewConnection : MonoBehaviour
         Pump.temp.Clear();
         Pump.temp.WriteByte(s);
 
-        GameServer.instance.Send(Net.Events.Pong, Pump.temp.Pack(), Net.SendFlags.None);
+        GameServer.instance.Send(Net.Events.Ping, Pump.temp.Pack(), Net.SendFlags.None);
     }
 
     private int GetPing(BitPacker state)

@@ -1,4 +1,3 @@
-using CommandSystem;
 using UnityEngine;
 using System.Collections.Generic;
 using System.IO;
@@ -54,8 +53,8 @@ public class ObjectSettings : ObjectSerializer
 
         SceneManager.sceneLoaded += OnSceneLoaded;
 
-        EventAggregator.AddListener(EventAggregator.Events.ObjectCreation, OnCreateGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.BulletCreation, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.OnBulletCreated, OnCreateGameObject);
     }
 
     protected override void OnDestroy()
@@ -66,8 +65,8 @@ public class ObjectSettings : ObjectSerializer
             instance = null;
 
         SceneManager.sceneLoaded -= OnSceneLoaded;
-        EventAggregator.RemoveListener(EventAggregator.Events.ObjectCreation, OnCreateGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.BulletCreation, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnBulletCreated, OnCreateGameObject);
     }
 
     private void OnCreateGameObject(IGameEvent ev)

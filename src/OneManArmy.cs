@@ -77,12 +77,12 @@ public class OneManArmy : Modifiable
 		available = GetComponent<Available>();
 		match = GetComponent<Match>();
 
-		EventAggregator.AddListener(EventAggregator.Events.OnPlayerJoined, OnPlayerJoined);
-		EventAggregator.AddListener(EventAggregator.Events.OnLevelLoaded, OnLevelLoaded);
-		EventAggregator.AddListener(EventAggregator.Events.OnDied, OnDied);
-		EventAggregator.AddListener(EventAggregator.Events.OnBotAssigned, BotAssigned);
-		EventAggregator.AddListener(EventAggregator.Events.OnAssignPlayer, OnPlayerAssigned);
-		EventAggregator.AddListener(EventAggregator.Events.OnWeaponSelected, OnWeaponSelected);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.AddListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
+		EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
+		EventAggregator.AddListener(EventAggregator.Events.BotAssigned, BotAssigned);
+		EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+		EventAggregator.AddListener(EventAggregator.Events.WeaponSelect, OnWeaponSelected);
 	}
 
 	void OnDestroy()
@@ -92,12 +92,12 @@ public class OneManArmy : Modifiable
 		if (played)
 			Global.FillBotsCount = 0;
 
-		EventAggregator.RemoveListener(EventAggregator.Events.OnPlayerJoined, OnPlayerJoined);
-		EventAggregator.RemoveListener(EventAggregator.Events.OnLevelLoaded, OnLevelLoaded);
-		EventAggregator.RemoveListener(EventAggregator.Events.OnDied, OnDied);
-		EventAggregator.RemoveListener(EventAggregator.Events.OnBotAssigned, BotAssigned);
-		EventAggregator.RemoveListener(EventAggregator.Events.OnAssignPlayer, OnPlayerAssigned);
-		EventAggregator.RemoveListener(EventAggregator.Events.OnWeaponSelected, OnWeaponSelected);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
+		EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
+		EventAggregator.RemoveListener(EventAggregator.Events.BotAssigned, BotAssigned);
+		EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+		EventAggregator.RemoveListener(EventAggregator.Events.WeaponSelect, OnWeaponSelected);
 	}
 
 	void Start()
@@ -537,7 +537,7 @@ public class OneManArmy : Modifiable
 		if (useBarriers)
 		{
 			// Barriers are off during the countdown and after the match ends.
-			if(match.state == MatchState.Countdown || match.state == MatchState.Ended)
+			if(match.state == MatchState.Warmup || match.state == MatchState.Ended)
 			{
 				barriers.SetOn(false);
 			}

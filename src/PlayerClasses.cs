@@ -25,7 +25,7 @@ public class PlayerClasses : Modifiable {
 	void Awake() {
 		modifiers = FindObjectOfType<Modifiers>();
 
-		EventAggregator.AddListener(EventAggregator.Events.GlobalAssignPlayer, OnPlayerAssigned);
+		EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
 	}
 
 	void Start() {
@@ -37,7 +37,7 @@ public class PlayerClasses : Modifiable {
 	}
 
 	void OnDestroy() {
-		EventAggregator.RemoveListener(EventAggregator.Events.GlobalAssignPlayer, OnPlayerAssigned);
+		EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
 	}
 
 	public Class GetClassByName(string name)

@@ -18,14 +18,14 @@ public class PlayerIndicator : MonoBehaviour
         sprite = GetComponent<SpriteRenderer>();
         controls = transform.root.GetComponent<Controls>();
         emoticon = transform.root.GetComponentInChildren<PlayerEmoticon>();
-        EventAggregator.AddListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
-        EventAggregator.AddListener(EventAggregator.Events.PlayerUnassigned, OnPlayerUnassigned);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Unassign, OnPlayerUnassigned);
     }
     
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerUnassigned, OnPlayerUnassigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Unassign, OnPlayerUnassigned);
     }
     
     void Update()

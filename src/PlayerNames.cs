@@ -44,8 +44,8 @@ public class PlayerNames : MonoBehaviour
 		
 		if (!Net.IsDedicated)
 		{
-			EventAggregator.AddListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
-			EventAggregator.AddListener(EventAggregator.Events.PlayerUnassigned, OnPlayerUnassigned);
+			EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+			EventAggregator.AddListener(EventAggregator.Events.Unassign, OnPlayerUnassigned);
 		}
 		else
 		{
@@ -57,8 +57,8 @@ public class PlayerNames : MonoBehaviour
 	{
 		if (!Net.IsDedicated)
 		{
-			EventAggregator.RemoveListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
-			EventAggregator.RemoveListener(EventAggregator.Events.PlayerUnassigned, OnPlayerUnassigned);
+			EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+			EventAggregator.RemoveListener(EventAggregator.Events.Unassign, OnPlayerUnassigned);
 		}
 	}
 	

@@ -32,11 +32,11 @@ public class Players : MonoBehaviour {
 
         teams = GameObject.FindObjectOfType<Teams>();
 
-        EventAggregator.AddListener(EventAggregator.Events.Player_Added, OnAddPlayer);
+        EventAggregator.AddListener(EventAggregator.Events.NET_GlobalPlayerConnection, OnAddPlayer);
         EventAggregator.AddListener(EventAggregator.Events.Player_Removed, OnRemovePlayer);
-        EventAggregator.AddListener(EventAggregator.Events.Rules_Loaded, OnRulesLoaded);
-        EventAggregator.AddListener(EventAggregator.Events.ConnectionClosed, OnNewConnection);
-        EventAggregator.AddListener(EventAggregator.Events.PropertiesChanged, OnPropertiesChanged);
+        EventAggregator.AddListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.NET_PlayerConnecting, OnNewConnection);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalPropertyChangeEvent, OnPropertiesChanged);
 
         GameServer.instance.ClientDisconnected.AddListener(OnClientDisconnected);
         GameClient.instance.Messaged.AddListener(OnMessageFromServer);
@@ -49,11 +49,11 @@ public class Players : MonoBehaviour {
             instance = null;
         }
 
-        EventAggregator.RemoveListener(EventAggregator.Events.Player_Added, OnAddPlayer);
+        EventAggregator.RemoveListener(EventAggregator.Events.NET_GlobalPlayerConnection, OnAddPlayer);
         EventAggregator.RemoveListener(EventAggregator.Events.Player_Removed, OnRemovePlayer);
-        EventAggregator.RemoveListener(EventAggregator.Events.Rules_Loaded, OnRulesLoaded);
-        EventAggregator.RemoveListener(EventAggregator.Events.ConnectionClosed, OnNewConnection);
-        EventAggregator.RemoveListener(EventAggregator.Events.PropertiesChanged, OnPropertiesChanged);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
+        EventAggregator.RemoveListener(EventAggregator.Events.NET_PlayerConnecting, OnNewConnection);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalPropertyChangeEvent, OnPropertiesChanged);
 
         GameServer.instance.ClientDisconnected.RemoveListener(OnClientDisconnected);
         GameClient.instance.Messaged.RemoveListener(OnMessageFromServer);
@@ -415,7 +415,7 @@ public class Players : MonoBehaviour {
 }
 
 public class InstantiateParams {
-    public ushort netId = NetworkObject.Invalid;
+    public ushort netId = NetworkObject.INVALID_ID;
     public ushort ownerId = Net.All;
     public string prefabName;
 

@@ -118,7 +118,7 @@ public class Prefabs : MonoBehaviour {
             if (no) {
                 // An explicit netId is kept, so clients reuse the server's id. Only Invalid causes
                 // a new id, and it is written back into p so the packed message carries it.
-                no.Id = p.netId == NetworkObject.Invalid ? NetworkObject.GetNewId() : p.netId;
+                no.Id = p.netId == NetworkObject.INVALID_ID ? NetworkObject.GetNewId() : p.netId;
                 p.netId = no.Id;
             }
 

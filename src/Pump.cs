@@ -53,16 +53,16 @@ public class Pump : MonoBehaviour
 
     void Start()
     {
-        EventAggregator.AddListener(EventAggregator.Events.NetObjAssignedId, OnAssignedNetworkId);
-        EventAggregator.AddListener(EventAggregator.Events.DestroyGameObject, OnDestroyGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.LevelLoaded, OnLevelLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.RegisterPacker, OnAssignedNetworkId);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
     }
 
     void OnDestroy()
     {
-		EventAggregator.RemoveListener(EventAggregator.Events.NetObjAssignedId, OnAssignedNetworkId);
-      EventAggregator.RemoveListener(EventAggregator.Events.DestroyGameObject, OnDestroyGameObject);
-      EventAggregator.RemoveListener(EventAggregator.Events.LevelLoaded, OnLevelLoaded);
+		EventAggregator.RemoveListener(EventAggregator.Events.RegisterPacker, OnAssignedNetworkId);
+      EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
+      EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
 
 		SceneManager.sceneLoaded -= OnSceneLoaded;
 		if (instance == this) {

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using Random=UnityEngine.Random;
 using MEC;
-using EasyButtons;
 using HeathenEngineering.SteamworksIntegration;
 using ZionBandwidthOptimizer.BitPacking;
 using ZionBandwidthOptimizer.Compression;

@@ -34,12 +34,12 @@ public class RandomDrops : Modifiable {
         available = GetComponent<Available>();
         lastSpawnTime = Time.time;
 
-        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.AfterInstantiate,
+        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.StandardObjectCreated,
             OnCreateGameObject);
     }
 
     private void OnDestroy() {
-        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.AfterInstantiate,
+        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.StandardObjectCreated,
             OnCreateGameObject);
     }
 

@@ -1,5 +1,6 @@
 using Beebyte.Obfuscator;
 using SickDev.CommandSystem;
+using SickDev.DevConsole;
 using UnityEngine;
 
 public class Rcon : MonoBehaviour
@@ -27,7 +28,7 @@ public class Rcon : MonoBehaviour
         if (Net.IsClient)
         {
             Player plr = Players.instance.GetLocalPlayer();
-            if (plr && (Player.Seclev)plr.props["seclev"] != Player.Seclev.player)
+            if (plr && (Player.Seclev)plr.props["seclev"] != Player.Seclev.Regular)
             {
                 Pump.temp.Clear();
                 Pump.temp.WriteStringUTF8(cmd);
@@ -78,7 +79,7 @@ public class Rcon : MonoBehaviour
         {
             if (plr != null && plr.id == playerId)
             {
-                return (Player.Seclev)plr.props["seclev"] != Player.Seclev.player;
+                return (Player.Seclev)plr.props["seclev"] != Player.Seclev.Regular;
             }
         }
         return false;

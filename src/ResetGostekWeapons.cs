@@ -10,12 +10,12 @@ public class ResetGostekWeapons : Modifiable {
     public bool onMatchStart = true;
 
     private void Awake() {
-        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.OnMatchStarted,
+        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.MatchStart,
             OnMatchStarted);
     }
 
     private void OnDestroy() {
-        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.OnMatchStarted,
+        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.MatchStart,
             OnMatchStarted);
     }
 

@@ -20,7 +20,7 @@ public class ResetMapObjects : Modifiable {
     public string[] destroyCarriedTags = {"Flag"};
 
     private void Awake() {
-        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.OnMatchStarted,
+        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.MatchStart,
             OnMatchStarted);
     }
 
@@ -29,7 +29,7 @@ public class ResetMapObjects : Modifiable {
     }
 
     private void OnDestroy() {
-        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.OnMatchStarted,
+        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.MatchStart,
             OnMatchStarted);
     }
 

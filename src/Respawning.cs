@@ -22,9 +22,9 @@ public class Respawning : Modifiable {
         queue = new List<RespawnObject>();
         defaultRespawnChooser = GetRandomRespawn;
 
-        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.AfterInstantiate,
+        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.StandardObjectCreated,
             OnCreateGameObject);
-        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.AfterDestroy,
+        EventAggregator.AddListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.StandardObjectDestroyed,
             OnDestroyGameObject);
     }
 
@@ -37,9 +37,9 @@ public class Respawning : Modifiable {
     }
 
     private void OnDestroy() {
-        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.AfterInstantiate,
+        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.StandardObjectCreated,
             OnCreateGameObject);
-        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.AfterDestroy,
+        EventAggregator.RemoveListener<IGameEvent, EventAggregator.Events>(EventAggregator.Events.StandardObjectDestroyed,
             OnDestroyGameObject);
     }
 
@@ -177,6 +177,10 @@ public class Respawning : Modifiable {
         // Filters by active, then prefab, then team. A point whose prefab or team differs is never
         // chosen.
         return GetTeamRespawns(GetPrefabRespawns(GetActiveRespawns(respawns), prefabName), team);
+    }
+
+    public List<Respawn> GetRespawns(string prefabName) {
+        return GetPrefabRespawns(GetActiveRespawns(respawns), prefabName);
     }
 
     public static List<Respawn> GetTeamRespawns(List<Respawn> list, int team) {

@@ -347,7 +347,7 @@ public class RoomBase : ButtonsItem {
 	}
 
 	public static void Master_MakeObjectAndGrab(string prefabName, Vector2 position, GostekGrab grab) {
-		Prefabs.instance.Master_InstantiateOnNetwork(new Prefabs.InstantiateParams {
+		Prefabs.instance.Master_InstantiateOnNetwork(new InstantiateParams {
 			pos = position,
 			prefabName = prefabName,
 			postSendInit = (newObject) => {

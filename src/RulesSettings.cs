@@ -1,4 +1,3 @@
-using CommandSystem;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

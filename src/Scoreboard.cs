@@ -52,10 +52,10 @@ public class Scoreboard : MonoBehaviour {
 		canvas = GetComponent<Canvas>();
 		
 		mainPanel.SetActive (false);
-		EventAggregator.AddListener (EventAggregator.Events.PlayerJoinedTeam, OnPlayerJoined);
-		EventAggregator.AddListener (EventAggregator.Events.PlayerLeftTeam, OnPlayerLeft);
-		EventAggregator.AddListener (EventAggregator.Events.PlayerChangedTeam, OnPlayerChangedTeam);
-		EventAggregator.AddListener (EventAggregator.Events.LevelLoaded, OnLevelLoaded);
+		EventAggregator.AddListener (EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.AddListener (EventAggregator.Events.Player_Left, OnPlayerLeft);
+		EventAggregator.AddListener (EventAggregator.Events.Player_Team, OnPlayerChangedTeam);
+		EventAggregator.AddListener (EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
 
         SceneManager.sceneLoaded += OnSceneLoaded;
 
@@ -71,10 +71,10 @@ public class Scoreboard : MonoBehaviour {
 	
 	void OnDestroy ()
 	{
-		EventAggregator.RemoveListener (EventAggregator.Events.PlayerJoinedTeam, OnPlayerJoined);
-		EventAggregator.RemoveListener (EventAggregator.Events.PlayerLeftTeam, OnPlayerLeft);
-		EventAggregator.RemoveListener (EventAggregator.Events.PlayerChangedTeam, OnPlayerChangedTeam);
-		EventAggregator.RemoveListener (EventAggregator.Events.LevelLoaded, OnLevelLoaded);
+		EventAggregator.RemoveListener (EventAggregator.Events.Player_Joined, OnPlayerJoined);
+		EventAggregator.RemoveListener (EventAggregator.Events.Player_Left, OnPlayerLeft);
+		EventAggregator.RemoveListener (EventAggregator.Events.Player_Team, OnPlayerChangedTeam);
+		EventAggregator.RemoveListener (EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
 
         if (instance == this)
         {

@@ -47,7 +47,7 @@ public class ScreenIcons : MonoBehaviour {
 
     void Awake()
     {
-        EventAggregator.AddListener(EventAggregator.Events.RulesLoaded, OnRulesLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
 
         // Dedicated servers draw no icons. The rules listener is still added so OnDestroy can
         // remove it.
@@ -62,17 +62,17 @@ public class ScreenIcons : MonoBehaviour {
         SceneManager.sceneLoaded += OnSceneLoaded;
         AddExisting();
 
-        EventAggregator.AddListener(EventAggregator.Events.GameObjectCreated, OnCreateGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.GameObjectDestroyed, OnDestroyGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
     }
 
     void OnDestroy()
     {
         SceneManager.sceneLoaded -= OnSceneLoaded;
 
-        EventAggregator.RemoveListener(EventAggregator.Events.GameObjectCreated, OnCreateGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.GameObjectDestroyed, OnDestroyGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.RulesLoaded, OnRulesLoaded);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
     }
 
     void OnRulesLoaded(IGameEvent e)

@@ -58,12 +58,12 @@ public class SelectGame : FlowScreen
             startAnimation = "StartAll";
         }
 
-        EventAggregator.AddListener(EventAggregator.Events.PlayerJoin, OnPlayerJoin);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
     }
 
 	void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerJoin, OnPlayerJoin);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
     }
 
     protected override void Start()

@@ -12,13 +12,13 @@ public class SelectNoTeamPlayers : SelectPlayers {
 	protected override void Awake() {
 		base.Awake();
 		BeginTransitionStarted.AddListener(Begin);
-		EventAggregator.AddListener(EventAggregator.Events.PlayerConnect, OnPlayerJoin);
-		EventAggregator.AddListener(EventAggregator.Events.PlayerDisconnect, OnPlayerLeft);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
+		EventAggregator.AddListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
 	}
 
 	void OnDestroy() {
-		EventAggregator.RemoveListener(EventAggregator.Events.PlayerConnect, OnPlayerJoin);
-		EventAggregator.RemoveListener(EventAggregator.Events.PlayerDisconnect, OnPlayerLeft);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
+		EventAggregator.RemoveListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
 	}
 
 	/// <summary>

@@ -21,16 +21,16 @@ public class SelectTwoTeamPlayers : SelectPlayers
 
         BeginTransitionStarted.AddListener(Begin);
 
-        EventAggregator.AddListener(EventAggregator.Events.PlayerJoin, OnPlayerJoin);
-        EventAggregator.AddListener(EventAggregator.Events.PlayerLeft, OnPlayerLeft);
-        EventAggregator.AddListener(EventAggregator.Events.PlayerChangedTeam, OnPlayerChangedTeam);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Team, OnPlayerChangedTeam);
     }
    
     void OnDestroy()
     {   
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerJoin, OnPlayerJoin);
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerLeft, OnPlayerLeft);
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerChangedTeam, OnPlayerChangedTeam);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoin);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Team, OnPlayerChangedTeam);
     }
 
     protected override void Update()

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using CommandSystem;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

@@ -25,12 +25,12 @@ public class SpawnLoadout : Modifiable
     void Awake()
     {
         available = GetComponent<Available>();
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_ASSIGN_PLAYER, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_ASSIGN_PLAYER, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
     }
 
     private void OnPlayerAssigned(IGameEvent e)
@@ -88,7 +88,7 @@ public class SpawnLoadout : Modifiable
         }
     }
 
-    public static void Master_GiveWeapons(GameObject rules, GameObject g, string wep, string wep2, bool randomIfNotAvailable)
+    public static void Master_GiveWeapons(GameObject rules, GameObject g, string wep, string wep2 = "", bool randomIfNotAvailable = false)
     {
         // Server only; does nothing when both names are empty.
         if (!Net.IsServer || string.IsNullOrEmpty(wep) && string.IsNullOrEmpty(wep2))

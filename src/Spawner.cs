@@ -42,14 +42,14 @@ public class Spawner : Modifiable
 
     void Start()
     {
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_GAMEOBJECT_CREATED, OnCreateGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_GAMEOBJECT_DESTROYED, OnDestroyGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_GAMEOBJECT_CREATED, OnCreateGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_GAMEOBJECT_DESTROYED, OnDestroyGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyGameObject);
     }
 
     void Update()

@@ -18,20 +18,20 @@ public class StandardGameplay : Modifiable
     {
         teams = GetComponent<Teams>();
 
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_IMPACT, OnImpact);
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_ASSIGN_PLAYER, OnPlayerAssigned);
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_PLAYER_JOINED, OnPlayerJoined);
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_PLAYER_LEFT, OnPlayerLeft);
-        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_HIT, OnHit);
+        EventAggregator.AddListener(EventAggregator.Events.Impact, OnImpact);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
+        EventAggregator.AddListener(EventAggregator.Events.HitEvent, OnHit);
     }
 
     void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_IMPACT, OnImpact);
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_ASSIGN_PLAYER, OnPlayerAssigned);
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_PLAYER_JOINED, OnPlayerJoined);
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_PLAYER_LEFT, OnPlayerLeft);
-        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_HIT, OnHit);
+        EventAggregator.RemoveListener(EventAggregator.Events.Impact, OnImpact);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Left, OnPlayerLeft);
+        EventAggregator.RemoveListener(EventAggregator.Events.HitEvent, OnHit);
     }
 
     void OnImpact(IGameEvent e)
@@ -71,10 +71,10 @@ public class StandardGameplay : Modifiable
         // suffixes.
         go.name = go.name + "[" + ev.Player.name + "]";
 
-        if (ev.Player.type == Player.Type.LocalPlayer && GameCamera.instance)
+        if (ev.Player.type == Player.Type.Local && GameCamera.instance)
             GameCamera.instance.Target = go.GetComponent<Controls>();
 
-        if (Net.IsDedicatedInEditor && GameCamera.instance && ev.Player.type == Player.Type.RemotePlayer) //to test client prediction
+        if (Net.IsDedicatedInEditor && GameCamera.instance && ev.Player.type == Player.Type.Remote) //to test client prediction
             GameCamera.instance.Target = go.GetComponent<Controls>();
     }
 

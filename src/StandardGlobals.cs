@@ -118,7 +118,7 @@ public class StandardGlobals : StandardBrain.DataAction {
 		// its distance so only climbables before the target count.
 		Vector2 dir = brain.nav.targetPos.AsVector2() - brain.globals.pos;
 		float mag = Maths.Normalize(ref dir);
-		PhysUtils.SetContactFilter( Map.instance.climbableLayer, true, true);
+		PhysUtils.SetContactFilter( Map.instance.climbableLayer, true);
 		if (Physics2D.Raycast(pos, dir, PhysUtils.contactFilter, PhysUtils.colResults, mag) > 0) {
 			Collider2D col = PhysUtils.colResults[0].collider;
 			Debug.DrawRay( pos, dir*mag, Color.red, 0.05f);

@@ -36,10 +36,10 @@ public class StandardRespawning : Modifiable {
             GetRespawnTime = GetRespawnTime
         };
 
-        EventAggregator.AddListener(EventAggregator.Events.PlayerJoined, OnPlayerJoined);
-        EventAggregator.AddListener(EventAggregator.Events.Died, OnDied);
-        EventAggregator.AddListener(EventAggregator.Events.LevelLoaded, OnLevelLoaded);
-        EventAggregator.AddListener(EventAggregator.Events.WeaponSelected, OnWeaponSelected);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
+        EventAggregator.AddListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.WeaponSelect, OnWeaponSelected);
     }
 
     /// <summary>
@@ -47,10 +47,10 @@ public class StandardRespawning : Modifiable {
     /// component keeps receiving events.
     /// </summary>
     protected virtual void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerJoined, OnPlayerJoined);
-        EventAggregator.RemoveListener(EventAggregator.Events.Died, OnDied);
-        EventAggregator.RemoveListener(EventAggregator.Events.LevelLoaded, OnLevelLoaded);
-        EventAggregator.RemoveListener(EventAggregator.Events.WeaponSelected, OnWeaponSelected);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
+        EventAggregator.RemoveListener(EventAggregator.Events.WeaponSelect, OnWeaponSelected);
     }
 
     protected virtual void Start() {

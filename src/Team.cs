@@ -54,7 +54,7 @@ public class Team : Modifiable
     private void Awake()
     {
         teams = Players.instance ? Players.instance.teams : null;
-        EventAggregator.AddListener(EventAggregator.Events.GameRulesLoaded, OnRulesLoaded);
+        EventAggregator.AddListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
         NetworkObject.AssignEvents(this, WriteCreateData, ReadCreateData); // must be first
         controls = GetComponent<Controls>();
         if (controls)
@@ -63,7 +63,7 @@ public class Team : Modifiable
 
     private void OnDestroy()
     {
-        EventAggregator.RemoveListener(EventAggregator.Events.GameRulesLoaded, OnRulesLoaded);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnRulesReloaded, OnRulesLoaded);
     }
 
     private void OnRulesLoaded(IGameEvent e) {

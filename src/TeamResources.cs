@@ -58,10 +58,10 @@ public class TeamResources : Modifiable {
             HUD.instance.SetMaterialsVisiblity(false);
         }
         
-        EventAggregator.AddListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
-        EventAggregator.AddListener(EventAggregator.Events.PlayerJoined, OnPlayerJoined);
-        EventAggregator.AddListener(EventAggregator.Events.ConstructRemoveBody, OnConstructRemoveBody);
-        EventAggregator.AddListener(EventAggregator.Events.Died, OnDied);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.AddListener(EventAggregator.Events.GLOBAL_CONSTRUCT_DESTROYED, OnConstructRemoveBody);
+        EventAggregator.AddListener(EventAggregator.Events.GlobalDie, OnDied);
 
         GameClient.instance.Messaged.AddListener(OnMessageFromServer);
     }
@@ -72,10 +72,10 @@ public class TeamResources : Modifiable {
             instance = null;
         }
 
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerJoined, OnPlayerJoined);
-        EventAggregator.RemoveListener(EventAggregator.Events.ConstructRemoveBody, OnConstructRemoveBody);
-        EventAggregator.RemoveListener(EventAggregator.Events.Died, OnDied);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Player_Joined, OnPlayerJoined);
+        EventAggregator.RemoveListener(EventAggregator.Events.GLOBAL_CONSTRUCT_DESTROYED, OnConstructRemoveBody);
+        EventAggregator.RemoveListener(EventAggregator.Events.GlobalDie, OnDied);
 
         GameClient.instance.Messaged.RemoveListener(OnMessageFromServer);
     }
@@ -204,7 +204,7 @@ public class TeamResources : Modifiable {
         if (go.HasTag(GOT_COST) || costs == null)
             return false;
         if (!alwaysRecycle) {
-            if (!recycleDuringWarmup || !match || (match.state != MatchState.Warmup && match.state != MatchState.None))
+            if (!recycleDuringWarmup || !match || (match.state != MatchState.Warmup && match.state != MatchState.WaitingForPlayers))
                 return match && match.debug;
         }
         return true;

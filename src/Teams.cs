@@ -9,12 +9,12 @@ public class Teams : Modifiable {
 
     void Awake() {
         EventAggregator.AddListener(EventAggregator.Events.Impact, OnImpact);
-        EventAggregator.AddListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
+        EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
     }
 
     void OnDestroy() {
         EventAggregator.RemoveListener(EventAggregator.Events.Impact, OnImpact);
-        EventAggregator.RemoveListener(EventAggregator.Events.PlayerAssigned, OnPlayerAssigned);
+        EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
     }
 
     public int GetTeamsCount() {

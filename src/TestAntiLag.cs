@@ -23,12 +23,12 @@ public class TestAntiLag : MonoBehaviour
 
 	private void Start()
 	{
-		EventAggregator.AddListener(EventAggregator.Events.PLAYER_ASSIGNED, OnPlayerAssigned);
+		EventAggregator.AddListener(EventAggregator.Events.Assign, OnPlayerAssigned);
 	}
 
 	private void OnDestroy()
 	{
-		EventAggregator.RemoveListener(EventAggregator.Events.PLAYER_ASSIGNED, OnPlayerAssigned);
+		EventAggregator.RemoveListener(EventAggregator.Events.Assign, OnPlayerAssigned);
 	}
 
 	private void Update()

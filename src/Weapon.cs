@@ -5,7 +5,6 @@ using UnityEngine.Events;
 using UberAudio;
 using ZionBandwidthOptimizer.BitPacking;
 using ZionBandwidthOptimizer.Compression;
-using Lag;
 using Newtonsoft.Json;
 
 [DisallowMultipleComponent]
@@ -365,6 +364,8 @@ public class Weapon : PumpObject
         Player ownerPlayer = controls ? controls.player : null;
 
         fireEvent.Invoke(this);
+        Weapon used = this;
+        EventAggregator.Publish(EventAggregator.Events.OnUseWeapon, new GlobalWeaponEvent(gameObject, ref used));
 
         bool playedFireSounds = true;
 

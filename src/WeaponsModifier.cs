@@ -8,13 +8,13 @@ using UnityEngine.Assertions;
 [DisallowMultipleComponent]
 public class WeaponsModifier : Modifiable {
     private void Awake() {
-        EventAggregator.AddListener(EventAggregator.Events.CreateGameObject, OnCreateGameObject);
-        EventAggregator.AddListener(EventAggregator.Events.CreateBullet, OnCreateBullet);
+        EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.AddListener(EventAggregator.Events.OnBulletCreated, OnCreateBullet);
     }
 
     private void OnDestroy() {
-        EventAggregator.RemoveListener(EventAggregator.Events.CreateGameObject, OnCreateGameObject);
-        EventAggregator.RemoveListener(EventAggregator.Events.CreateBullet, OnCreateBullet);
+        EventAggregator.RemoveListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
+        EventAggregator.RemoveListener(EventAggregator.Events.OnBulletCreated, OnCreateBullet);
     }
 
     public void OnCreateGameObject(IGameEvent ev) {

@@ -1,4 +1,3 @@
-using UltimateAI;
 using UnityEngine;
 using System.Linq;
 using DarkRift;
@@ -208,7 +207,7 @@ namespace CommonDecisions
                 if (dy < 3)
                 {
                     controls.input.h = dx > 0 ? 1 : -1;
-                    controls.SetKey(InputCode.Jump);
+                    controls.SetKey(InputCode.Jump, true);
                 }
                 else if (Mathf.Abs(dx) < 3)
                 {
@@ -248,7 +247,7 @@ namespace CommonDecisions
 
                 if (jumpElapsed > Time.fixedDeltaTime)
                 {
-                    controls.SetKey(InputCode.Jump);
+                    controls.SetKey(InputCode.Jump, true);
 
                     //jeżeli używamy jetsów, jesteśmy wysoko nad ziemią i target jest w stronę w którą się poruszamy.
                     if (useJets && globals.GetDistanceToGround() > minHeight * 0.6f && dy > -1.5 && inWayOfTarget)
@@ -352,7 +351,7 @@ namespace CommonDecisions
                             controls.input.h = 0;
                         }
 
-                        controls.SetKey(InputCode.Jump);
+                        controls.SetKey(InputCode.Jump, true);
                     }
                 }
                 else

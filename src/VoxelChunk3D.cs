@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// One chunk of the voxel ground: chunkSize x chunkSize tiles from the tile map, a mesh of their
+/// columns and, in the front layer, a polygon collider of the solid runs that soldiers stand on and
+/// bullets hit.
+/// </summary>
+public class VoxelChunk3D : MonoBehaviour
+{
+	public Vector3Int worldPos;
+
+	VoxelMap3D map;
+
+	/// <summary>World position of a tile of this chunk, 0 to chunkSize on each axis.</summary>
+	public Vector2 GetWorldPosFromChunk(int x, int y)
+	{
+		return map.GetTileWorldPos(worldPos.x + x, worldPos.y + y);
+	}
+
+	public void InitializeFromTilemap(VoxelMap3D voxels, int chunkSize, Vector3Int pos)
+	{
+		map = voxels;
+		worldPos = pos;
+		TileMap tilemap = voxels.tilemap;
+
+		// Each vertical run of solid tiles in a column is a quad whose corners follow the lift of
+		// the terrain curve at both edges of the column.
+		var paths = new List<Vector2[]>();
+		for (int x = pos.x; x < pos.x + chunkSize && x < tilemap.width; x++)
+		{
+			float liftLeft = voxels.GetColumnLift(x);
+			float liftRight = voxels.GetColumnLift(x + 1);
+			int y = pos.y;
+			int end = Mathf.Min(pos.y + chunkSize, tilemap.height);
+			while (y < end)
+			{
+				if (tilemap.tiles[x, y] <= 0)
+				{
+					y++;
+					continue;
+				}
+				int start = y;
+				while (y < end && tilemap.tiles[x, y] > 0)
+					y++;
+				float left = x - pos.x, right = left + 1f;
+				paths.Add(new[] {
+					new Vector2(left, start - pos.y + liftLeft),
+					new Vector2(right, start - pos.y + liftRight),
+					new Vector2(right, y - pos.y + liftRight),
+					new Vector2(left, y - pos.y + liftLeft)
+				});
+			}
+		}
+
+		transform.localPosition = new Vector3(pos.x, pos.y, pos.z);
+		BuildMesh(paths);
+
+		PolygonCollider2D collider = GetComponent<PolygonCollider2D>();
+		if (pos.z == 0)
+		{
+			if (!collider)
+				collider = gameObject.AddComponent<PolygonCollider2D>();
+			collider.pathCount = paths.Count;
+			for (int i = 0; i < paths.Count; i++)
+				collider.SetPath(i, paths[i]);
+		}
+		voxels.OnChunkGenerated.Invoke(this);
+	}
+
+	void BuildMesh(List<Vector2[]> quads)
+	{
+		MeshFilter filter = GetComponent<MeshFilter>();
+		if (!filter)
+		{
+			filter = gameObject.AddComponent<MeshFilter>();
+			gameObject.AddComponent<MeshRenderer>().sharedMaterial = worldPos.z == 0 ? map.chunkMaterial : map.chunkBackMaterial;
+		}
+		var vertices = new Vector3[quads.Count * 4];
+		var triangles = new int[quads.Count * 6];
+		for (int i = 0; i < quads.Count; i++)
+		{
+			for (int k = 0; k < 4; k++)
+				vertices[i * 4 + k] = quads[i][k];
+			int[] quad = { 0, 2, 1, 0, 3, 2 };
+			for (int k = 0; k < 6; k++)
+				triangles[i * 6 + k] = i * 4 + quad[k];
+		}
+		Mesh mesh = new Mesh();
+		mesh.vertices = vertices;
+		mesh.triangles = triangles;
+		mesh.RecalculateBounds();
+		filter.mesh = mesh;
+	}
+}
