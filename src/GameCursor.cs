@@ -51,7 +51,7 @@ public class GameCursor : MonoBehaviour
 	private void LateUpdate()
 	{
 		GameCamera instance = GameCamera.instance;
-		bool notLocalControl = !instance.Target || !instance.Target.player || !instance.Target.player.IsLocal() || instance.Target.lockedAxis || instance.Target.lockedMouse;
+		bool notLocalControl = !instance || !instance.Target || !instance.Target.player || !instance.Target.player.IsLocal() || instance.Target.lockedAxis || instance.Target.lockedMouse;
 		// The OS cursor shows whenever UI is active or hovered, or the game lacks focus; it is
 		// confined only while hidden, unless Global.Debug is set.
 		Cursor.visible = (this.forceCursor || !instance || Helper.IsUIActive() || !GameMenu.instance.IsFocusOnGame() || Helper.GetUIUnderMouse().Count > 0);
@@ -63,7 +63,7 @@ public class GameCursor : MonoBehaviour
 			// the cursor stays unlocked.
 			Cursor.visible = false;
 		}
-		bool hideAll = Global.NoHUD || !GameCamera.instance.enabled;
+		bool hideAll = Global.NoHUD || !instance || !GameCamera.instance.enabled;
 		if (hideAll)
 		{
 			this._SetCursor(false);
@@ -92,7 +92,7 @@ public class GameCursor : MonoBehaviour
 		}
 		// Cleared each frame so a muzzle hit from a previous frame cannot keep hiding the line.
 		this.muzzleCollided = false;
-		bool hasTarget = instance.Target;
+		bool hasTarget = instance && instance.Target;
 		if (hasTarget)
 		{
 			this.gostekWeapon = instance.Target.gameObject.GetComponent<GostekWeapon>();

@@ -224,9 +224,10 @@ public class NewConnection : MonoBehaviour
             return false;
         }
 
+        IClient client = GameServer.instance.GetClient(senderId);
         if (
             !ValidateLocalhostClients
-            && GameServer.instance.IsClientLocalhost(securities[senderId].client)
+            && GameServer.instance.IsClientLocalhost(client)
         )
         {
             Debug.Log("KICK DISABLED - Localhost");
@@ -234,8 +235,14 @@ public class NewConnection : MonoBehaviour
         }
 
         // In editor, for obvious reasons, don't kick the client since it is sending bogus data so that it will be always crashed
-        Debug.Log("EDITOR MODE - KICK DISABLED");
-        return false;
+        if (Application.isEditor)
+        {
+            Debug.Log("EDITOR MODE - KICK DISABLED");
+            return false;
+        }
+
+        kicking.Master_Kick(client != null ? client.RemoteEndPoints.First().Address.ToString() : "", Kicking.Reason.BadAuth, code, BadAuthKickedSecs, senderId);
+        return true;
     }
 
     /********************* Server Features *********************/

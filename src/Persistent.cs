@@ -1,37 +1,24 @@
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 /// <summary>
-/// The root kept over scene loads. DESTROYED turns true when it goes away, that is when the
-/// game shuts down; firstSceneLoaded is the scene the game started in.
+/// The root kept over scene loads. DESTROYED turns true when the game shuts down; firstSceneLoaded is the scene the game started in.
 /// </summary>
 public class Persistent : MonoBehaviour {
     public static bool DESTROYED;
     public static string firstSceneLoaded;
 
-    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-    static void Init() {
-        DESTROYED = false;
-        firstSceneLoaded = null;
-        SceneManager.sceneLoaded -= OnSceneLoaded;
-        SceneManager.sceneLoaded += OnSceneLoaded;
-    }
-
-    static void OnSceneLoaded(Scene scene, LoadSceneMode mode) {
-        if (string.IsNullOrEmpty(firstSceneLoaded)) {
-            firstSceneLoaded = scene.name;
-        }
-    }
-
+    /// <summary>
+    /// The first object of the first scene, so that the others see firstSceneLoaded in their Awake.
+    /// </summary>
     void Awake() {
+        if (string.IsNullOrEmpty(firstSceneLoaded)) {
+            firstSceneLoaded = gameObject.scene.name;
+        }
+        DESTROYED = false;
         DontDestroyOnLoad(gameObject);
     }
 
     void OnApplicationQuit() {
-        DESTROYED = true;
-    }
-
-    void OnDestroy() {
         DESTROYED = true;
     }
 

@@ -329,7 +329,7 @@ public class Pump : MonoBehaviour
 		} else if (type == typeof(Vector3)) {
 			return new Vector3(bits.ReadShortFloat(), bits.ReadShortFloat(), bits.ReadShortFloat());
 		} else if (type.IsEnum) {
-			return bits.ReadInt();
+			return Enum.ToObject(type, bits.ReadInt());
 		}
 		Debug.LogError("UnpackObject: type not found "+type);
 		return null;

@@ -25,6 +25,7 @@ public static class Serialization
 
   //Server-client setup
   //use Setup before starting the game to set settings
+  [RuntimeInitializeOnLoadMethod (RuntimeInitializeLoadType.BeforeSceneLoad)]
   public static void Setup ()
   {
     JsonConvert.DefaultSettings = () => new JsonSerializerSettings {

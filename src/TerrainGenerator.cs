@@ -6,7 +6,7 @@ using UnityEngine;
 /// <summary>
 /// The height profile of the level: lengthAddCurve, from 0 at the left edge to 1 at the right, lifts
 /// every column of the voxel tiles (VoxelMap3D). The curve is stored in the map settings as terrainCurve,
-/// one key per curve point.
+/// one (time, value) point per key, a type the game's JSON writer keeps.
 /// </summary>
 public class TerrainGenerator : MonoBehaviour
 {
@@ -19,7 +19,7 @@ public class TerrainGenerator : MonoBehaviour
 	}
 
 	[JsonProperty("TerrainCurve")]
-	public Keyframe[] terrainCurve;
+	public Vector2[] terrainCurve;
 	[JsonProperty("Steepness")]
 	public float steepnessm = 1f;
 	[JsonProperty("ColumnsPerKey")]
@@ -66,12 +66,12 @@ public class TerrainGenerator : MonoBehaviour
 	public void LoadCurve()
 	{
 		if (terrainCurve != null && terrainCurve.Length > 0)
-			lengthAddCurve = new AnimationCurve(terrainCurve);
+			lengthAddCurve = new AnimationCurve(Array.ConvertAll(terrainCurve, k => new Keyframe(k.x, k.y, curvesTangent, curvesTangent)));
 	}
 
 	public void SaveCurve()
 	{
-		terrainCurve = lengthAddCurve.keys;
+		terrainCurve = Array.ConvertAll(lengthAddCurve.keys, k => new Vector2(k.time, k.value));
 	}
 
 	/// <summary>Rebuilds the voxel chunks on the changed curve (the level designer edits it live).</summary>

@@ -69,20 +69,32 @@ public static class Scenes {
         if (type == typeof(string)) return "";
         if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
-        if (type == typeof(GameObject)) return Child(owner, name);
-        if (type == typeof(Transform)) return Child(owner, name).transform;
+        bool ui = owner.transform is RectTransform;
+        if (type == typeof(GameObject)) return ui ? UI(owner, name).gameObject : Child(owner, name);
+        if (type == typeof(Transform)) return ui ? UI(owner, name) : Child(owner, name).transform;
         if (type == typeof(RectTransform)) return UI(owner, name);
         if (type == typeof(TMPro.TMP_Text)) type = typeof(TMPro.TextMeshProUGUI);
         bool engine = type.Assembly == typeof(GameObject).Assembly;
         if (typeof(Component).IsAssignableFrom(type)) {
             if (!engine || type.IsAbstract || Array.IndexOf(unbound, type) >= 0) return null;
-            var go = typeof(Behaviour).IsAssignableFrom(type) && type.Namespace != null && type.Namespace.StartsWith("UnityEngine.UI") ? UI(owner, name).gameObject : Child(owner, name);
-            return go.GetComponent(type) ?? go.AddComponent(type);
+            var go = ui || type.Namespace != null && (type.Namespace.StartsWith("UnityEngine.UI") || type.Namespace == "TMPro") ? UI(owner, name).gameObject : Child(owner, name);
+            var c = go.GetComponent(type) ?? go.AddComponent(type);
+            if (c is Selectable) Label(c);
+            return c;
         }
-        if (engine && type.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetCustomAttribute<SerializableAttribute>() != null
+        if (type.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetCustomAttribute<SerializableAttribute>() != null
             && type.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(type))
             return Activator.CreateInstance(type);
         return null;
+    }
+
+    /// <summary>A widget's own texts: its label, and a slider's handle or an input's placeholder and text.</summary>
+    static void Label(Component c) {
+        Widget<Image>(c.gameObject, "Background");
+        var text = Widget<Text>(c.gameObject, "Text");
+        if (c is Slider s) Widget<Text>((s.handleRect = UI(c.gameObject, "Handle")).gameObject, "Text");
+        if (c is InputField i) { i.textComponent = text; i.placeholder = Widget<Text>(c.gameObject, "Placeholder"); }
+        if (c is Dropdown d) d.captionText = text;
     }
 
     static RectTransform UI(GameObject parent, string name) {
@@ -115,6 +127,7 @@ public static class Scenes {
         // The managers' root keeps itself over scene loads (Persistent): a return to the menu finds it alive.
         GameObject game = UnityEngine.Object.FindObjectOfType<Persistent>() ? null : Managers();
         GameObject cam = MainCamera("Main Camera");
+        Add<GameCamera>(Child(cam, "GameCamera")).enabled = false;
         GameObject menu = Menu(cam.GetComponent<Camera>());
         Activate(game, cam, menu);
     }
@@ -132,18 +145,19 @@ public static class Scenes {
         Add<Caches>(caches).cachesAsset = Resources.Load<TextAsset>("caches");
         Add<Prefabs>(caches);
 
-        var server = Child(game, "Server");
-        Add<DarkRift.Server.Unity.UnityServer>(server, false);
-        Add<GameServer>(server);
+        // The client first: a local connection is complete on its side before the server reports it.
         var client = Child(game, "Client");
         Add<DarkRift.Client.Unity.UnityClient>(client, false);
         Add<GameClient>(client);
+        var server = Child(game, "Server");
+        Add<DarkRift.Server.Unity.UnityServer>(server, false);
+        Add<GameServer>(server);
 
         var settings = Child(game, "Settings");
         var cycle = Add<GamesCycle>(settings);
         cycle.cycle = new List<GamesCycle.Game> {
-            new GamesCycle.Game { rules = "OneManArmy", level = "oma_jarhead" },
             new GamesCycle.Game { rules = "CaptureTheFlag", level = "ctf_cobra" },
+            new GamesCycle.Game { rules = "CaptureTheFlag", level = "ctf_ash" },
         };
         Add<Modifiers>(settings);
         Add<ObjectSettings>(settings);
@@ -168,48 +182,64 @@ public static class Scenes {
         Add<MusicPlayer>(services);
         Add<Steam>(services);
         Add<PatreonIntegration>(services);
+        Add<Leaderboards>(services);
         Add<DiscordIntegration>(services);
         Add<Screenshot>(services);
         var update = Add<Update>(services);
         update.versionFile = Path.Combine(Application.dataPath, "version.txt");
-        Add<Lobby>(services);
+        Add<Lobby>(services).games = new List<Lobby.Game>();   // serialized though hidden: an empty list
         Add<SimplePatchToolUnity.SelfPatching>(services);
         Add<DedicatedServerConfig>(services);
         Add<DedicatedServerRegister>(services);
 
         var client2 = Child(game, "ClientSettings");
         var holder = Child(client2, "Holder");
-        Add<ClientSettings>(client2).clientSettingsHolder = holder;
+        var clientSettings = Add<ClientSettings>(client2);
+        clientSettings.clientSettingsHolder = holder;
+        clientSettings.objectsList = new List<Transform> { holder.transform };
         Add<GameSettings>(holder);
         Add<GraphicSettings>(holder);
         Add<CameraSettings>(holder);
         Add<EmoticonSettings>(holder);
         Add<Physics2DSettings>(holder);
         Add<GameplaySettings>(holder);
-        Add<InputSettings>(holder);
+        var input = holder.AddComponent<InputSettings>();
+        input.userData = Add<RewiredInputDataStore>(Child(client2, "Rewired"));
+        input.prefs = new FilePrefs();   // serialized though hidden, so never null
+        // Rewired's control mapper, its canvas hidden until the Input setting opens it.
+        Canvas("Canvas", Add<Rewired.UI.ControlMapper.ControlMapper>(input.userData.gameObject).gameObject);
+        Wire(input);
 
         var ui = Canvas("UI", game);
         Add<EventSystem>(Child(ui, "EventSystem"), false);
         Popup(ui);
         var menu = UI(ui, "GameMenu").gameObject;
         Add<GameMenu>(menu);
-        var chat = Add<GameChat>(menu);
+        var chatInput = Widget<InputField>(Widget<Image>(menu, "ChatInput").gameObject, "Input");
+        Label(chatInput);
+        chatInput.characterLimit = 128;
+        var chat = menu.AddComponent<GameChat>();
+        chat.input = chatInput;
+        Wire(chat);
         Add<VerticalLayoutGroup>(chat.mainChat.gameObject, false);
-        Widget<Text>(chat.input.gameObject, "Placeholder");
+        Widget<Text>(chat.chatItem, "Text");   // a chat line's text (GameChat.AddChat)
         Add<Help>(menu);
-        Add<HUD>(Canvas("HUD", ui));
+        var hud = Canvas("HUD", ui);
+        hud.AddComponent<HUD>().keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
+        Wire(hud.GetComponent<HUD>());
         Add<Scoreboard>(Canvas("Scoreboard", ui));
         Add<KillStatus>(UI(ui, "KillStatus").gameObject);
         Add<InGameUI>(UI(ui, "InGameUI").gameObject);
         var cursor = UI(ui, "Cursor").gameObject;
-        Add<LineRenderer>(cursor, false);
+        Add<LineRenderer>(cursor, false).positionCount = 2;   // the sniper line's two ends
         Add<GameCursor>(cursor).crosshair = Add<bl_UCrosshair>(UI(ui, "Crosshair").gameObject, false);
         Add<GameMenuSettings>(UI(ui, "GameMenuSettings").gameObject);
         var radial = Add<RadialMenu>(UI(ui, "RadialMenu").gameObject);
         radial.ring = Add<MeshRenderer>(Child(radial.gameObject, "Ring"), false);
         var weaponry = UI(ui, "Weaponry").gameObject;
         Add<Animator>(weaponry, false);
-        Add<Weaponry>(weaponry);
+        var w = Add<Weaponry>(weaponry);
+        foreach (var name in new[] { "MP5", "AK-74", "Minigun", "Deagles" }) WeaponButton(w.primary, name);
         Add<WeaponsMenu>(UI(ui, "WeaponsMenu").gameObject);
         return game;
     }
@@ -217,6 +247,20 @@ public static class Scenes {
     static void Popup(GameObject ui) {
         var p = Add<Popup>(UI(ui, "Popup").gameObject);
         foreach (var b in new[] { p.popupOKButton, p.popupYESButton, p.popupNOButton }) b.transform.SetParent(p.popupWindow.transform, false);
+        foreach (var b in new Selectable[] { p.inputOKButton, p.inputBackButton, p.input }) b.transform.SetParent(p.inputWindow.transform, false);
+        // Its buttons' listeners, as the inspector binds them.
+        p.popupOKButton.onClick.AddListener(p.OnPopupOK);
+        p.popupYESButton.onClick.AddListener(p.OnPopupYES);
+        p.popupNOButton.onClick.AddListener(p.OnPopupNO);
+        p.inputOKButton.onClick.AddListener(p.OnInputOK);
+        p.inputBackButton.onClick.AddListener(p.OnInputBack);
+    }
+
+    /// <summary>A weapon choice: a button named after the weapon prefab, with the "Image" and "Text" Weaponry dims.</summary>
+    static void WeaponButton(Transform parent, string weapon) {
+        var b = Widget<Button>(parent.gameObject, weapon);
+        Widget<Image>(b.gameObject, "Image");
+        Widget<Text>(b.gameObject, "Text").text = weapon;
     }
 
     static GameObject MainCamera(string name) {
@@ -228,11 +272,21 @@ public static class Scenes {
 
     static GameObject Menu(Camera main) {
         var menu = Canvas("Menu");
-        var screens = Add<MainMenuScreens>(menu);
+        var screens = menu.AddComponent<MainMenuScreens>();
+        screens.animator = menu.AddComponent<Animator>();
+        menu.AddComponent<MenuClipEvents>();
+        Wire(screens);
         var home = Child(menu, "HomeCamera").AddComponent<Camera>();
         home.gameObject.name = Global.HomeMenuScreen;
-        screens.screens = new[] { new MainMenuScreens.Screen { name = Global.HomeMenuScreen, button = Widget<Button>(menu, "HomeButton"), screen = Child(menu, "HomeScreen"), camera = home } };
-        Add<MainMenuIntro>(menu);
+        // The intro clicks the second screen's button (MainMenuIntro.TitleIn); the home screen is the one the menu opens on.
+        screens.screens = new[] { Screen(menu, "Start", null), Screen(menu, Global.HomeMenuScreen, home), Screen(menu, "Player", null),
+            Screen(menu, "Settings", null), Screen(menu, "Leaderboards", null, true), Screen(menu, "Exit", null) };
+        screens.exitButton = screens.screens[5].button;
+        // The intro plays when the home screen shows (it hears OnMainMenuScreenShow as the screen's child).
+        Add<MainMenuIntro>(UI(screens.screens[1].screen, "Intro").gameObject);
+        var boards = Add<MainMenuLeaderboards>(screens.screens[4].screen, false);
+        boards.matchesWonLeaderboard = List(boards.gameObject, "MatchesWon");
+        boards.killsLeaderboard = List(boards.gameObject, "Kills");
 
         var dedicated = Child(menu, "Dedicated");
         Add<DedicatedServerMainMenu>(dedicated);
@@ -243,9 +297,12 @@ public static class Scenes {
         var gostek = MenuGostek(player);
         var mp = Add<MainMenuPlayer>(player, false);
         mp.gostek = gostek;
+        mp.onlyPatrons = true;   // the bodies past the first are for patrons (MainMenuPlayer's pledge tiers)
         foreach (var f in typeof(MainMenuPlayer).GetFields())
             if (f.FieldType == typeof(MattsCreations.ColorPicker)) f.SetValue(mp, ColorPicker(player, f.Name));
         Wire(mp);
+        // The size sliders work in percent of the sizes ScaleCharacter allows (0.5 to 1.5).
+        foreach (var s in new[] { mp.headSizeSlider, mp.armsSizeSlider, mp.chestSizeSlider, mp.legsSizeSlider }) { s.minValue = 50; s.maxValue = 150; }
         Add<MainMenuGostek>(player).gostek = gostek;
 
         var general = Child(auth, "General");
@@ -255,9 +312,13 @@ public static class Scenes {
         Add<MainMenuJoin>(join).mainMenuPlayer = mp;
         Add<DirectJoinMenu>(Child(join, "DirectJoin"));
         CustomBattle(Child(join, "CustomBattle"));
-        Add<MainMenuNews>(Child(general, "News")).newsLink = "";   // no run reaches past this machine
+        var news = Child(general, "News").AddComponent<MainMenuNews>();
+        news.newsLink = "";   // no run reaches past this machine
+        news.news = List(news.gameObject, "news");
+        Wire(news);
 
         var start = Add<MainMenuStart>(Child(auth, "Start"));
+        start.maxPlayersSlider.maxValue = byte.MaxValue;   // the slider holds GameServer.MaxPlayers (a byte)
         start.mainMenuPlayer = mp;
         start.mainMenuGeneral = mg;
         Add<MainMenuStartFromParam>(Child(auth, "StartFromParam"));
@@ -266,9 +327,23 @@ public static class Scenes {
         games.mainMenuJoin = join.GetComponent<MainMenuJoin>();
         var training = Add<MainMenuTraining>(Child(auth, "Training"));
         training.mainMenuStart = start;
-        Add<MainMenuSettings>(Child(auth, "Settings"));
+        // The training screen's and the designer's buttons, as the inspector binds them (a local game first, as Play does).
+        var local = join.GetComponent<MainMenuJoin>();
+        Widget<Button>(training.gameObject, "Tutorial").onClick.AddListener(() => local.StartGame((Action)Delegate.CreateDelegate(typeof(Action), training, "StartTutorial")));
+        Widget<Button>(training.gameObject, "BotMatch").onClick.AddListener(() => local.StartGame((Action)Delegate.CreateDelegate(typeof(Action), training, "StartTraining")));
+        Widget<Button>(screens.screens[1].screen, "LevelDesigner").onClick.AddListener(mg.OnLevelDesignerClicked);
+        var settings = Add<MainMenuSettings>(screens.screens[3].screen);
+        Widget<Button>(settings.gameObject, "Game").onClick.AddListener(settings.SettingsClicked);
+        Widget<Button>(screens.screens[5].screen, "Quit").onClick.AddListener(mg.OnExitGame);
         var login = Add<LoginMenu>(Child(auth, "Login"));
         login.termsFileName = "terms";
+        // The login window's UI events, as its inspector binds them.
+        login.loginButton.onClick.AddListener(login.OnClickedLogin);
+        login.forgotButton.onClick.AddListener(login.OnForgotClicked);
+        login.createAccountButton.onClick.AddListener(login.OnCreateNewAccountClicked);
+        login.rememberToggle.onValueChanged.AddListener(on => login.OnRememberMeToggled());
+        foreach (var i in new[] { login.emailInput, login.passwordInput }) i.onValueChanged.AddListener(t => login.EnableLoginButtonIfCredentials());
+        foreach (var i in new[] { login.newEmailInput, login.newPasswordInput, login.newRepeatInput }) i.onValueChanged.AddListener(t => login.EnableCreateAccountButtonIfCredentials());
         mg.loginMenu = login;
         mg.mainMenuStart = start;
         mg.mainMenuGamesList = games;
@@ -276,11 +351,21 @@ public static class Scenes {
         return menu;
     }
 
+    /// <summary>A screen and its button, named as the screen (the menu finds a clicked screen by its button's name).</summary>
+    static MainMenuScreens.Screen Screen(GameObject menu, string name, Camera camera, bool requiresLogin = false) {
+        var button = Widget<Button>(menu, name);
+        Label(button);
+        return new MainMenuScreens.Screen { name = name, button = button, screen = UI(menu, name + "Screen").gameObject, camera = camera, requiresLogin = requiresLogin, playerAnimatorTrigger = "" };
+    }
+
     /// <summary>The soldier shown in the menu: its appearance with a model holding the variations and sizes.</summary>
     static GostekAppearance MenuGostek(GameObject parent) {
         var go = Child(parent, "Gostek");
         var model = Child(go, "Model");
-        Add<ModelVariations>(model);
+        var variations = Add<ModelVariations>(model);
+        variations.heads = new[] { Child(model, "Head0"), Child(model, "Head1") };
+        variations.bodies = new GameObject[6];
+        for (int i = 0; i < 6; i++) variations.bodies[i] = Child(model, "Body" + i);
         Add<ScaleCharacter>(model);
         var a = Add<GostekAppearance>(go);
         a.modelContainer = go.transform;
@@ -299,17 +384,37 @@ public static class Scenes {
 
     static void CustomBattle(GameObject go) {
         var cb = Add<CustomBattleSettings>(go);
-        foreach (var n in new[] { "Rules", "Levels", "Objects" }) Widget<Toggle>(cb.menu, n);
-        cb.levelsButton = cb.menu.transform.Find("Levels").GetComponent<Toggle>();
+        // Each menu toggle holds its list: a picked item's list parent names the menu (OnChoiceClicked).
+        cb.rulesList = List(Widget<Toggle>(cb.menu, "Rules").gameObject, "List");
+        cb.levelsButton = Widget<Toggle>(cb.menu, "Levels");
+        cb.levelsList = List(cb.levelsButton.gameObject, "List");
+        cb.objectsList = List(Widget<Toggle>(cb.menu, "Objects").gameObject, "List");
         cb.inspector = Add<RuntimeInspectorNamespace.RuntimeInspector>(Child(Child(go, "InspectorHolder"), "Inspector"), false);
-        foreach (var f in typeof(CustomBattleSettings).GetFields())
-            if (f.FieldType == typeof(ScrollableList)) f.SetValue(cb, List(go, f.Name));
-        Add<CustomBattleBots>(go);
+        var bots = go.AddComponent<CustomBattleBots>();
+        bots.difficulty = new[] { Widget<Toggle>(go, "Easy"), Widget<Toggle>(go, "Medium"), Widget<Toggle>(go, "Hard") };
+        bots.teamPanels = new[] { TeamPanel(go, "Team 1"), TeamPanel(go, "Team 2") };
+        Wire(bots);
     }
 
+    /// <summary>A team of the custom battle's bots panel: its add button and its list of draggable players.</summary>
+    static GameObject TeamPanel(GameObject parent, string name) {
+        var panel = Widget<Image>(parent, name).gameObject;
+        Add<CustomBattleTeam>(panel);
+        Label(Widget<Button>(panel, "Add"));
+        var drag = Add<DraggableItem>(List(panel, "Players").item.gameObject);
+        if (drag.OnRemoved == null) drag.OnRemoved = new DraggableItemEvent();
+        return panel;
+    }
+
+    /// <summary>A list whose item template holds the icon, description, toggle and label its users look up.</summary>
     static ScrollableList List(GameObject parent, string name) {
         var l = Add<ScrollableList>(UI(parent, name).gameObject);
-        l.item.gameObject.SetActive(false);
+        var item = l.item.gameObject;
+        Label(item.AddComponent<Toggle>());
+        Widget<Image>(item, "Item Icon");
+        Widget<Text>(item, "Item Description");
+        Label(Widget<Button>(UI(item, "Config").gameObject, "Button"));
+        item.SetActive(false);
         return l;
     }
 
@@ -320,7 +425,7 @@ public static class Scenes {
     /// MapSettings.ApplyTo fills from the level prefab, and the game camera.
     /// </summary>
     static void Level() {
-        var root = Obj("Map");
+        var root = Obj("Map", tag: "Map");
         var map = Add<Map>(root, false);
         map.groundLayer = Mask(Ground);
         map.climbableLayer = Mask(Ground);
@@ -332,6 +437,7 @@ public static class Scenes {
         map.generatedBg = Child(root, "generatedBg").transform;
         Add<MapObjects>(root).objects = new MapObjects.Object[0];
         Add<MapBoundsHandling>(root);
+        Add<Impact>(root);   // the impact effects objects share (Impact.Start)
         var barriers = Add<MapBarriers>(root);
         barriers.barrierPrefab.SetActive(false);
         var voxels = Obj("Voxels", root, layer: Ground);
@@ -350,11 +456,54 @@ public static class Scenes {
 
     /// <summary>The level designer: a level scene whose tools edit the live map instead of starting a match.</summary>
     static void Designer() {
-        Level();
+        // The map itself is the level scene's Map-tagged root, which DesignerControl imports additively.
+        var cam = MainCamera("Designer Camera");
+        cam.transform.position = new Vector3(192f, 48f, -300f);   // looking at the map from the front
+        cam.AddComponent<RuntimeGizmos.TransformGizmo>();
+        Add<DesignerCamera>(Child(cam, "DesignerCamera"));
+        var sun = Obj("Sun", tag: "Sun");
+        sun.AddComponent<Light>();
+        // The live settings the tools edit and the file saves: a level prefab's parts.
+        var settings = Obj("MapSettings");
+        var ms = settings.AddComponent<MapSettings>();
+        settings.AddComponent<MapObjects>().objects = new MapObjects.Object[0];
+        settings.AddComponent<VoxelMap3D>();
+        settings.AddComponent<MapBoundsHandling>();
+        settings.AddComponent<TerrainGenerator>();
+
         var tools = Canvas("Designer");
-        Add<DesignerControl>(tools);
-        Add<DesignerToolbar>(tools);
-        Add<DesignerFile>(tools);
-        Activate(tools);
+        var control = tools.AddComponent<DesignerControl>();
+        control.mapSettings = ms;
+        Wire(control);
+        var toolbar = Add<DesignerToolbar>(tools);
+        foreach (var b in new[] { toolbar.fileButton, toolbar.generatorButton, toolbar.terrainButton, toolbar.tilesButton, toolbar.prefabsButton, toolbar.playButton })
+            b.targetGraphic = b.transform.Find("Background").GetComponent<Image>();
+        control.mapSettingsInspector.transform.SetParent(toolbar.inspectorPanel.transform, false);
+        Add<DesignerFile>(toolbar.filePanel).mapSettings = ms;
+        Add<DesignerTiles>(tools);
+        Add<DesignerTerrain>(tools).mapSettings = ms;
+        Add<DesignerDraw>(tools);
+        var prefabs = toolbar.prefabsPanel.AddComponent<DesignerPrefabs>();
+        prefabs.prefabs = new[] { Resources.Load<GameObject>("MedkitDrop"), Resources.Load<GameObject>("GrenadesDrop") };
+        prefabs.choices = List(toolbar.prefabsPanel, "choices");
+        Wire(prefabs);
+        var play = Child(tools, "Play");
+        Add<Teams>(play);
+        Add<Respawning>(play);
+        play.AddComponent<DesignerRespawn>().camPrefab = Resources.Load<GameObject>("GameCamera");
+        Activate(cam, sun, settings, tools);
+    }
+}
+
+/// <summary>
+/// The menu animator's clip event (an asset in the original): the clip the "Click Menu Button" trigger plays calls
+/// SubtitleOut on the menu, which swaps the screen.
+/// </summary>
+class MenuClipEvents : MonoBehaviour {
+    void LateUpdate() {
+        var animator = GetComponent<Animator>();
+        if (!animator.GetBool("Click Menu Button")) return;
+        animator.ResetTrigger("Click Menu Button");
+        SendMessage("SubtitleOut");
     }
 }
