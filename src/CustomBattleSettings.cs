@@ -497,7 +497,7 @@ public class CustomBattleSettings : MonoBehaviour
         }
 
         caption.text = RuntimeInspectorUtils.ToTitleCase(savedPick["rules"]) + " / " + Map.GetLevelName(savedPick["levels"]);
-        FillPresets(menu, choice.name);
+        FillPresets(menuButton.name, choice.name);
     }
 
 
@@ -799,7 +799,7 @@ public class CustomBattleSettings : MonoBehaviour
     void LoadGlobalPreset (string presetName)
     {
         TimeMeasure.Start();
-        string folder = presetFolder + "/Global/" + presetName + "/";
+        string folder = Helper.GetDataPath() + presetFolder + "/Global/" + presetName + "/";
 
         RulesSettings.instance.e.objectsFile = folder + "rules.json";
         RulesSettings.instance.LoadObjectsFromFile();

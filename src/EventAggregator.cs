@@ -39,7 +39,6 @@ public static class EventAggregator {
         Impact,
         OnUseWeapon,
         WeaponSelect,
-        WEAPON_SELECT_GLOBAL,
         // items and flags
         ItemPicked,
         ItemDropped,

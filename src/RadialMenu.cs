@@ -14,7 +14,7 @@ public class RadialMenu : MonoBehaviour {
         public GameObject model;
         public GameObject target;
         public string message;
-        public Tran tran;
+        public Tran? tran;
     }
 
     [System.NonSerialized]
@@ -85,10 +85,11 @@ public class RadialMenu : MonoBehaviour {
             float angle = (90f - i * 360f / actions.Count) * Mathf.Deg2Rad;
             item.transform.localPosition = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle)) * itemDistanceRadius;
             item.transform.localScale = Vector3.one * itemScale;
-            if (a.tran != null) {
-                item.transform.localPosition += a.tran.position;
-                item.transform.localRotation = Quaternion.Euler(a.tran.angles);
-                item.transform.localScale = Vector3.Scale(item.transform.localScale, a.tran.scale);
+            if (a.tran.HasValue) {
+                Tran tran = a.tran.Value;
+                item.transform.localPosition += tran.position;
+                item.transform.localRotation = Quaternion.Euler(tran.angles);
+                item.transform.localScale = Vector3.Scale(item.transform.localScale, tran.scale);
             }
             if (a.icon) {
                 item.AddComponent<SpriteRenderer>().sprite = a.icon;

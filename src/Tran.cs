@@ -4,9 +4,15 @@ using UnityEngine;
 /// A local transform as plain values: an offset or a stored pose.
 /// </summary>
 [System.Serializable]
-public class Tran {
+public struct Tran {
     public Vector3 position;
-    public Quaternion rotation = Quaternion.identity;
+    public Quaternion rotation;
     public Vector3 angles;
-    public Vector3 scale = Vector3.one;
+    public Vector3 scale;
+
+    public Tran() {
+        position = angles = Vector3.zero;
+        rotation = Quaternion.identity;
+        scale = Vector3.one;
+    }
 }

@@ -15,7 +15,8 @@ public class VoxelChunk3D : MonoBehaviour
 	/// <summary>World position of a tile of this chunk, 0 to chunkSize on each axis.</summary>
 	public Vector2 GetWorldPosFromChunk(int x, int y)
 	{
-		return map.GetTileWorldPos(worldPos.x + x, worldPos.y + y);
+		int column = worldPos.x + x;
+		return map.transform.TransformPoint(new Vector3(column, worldPos.y + y + map.GetColumnLift(column), 0f));
 	}
 
 	public void InitializeFromTilemap(VoxelMap3D voxels, int chunkSize, Vector3Int pos)

@@ -77,9 +77,10 @@ public class VoxelMap3D : MonoBehaviour
 		return terrainVoxelsOffset + curve * terrainVoxelsModulation;
 	}
 
+	/// <summary>Where a tile lies before the map's scale, which the callers apply.</summary>
 	public Vector2 GetTileWorldPos(int x, int y)
 	{
-		return transform.TransformPoint(new Vector3(x, y + GetColumnLift(x), 0f));
+		return new Vector2(x, y + GetColumnLift(x));
 	}
 
 	public VoxelChunk3D GetChunk(int x, int y, int z)
@@ -159,6 +160,7 @@ public class VoxelMap3D : MonoBehaviour
 					{
 						var go = new GameObject("Chunk " + pos);
 						go.layer = gameObject.layer;
+						go.tag = "Platform";    // the ground that generators and bots look for
 						go.transform.SetParent(transform, false);
 						chunk = go.AddComponent<VoxelChunk3D>();
 						chunks[pos] = chunk;

@@ -206,7 +206,7 @@ public class WeaponsMenu : MonoBehaviour
 		Player player = Players.instance.GetPlayerByID(playerId);
 
 		lastSelected = weapon;
-		EventAggregator.Publish(EventAggregator.Events.WEAPON_SELECT_GLOBAL, new GlobalWeaponSelectEvent(gameObject, player, weapon));
+		EventAggregator.Publish(EventAggregator.Events.WeaponSelect, new GlobalWeaponSelectEvent(gameObject, player, weapon));
 	}
 
 	public void ShowWeaponsMenu()

@@ -22,6 +22,7 @@ public static class Scenes {
         Engine.RegisterScene(Global.LevelPrefix + "Designer", Designer);
         Engine.RegisterScene(Global.TutorialScene, Level);
         Engine.RegisterScene(Global.LimboScene, Level);
+        Engine.RegisterScene(Global.LevelPrefix + Global.TutorialScene, Tutorial);
     }
 
     // ---------------------------------------------------------------- helpers
@@ -222,7 +223,7 @@ public static class Scenes {
         chat.input = chatInput;
         Wire(chat);
         Add<VerticalLayoutGroup>(chat.mainChat.gameObject, false);
-        Widget<Text>(chat.chatItem, "Text");   // a chat line's text (GameChat.AddChat)
+        chat.chatItem.AddComponent<Text>();   // a chat line's text (GameChat.AddChat)
         Add<Help>(menu);
         var hud = Canvas("HUD", ui);
         hud.AddComponent<HUD>().keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
@@ -443,7 +444,9 @@ public static class Scenes {
         var voxels = Obj("Voxels", root, layer: Ground);
         var terrain = Add<TerrainGenerator>(Child(root, "Terrain"));
         Add<VoxelMap3D>(voxels).terrain = terrain;
-        Add<ConstructManager>(Child(root, "Construct"));
+        var construct = Child(root, "Construct");
+        Add<ConstructManager>(construct);
+        Add<ConstructSync>(construct);   // ConstructManager.sync: the join sync (GameServer.SyncWhenTheyLoaded)
         var way = Child(root, "Waypoints");
         Add<WaypointManager>(way);
         var gen = Add<GenerateWaypoints>(way);
@@ -452,6 +455,28 @@ public static class Scenes {
         var cam = MainCamera("Game Camera");
         Add<GameCamera>(Child(cam, "GameCamera"));
         Activate(root, cam);
+    }
+
+    /// <summary>The tutorial's level (its level data names this scene): a level with the tutorial's flow screens, which its rules (SL) open.</summary>
+    static void Tutorial() {
+        Level();
+        var flow = Canvas("Tutorial");
+        var holder = UI(flow, "Screens");
+        foreach (var (name, next, back) in new[] { ("Title", "Controls", ""), ("Controls", "", "Title") }) {
+            var screen = UI(holder.gameObject, name).gameObject;
+            screen.AddComponent<Animator>();
+            var f = screen.AddComponent<FlowScreen>();
+            f.skippable = f.confirmable = true;
+            f.backable = back != "";
+            f.nextScreen = next;
+            f.backScreen = back;
+            // Hidden but serialized, so never null.
+            f.BeginTransitionStarted = new UnityEngine.Events.UnityEvent();
+            f.BeginTransitionEnded = new UnityEngine.Events.UnityEvent();
+            f.EndTransitionEnded = new UnityEngine.Events.UnityEvent();
+        }
+        flow.AddComponent<FlowScreens>().screensHolder = holder;
+        Activate(flow);
     }
 
     /// <summary>The level designer: a level scene whose tools edit the live map instead of starting a match.</summary>

@@ -11,6 +11,7 @@ public class DesignerTests {
 
     /// <summary>The menu's Level Designer button, "yes" in the popup, and the designer with its generated map.</summary>
     static DesignerControl OpenDesigner() {
+        MainMenuScreens.lastScreen = null;   // a new process opens on the home screen
         Run.Start();
         Click("LevelDesigner");
         Popup.instance.popupYESButton.onClick.Invoke();
@@ -38,7 +39,7 @@ public class DesignerTests {
     /// <summary>A point well inside a tile (the tools pick the nearest tile, the chunk by floor).</summary>
     static Vector3 Tile(int x, int y) {
         var v = Map.instance.voxels;
-        return v.GetTileWorldPos(x, y) + Vector2.Scale(new Vector2(0.2f, 0.2f), v.transform.localScale);
+        return (Vector3)Vector2.Scale(v.GetTileWorldPos(x, y) + new Vector2(0.2f, 0.2f), v.transform.localScale) + v.transform.localPosition;
     }
 
     static int[,] Tiles() => (int[,])Map.instance.voxels.tilemap.tiles.Clone();
@@ -218,18 +219,18 @@ public class DesignerTests {
 
     [Fact]
     public void TutorialStartsFromTheTrainingScreenAndStepsThroughItsScreens() {
+        MainMenuScreens.lastScreen = null;
         Run.Start();
         Click("Tutorial");
         // A local server and client over loopback: give the sockets real time.
-        Assert.True(Run.Until(() => { System.Threading.Thread.Sleep(3); return Object.FindObjectOfType<Streamline>(); }, 1500));
-        var screens = Object.FindObjectOfType<FlowScreens>();
-        Assert.True(Run.Until(() => screens.GetScreen("Title").gameObject.activeSelf, 60));
+        FlowScreen Screen(string name) => Object.FindObjectOfType<FlowScreens>()?.GetScreen(name);
+        Assert.True(Run.Until(() => { System.Threading.Thread.Sleep(3); return Screen("Title") && Screen("Title").gameObject.activeSelf; }, 1500));
         Assert.Equal("Streamline", Map.instance.levelName);
         Assert.True(HUD.disableHUD && GameChat.disableChat && GameMenu.instance.disableAdminMenu);
         Run.Frames(30);
         Input.SetKey(KeyCode.Return, true);
         Run.Frames(1);
         Input.SetKey(KeyCode.Return, false);
-        Assert.True(Run.Until(() => screens.GetScreen("Controls").gameObject.activeSelf && !screens.GetScreen("Title").gameObject.activeSelf, 200));
+        Assert.True(Run.Until(() => Screen("Controls").gameObject.activeSelf && !Screen("Title").gameObject.activeSelf, 200));
     }
 }

@@ -62,12 +62,16 @@ namespace UnityEngine {
             for (var t = tr; t is not null; t = t.par) if (includeInactive || t.go.activeInHierarchy) yield return t.go;
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        // The object asked is searched whatever its state, its children only while active (the game's
+        // chat lines read their Text from a clone before activating it).
         public T GetComponentInChildren<T>(bool includeInactive) {
+            var own = GetComponent<T>();
+            if (own != null) return own;
             foreach (var g in Tree(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
         public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-            Tree(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c is not null);
+            GetComponent(type) ?? Tree(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c is not null);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public T GetComponentInParent<T>() {
