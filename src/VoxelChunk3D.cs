@@ -25,13 +25,15 @@ public class VoxelChunk3D : MonoBehaviour
 		worldPos = pos;
 		TileMap tilemap = voxels.tilemap;
 
-		// Each vertical run of solid tiles in a column is a quad whose corners follow the lift of
-		// the terrain curve at both edges of the column.
+		// Each vertical run of solid tiles in a column is a quad around the tiles' centres (a tile
+		// lies at its whole coordinates, GetTileWorldPos), its corners on the lift of the terrain
+		// curve halfway to the next columns.
 		var paths = new List<Vector2[]>();
 		for (int x = pos.x; x < pos.x + chunkSize && x < tilemap.width; x++)
 		{
-			float liftLeft = voxels.GetColumnLift(x);
-			float liftRight = voxels.GetColumnLift(x + 1);
+			float lift = voxels.GetColumnLift(x);
+			float liftLeft = (voxels.GetColumnLift(x - 1) + lift) * 0.5f;
+			float liftRight = (lift + voxels.GetColumnLift(x + 1)) * 0.5f;
 			int y = pos.y;
 			int end = Mathf.Min(pos.y + chunkSize, tilemap.height);
 			while (y < end)
@@ -44,12 +46,12 @@ public class VoxelChunk3D : MonoBehaviour
 				int start = y;
 				while (y < end && tilemap.tiles[x, y] > 0)
 					y++;
-				float left = x - pos.x, right = left + 1f;
+				float left = x - pos.x - 0.5f, right = left + 1f, bottom = start - pos.y - 0.5f, top = y - pos.y - 0.5f;
 				paths.Add(new[] {
-					new Vector2(left, start - pos.y + liftLeft),
-					new Vector2(right, start - pos.y + liftRight),
-					new Vector2(right, y - pos.y + liftRight),
-					new Vector2(left, y - pos.y + liftLeft)
+					new Vector2(left, bottom + liftLeft),
+					new Vector2(right, bottom + liftRight),
+					new Vector2(right, top + liftRight),
+					new Vector2(left, top + liftLeft)
 				});
 			}
 		}

@@ -15,6 +15,7 @@ public static class Program {
     /// <summary>What the engine does before its first scene; tests start the game through it too.</summary>
     public static void Boot(string[] args) {
         System.Reflection.Assembly.Load("Game");   // the game's scripts, as the engine loads them
+        System.IO.Directory.SetCurrentDirectory(Application.dataPath);   // a player runs in its own folder
         Engine.Boot(args);
         Scenes.Register();
     }

@@ -83,7 +83,7 @@ public static class Scenes {
             if (c is Selectable) Label(c);
             return c;
         }
-        if (type.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetCustomAttribute<SerializableAttribute>() != null
+        if (type.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.IsSerializable
             && type.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(type))
             return Activator.CreateInstance(type);
         return null;
@@ -228,7 +228,14 @@ public static class Scenes {
         var hud = Canvas("HUD", ui);
         hud.AddComponent<HUD>().keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
         Wire(hud.GetComponent<HUD>());
-        Add<Scoreboard>(Canvas("Scoreboard", ui));
+        var board = Add<Scoreboard>(Canvas("Scoreboard", ui));
+        for (int t = 0; t < 2; t++) {   // a column per team, its hidden row template with the texts a row fills
+            var panel = Widget<Image>(board.mainPanel, "Team" + t).rectTransform;
+            var entry = Widget<Image>(panel.gameObject, "Entry").rectTransform;
+            foreach (var n in new[] { "IndexText", "ScoreText", "KillsText", "DeathsText", "PingText" }) Widget<Text>(entry.gameObject, n);
+            Widget<TMPro.TextMeshProUGUI>(entry.gameObject, "NameText");
+            board.teamPanels.Add(new TeamPanel { teamNum = t, scoreboard = board, panel = panel, playerEntry = entry, playerEntries = new List<RectTransform>() });
+        }
         Add<KillStatus>(UI(ui, "KillStatus").gameObject);
         Add<InGameUI>(UI(ui, "InGameUI").gameObject);
         var cursor = UI(ui, "Cursor").gameObject;

@@ -13,7 +13,9 @@ public class DesignerTests {
     static DesignerControl OpenDesigner() {
         MainMenuScreens.lastScreen = null;   // a new process opens on the home screen
         Run.Start();
+        Assert.True(Run.Until(() => !Popup.instance.popupWindow.activeSelf, 60));   // the menu done loading
         Click("LevelDesigner");
+        System.Threading.Thread.Sleep(250);   // the popup ignores an answer in its first 0.2 s
         Popup.instance.popupYESButton.onClick.Invoke();
         Assert.True(Run.Until(() => Map.instance && Map.instance.voxels.chunks.Count > 0 && !Popup.instance.popupWindow.activeSelf, 300));
         return DesignerControl.instance;
@@ -50,6 +52,36 @@ public class DesignerTests {
         Assert.Equal("level_Designer", SceneManager.GetActiveScene().name);
         Assert.Equal(8 * 3, Map.instance.voxels.chunks.Count);
         Assert.True(Map.instance.voxels.chunks.Values.Any(c => c.GetComponent<PolygonCollider2D>().pathCount > 0));
+        Assert.Equal(5, Object.FindObjectOfType<DesignerDraw>().boundsLine.positionCount);   // the map's outline drawn
+    }
+
+    [Fact]
+    public void SeedButtonRegeneratesTheMapFromANewSeed() {
+        var control = OpenDesigner();
+        var tiles = Tiles();
+        Click("seedButton");
+        Assert.True(Run.Until(() => Map.RandomSeed == control.seed && !Popup.instance.popupWindow.activeSelf, 30));
+        Assert.NotEqual(1, control.seed);
+        Assert.NotEqual(tiles, Tiles());
+    }
+
+    [Fact]
+    public void DesignerCameraPansWithTheRightButtonAndZoomsWithTheWheel() {
+        OpenDesigner();
+        var cam = Camera.main;
+        var from = cam.transform.position;
+        Input.SetMousePosition(new Vector3(500, 500));
+        Input.SetMouseButton(1, true);
+        Run.Frames(1);
+        Input.SetMousePosition(new Vector3(480, 500));
+        Run.Frames(1);
+        Input.SetMouseButton(1, false);
+        Assert.True(cam.transform.position.x > from.x);
+        float fov = cam.fieldOfView;
+        Input.SetAxis("Mouse ScrollWheel", 1f);
+        Run.Frames(3);
+        Input.SetAxis("Mouse ScrollWheel", 0f);
+        Assert.True(cam.fieldOfView < fov);
     }
 
     [Fact]
@@ -107,6 +139,7 @@ public class DesignerTests {
         var placed = Object.FindObjectsOfType<DesignerDraggable>().Single();
         Assert.Equal("medkitdrop", placed.name);
         Assert.Same(Map.instance.generated, placed.transform.parent);
+        Assert.True(placed.transform.Find("draggable").GetComponent<BoxCollider2D>().isTrigger);   // what the tool picks it by
     }
 
     [Fact]

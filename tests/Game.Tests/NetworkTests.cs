@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The dedicated server as its own program (`dotnet Start.dll -batchmode`) in a fresh user folder holding only
+/// the settings a user writes, bound to loopback; this test process is the game's client.
+/// </summary>
+public class DedicatedServer : IDisposable {
+    readonly Process process;
+    readonly List<string> log = new List<string>();
+    public readonly int port = NetworkTests.FreePort();
+
+    public DedicatedServer(string address, string settings) {
+        string home = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(home, "Game"));
+        File.WriteAllText(Path.Combine(home, "Game", "config.ini"),
+            "[GameServer]\nAddress = " + address + "\nPort = " + port + "\n" + settings);
+        var start = new ProcessStartInfo("dotnet") {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = Encoding.UTF8, UseShellExecute = false
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+        start.ArgumentList.Add("-batchmode");
+        start.Environment["XDG_DATA_HOME"] = home;
+        process = Process.Start(start);
+        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+        process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        Assert.True(Waits("Loaded Rules: CaptureTheFlag"), Log);
+    }
+
+    public string Log { get { lock (log) return string.Join("\n", log); } }
+
+    public int Lines { get { lock (log) return log.Count; } }
+
+    /// <summary>Waits (wall clock) for a log line holding the text, from the given line on.</summary>
+    public bool Waits(string text, int from = 0, float secs = 20) {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < secs) {
+            lock (log) if (log.Skip(from).Any(l => l.Contains(text))) return true;
+            Thread.Sleep(20);
+        }
+        return false;
+    }
+
+    /// <summary>A line typed on the server's console; returns the log line the answer comes after.</summary>
+    public int Type(string line) {
+        int from = Lines;
+        process.StandardInput.WriteLine(line);
+        process.StandardInput.Flush();
+        return from;
+    }
+
+    public void Dispose() {
+        process.Kill();
+        process.WaitForExit();
+    }
+}
+
+/// <summary>The server the tests share: loopback, the settings a new user has.</summary>
+public sealed class LoopbackServer : DedicatedServer {
+    public LoopbackServer() : base("127.0.0.1", "") { }
+}
+
+public class NetworkTests : IClassFixture<LoopbackServer> {
+    readonly DedicatedServer server;
+
+    public NetworkTests(LoopbackServer server) { this.server = server; }
+
+    public static int FreePort() {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Steps this process's frames, paced a little so the server program keeps up, until the condition holds.</summary>
+    static bool Until(Func<bool> condition, float secs = 20) {
+        var clock = Stopwatch.StartNew();
+        return Run.Until(() => { Thread.Sleep(3); return condition() || clock.Elapsed.TotalSeconds > secs; }, int.MaxValue) && condition();
+    }
+
+    /// <summary>The menu, signed in as a guest, joining by the direct-join screen.</summary>
+    static void DirectJoin(string address, int port) {
+        Run.Start();
+        UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
+        Assert.True(Until(() => Authenticator.IsAuthenticated));
+        var join = UnityEngine.Object.FindObjectOfType<DirectJoinMenu>();
+        join.Show();
+        join.addressInput.text = address;
+        join.portInput.text = port.ToString();
+        join.Join();
+    }
+
+    static string PopupText() => Popup.instance.IsOpen() ? Popup.instance.popupText.text : "";
+
+    [Fact]
+    public void DedicatedServerStartsFromTheProgramAndTakesConsoleLines() {
+        Assert.Contains("Server starting... 127.0.0.1:" + server.port, server.Log);
+        Assert.Contains("Authenticated server", server.Log);
+        Assert.Contains("Waiting for patcher...", server.Log);
+
+        Assert.True(server.Waits("Bots count 6", server.Type("AddBot")), server.Log);
+        Assert.True(server.Waits("Remaining bots 5", server.Type("RemBot")), server.Log);
+        Assert.True(server.Waits("Usage 'rcon [server command]'", server.Type("rcon")), server.Log);
+    }
+
+    [Fact]
+    public void DedicatedServerRegistersInTheGamesListAndMovesToTheNextGameWhenTheMatchEnds() {
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)FreePort();
+        Run.Start("MainMenu", "-batchmode");
+        try {
+            ServerRegistersAndMovesOn();
+        } finally {
+            Global.NoHUD = false;   // set by the dedicated server's HUD for its process; this one goes on as a client
+        }
+    }
+
+    static void ServerRegistersAndMovesOn() {
+        var first = GamesCycle.instance.cycle[0];
+        var next = GamesCycle.instance.cycle[1];
+        Assert.True(Until(() => FindMatch() && GamesCycle.instance.game.level == first.level));
+
+        // The heartbeat's timer (30 s) is due: the server registers on loopback, asking no address service.
+        UnityEngine.Object.FindObjectOfType<DedicatedServerRegister>().SendMessage("UpdateHeartbeat");
+        PlayFab.ClientModels.GameInfo listed = null;
+        PlayFab.PlayFabClientAPI.GetCurrentGames(new PlayFab.ClientModels.CurrentGamesRequest(),
+            r => listed = r.Games.FirstOrDefault(g => g.ServerPort == GameServer.Port), e => { });
+        Assert.True(Until(() => listed != null));
+        Assert.Equal("127.0.0.1", listed.ServerIPV4Address);
+        Assert.Equal(GameServer.Name, listed.Tags["Name"]);
+        Assert.Equal(first.level, listed.Tags["Level"]);
+
+        // The match ends as Match.Master_EndGame ends it: a SwitchState message the server sends itself too.
+        Match match = FindMatch();
+        Pump.temp.Clear();
+        Pump.temp.WriteByte((byte)MatchState.Ended);
+        GameServer.instance.Send(Net.Events.SwitchState, Pump.temp.Pack(), Net.SendFlags.Reliable | Net.SendFlags.Self);
+        Assert.True(Until(() => !match && FindMatch() && GamesCycle.instance.game.level == next.level));
+    }
+
+    static Match FindMatch() => UnityEngine.Object.FindObjectOfType<Match>();
+
+    [Fact]
+    public void ClientJoinsTheDedicatedServerByDirectJoin() {
+        DirectJoin("127.0.0.1", server.port);
+
+        Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
+        Player me = Players.instance.GetLocalPlayer();
+        Assert.Equal(GameClient.instance.cl.ID, me.id);
+        Assert.Equal(Player.Seclev.Admin, (Player.Seclev)me.props["seclev"]);   // synced from the server
+        Assert.True(server.Waits("A local admin joined the server " + me.nick), server.Log);
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "level_canyon"));
+        Assert.True(Until(() => ChatShows(t => t.EndsWith("Welcome! Be friendly, help newcomers and have fun!"))));   // the server's greet, after its sync
+    }
+
+    static bool ChatShows(Func<string, bool> line) => GameChat.instance.chatContent.GetComponentsInChildren<Text>().Any(t => line(t.text));
+
+    [Fact]
+    public void LocalAdminRunsServerCommandsByRcon() {
+        DirectJoin("127.0.0.1", server.port);
+        Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
+        string answer = null;
+        Application.LogCallback onLog = (m, trace, type) => { if (m.StartsWith("[rcon]")) answer = m; };
+        Application.logMessageReceived += onLog;
+        try {
+            int from = server.Lines;
+            SickDev.DevConsole.DevConsole.singleton.ExecuteIfCommand("rcon AddBot");
+            Assert.True(server.Waits("Bots count 6", from), server.Log);
+            Assert.True(Until(() => answer == "[rcon] AddBot"));
+            SickDev.DevConsole.DevConsole.singleton.ExecuteIfCommand("rcon RemBot");
+            Assert.True(server.Waits("Remaining bots 5", from), server.Log);
+        } finally {
+            Application.logMessageReceived -= onLog;
+        }
+    }
+
+    [Fact]
+    public void ChatGoesToTheServerAndBackInUtf8() {
+        DirectJoin("127.0.0.1", server.port);
+        Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer() && GameChat.instance), server.Log);
+        string nick = Players.instance.GetLocalPlayer().nick;
+        const string text = "Zażółć gęślą jaźń 漢字";
+
+        Input.SetKey(KeyCode.T, true);
+        Run.Frames(1);
+        Input.SetKey(KeyCode.T, false);
+        GameChat.instance.input.text = text;
+        Input.SetKey(KeyCode.Return, true);
+        Run.Frames(1);
+        Input.SetKey(KeyCode.Return, false);
+
+        Assert.True(server.Waits("[" + nick + "] " + text), server.Log);
+        Assert.True(Until(() => ChatShows(t => t.Contains("[" + nick + "]") && t.EndsWith(" " + text))));
+    }
+
+    [Fact]
+    public void ClientWithOtherFilesIsKickedShownTheReasonAndTimeAndKeptOut() {
+        // Over IPv6 loopback the server does not count the client as local, so it checks the client's files.
+        using (var v6 = new DedicatedServer("::1", "UseIPv6 = True\n")) {
+            DirectJoin("0:0:0:0:0:0:0:1", v6.port);
+
+            Assert.True(Until(() => PopupText().Contains("(code: 7)")), v6.Log);
+            Assert.Contains("Bad Auth", PopupText());
+            Assert.Contains("Duration: 1:00 minutes", PopupText());
+            Assert.False(GameClient.instance.IsConnected());
+            Assert.True(v6.Waits("Client has different project files"), v6.Log);
+
+            // The kick holds its address for its time: coming back, the client is turned away at once.
+            DirectJoin("0:0:0:0:0:0:0:1", v6.port);
+            Assert.True(Until(() => PopupText().Contains("You got kicked from this game")), v6.Log);
+            Assert.False(GameClient.instance.IsConnected());
+        }
+    }
+
+    [Fact]
+    public void ServerAtMaxPlayersRefusesTheNextClient() {
+        using (var full = new DedicatedServer("127.0.0.1", "MaxPlayers = 1\n"))
+        using (var first = new TcpClient()) {
+            first.Connect(IPAddress.Loopback, full.port);
+            DirectJoin("127.0.0.1", full.port);
+
+            Assert.True(Until(() => PopupText().Contains("Server has reached max players")), full.Log);
+            Assert.False(GameClient.instance.IsConnected());
+        }
+    }
+
+    [Fact]
+    public void QuickPlayHostsOnLoopbackAndJoinsItsOwnServer() {
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)FreePort();
+        Run.Start();
+        UnityEngine.Object.FindObjectOfType<MainMenuGeneral>().Play();
+
+        Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()));
+        Assert.True(Net.IsLocalhost);
+        Assert.Equal(GameServer.Port, GameServer.instance.sv.Port);
+        Assert.Equal(Player.Seclev.Admin, (Player.Seclev)Players.instance.GetLocalPlayer().props["seclev"]);
+    }
+}
