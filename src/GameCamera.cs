@@ -40,6 +40,7 @@ public class GameCamera : BaseCamera
 	Controls target;
 	float targetFOV = -1f;
 	float flashUntil;
+	Vector3 lift;
 
 	public Controls Target
 	{
@@ -110,7 +111,7 @@ public class GameCamera : BaseCamera
 
 		Transform camTransform = cam.transform;
 		bool following = target && target.player && target.player.IsLocal();
-		Vector3 pos = camTransform.position;
+		Vector3 pos = camTransform.position - lift;
 		float fov = cam.fieldOfView;
 		float wantedFOV = following ? defaultPlayFieldOfView : spectatorFieldOfView;
 		float lerp = following ? followLerp : spectatorLerp;
@@ -140,8 +141,10 @@ public class GameCamera : BaseCamera
 		if (Map.instance)
 			pos = KeepInsideBounds(pos);
 		shakeVector = Vector3.Lerp(shakeVector, Vector3.zero, Mathf.Clamp01(shakeDamping * Time.deltaTime));
-		camTransform.position = pos + shakeVector;
 		float tilt = (pos.y - heightRotationHeight) * heightRotationFactor;
+		// Tilted down, the camera rises by as much as keeps the followed point in the view's centre.
+		lift = Vector3.up * ZDistance * Mathf.Tan(tilt * Mathf.Deg2Rad);
+		camTransform.position = pos + shakeVector + lift;
 		camTransform.rotation = Quaternion.Euler(rotationOffset + new Vector3(tilt, 0f, 0f));
 
 		worldScreenWidth = 2f * ZDistance * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad) * cam.aspect;

@@ -215,7 +215,15 @@ public static class Scenes {
         Add<EventSystem>(Child(ui, "EventSystem"), false);
         Popup(ui);
         var menu = UI(ui, "GameMenu").gameObject;
-        Add<GameMenu>(menu);
+        var gm = Add<GameMenu>(menu);
+        gm.showMenu = new UnityEngine.Events.UnityEvent();   // hidden but serialized, so never null
+        gm.hideMenu = new UnityEngine.Events.UnityEvent();
+        // The menu's buttons, as its inspector binds them.
+        gm.suicideButton.onClick.AddListener(gm.OnSuicide);
+        gm.teamButton.onClick.AddListener(gm.OnTeamClicked);
+        Widget<Button>(gm.mainMenu, "Exit").onClick.AddListener(gm.ExitToMenu);
+        Widget<Button>(gm.adminMenu, "ChangeMap").onClick.AddListener(gm.OnChangeMapClicked);
+        Widget<Button>(gm.adminMenu, "RestartMap").onClick.AddListener(gm.OnRestartMapClicked);
         var chatInput = Widget<InputField>(Widget<Image>(menu, "ChatInput").gameObject, "Input");
         Label(chatInput);
         chatInput.characterLimit = 128;
@@ -236,7 +244,7 @@ public static class Scenes {
             Widget<TMPro.TextMeshProUGUI>(entry.gameObject, "NameText");
             board.teamPanels.Add(new TeamPanel { teamNum = t, scoreboard = board, panel = panel, playerEntry = entry, playerEntries = new List<RectTransform>() });
         }
-        Add<KillStatus>(UI(ui, "KillStatus").gameObject);
+        Add<KillStatus>(UI(ui, "KillStatus").gameObject).killCam = Add<Camera>(Child(ui, "KillCam"), false);   // renders the killer into the banner
         Add<InGameUI>(UI(ui, "InGameUI").gameObject);
         var cursor = UI(ui, "Cursor").gameObject;
         Add<LineRenderer>(cursor, false).positionCount = 2;   // the sniper line's two ends
@@ -244,10 +252,6 @@ public static class Scenes {
         Add<GameMenuSettings>(UI(ui, "GameMenuSettings").gameObject);
         var radial = Add<RadialMenu>(UI(ui, "RadialMenu").gameObject);
         radial.ring = Add<MeshRenderer>(Child(radial.gameObject, "Ring"), false);
-        var weaponry = UI(ui, "Weaponry").gameObject;
-        Add<Animator>(weaponry, false);
-        var w = Add<Weaponry>(weaponry);
-        foreach (var name in new[] { "MP5", "AK-74", "Minigun", "Deagles" }) WeaponButton(w.primary, name);
         Add<WeaponsMenu>(UI(ui, "WeaponsMenu").gameObject);
         return game;
     }
@@ -262,13 +266,6 @@ public static class Scenes {
         p.popupNOButton.onClick.AddListener(p.OnPopupNO);
         p.inputOKButton.onClick.AddListener(p.OnInputOK);
         p.inputBackButton.onClick.AddListener(p.OnInputBack);
-    }
-
-    /// <summary>A weapon choice: a button named after the weapon prefab, with the "Image" and "Text" Weaponry dims.</summary>
-    static void WeaponButton(Transform parent, string weapon) {
-        var b = Widget<Button>(parent.gameObject, weapon);
-        Widget<Image>(b.gameObject, "Image");
-        Widget<Text>(b.gameObject, "Text").text = weapon;
     }
 
     static GameObject MainCamera(string name) {
@@ -442,6 +439,7 @@ public static class Scenes {
         map.constructTemp = Child(root, "constructTemp").transform;
         map.bulletsTemp = Child(root, "bulletsTemp").transform;
         map.generated = Child(root, "generated").transform;
+        map.generated.gameObject.AddComponent<MapAlign>().mirrorChildren = true;   // the generators' objects (bases) get their team 1 copies
         map.generatedBg = Child(root, "generatedBg").transform;
         Add<MapObjects>(root).objects = new MapObjects.Object[0];
         Add<MapBoundsHandling>(root);
@@ -449,6 +447,7 @@ public static class Scenes {
         var barriers = Add<MapBarriers>(root);
         barriers.barrierPrefab.SetActive(false);
         var voxels = Obj("Voxels", root, layer: Ground);
+        voxels.AddComponent<MapAlign>().mirrorSelf = true;   // a mirrored level's second half of ground
         var terrain = Add<TerrainGenerator>(Child(root, "Terrain"));
         Add<VoxelMap3D>(voxels).terrain = terrain;
         var construct = Child(root, "Construct");

@@ -10,7 +10,6 @@ namespace Rewired {
     public static class ReInput {
         static Data.UserDataStore store;
 
-        public static bool isReady { get { return true; } }
         public static PlayerManagerHelper players { get; } = new PlayerManagerHelper();
         public static KeyMap keyMap { get; } = new KeyMap();
 
@@ -46,7 +45,6 @@ namespace Rewired {
         public bool GetButton(string action) { return Key(action, 0); }
         public bool GetButtonDown(string action) { return Key(action, 1); }
         public bool GetButtonUp(string action) { return Key(action, 2); }
-        public bool GetNegativeButton(string action) { return Key(action, 0, true); }
 
         public float GetAxis(string action) {
             KeyMap.Binding b = ReInput.keyMap[action];

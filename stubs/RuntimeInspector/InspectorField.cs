@@ -1,15 +1,12 @@
 // Stand-in for the RuntimeInspector asset's field drawers (InspectorField, ExpandableInspectorField):
-// stand-in, a field binds to a variable through a getter/setter and holds its value; draws nothing.
+// stand-in, a field holds its value (nothing binds one to a variable); draws nothing.
 using System;
 using UnityEngine;
 
 namespace RuntimeInspectorNamespace {
     public abstract class InspectorField : MonoBehaviour {
-        Func<object> getter;
-        Action<object> setter;
         object value;
         UISkin skin;
-        bool initialized;
 
         RuntimeInspector inspector;
 
@@ -19,13 +16,11 @@ namespace RuntimeInspectorNamespace {
             set { inspector = value; }
         }
         public Type BoundVariableType { get; private set; }
-        bool IsBound { get { return BoundVariableType != null; } }
 
         public object Value {
             get { return value; }
             set {
                 this.value = value;
-                if (setter != null) setter(value);
             }
         }
 
@@ -40,54 +35,17 @@ namespace RuntimeInspectorNamespace {
 
         public abstract bool SupportsType(Type type);
 
-        public virtual void Initialize() {
-            initialized = true;
-        }
-
-        // Binds the field to one variable; getter reads it, setter (may be null) writes it.
-        public void BindTo(Type variableType, Func<object> getter, Action<object> setter) {
-            if (IsBound) Unbind();
-            if (!initialized) Initialize();
-            BoundVariableType = variableType;
-            this.getter = getter;
-            this.setter = setter;
-            value = getter != null ? getter() : null;
-            OnBound();
-            Refresh();
-        }
-
-        public void Unbind() {
-            if (!IsBound) return;
-            OnUnbound();
-            BoundVariableType = null;
-            getter = null;
-            setter = null;
-            value = null;
-        }
+        public virtual void Initialize() { }
 
         protected virtual void OnBound() { }
         protected virtual void OnUnbound() { }
         protected virtual void OnSkinChanged() { }
 
-        public virtual void Refresh() {
-            if (getter != null) value = getter();
-        }
+        public virtual void Refresh() { }
     }
 
     public abstract class ExpandableInspectorField : InspectorField {
-        bool expanded;
-
         protected abstract int Length { get; }
-
-        public bool IsExpanded {
-            get { return expanded; }
-            set {
-                if (expanded == value) return;
-                expanded = value;
-                ClearElements();
-                if (expanded) GenerateElements();
-            }
-        }
 
         protected abstract void GenerateElements();
 

@@ -9,7 +9,5 @@ namespace Steamworks {
 }
 
 namespace HeathenEngineering.SteamworksIntegration {
-    public static class SteamSettings {
-        public static bool Initialized { get { return false; } }
-    }
+    public static class SteamSettings { }
 }

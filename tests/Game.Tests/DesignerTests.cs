@@ -167,7 +167,9 @@ public class DesignerTests {
             Assert.True(Run.Until(() => Map.instance.voxels.tilemap.tiles[7, 40] == 1, 60));
             Assert.Equal(tiles, Tiles());
             Assert.Equal(curve.Select(k => k.value), Map.instance.terrain.lengthAddCurve.keys.Select(k => k.value), (a, b) => Mathf.Abs(a - b) < 1e-3f);
-            Assert.Equal("medkitdrop", Object.FindObjectsOfType<DesignerDraggable>().Single().name);
+            var placed = Object.FindObjectsOfType<DesignerDraggable>();   // with its mirrored copy on a mirrored map
+            Assert.NotEmpty(placed);
+            Assert.All(placed, d => Assert.Equal("medkitdrop", d.name));
         } finally {
             File.Delete(file);
         }

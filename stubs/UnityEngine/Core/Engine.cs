@@ -73,7 +73,6 @@ namespace UnityEngine {
                 else if (wait < -0.25) next = clock.Elapsed.TotalSeconds;
             }
             DestroyAll();
-            PlayerPrefs.Save();
         }
 
         public static void Reset() {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's GameObject: replacement, components, activation, tags, layers, scenes,
-// Find/FindWithTag and messages by name.
+// Find/FindGameObjectWithTag and messages by name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,6 @@ namespace UnityEngine {
         public Scene scene => new Scene(sceneData);
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => selfActive && (tr.par is null || tr.par.go.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value) {
             if (selfActive == value) return;
@@ -89,9 +88,6 @@ namespace UnityEngine {
         public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
             Engine.Send(Parents(true), methodName, value, options);
         public void SendMessageUpwards(string methodName, SendMessageOptions options) => SendMessageUpwards(methodName, null, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            Engine.Send(Tree(true), methodName, parameter, options);
-        public void BroadcastMessage(string methodName, SendMessageOptions options) => BroadcastMessage(methodName, null, options);
 
         public static GameObject Find(string name) {
             if (name == null) return null;
@@ -105,7 +101,6 @@ namespace UnityEngine {
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => Engine.SceneObjects(false).FirstOrDefault(g => g.tag == tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.SceneObjects(false).Where(g => g.tag == tag).ToArray();
     }

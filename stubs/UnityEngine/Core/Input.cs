@@ -6,12 +6,9 @@ namespace UnityEngine {
     public static class Input {
         static readonly Dictionary<int, (bool down, int frame)> keys = new Dictionary<int, (bool, int)>();
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-        static string text = "";
-        static int textFrame = -1;
 
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta => new Vector2(0f, GetAxis("Mouse ScrollWheel"));
-        public static string inputString => textFrame == Time.frames - 1 ? text : "";
 
         static bool Held(int k) => keys.TryGetValue(k, out var s) && s.down;
         static bool Changed(int k, bool down) => keys.TryGetValue(k, out var s) && s.down == down && s.frame == Time.frames - 1;
@@ -33,11 +30,10 @@ namespace UnityEngine {
         public static void SetMouseButton(int button, bool down) => Set(Mouse(button), down);
         public static void SetAxis(string name, float value) => axes[name] = value;
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
-        public static void SetInputString(string s) { text = s ?? ""; textFrame = Time.frames; }
         static void Set(int k, bool down) { if (Held(k) != down) keys[k] = (down, Time.frames); }
 
         internal static void ResetState() {
-            keys.Clear(); axes.Clear(); text = ""; textFrame = -1; mousePosition = Vector3.zero;
+            keys.Clear(); axes.Clear(); mousePosition = Vector3.zero;
         }
     }
 

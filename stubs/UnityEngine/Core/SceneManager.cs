@@ -23,10 +23,8 @@ namespace UnityEngine.SceneManagement {
         internal Scene(SceneData d) { this.d = d; }
         public string name => d?.name;
         public int buildIndex => d?.buildIndex ?? -1;
-        public bool isLoaded => d != null && d.loaded;
         public int handle => d?.handle ?? 0;
         public bool IsValid() => d != null;
-        public GameObject[] GetRootGameObjects() => d == null ? new GameObject[0] : d.roots.Select(t => t.gameObject).ToArray();
         public bool Equals(Scene other) => ReferenceEquals(d, other.d);
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -51,7 +49,6 @@ namespace UnityEngine.SceneManagement {
         }
         internal static IEnumerable<SceneData> AllScenes() => loaded.Append(Ddol);
 
-        public static int sceneCount => loaded.Count;
         public static int sceneCountInBuildSettings => Engine.scenes.Count;
         public static Scene GetActiveScene() => new Scene(active);
         public static Scene GetSceneByName(string name) => new Scene(loaded.FirstOrDefault(s => s.name == name));

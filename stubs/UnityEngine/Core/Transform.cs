@@ -55,10 +55,7 @@ namespace UnityEngine {
             }
             return t;
         }
-        public void DetachChildren() { foreach (var k in kids.ToArray()) k.SetParent(null, true); }
-
         List<Transform> Siblings => par?.kids ?? go.sceneData?.roots ?? new List<Transform> { this };
-        public int GetSiblingIndex() => Siblings.IndexOf(this);
         public void SetSiblingIndex(int index) {
             var s = Siblings; s.Remove(this); s.Insert(Mathf.Clamp(index, 0, s.Count), this);
         }

@@ -58,7 +58,6 @@ namespace UnityEngine {
         }
 
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         public Ray ViewportPointToRay(Vector3 position) {
             Vector3 origin = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));

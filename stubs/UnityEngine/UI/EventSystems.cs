@@ -63,6 +63,5 @@ namespace UnityEngine.EventSystems {
 
         // Nothing is drawn, so no UI element is under any point.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { raycastResults.Clear(); }
-        public bool IsPointerOverGameObject() => false;
     }
 }

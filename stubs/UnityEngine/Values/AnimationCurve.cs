@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's curves and gradients (UnityEngine.AnimationCurve, Keyframe, WrapMode, Gradient,
-// GradientColorKey, GradientAlphaKey, GradientMode): replacement, real Hermite and key interpolation.
+// Stand-in for the Unity engine's curves and gradients (UnityEngine.AnimationCurve, Keyframe, WrapMode, Gradient):
+// replacement, real Hermite interpolation; a Gradient is only held and assigned, nothing reads its colours.
 using System;
 using System.Collections.Generic;
 
@@ -89,75 +89,13 @@ namespace UnityEngine {
             return time;
         }
 
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
         }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-    }
-
-    public enum GradientMode { Blend = 0, Fixed = 1 }
-
-    [Serializable]
-    public struct GradientColorKey {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
     }
 
     [Serializable]
-    public struct GradientAlphaKey {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
-    }
-
-    [Serializable]
-    public class Gradient {
-        [SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        [SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        [SerializeField] GradientMode m_Mode;
-
-        public GradientMode mode { get => m_Mode; set => m_Mode = value; }
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => SetKeys(value, m_AlphaKeys); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => SetKeys(m_ColorKeys, value); }
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) {
-            m_ColorKeys = (GradientColorKey[])(colorKeys ?? new GradientColorKey[0]).Clone();
-            m_AlphaKeys = (GradientAlphaKey[])(alphaKeys ?? new GradientAlphaKey[0]).Clone();
-            Array.Sort(m_ColorKeys, (a, b) => a.time.CompareTo(b.time));
-            Array.Sort(m_AlphaKeys, (a, b) => a.time.CompareTo(b.time));
-        }
-
-        public Color Evaluate(float time) {
-            Color c = Color.white;
-            int n = m_ColorKeys.Length;
-            if (n > 0) {
-                Vector4 v = Sample(n, i => m_ColorKeys[i].time, i => (Vector4)m_ColorKeys[i].color, time);
-                c = new Color(v.x, v.y, v.z, 1f);
-            }
-            if (m_AlphaKeys.Length > 0)
-                c.a = Sample(m_AlphaKeys.Length, i => m_AlphaKeys[i].time, i => new Vector4(m_AlphaKeys[i].alpha, 0f, 0f, 0f), time).x;
-            return c;
-        }
-
-        Vector4 Sample(int n, Func<int, float> timeOf, Func<int, Vector4> valueOf, float t) {
-            if (t <= timeOf(0)) return valueOf(0);
-            for (int i = 1; i < n; i++) {
-                if (t <= timeOf(i)) {
-                    if (mode == GradientMode.Fixed) return valueOf(i);
-                    float t0 = timeOf(i - 1), t1 = timeOf(i);
-                    float k = t1 > t0 ? (t - t0) / (t1 - t0) : 1f;
-                    return valueOf(i - 1) + (valueOf(i) - valueOf(i - 1)) * k;
-                }
-            }
-            return valueOf(n - 1);
-        }
-    }
+    public class Gradient { }
 }

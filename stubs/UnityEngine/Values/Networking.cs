@@ -8,18 +8,15 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine.Networking {
-    public class DownloadHandler : IDisposable {
+    public class DownloadHandler {
         internal volatile byte[] bytes;
         public byte[] data => bytes;
         public string text => bytes == null ? null : System.Text.Encoding.UTF8.GetString(bytes);
-        public bool isDone { get; internal set; }
-        public void Dispose() { }
     }
 
     public class DownloadHandlerBuffer : DownloadHandler { }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class UnityWebRequest : IDisposable {
@@ -28,7 +25,6 @@ namespace UnityEngine.Networking {
         public const string kHttpVerbGET = "GET";
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
-        readonly System.Collections.Generic.Dictionary<string, string> headers = new System.Collections.Generic.Dictionary<string, string>();
         CancellationTokenSource cancel;
         volatile bool done;
 
@@ -41,8 +37,6 @@ namespace UnityEngine.Networking {
         public string url { get; set; }
         public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public int timeout { get; set; }
-        public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public bool isDone => done;
@@ -51,16 +45,14 @@ namespace UnityEngine.Networking {
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer());
 
-        public void SetRequestHeader(string name, string value) { headers[name] = value; }
-
         public UnityWebRequestAsyncOperation SendWebRequest() {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new UnityWebRequestAsyncOperation();
             Uri uri = ParseUrl(url);
             if (uri == null || !IsLocal(uri)) {
-                Finish(op, Result.ConnectionError, uri == null ? "Cannot parse URL" : "Cannot resolve destination host", 0);
+                Finish(op, Result.ConnectionError, uri == null ? "Cannot parse URL" : "Cannot resolve destination host");
                 return op;
             }
-            cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
+            cancel = new CancellationTokenSource();
             Task.Run(() => Send(op, uri));
             return op;
         }
@@ -68,27 +60,24 @@ namespace UnityEngine.Networking {
         async Task Send(UnityWebRequestAsyncOperation op, Uri uri) {
             try {
                 using (var msg = new HttpRequestMessage(new HttpMethod(method), uri)) {
-                    foreach (var h in headers) msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using (var resp = await client.SendAsync(msg, cancel.Token).ConfigureAwait(false)) {
                         byte[] body = await resp.Content.ReadAsByteArrayAsync(cancel.Token).ConfigureAwait(false);
                         if (downloadHandler != null) downloadHandler.bytes = body;
                         int code = (int)resp.StatusCode;
-                        if (code >= 400) Finish(op, Result.ProtocolError, "HTTP/1.1 " + code + " " + resp.ReasonPhrase, code);
-                        else Finish(op, Result.Success, null, code);
+                        if (code >= 400) Finish(op, Result.ProtocolError, "HTTP/1.1 " + code + " " + resp.ReasonPhrase);
+                        else Finish(op, Result.Success, null);
                     }
                 }
             } catch (OperationCanceledException) {
-                Finish(op, Result.ConnectionError, cancel.IsCancellationRequested && timeout > 0 ? "Request timeout" : "Request aborted", 0);
+                Finish(op, Result.ConnectionError, "Request aborted");
             } catch (Exception e) {
-                Finish(op, Result.ConnectionError, e is HttpRequestException ? "Cannot connect to destination host" : e.Message, 0);
+                Finish(op, Result.ConnectionError, e is HttpRequestException ? "Cannot connect to destination host" : e.Message);
             }
         }
 
-        void Finish(UnityWebRequestAsyncOperation op, Result r, string err, long code) {
+        void Finish(UnityWebRequestAsyncOperation op, Result r, string err) {
             result = r;
             error = err;
-            responseCode = code;
-            if (downloadHandler != null) downloadHandler.isDone = true;
             done = true;
             op.progress = 1f;
             op.isDone = true;
@@ -107,7 +96,6 @@ namespace UnityEngine.Networking {
             return IPAddress.TryParse(host, out IPAddress ip) && IPAddress.IsLoopback(ip);
         }
 
-        public void Abort() { cancel?.Cancel(); }
         public void Dispose() { cancel?.Dispose(); cancel = null; }
     }
 }
@@ -120,7 +108,6 @@ namespace UnityEngine {
         volatile int ms = -1;
 
         public Ping(string address) {
-            this.ip = address;
             if (!Networking.UnityWebRequest.IsLocalHost(address ?? "")) return;
             System.Threading.Tasks.Task.Run(async () => {
                 try {
@@ -135,7 +122,5 @@ namespace UnityEngine {
 
         public bool isDone => done;
         public int time => ms;
-        public string ip { get; }
-        public void DestroyPing() { }
     }
 }

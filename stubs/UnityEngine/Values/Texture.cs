@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's textures and sprites (UnityEngine.Texture, Texture2D, Sprite, ImageConversion,
 // ScreenCapture and their enums): replacement for pixel storage and PNG writing (8 bits a channel, real PNG files);
-// nothing is drawn, ReadPixels reads nothing and LoadImage keeps the bytes without decoding them.
+// nothing is drawn and ReadPixels reads nothing.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -8,14 +8,12 @@ using System.IO.Compression;
 namespace UnityEngine {
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum SpriteAlignment { Center = 0, TopLeft = 1, TopCenter = 2, TopRight = 3, LeftCenter = 4, RightCenter = 5, BottomLeft = 6, BottomCenter = 7, BottomRight = 8, Custom = 9 }
 
     public class Texture : Object {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
     }
 
@@ -39,11 +37,7 @@ namespace UnityEngine {
         }
         Color32 Store(Color32 c) { if (!HasAlpha) c.a = 255; return c; }
 
-        // Pixel (0, 0) is the bottom left; out-of-range coordinates are clamped.
-        public Color GetPixel(int x, int y) {
-            if (pixels.Length == 0) return Color.clear;
-            return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
+        // Pixel (0, 0) is the bottom left.
         public void SetPixel(int x, int y, Color color) {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             pixels[y * width + x] = Store(color);
@@ -54,29 +48,12 @@ namespace UnityEngine {
             return r;
         }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixels(Color[] colors) {
-            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < colors.Length; i++) pixels[i] = Store(colors[i]);
-        }
         public void SetPixels32(Color32[] colors) {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < colors.Length; i++) pixels[i] = Store(colors[i]);
         }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
-
-        internal byte[] loadedBytes;
-        // Keeps the bytes; a PNG's header sets the size, the pixels are left blank.
-        public bool LoadImage(byte[] data) {
-            if (data == null || data.Length == 0) return false;
-            loadedBytes = data;
-            if (data.Length >= 24 && data[0] == 0x89 && data[1] == (byte)'P' && data[12] == (byte)'I' && data[15] == (byte)'R') {
-                int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
-                int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-                Reinitialize(w, h);
-            }
-            return true;
-        }
 
         internal bool hasAlphaForPng => HasAlpha;
     }
