@@ -367,6 +367,7 @@ public static class Scenes {
     static GostekAppearance MenuGostek(GameObject parent) {
         var go = Child(parent, "Gostek");
         var model = Child(go, "Model");
+        Add<Animator>(model, false);   // its "Start" trigger plays when the menu opens (MainMenuPlayer.StartAnimations)
         var variations = Add<ModelVariations>(model);
         variations.heads = new[] { Child(model, "Head0"), Child(model, "Head1") };
         variations.bodies = new GameObject[6];

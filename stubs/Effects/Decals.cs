@@ -7,7 +7,6 @@ namespace kTools.Decals {
     public class ScriptableDecal : ScriptableObject { }
 
     public class Decal : MonoBehaviour {
-        public ScriptableDecal decalData;
         public Vector3 direction;
         public Vector3 scale = Vector3.one;
 
@@ -35,7 +34,6 @@ namespace kTools.Decals {
             } else {
                 decal = decals[next++ % decals.Count];
             }
-            decal.decalData = decalData;
             decal.SetTransform(position, direction, scale);
             return decal;
         }

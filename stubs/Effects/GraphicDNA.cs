@@ -1,20 +1,12 @@
-// Stand-in for GraphicDNA's Drawing2D: stand-in, the drawing calls draw nothing; the viewport is held and
+// Stand-in for GraphicDNA's Drawing2D: stand-in, the drawing and viewport calls do nothing;
 // world points are mapped to canvas (GUI) points through the main camera.
 using UnityEngine;
 
 namespace GraphicDNA {
     public static class Drawing2D {
-        public static Rect Viewport { get; private set; }
-        public static bool HasViewport { get; private set; }
+        public static void SetViewport(Vector2 position, float width, float height, bool flipY = false) { }
 
-        public static void SetViewport(Vector2 position, float width, float height, bool flipY = false) {
-            Viewport = new Rect(position.x, position.y, width, height);
-            HasViewport = true;
-        }
-
-        public static void ClearViewport() {
-            HasViewport = false;
-        }
+        public static void ClearViewport() { }
 
         // The rect's world-space area (rotation ignored).
         public static Rect GetWorldRect(this RectTransform rt) {

@@ -16,15 +16,14 @@ public class ProGifRecorderComponent : MonoBehaviour {
 
     public EncodePlayMode m_EncodePlayMode;
     public string SaveFolder;
-    public bool autoAspect;
     public int width, height, fps, loop, quality;
-    public float duration, frameDelayScale = 1f;
+    public float duration;
     public Vector2 scale = Vector2.one, offset;
     public bool recording;
     internal Action onPreProcessingDone;
     internal bool preProcessingPending;
 
-    public void SetOverrideFrameDelay(float scale) { frameDelayScale = scale; }
+    public void SetOverrideFrameDelay(float scale) { }
 
     public void SetScaleAndOffset(Vector2 scale, Vector2 offset) {
         this.scale = scale;
@@ -40,12 +39,10 @@ public class ProGifRecorderComponent : MonoBehaviour {
 
 public static class PGif {
     static readonly Dictionary<string, ProGifRecorder> recorders = new Dictionary<string, ProGifRecorder>();
-    static bool autoAspect = true;
     static int width = 200, height = 200, fps = 15, loop, quality = 80;
     static float duration = 5f;
 
     public static void iSetRecordSettings(bool autoAspect, int width, int height, float duration, int fps, int loop, int quality) {
-        PGif.autoAspect = autoAspect;
         PGif.width = width;
         PGif.height = height;
         PGif.duration = duration;
@@ -59,7 +56,6 @@ public static class PGif {
         Action onPreProcessingDone, Action<int, float> onFileSaveProgress, Action<int, string> onFileSaved) {
         var com = camera.GetComponent<ProGifRecorderComponent>();
         if (!com) com = camera.gameObject.AddComponent<ProGifRecorderComponent>();
-        com.autoAspect = autoAspect;
         com.width = width;
         com.height = height;
         com.duration = duration;

@@ -11,7 +11,6 @@ public class bl_UCrosshair : MonoBehaviour {
     public Color color = Color.white;
     public float ScaleLerp = 5f;
     public float AimScaleModifier = 1f;
-    public bool isAiming;
     public bool fired;
 
     // The current crosshair's object (this object when it has none of its own).
@@ -31,12 +30,11 @@ public class bl_UCrosshair : MonoBehaviour {
 
     public void Change(int id) { currentCross = id; }
     public void SetColor(Color c) { color = c; }
-    public void OnAim(bool aim) { isAiming = aim; }
+    public void OnAim(bool aim) { }
     public void OnFire() { fired = true; }
     public void OnHit() { m_HitAlpha.alpha = 1f; }
 
     public void Reset() {
-        isAiming = false;
         fired = false;
         AimScaleModifier = 1f;
     }

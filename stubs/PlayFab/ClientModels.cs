@@ -21,7 +21,6 @@ namespace PlayFab.ClientModels {
     public class LoginResult {
         public string PlayFabId { get; set; }
         public string SessionTicket { get; set; }
-        public bool NewlyCreated { get; set; }
     }
 
     public class RegisterPlayFabUserRequest {
@@ -101,21 +100,18 @@ namespace PlayFab.ClientModels {
     }
 
     public class GameInfo {
-        public string LobbyID { get; set; }
         public string BuildVersion { get; set; }
         public string GameMode { get; set; }
         public Region? Region { get; set; }
         public string ServerIPV4Address { get; set; }
         public string ServerIPV6Address { get; set; }
         public int? ServerPort { get; set; }
-        public string ServerHostname { get; set; }
         public Dictionary<string, string> Tags { get; set; }
         public List<string> PlayerUserIds { get; set; }
     }
 
     public class GetLeaderboardRequest {
         public string StatisticName { get; set; }
-        public int StartPosition { get; set; }
         public int? MaxResultsCount { get; set; }
     }
 

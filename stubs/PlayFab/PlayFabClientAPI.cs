@@ -24,9 +24,7 @@ namespace PlayFab {
             public readonly PlayFabError error;
             public Fault(PlayFabErrorCode code, string message, Dictionary<string, List<string>> details = null) {
                 error = new PlayFabError {
-                    Error = code, ErrorMessage = message, ErrorDetails = details,
-                    HttpCode = code == PlayFabErrorCode.NotAuthenticated ? 401 : 400,
-                    HttpStatus = code == PlayFabErrorCode.NotAuthenticated ? "Unauthorized" : "BadRequest"
+                    Error = code, ErrorMessage = message, ErrorDetails = details
                 };
             }
         }
@@ -59,7 +57,7 @@ namespace PlayFab {
                     account = NewAccount();
                     account.CustomId = request.CustomId;
                 }
-                return new LoginResult { PlayFabId = account.PlayFabId, SessionTicket = SignIn(account), NewlyCreated = created };
+                return new LoginResult { PlayFabId = account.PlayFabId, SessionTicket = SignIn(account) };
             }, resultCallback, errorCallback);
         }
 
@@ -136,12 +134,12 @@ namespace PlayFab {
             Action<PlayFabError> errorCallback) {
             Answer("/Client/GetLeaderboard", () => {
                 Current();
-                int start = Math.Max(0, request.StartPosition), count = request.MaxResultsCount ?? 10;
+                int count = request.MaxResultsCount ?? 10;
                 List<PlayerLeaderboardEntry> board = accounts.Where(a => a.Statistics.ContainsKey(request.StatisticName))
                     .OrderByDescending(a => a.Statistics[request.StatisticName])
                     .Select((a, i) => new PlayerLeaderboardEntry {
                         PlayFabId = a.PlayFabId, DisplayName = a.DisplayName, StatValue = a.Statistics[request.StatisticName], Position = i
-                    }).Skip(start).Take(count).ToList();
+                    }).Take(count).ToList();
                 return new GetLeaderboardResult { Leaderboard = board };
             }, resultCallback, errorCallback);
         }
@@ -183,14 +181,12 @@ namespace PlayFab {
                         BuildVersion = Text(args, "Build"), GameMode = Text(args, "GameMode"),
                         Region = Enum.TryParse(Text(args, "Region"), out Region region) ? region : (Region?)null,
                         ServerIPV4Address = Text(args, "ServerIPV4Address"), ServerIPV6Address = Text(args, "ServerIPV6Address"),
-                        ServerHostname = Text(args, "ServerPublicDNSName"),
                         ServerPort = args.TryGetValue("ServerPort", out object port) && port != null
                             ? Convert.ToInt32(port, CultureInfo.InvariantCulture) : throw new Fault(PlayFabErrorCode.InvalidParams, "ServerPort is required"),
                         Tags = Tags(args), PlayerUserIds = new List<string>()
                     };
                     string id = Text(args, "LobbyId");
                     if (!lobbies.ContainsKey(id ?? "") || lobbyOwners[id] != caller.PlayFabId) id = (++lastLobby).ToString(CultureInfo.InvariantCulture);
-                    game.LobbyID = id;
                     lobbies[id] = game;
                     lobbyOwners[id] = caller.PlayFabId;
                     return new JsonObject { { "LobbyId", id } };
@@ -251,9 +247,9 @@ namespace PlayFab {
 
         static GameInfo Copy(GameInfo g) {
             return new GameInfo {
-                LobbyID = g.LobbyID, BuildVersion = g.BuildVersion, GameMode = g.GameMode, Region = g.Region,
+                BuildVersion = g.BuildVersion, GameMode = g.GameMode, Region = g.Region,
                 ServerIPV4Address = g.ServerIPV4Address, ServerIPV6Address = g.ServerIPV6Address, ServerPort = g.ServerPort,
-                ServerHostname = g.ServerHostname, Tags = new Dictionary<string, string>(g.Tags), PlayerUserIds = new List<string>(g.PlayerUserIds)
+                Tags = new Dictionary<string, string>(g.Tags), PlayerUserIds = new List<string>(g.PlayerUserIds)
             };
         }
 

@@ -25,8 +25,6 @@ namespace PlayFab {
 
     public class PlayFabError {
         public string ApiEndpoint;
-        public int HttpCode;
-        public string HttpStatus;
         public PlayFabErrorCode Error;
         public string ErrorMessage;
         public Dictionary<string, List<string>> ErrorDetails;

@@ -53,16 +53,10 @@ namespace Rewired {
             return (Held(b.positive, 0) ? 1f : 0f) - (Held(b.negative, 0) ? 1f : 0f);
         }
 
-        public float GetAxisRaw(string action) {
-            KeyMap.Binding b = ReInput.keyMap[action];
-            if (b != null && !string.IsNullOrEmpty(b.axis)) return Input.GetAxisRaw(b.axis);
-            return GetAxis(action);
-        }
-
         // state 0 held, 1 pressed this frame, 2 released this frame.
-        static bool Key(string action, int state, bool negative = false) {
+        static bool Key(string action, int state) {
             KeyMap.Binding b = ReInput.keyMap[action];
-            return b != null && Held(negative ? b.negative : b.positive, state);
+            return b != null && Held(b.positive, state);
         }
 
         static bool Held(KeyCode key, int state) {

@@ -17,18 +17,13 @@ namespace SimplePatchToolCore {
     }
 
     public class SimplePatchTool {
-        public string RootPath { get; private set; }
-        public string VersionInfoURL { get; private set; }
         public bool IsRunning { get; private set; }
         public PatchOperation Operation { get; private set; }
         public PatchResult Result { get; private set; }
         public string FailDetails { get; private set; }
         public VersionCode NewVersion { get; private set; }
 
-        public SimplePatchTool(string rootPath, string versionInfoURL) {
-            RootPath = rootPath;
-            VersionInfoURL = versionInfoURL;
-        }
+        public SimplePatchTool(string rootPath, string versionInfoURL) { }
 
         public SimplePatchTool UseVersionInfoVerifier(XMLVerifier verifier) { return this; }
         public SimplePatchTool UsePatchInfoVerifier(XMLVerifier verifier) { return this; }
@@ -87,11 +82,9 @@ namespace SimplePatchToolUnity {
 
     public class PatcherUI : MonoBehaviour {
         public SimplePatchToolCore.SimplePatchTool Patcher { get; private set; }
-        public string SelfPatcherExecutable { get; private set; }
 
         public void Initialize(SimplePatchToolCore.SimplePatchTool patcher, string selfPatcherExecutable) {
             Patcher = patcher;
-            SelfPatcherExecutable = selfPatcherExecutable;
         }
     }
 }

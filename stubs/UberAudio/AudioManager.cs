@@ -12,7 +12,6 @@ namespace UberAudio {
 
         readonly List<AudioEmitter> sounds = new List<AudioEmitter>();
         public AudioEmitter MusicEmitter { get; private set; }
-        public float StunnedUntil { get; private set; }
 
         // The scene's manager if there is one, else one made on first use.
         public static AudioManager Instance {
@@ -108,9 +107,7 @@ namespace UberAudio {
             StopCurrentMusic();
         }
 
-        // Ducks sounds for a while after a stun; here it only records until when.
-        public void Stun(float secs) {
-            StunnedUntil = Time.time + secs;
-        }
+        // Ducks sounds for a while after a stun; nothing is ducked here.
+        public void Stun(float secs) { }
     }
 }

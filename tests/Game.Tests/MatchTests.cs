@@ -63,11 +63,12 @@ public class MatchTests {
         Assert.Equal(rest, body.position);
         Assert.InRange(AboveGround(feet), -0.5f, 0.15f);   // a round bottom on a step's edge hangs below its top
 
-        // The "Move" action's keys, to the right and if a step of a whole tile stops that, to the left.
-        foreach (var key in new[] { KeyCode.D, KeyCode.A }) {
-            Input.SetKey(key, true);
+        // The "Move" action's keys, to the right and if a step of a whole tile stops that, to the left, and
+        // out of a pit with "Jump" held too.
+        foreach (var keys in new[] { new[] { KeyCode.D }, new[] { KeyCode.A }, new[] { KeyCode.D, KeyCode.W } }) {
+            foreach (var key in keys) Input.SetKey(key, true);
             Run.Frames(30);
-            Input.SetKey(key, false);
+            foreach (var key in keys) Input.SetKey(key, false);
             Run.Frames(120);
             if (Mathf.Abs(body.position.x - rest.x) > 1f)
                 break;
@@ -192,16 +193,16 @@ public class MatchTests {
         var health = soldier.GetComponent<StandardObject>();
         Assert.True(Run.Until(() => Players.instance.GetAliveBots().Count > 0, 1200));
         Assert.True(Run.Until(() => Players.instance.GetBots().Count == Global.FillBotsCount, 600));   // One Man Army's wave
-        // Its wave may have come in beyond One Man Army's barrier: it is put in the soldier's stage, ten steps away.
+        // Its wave may have come in beyond One Man Army's barrier: it is put in the soldier's stage, six steps away.
         var bot = Players.instance.GetAliveBots()[0].controlled;
-        Vector2 near = (Vector2)soldier.transform.position + new Vector2(10f, 2f);
+        Vector2 near = (Vector2)soldier.transform.position + new Vector2(6f, 1f);
         if (!Map.instance.GetComponent<MapBarriers>().IsPointWithin(near + new Vector2(3f, 0f)))
-            near.x -= 20f;
+            near.x -= 12f;
         bot.transform.position = near;
         bot.GetComponent<Rigidbody2D>().position = near;
         Assert.True(Run.Until(() => !bot || ((Vector2)bot.transform.position - near).magnitude > 2f, 1800));
         Assert.True(Run.Until(() => health.Health < 1f   // hit, or at least shot at
-            || Object.FindObjectsOfType<StandardBullet>().Any(b => b.damagePlayer && b.damagePlayer.IsBot()), 7200));
+            || Object.FindObjectsOfType<StandardBullet>().Any(b => b.damagePlayer && b.damagePlayer.IsBot()), 3600));
     }
 
     [Fact]

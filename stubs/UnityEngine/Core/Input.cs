@@ -21,7 +21,6 @@ namespace UnityEngine {
         public static bool GetMouseButtonDown(int button) => Changed(Mouse(button), true);
         public static bool GetMouseButtonUp(int button) => Changed(Mouse(button), false);
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         /// <summary>A virtual button is held while its axis (set with SetAxis) is not zero.</summary>
         public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
 

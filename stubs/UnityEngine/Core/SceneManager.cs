@@ -13,8 +13,6 @@ namespace UnityEngine.SceneManagement {
         static int handles;
         public readonly int handle = ++handles;
         public string name;
-        public int buildIndex = -1;
-        public bool loaded = true;
         public readonly List<Transform> roots = new List<Transform>();
     }
 
@@ -22,7 +20,6 @@ namespace UnityEngine.SceneManagement {
         internal readonly SceneData d;
         internal Scene(SceneData d) { this.d = d; }
         public string name => d?.name;
-        public int buildIndex => d?.buildIndex ?? -1;
         public int handle => d?.handle ?? 0;
         public bool IsValid() => d != null;
         public bool Equals(Scene other) => ReferenceEquals(d, other.d);
@@ -91,10 +88,10 @@ namespace UnityEngine.SceneManagement {
         }
 
         static void Perform(Load l) {
-            var sd = new SceneData { name = l.name, buildIndex = l.index };
+            var sd = new SceneData { name = l.name };
             if (l.mode == LoadSceneMode.Single) {
                 var gone = loaded.ToList();
-                foreach (var s in gone) { foreach (var r in s.roots.ToArray()) Object.DestroyImmediate(r.gameObject); s.loaded = false; }
+                foreach (var s in gone) { foreach (var r in s.roots.ToArray()) Object.DestroyImmediate(r.gameObject); }
                 loaded.Clear();
                 Time.sinceLoad = 0;
                 active = sd;

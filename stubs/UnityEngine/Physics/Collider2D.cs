@@ -92,7 +92,6 @@ namespace UnityEngine {
         [SerializeField] Vector2 m_Size = Vector2.one;
         [SerializeField] float m_EdgeRadius;
         public Vector2 size { get => m_Size; set { m_Size = value; Changed(); } }
-        public float edgeRadius { get => m_EdgeRadius; set { m_EdgeRadius = value; Changed(); } }
 
         internal override void Build(List<Part2D> parts, Transform t) {
             Vector2 h = m_Size * 0.5f;
@@ -149,7 +148,6 @@ namespace UnityEngine {
         [SerializeField] Vector2[] m_Points = { new Vector2(-0.5f, 0f), new Vector2(0.5f, 0f) };
         [SerializeField] float m_EdgeRadius;
         public Vector2[] points { get => (Vector2[])m_Points.Clone(); set { m_Points = (Vector2[])value.Clone(); Changed(); } }
-        public float edgeRadius { get => m_EdgeRadius; set { m_EdgeRadius = value; Changed(); } }
 
         internal override void Build(List<Part2D> parts, Transform t) {
             for (int i = 0; i + 1 < m_Points.Length; i++)

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine {
     public static partial class Physics2D {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
 
         public static Vector2 gravity { get; set; }
         public static bool queriesHitTriggers { get; set; }
@@ -58,6 +58,11 @@ namespace UnityEngine {
         }
 
         public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => ignored.Contains(new Key(collider1, collider2));
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) {
+            if (ignore) { layerMatrix[layer1] &= ~(1 << layer2); layerMatrix[layer2] &= ~(1 << layer1); }
+            else { layerMatrix[layer1] |= 1 << layer2; layerMatrix[layer2] |= 1 << layer1; }
+        }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (layerMatrix[layer1] & (1 << layer2)) == 0;
 

@@ -55,6 +55,13 @@ namespace UnityEngine {
 
         public static bool Simulate(float step) {
             if (!autoSimulation || step <= 0f) return false;
+            // As the engine's, a body's pose is a position and an angle about Z: a tilt about X or Y (a
+            // weapon let go from a hand of the 3D model) is dropped before its shapes are placed.
+            foreach (var b in Engine.Live<Rigidbody2D>())
+                if (b != null && b.simulated && b.bodyType != RigidbodyType2D.Static) {
+                    Vector3 e = b.transform.eulerAngles;
+                    if (Math.Abs(Mathf.DeltaAngle(e.x, 0)) > 0.01f || Math.Abs(Mathf.DeltaAngle(e.y, 0)) > 0.01f) b.transform.rotation = Quaternion.Euler(0, 0, e.z);
+                }
             Begin(true);
             var all = movers.FindAll(c => c.Live);
             var bodies = new List<Rigidbody2D>();

@@ -114,7 +114,7 @@ namespace UnityEngine {
     }
 
     public static class Physics {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);   // reset by Physics2D.ResetState
         public static bool queriesHitTriggers { get; set; } = true;
 

@@ -1,0 +1,212 @@
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>Game modes and match flow from the custom battle and quick play: CTF, phases and cycle, the in-game menu, Deathmatch.</summary>
+public class ModesTests {
+    static T Find<T>() where T : Object => Object.FindObjectOfType<T>();
+
+    static void Press(KeyCode key) {
+        Input.SetKey(key, true);
+        Run.Frames(2);
+        Input.SetKey(key, false);
+        Run.Frames(1);
+    }
+
+    static void FreePort() {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+    }
+
+    /// <summary>A click on a custom battle list's row: the pointer selects it, its toggle turns on.</summary>
+    static void Pick(ScrollableList list, string name) {
+        var row = list.items.First(r => r.name == name);
+        EventSystem.current.SetSelectedGameObject(row.gameObject);
+        row.GetComponent<Toggle>().isOn = true;
+        Run.Frames(2);
+    }
+
+    /// <summary>The custom battle screen: rules, level, one bot, Play; then the local soldier.</summary>
+    static Player CustomBattle(string rules, string level) {
+        FreePort();
+        Run.Start();
+        var cb = Find<CustomBattleSettings>();
+        cb.defaultBotsCount = 1;   // one bot, the second player the match waits for
+        Assert.True(Run.Until(() => cb.rulesList.items.Count > 0));
+        Pick(cb.rulesList, rules);
+        Pick(cb.levelsList, level);
+        cb.play.onClick.Invoke();
+        return Spawn();
+    }
+
+    /// <summary>The local soldier, after the first weapon of the weaponry where the rules show one.</summary>
+    static Player Spawn() {
+        Assert.True(Run.Until(() => Weaponry.showing || (Players.instance && Players.instance.GetLocalPlayer() && Players.instance.GetLocalPlayer().controlled), 1200));
+        var local = Players.instance.GetLocalPlayer();
+        if (Weaponry.showing) {
+            Run.Frames(40);
+            Press(KeyCode.Alpha1);
+            Weaponry.instance.Hide();
+        }
+        Assert.True(Run.Until(() => local.controlled, 900));
+        return local;
+    }
+
+    /// <summary>The soldier is put at a point (a walk across the level, shortened).</summary>
+    static void Move(Player p, Vector2 to) {
+        var body = p.controlled.GetComponent<Rigidbody2D>();
+        body.position = to + Vector2.up * 3f;   // just above the point, falling onto it
+        p.controlled.transform.position = body.position;
+        Run.Frames(2);
+    }
+
+    /// <summary>The soldier goes onto a flag, and again if the landing missed it, until the touch has done its work.</summary>
+    static bool Touch(Player p, Flag f, System.Func<bool> done) {
+        for (int i = 0; i < 3 && !done(); i++) {
+            Move(p, f.transform.position);
+            Run.Until(done, 60);
+        }
+        return done();
+    }
+
+    /// <summary>The in-game menu opened by Esc, and a click on one of its buttons.</summary>
+    static void MenuClick(System.Func<GameMenu, Button> button) {
+        Run.Frames(30);   // Esc again only after the double-key delay
+        Press(KeyCode.Escape);
+        Assert.True(GameMenu.instance.IsVisible());
+        button(GameMenu.instance).onClick.Invoke();
+        Run.Frames(2);
+    }
+
+    [Fact]
+    public void CaptureTheFlagHasBothBasesAndFlagsAndATouchGrabsAndCaptures() {
+        var me = CustomBattle("CaptureTheFlag", "ctf_cobra");
+        var teams = Players.instance.teams;
+        int mine = (int)me.props["team"];
+        var bases = Object.FindObjectsOfType<BaseCapture>().OrderBy(b => b.GetComponent<Team>().Number).ToArray();
+        Assert.Equal(new[] { 0, 1 }, bases.Select(b => b.GetComponent<Team>().Number));
+        Assert.True(Run.Until(() => bases.All(b => b.flag)));
+        Assert.All(bases, b => Assert.Equal(b.GetComponent<Team>().Number, b.flag.team.Number));
+        Flag own = bases[mine].flag, enemy = bases[1 - mine].flag;
+        Run.Frames(60);
+        Assert.True(own.inbase && enemy.inbase);
+
+        // Touching the enemy flag grabs it; bringing it to the own flag in its base scores and sends it home.
+        Assert.True(Touch(me, enemy, () => enemy.carried));
+        Assert.Same(me.controlled.GetComponent<ItemPickup>(), enemy.GetComponent<Item>().holder);
+        Run.Frames(15);   // the way home (a touch counts once per 0.16 s)
+        Move(me, own.transform.position);
+        Assert.True(Run.Until(() => teams.teams[mine].score == 1, 60));
+        Assert.Equal(0, teams.teams[1 - mine].score);
+        Assert.False(enemy.carried);
+        Run.Frames(2);
+        Assert.True(enemy.inbase);
+
+        // Grabbed again and carried off, the flag drops where its carrier dies (moved to the other team from the
+        // admin menu, which kills a player), and one of its own team (now the host) returns it home.
+        Run.Frames(70);   // the way back (its last holder may take it again after 1 s)
+        Assert.True(Touch(me, enemy, () => enemy.carried));
+        var field = Vector2.Lerp(enemy.basePoint, own.basePoint, 0.3f);
+        Move(me, new Vector2(field.x, Physics2D.Raycast(new Vector2(field.x, 100), Vector2.down, 200, Map.instance.groundLayer).point.y));
+        var soldier = me.controlled;
+        GameMenu.instance.playersDropdown.value = GameMenu.instance.playersDropdown.options.FindIndex(o => o.text.StartsWith(me.nick + "("));
+        MenuClick(m => m.teamButton);
+        Press(KeyCode.Escape);   // the menu stays open (the local game paused) until closed
+        Assert.Equal(1 - mine, (int)me.props["team"]);
+        Assert.True(Run.Until(() => !enemy.carried, 60));
+        Run.Frames(60);
+        Assert.False(enemy.inbase);
+        Assert.True(Run.Until(() => me.controlled && me.controlled != soldier, 900));
+        Run.Frames(30);   // spawned
+        Assert.True(Touch(me, enemy, () => enemy.inbase));
+        Assert.Equal(1, teams.teams[mine].score);
+    }
+
+    [Fact]
+    public void MatchGoesThroughItsPhasesAndTheCycleLoadsTheNextGame() {
+        FreePort();
+        Run.Start();
+        var cb = Find<CustomBattleSettings>();
+        cb.defaultBotsCount = 1;
+        Assert.True(Run.Until(() => cb.rulesList.items.Count > 0));
+        Pick(cb.rulesList, "CaptureTheFlag");
+        Pick(cb.levelsList, "ctf_cobra");
+        cb.play.onClick.Invoke();
+        var seen = new System.Collections.Generic.List<MatchState>();
+        Match match = null;
+        Assert.True(Run.Until(() => {
+            match = match ? match : Find<Match>();
+            if (match && (seen.Count == 0 || seen[seen.Count - 1] != match.state)) seen.Add(match.state);
+            return match && match.state == MatchState.InProgress;
+        }, 1500));
+        Assert.Equal(new[] { MatchState.Warmup, MatchState.InProgress }, seen);   // the bot joins with the host: no wait
+
+        var first = GamesCycle.instance.game;
+        match.endCondition = true;   // as a mode sets it when a score limit is reached
+        Assert.True(Run.Until(() => match.state == MatchState.Ended, 60));
+        Assert.True(Run.Until(() => !match && Find<Match>() && GamesCycle.instance.game != first, 1200));
+    }
+
+    static Button MenuButton(GameObject panel, string name) => panel.transform.Find(name).GetComponent<Button>();
+
+    [Fact]
+    public void GameMenuSuicideTeamRestartChangeMapAndExitToTheMainMenu() {
+        var me = CustomBattle("CaptureTheFlag", "ctf_cobra");
+        int persistent = Object.FindObjectsOfType<Persistent>().Length, servers = Object.FindObjectsOfType<GameServer>().Length;
+
+        // Suicide: the soldier dies and the player is spawned again; the menu closes.
+        var soldier = me.controlled;
+        MenuClick(m => m.suicideButton);
+        Assert.False(GameMenu.instance.IsVisible());
+        Assert.True(!soldier || soldier.GetComponent<StandardObject>().Dead);   // dead, its body maybe gone
+        Assert.True(Run.Until(() => me.controlled && me.controlled != soldier, 900));
+
+        // The host's admin menu: the picked player goes to the other team (and respawns there).
+        int team = (int)me.props["team"];
+        soldier = me.controlled;
+        Press(KeyCode.Escape);
+        Assert.True(GameMenu.instance.adminMenu.activeSelf);
+        var players = GameMenu.instance.playersDropdown;
+        players.value = players.options.FindIndex(o => o.text.StartsWith(me.nick + "("));
+        GameMenu.instance.teamButton.onClick.Invoke();
+        Assert.Equal(1 - team, (int)me.props["team"]);
+        Press(KeyCode.Escape);
+        Assert.True(Run.Until(() => me.controlled && me.controlled != soldier, 900));
+
+        // Restart map, then change map: the cycle loads the next game.
+        var match = Find<Match>();
+        MenuClick(m => MenuButton(m.adminMenu, "RestartMap"));
+        Assert.False(GameMenu.instance.IsVisible());
+        MenuClick(m => MenuButton(m.adminMenu, "ChangeMap"));
+        Assert.True(Run.Until(() => !match && Find<Match>(), 600));
+        Spawn();
+
+        // Exit: back in the main menu, disconnected, the managers kept once.
+        MenuClick(m => MenuButton(m.mainMenu, "Exit"));
+        Assert.True(Run.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu" && Find<MainMenuGeneral>(), 600));
+        Run.Frames(10);
+        Assert.False(Net.IsClient);
+        Assert.True(Find<MainMenuGeneral>().enabled);
+        Assert.Equal(persistent, Object.FindObjectsOfType<Persistent>().Length);
+        Assert.Equal(servers, Object.FindObjectsOfType<GameServer>().Length);
+        Assert.Single(Object.FindObjectsOfType<GameMenu>());
+    }
+
+    [Fact]
+    public void TheDemoBuildOffersOnlyCaptureTheFlagAndOneManArmyEvenWithDeathmatchInTheData() {
+        Run.Start();
+        var cb = Find<CustomBattleSettings>();
+        Assert.True(Run.Until(() => cb.rulesList.items.Count > 0));
+        Assert.Contains(RulesSettings.instance.objectsList, t => t.name == "Deathmatch");
+        Assert.Equal(new[] { "CaptureTheFlag", "OneManArmy" }, cb.rulesList.items.Select(r => r.name).OrderBy(n => n));
+        Assert.Equal(new[] { "ctf_cobra", "oma_jarhead" }, cb.levels.Select(l => l.name).OrderBy(n => n));   // ctf_ash is in the data too
+    }
+}
