@@ -50,8 +50,8 @@ public class VoxelChunk3D : MonoBehaviour
 				paths.Add(new[] {
 					new Vector2(left, bottom + liftLeft),
 					new Vector2(right, bottom + liftRight),
-					new Vector2(right, top + liftRight),
-					new Vector2(left, top + liftLeft)
+					new Vector2(right, top + liftRight + SurfaceStep(tilemap, x, x + 1, y)),
+					new Vector2(left, top + liftLeft + SurfaceStep(tilemap, x, x - 1, y))
 				});
 			}
 		}
@@ -69,6 +69,22 @@ public class VoxelChunk3D : MonoBehaviour
 				collider.SetPath(i, paths[i]);
 		}
 		voxels.OnChunkGenerated.Invoke(this);
+	}
+
+	/// <summary>
+	/// Where a surface meets the next column one tile higher or lower, both tops meet halfway, so
+	/// that soldiers walk up and down a slope instead of a step. Higher steps stay walls.
+	/// </summary>
+	static float SurfaceStep(TileMap tilemap, int x, int next, int top)
+	{
+		if (next < 0 || next >= tilemap.width || (top < tilemap.height && tilemap.tiles[x, top] > 0))
+			return 0f;
+		bool Solid(int y) => y >= 0 && y < tilemap.height && tilemap.tiles[next, y] > 0;
+		if (!Solid(top - 1) && Solid(top - 2))
+			return -0.5f;
+		if (Solid(top) && !Solid(top + 1))
+			return 0.5f;
+		return 0f;
 	}
 
 	void BuildMesh(List<Vector2[]> quads)
