@@ -87,7 +87,7 @@ public class ModesTests {
     }
 
     [Fact]
-    public void CaptureTheFlagHasBothBasesAndFlagsAndATouchGrabsAndCaptures() {
+    public void CaptureTheFlagBasesAndFlagsStandATouchGrabsCapturesAndReturnsADroppedFlag() {
         var me = CustomBattle("CaptureTheFlag", "ctf_cobra");
         var teams = Players.instance.teams;
         int mine = (int)me.props["team"];
