@@ -123,10 +123,11 @@ public class ModesTests {
         Assert.Equal(1 - mine, (int)me.props["team"]);
         Assert.True(Run.Until(() => !enemy.carried, 60));
         Run.Frames(60);
-        Assert.False(enemy.inbase);
         Assert.True(Run.Until(() => me.controlled && me.controlled != soldier, 900));
         Run.Frames(30);   // spawned
-        Assert.True(Touch(me, enemy, () => enemy.inbase));
+        if (!enemy.inbase)   // the bot of the flag's team may have been first to return it
+            Assert.True(Touch(me, enemy, () => enemy.inbase));
+        Assert.True(enemy.inbase);
         Assert.Equal(1, teams.teams[mine].score);
     }
 

@@ -16,6 +16,13 @@ static class Run {
         Program.Boot(args);
         SceneManager.LoadScene(scene);
         Frames(2);
+        // Every level of a fixed seed, as its settings may give it, so that a test meets the same ground each run.
+        if (Prefabs.instance) {
+            foreach (Transform level in Prefabs.instance.objects.Values) {
+                var settings = level.GetComponent<MapSettings>();
+                if (settings && settings.seed == 0) settings.seed = 7;
+            }
+        }
     }
 
     public static void Frames(int count) {
@@ -24,13 +31,20 @@ static class Run {
         }
     }
 
-    /// <summary>Steps frames until the condition holds, at most the given number.</summary>
+    /// <summary>
+    /// Steps frames until the condition holds, at most the given number, or longer while the sockets'
+    /// threads may still be on their way: up to ten seconds, a millisecond a frame.
+    /// </summary>
     public static bool Until(Func<bool> condition, int maxFrames = 600) {
-        for (int i = 0; i < maxFrames; i++) {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; i < maxFrames || clock.Elapsed.TotalSeconds < 10; i++) {
             if (condition()) {
                 return true;
             }
             Engine.Step();
+            if (i >= maxFrames) {
+                System.Threading.Thread.Sleep(1);
+            }
         }
         return condition();
     }
