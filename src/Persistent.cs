@@ -1,7 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// The root kept over scene loads. DESTROYED turns true when the game shuts down; firstSceneLoaded is the scene the game started in.
+/// The root kept over scene loads. DESTROYED turns true when the game shuts down; firstSceneLoaded
+/// is the scene the game started in.
 /// </summary>
 public class Persistent : MonoBehaviour {
     public static bool DESTROYED;
