@@ -50,6 +50,15 @@ public class MatchTests {
         return local.controlled;
     }
 
+    /// <summary>Puts the bot the distance beside the soldier, on the side where One Man Army's barriers leave room.</summary>
+    static void PutBeside(Component bot, Component soldier, float distance) {
+        Vector2 beside = (Vector2)soldier.transform.position + new Vector2(distance, 0.5f);
+        if (!Map.instance.GetComponent<MapBarriers>().IsPointWithin(beside + new Vector2(3f, 0f)))
+            beside.x -= 2f * distance;
+        bot.transform.position = beside;
+        bot.GetComponent<Rigidbody2D>().position = beside;
+    }
+
     static void Aim(Component at) => Input.SetMousePosition(Camera.main.WorldToScreenPoint(at.transform.position));
 
     /// <summary>The height of the ground under a point (the chunks' colliders).</summary>
@@ -144,12 +153,7 @@ public class MatchTests {
         var enemy = Players.instance.GetAliveBots()[0];
         var bot = enemy.controlled;
         var standard = bot.GetComponent<StandardObject>();
-        // The bot is put beside the soldier, on the side where One Man Army's barriers leave room.
-        Vector2 beside = (Vector2)soldier.transform.position + new Vector2(5f, 0.5f);
-        if (!Map.instance.GetComponent<MapBarriers>().IsPointWithin(beside + new Vector2(3f, 0f)))
-            beside.x -= 10f;
-        bot.transform.position = beside;
-        bot.GetComponent<Rigidbody2D>().position = beside;
+        PutBeside(bot, soldier, 5f);
 
         float full = standard.Health;
         Input.SetMouseButton(0, true);
@@ -258,11 +262,7 @@ public class MatchTests {
         Assert.True(Run.Until(() => Players.instance.GetAliveBots().Count > 0, 1200));
         var bot = Players.instance.GetAliveBots()[0].controlled;
         var standard = bot.GetComponent<StandardObject>();
-        Vector2 beside = (Vector2)soldier.transform.position + new Vector2(2f, 0.5f);
-        if (!Map.instance.GetComponent<MapBarriers>().IsPointWithin(beside + new Vector2(3f, 0f)))
-            beside.x -= 4f;
-        bot.transform.position = beside;
-        bot.GetComponent<Rigidbody2D>().position = beside;
+        PutBeside(bot, soldier, 2f);
         float full = standard.Health;
         int had = grenades.grenadesAmount;
         Input.SetKey(KeyCode.E, true);   // the "Item" action: a grenade taken, its pin out, held to aim
