@@ -15,11 +15,11 @@ public class ClientSettings : ObjectSerializer
         this.e.objectsFile = Helper.GetFilenameInDataPath("client.json");
         this.e.headerComment = "CLIENT SETTINGS";
         this.e.client = true;
-        CallOnAllComponents(clientSettingsHolder, "Create");
     }
 
     void Awake()
     {
+        CallOnAllComponents(clientSettingsHolder, "Create");
         // On first run the defaults are written out so that loading below always finds a file.
         if (!File.Exists(Helper.GetFilenameInDataPath("client.json")))
         {

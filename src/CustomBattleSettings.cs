@@ -521,8 +521,7 @@ public class CustomBattleSettings : MonoBehaviour
 
         SavePreset(menuButton.name, presetName, dummy);
 
-        if (choice)
-            FillPresets(menuButton.name, choice.name);
+        FillPresets(menuButton.name, dummy.name);
 
         UpdateDropdown(presets, presetName);
     }
@@ -851,7 +850,10 @@ public class CustomBattleSettings : MonoBehaviour
 
         if (!Directory.Exists(folder))
         {
-            Directory.CreateDirectory(folder);
+            // A new user's list starts with the game's own Default, which SaveGlobalPreset expects first.
+            Directory.CreateDirectory(folder + "Default");
+            foreach (string file in Directory.GetFiles(Helper.GetFilenameInBasePath(presetFolder + "/Global/Default")))
+                File.Copy(file, folder + "Default/" + Path.GetFileName(file));
         }
 
         string[] dirs = Directory.GetDirectories(folder);

@@ -58,6 +58,7 @@ public class DesignerFile : MonoBehaviour
         List<Transform> comps = new List<Transform>();
         comps.Add(mapSettings.transform);
         ObjectSerializer.SaveObjectsToFile(es, null, comps);
+        LevelSettings.instance.LoadObjectsFromFiles(); // the saved level can be loaded at once
     }
 
     void OnLoadButtonClick()
@@ -103,6 +104,8 @@ public class DesignerFile : MonoBehaviour
         Map.instance.Clear();
         Map.instance.voxels.New();
         Map.instance.terrain.New();
+        Map.instance.terrain.SaveCurve();
+        mapSettings.GetComponent<TerrainGenerator>().terrainCurve = Map.instance.terrain.terrainCurve;
         DesignerControl.instance.Refresh();
     }
 

@@ -164,8 +164,8 @@ public class LoginMenu : MonoBehaviour
 	{
 		Debug.Log("AuthenticateSuccess");
 		AudioManager.Instance.Play("Login");
-		if (!Authenticator.IsAuthenticatedAsGuest && MainMenuPlayer.PlayerName.StartsWith(Global.defaultPlayerName) && LoginEmail.IndexOf("@") > 1)
-			MainMenuPlayer.PlayerName = MainMenuPlayer.GetPlayerName(LoginEmail.Substring(0, LoginEmail.IndexOf("@")));
+		if (!Authenticator.IsAuthenticatedAsGuest && MainMenuPlayer.PlayerName.StartsWith(Global.defaultPlayerName) && emailInput.text.IndexOf("@") > 1)
+			mainMenuGeneral.mainMenuPlayer.playerNameInput.text = MainMenuPlayer.PlayerName = MainMenuPlayer.GetPlayerName(emailInput.text.Substring(0, emailInput.text.IndexOf("@")));
 		Exit();
 	}
 

@@ -84,6 +84,7 @@ public class StandardObject : Modifiable
         yield return Timing.WaitForOneFrame;
         if (this == null || gameObject == null) yield break;
         EventAggregator.Publish(EventAggregator.Events.StandardObjectCreated, new BaseGameEvent(gameObject));
+        Health = defaultHealth; // the object modifiers applied on that event may have changed it
     }
 
     private void Update()

@@ -159,10 +159,9 @@ public class DesignerTests {
             Answer("designer_test");
             Assert.True(File.Exists(file));
 
-            OpenDesigner();   // the game started again finds the saved level
-            Click("fileButton");
-            Run.Frames(1);
-            Click("loadButton");
+            Click("newButton");
+            Run.Frames(3);
+            Click("loadButton");   // in the same session
             Answer("designer_test");
             Assert.True(Run.Until(() => Map.instance.voxels.tilemap.tiles[7, 40] == 1, 60));
             Assert.Equal(tiles, Tiles());
@@ -179,6 +178,8 @@ public class DesignerTests {
     public void NewLevelEmptiesTheTilesAndFlattensTheCurve() {
         var control = OpenDesigner();
         control.mapSettings.generate = false;   // as set in the generator's inspector
+        Click("terrainButton");
+        MouseAt(new Vector3(10f, 60f, 0f));
         Click("fileButton");
         Run.Frames(1);
         Click("newButton");

@@ -108,6 +108,9 @@ public class MenuTests {
         login.rememberToggle.isOn = false;
         Click(login.loginButton);
         Assert.True(Authenticator.IsAuthenticated);
+        string name = email.Substring(0, email.IndexOf('@'));   // the new account's display name
+        Assert.Equal(name, MainMenuPlayer.PlayerName);
+        Assert.Equal(name, Find<MainMenuPlayer>().playerNameInput.text);
         Find<ConfigManager>().Save();
         Assert.Contains("LoginPassword = \n", Ini.Replace("\r", ""));
 
@@ -166,11 +169,15 @@ public class MenuTests {
         Click(Screen("Settings").button);
         Click(Screen("Settings").screen.transform.Find("Game").GetComponent<Button>());
         var inspector = Find<GameMenuSettings>().inspector;
-        var game = ((GameObject)inspector.InspectedObject).GetComponent<GameSettings>();
-        game.SoundsVolume = 0.25f;   // the inspector's field edits the inspected value
-        Assert.True(Run.Until(() => AudioListener.volume == 0.25f, 20));
+        var holder = (GameObject)inspector.InspectedObject;
+        holder.GetComponent<GameSettings>().SoundsVolume = 0.25f;   // the inspector's field edits the inspected value
+        holder.GetComponent<GraphicSettings>().Quality = 2;
+        var emotes = holder.GetComponent<EmoticonSettings>().keysForEmoticons;
+        emotes.Remove(KeyCode.Q);
+        emotes[KeyCode.K] = 1;   // the emote on Q moved to K
+        Assert.True(Run.Until(() => AudioListener.volume == 0.25f && QualitySettings.GetQualityLevel() == 2, 20));
 
-        var input = ((GameObject)inspector.InspectedObject).GetComponent<InputSettings>();
+        var input = holder.GetComponent<InputSettings>();
         input.input.onClick();   // the inspector's button for the Input setting
         var mapper = Find<ControlMapper>();
         Assert.True(mapper.isOpen);
@@ -179,6 +186,9 @@ public class MenuTests {
 
         Restart();
         Assert.Equal(0.25f, GameSettings.instance.SoundsVolume);
+        Assert.Equal(2, GraphicSettings.instance.Quality);
+        Assert.Equal(1, EmoticonSettings.instance.keysForEmoticons[KeyCode.K]);
+        Assert.False(EmoticonSettings.instance.keysForEmoticons.ContainsKey(KeyCode.Q));
         Assert.Equal(KeyCode.Space, ReInput.keyMap["Jump"].positive);
         Assert.Equal(KeyCode.D, ReInput.keyMap["Move"].positive);
     }

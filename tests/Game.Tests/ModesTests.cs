@@ -27,20 +27,23 @@ public class ModesTests {
     }
 
     /// <summary>A click on a custom battle list's row: the pointer selects it, its toggle turns on.</summary>
-    static void Pick(ScrollableList list, string name) {
-        var row = list.items.First(r => r.name == name);
-        EventSystem.current.SetSelectedGameObject(row.gameObject);
-        row.GetComponent<Toggle>().isOn = true;
+    static void Pick(ScrollableList list, string name) => Pick(list.items.First(r => r.name == name).GetComponent<Toggle>());
+
+    /// <summary>A click on a toggle (a list's row or a menu button).</summary>
+    static void Pick(Toggle toggle) {
+        EventSystem.current.SetSelectedGameObject(toggle.gameObject);
+        toggle.isOn = true;
         Run.Frames(2);
     }
 
-    /// <summary>The custom battle screen: rules, level, one bot, Play; then the local soldier.</summary>
-    static Player CustomBattle(string rules, string level) {
+    /// <summary>The custom battle screen: what the user sets first, rules, level, one bot, Play; then the local soldier.</summary>
+    static Player CustomBattle(string rules, string level, System.Action<CustomBattleSettings> setup = null) {
         FreePort();
         Run.Start();
         var cb = Find<CustomBattleSettings>();
         cb.defaultBotsCount = 1;   // one bot, the second player the match waits for
         Assert.True(Run.Until(() => cb.rulesList.items.Count > 0));
+        setup?.Invoke(cb);
         Pick(cb.rulesList, rules);
         Pick(cb.levelsList, level);
         cb.play.onClick.Invoke();
@@ -129,6 +132,23 @@ public class ModesTests {
             Assert.True(Touch(me, enemy, () => enemy.inbase));
         Assert.True(enemy.inbase);
         Assert.Equal(1, teams.teams[mine].score);
+    }
+
+    [Fact]
+    public void SavedPresetsAreListedAtOnceAndTheSoldierSpawnsWithItsModifiedHealth() {
+        var me = CustomBattle("CaptureTheFlag", "ctf_cobra", cb => {
+            Pick(cb.rulesList, "CaptureTheFlag");
+            cb.savePresetButton.onClick.Invoke();
+            Assert.Contains(cb.presets.options, o => o.text == CustomBattleSettings.newPresetName);
+            Pick(cb.menu.transform.Find("Objects").GetComponent<Toggle>());
+            Pick(cb.objectsList, "Soldier");
+            cb.dummy.GetComponent<StandardObject>().defaultHealth = 2.5f;   // edited in the inspector
+            cb.saveGlobalPresetButton.onClick.Invoke();   // a new user's first global preset
+            Assert.Equal(new[] { "Default", CustomBattleSettings.newPresetName }, cb.globalPresets.options.Select(o => o.text));
+            Pick(cb.menu.transform.Find("Rules").GetComponent<Toggle>());
+        });
+        Run.Frames(2);
+        Assert.Equal(2.5f, (float)me.controlled.GetComponent<StandardObject>().Health);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's lights, render and quality settings, immediate-mode GUI and gizmos (Light,
 // LightShadows, RenderSettings, Projector, QualitySettings, Graphics, UnityEngine.Rendering.GraphicsTier, GUI,
-// GUIStyle, GUIStyleState, Font, FontStyle, TextAnchor, Gizmos): stand-in, holds values and draws nothing.
+// GUIStyle, GUIStyleState, Font, FontStyle, TextAnchor, Gizmos): stand-in, holds values and draws nothing; the quality level
+// is kept for the user, as the engine keeps it.
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering {
@@ -26,11 +27,12 @@ namespace UnityEngine {
     }
 
     public static class QualitySettings {
-        // The engine's six default levels, "Very Low" (0) to "Ultra" (5).
-        static int level = 5;
+        // The engine's six default levels, "Very Low" (0) to "Ultra" (5); it starts at the highest, then at the
+        // last level chosen, which it keeps for the user (here a file in the per-user folder).
+        static string file => System.IO.Path.Combine(Application.persistentDataPath, "quality");
         public static int vSyncCount = 1;
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { level = Mathf.Clamp(index, 0, 5); }
+        public static int GetQualityLevel() => System.IO.File.Exists(file) ? int.Parse(System.IO.File.ReadAllText(file)) : 5;
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { System.IO.File.WriteAllText(file, Mathf.Clamp(index, 0, 5).ToString()); }
     }
 
     public static class Graphics {
