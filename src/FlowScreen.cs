@@ -103,6 +103,8 @@ public class FlowScreen : MonoBehaviour
         }
 
         screens.ShowScreen(nextScreen);
+        // The tutorial's last screen (it leads nowhere) confirmed ends the tutorial; the INI keeps it.
+        Global.TutorialDone |= string.IsNullOrEmpty(nextScreen);
         // Cleared so the timed advance cannot fire again.
         endAfterSecs = 0;
     }

@@ -217,7 +217,7 @@ public class GamesCycle : ObjectSerializer
         }
         else
         {
-            Popup.instance.ShowOK("Level '" + name + "' not found");
+            Popup.instance.ShowOK("Level '" + game.level + "' not found");
             if (GameMenu.instance)
             {
                 GameMenu.instance.ExitToMenu();

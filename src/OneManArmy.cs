@@ -156,8 +156,9 @@ public class OneManArmy : Modifiable
 
 		weaponryUI = StandardRespawning.SpawnWeaponry("StandardWeaponry");
 
+		// The cycle's only entry is its "Exit": the end of the match returns a local game to the menu.
 		GamesCycle.instance.cycle.Clear();
-		GamesCycle.instance.game = new GamesCycle.Game() { level = "exit", rules = "OneManArmy" };
+		GamesCycle.instance.cycle.Add(GamesCycle.instance.game = new GamesCycle.Game() { level = "Exit", rules = "OneManArmy" });
 	}
 
 	void Update()

@@ -23,6 +23,7 @@ public static class Scenes {
         Engine.RegisterScene(Global.TutorialScene, Level);
         Engine.RegisterScene(Global.LimboScene, Level);
         Engine.RegisterScene(Global.LevelPrefix + Global.TutorialScene, Tutorial);
+        Engine.RegisterScene(Global.LevelPrefix + Global.LimboScene, Limbo);
     }
 
     // ---------------------------------------------------------------- helpers
@@ -470,20 +471,72 @@ public static class Scenes {
         var flow = Canvas("Tutorial");
         var holder = UI(flow, "Screens");
         foreach (var (name, next, back) in new[] { ("Title", "Controls", ""), ("Controls", "", "Title") }) {
-            var screen = UI(holder.gameObject, name).gameObject;
-            screen.AddComponent<Animator>();
-            var f = screen.AddComponent<FlowScreen>();
+            var f = Flow<FlowScreen>(holder, name, next, back);
             f.skippable = f.confirmable = true;
-            f.backable = back != "";
-            f.nextScreen = next;
-            f.backScreen = back;
-            // Hidden but serialized, so never null.
-            f.BeginTransitionStarted = new UnityEngine.Events.UnityEvent();
-            f.BeginTransitionEnded = new UnityEngine.Events.UnityEvent();
-            f.EndTransitionEnded = new UnityEngine.Events.UnityEvent();
         }
         flow.AddComponent<FlowScreens>().screensHolder = holder;
         Activate(flow);
+    }
+
+    /// <summary>A flow screen of a holder, its views bound, going on to the next screen and back to the previous one.</summary>
+    static T Flow<T>(RectTransform holder, string name, string next, string back) where T : FlowScreen {
+        var screen = UI(holder.gameObject, name).gameObject;
+        screen.AddComponent<Animator>();
+        var f = Add<T>(screen);
+        f.backable = back != "";
+        f.nextScreen = next;
+        f.backScreen = back;
+        // Hidden but serialized, so never null.
+        f.BeginTransitionStarted = new UnityEngine.Events.UnityEvent();
+        f.BeginTransitionEnded = new UnityEngine.Events.UnityEvent();
+        f.EndTransitionEnded = new UnityEngine.Events.UnityEvent();
+        return f;
+    }
+
+    /// <summary>
+    /// The lobby's level (Training's bot match, rules Limbo): a level with the lobby's flow screens, which open on the
+    /// game's choice (game modes and levels, as the demo's custom battle offers them), then the teams of a team mode.
+    /// </summary>
+    static void Limbo() {
+        Level();
+        var flow = Canvas("Lobby");
+        var holder = UI(flow, "Screens");
+        var select = Flow<SelectGame>(holder, "SelectGame", "", "");
+        foreach (var (rules, team) in new[] { ("CaptureTheFlag", true), ("OneManArmy", false) })
+            select.allGamemodes.Add(new SelectGame.Item { name = rules, description = new TextAsset(""), teams = team });
+        foreach (var level in new[] { "ctf_cobra", "oma_jarhead" })
+            select.allLevels.Add(new SelectGame.Item { name = level, description = new TextAsset("") });
+        select.gamemodes = Choices(select, "gamemodes", "OnGamemodeClicked");
+        select.levels = Choices(select, "levels", "OnLevelClicked");
+        select.modifiersList = Choices(select, "modifiersList", "OnModifierClicked");
+        select.OK.onClick.AddListener(select.OnOKClicked);
+        var teams = Flow<SelectTwoTeamPlayers>(holder, "TwoTeams", "", "SelectGame");
+        teams.selectGame = select;
+        teams.team1Players = TeamList(teams.gameObject, "Team 1");
+        teams.team2Players = TeamList(teams.gameObject, "Team 2");
+        teams.addBot1Button.onClick.AddListener(teams.OnAddBot1Clicked);
+        teams.addBot2Button.onClick.AddListener(teams.OnAddBot2Clicked);
+        Widget<Button>(teams.gameObject, "OK").onClick.AddListener(teams.OnOKClicked);
+        Widget<Button>(teams.gameObject, "Back").onClick.AddListener(teams.OnBackClicked);
+        flow.AddComponent<FlowScreens>().screensHolder = holder;
+        flow.AddComponent<Streamline>().startScreen = select.name;   // opens the first screen, as the tutorial's rules do theirs
+        Activate(flow);
+    }
+
+    /// <summary>A list of the game's choice whose items' toggles call the screen's handler.</summary>
+    static ScrollableList Choices(SelectGame screen, string name, string handler) {
+        var list = List(screen.gameObject, name);
+        var call = list.item.gameObject.AddComponent<ItemCall>();
+        call.target = screen;
+        call.handler = handler;
+        return list;
+    }
+
+    /// <summary>A team's list of players, whose rows the host drags to the other team.</summary>
+    static ScrollableList TeamList(GameObject screen, string name) {
+        var list = List(UI(screen, name).gameObject, "Players");
+        Add<DraggableItem>(list.item.gameObject);
+        return list;
     }
 
     /// <summary>The level designer: a level scene whose tools edit the live map instead of starting a match.</summary>
@@ -538,4 +591,15 @@ class MenuClipEvents : MonoBehaviour {
         animator.ResetTrigger("Click Menu Button");
         SendMessage("SubtitleOut");
     }
+}
+
+/// <summary>
+/// A list item template's inspector call (a persistent listener in the original, which each clone of the template
+/// keeps): the item's toggle calls the named handler of its screen.
+/// </summary>
+class ItemCall : MonoBehaviour {
+    public MonoBehaviour target;
+    public string handler;
+
+    void Awake() => GetComponent<Toggle>().onValueChanged.AddListener((UnityEngine.Events.UnityAction<bool>)Delegate.CreateDelegate(typeof(UnityEngine.Events.UnityAction<bool>), target, handler));
 }

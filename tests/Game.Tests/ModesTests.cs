@@ -210,4 +210,87 @@ public class ModesTests {
         Assert.Equal(new[] { "CaptureTheFlag", "OneManArmy" }, cb.rulesList.items.Select(r => r.name).OrderBy(n => n));
         Assert.Equal(new[] { "ctf_cobra", "oma_jarhead" }, cb.levels.Select(l => l.name).OrderBy(n => n));   // ctf_ash is in the data too
     }
+
+    static void Click(string name) => GameObject.Find(name).GetComponent<Button>().onClick.Invoke();
+
+    static string Scene() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+
+    [Fact]
+    public void TheTutorialPlayedToItsEndIsKeptInTheIniAndOneManArmyThenSendsItsBots() {
+        FreePort();
+        MainMenuScreens.lastScreen = null;
+        Run.Start();
+        Global.TutorialDone = false;   // a new user
+        Click("Tutorial");
+        FlowScreen Screen(string name) => Find<FlowScreens>()?.GetScreen(name);
+        Assert.True(Run.Until(() => Screen("Title") && Screen("Title").gameObject.activeSelf, 1500));
+        Run.Frames(30);
+        Press(KeyCode.Return);
+        Assert.True(Run.Until(() => Screen("Controls").gameObject.activeSelf, 200));
+        Assert.False(Global.TutorialDone);
+        Run.Frames(30);
+        Press(KeyCode.Return);   // the last screen confirmed
+        MenuClick(m => MenuButton(m.mainMenu, "Exit"));
+        Assert.True(Run.Until(() => Scene() == Global.MainMenuScene && Find<MainMenuGeneral>(), 600));
+        Assert.Contains("TutorialDone = True", System.IO.File.ReadAllText(System.IO.Path.Combine(Application.persistentDataPath, "config.ini")));
+        Run.Frames(10);
+        Find<MainMenuGeneral>().Play();
+        Assert.True(Run.Until(() => Find<OneManArmy>() && Players.instance.GetBots().Count > 0, 1500));
+    }
+
+    [Fact]
+    public void TheBotMatchOpensTheLobbyWhereAModeALevelAndTheTeamsArePickedAndStartsTheMatchWithItsBots() {
+        FreePort();
+        MainMenuScreens.lastScreen = null;
+        Run.Start();
+        Click("BotMatch");
+        SelectGame select = null;
+        Assert.True(Run.Until(() => (select = Find<SelectGame>()) && select.gamemodes.items.Count > 0, 1500));
+        Assert.Equal("CustomBattle", Map.instance.levelName);
+        Pick(select.gamemodes, "CaptureTheFlag");
+        Pick(select.levels, "ctf_cobra");
+        select.OK.onClick.Invoke();
+        SelectTwoTeamPlayers teams = null;
+        Assert.True(Run.Until(() => (teams = Find<SelectTwoTeamPlayers>()) && teams.team1Players.items.Count + teams.team2Players.items.Count > 0, 600));
+        int bots = Players.instance.GetBots().Count;
+        teams.addBot2Button.onClick.Invoke();
+        Assert.True(Run.Until(() => Players.instance.GetBots().Count > bots, 60));
+        Run.Frames(2);
+        Assert.Equal(Players.instance.players.Count, teams.team1Players.items.Count + teams.team2Players.items.Count);
+        MenuButton(teams.gameObject, "OK").onClick.Invoke();
+        Assert.True(Run.Until(() => Find<Match>() && Map.instance && Map.instance.levelName == "ctf_cobra" && Players.instance.GetAliveBots().Count > 0, 1500));
+        Assert.Equal("CaptureTheFlag", GameObject.FindGameObjectWithTag("Rules").name);
+    }
+
+    [Fact]
+    public void ALevelThatDoesNotExistIsNamedInThePopup() {
+        FreePort();
+        Run.Start();
+        try {
+            MainMenuGeneral.QuickLaunchLevel = "nowhere";   // as the INI may set it
+            Find<MainMenuGeneral>().Play();
+            Assert.True(Run.Until(() => Popup.instance.popupWindow.activeSelf && Popup.instance.popupText.text == "Level 'nowhere' not found", 600));
+        } finally {
+            MainMenuGeneral.QuickLaunchLevel = "oma_jarhead";
+        }
+    }
+
+    [Fact]
+    public void WinningOneManArmyReturnsToTheMenuWithoutAnErrorPopup() {
+        FreePort();
+        Run.Start();
+        Global.TutorialDone = true;   // the enemies come, so the match starts
+        Find<MainMenuGeneral>().Play();
+        Match match = null;
+        Assert.True(Run.Until(() => (match = Find<Match>()) && match.state == MatchState.InProgress, 1500));
+        Input.SetKey(KeyCode.RightShift, true);   // One Man Army's shortcut to a won round
+        Press(KeyCode.J);
+        Input.SetKey(KeyCode.RightShift, false);
+        bool error = false;
+        Assert.True(Run.Until(() => {
+            error |= Popup.instance.popupWindow.activeSelf && Popup.instance.popupText.text.Contains("not found");
+            return Scene() == Global.MainMenuScene;
+        }, 1200));
+        Assert.False(error);
+    }
 }
