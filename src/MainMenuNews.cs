@@ -66,15 +66,14 @@ public class MainMenuNews : MonoBehaviour
         news.Clear();
         // Splits on Environment.NewLine only, so a file using other line endings stays as one
         // line.
-        foreach (var line in text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var entry in text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
         {
+            var line = entry;
             var link = Helper.BetweenStrings(line, "<link=", ">");
-            // String.Replace returns a new string that is discarded, so the tag text stays in the
-            // line as added.
-            line.Replace("<link=" + link + ">", "");
+            line = line.Replace("<link=" + link + ">", "");
 
             var color = Helper.BetweenStrings(line, "<color=", ">");
-            line.Replace("<color=" + link + ">", "");
+            line = line.Replace("<color=" + color + ">", "");
 
             var button = news.Add(line);
             var caption = button.GetComponentInChildren<TMP_Text>();

@@ -285,7 +285,7 @@ public static class Scenes {
         home.gameObject.name = Global.HomeMenuScreen;
         // The intro clicks the second screen's button (MainMenuIntro.TitleIn); the home screen is the one the menu opens on.
         screens.screens = new[] { Screen(menu, "Start", null), Screen(menu, Global.HomeMenuScreen, home), Screen(menu, "Player", null),
-            Screen(menu, "Settings", null), Screen(menu, "Leaderboards", null, true), Screen(menu, "Exit", null) };
+            Screen(menu, "Settings", null), Screen(menu, "Leaderboards", null, true), Screen(menu, "Exit", null), Screen(menu, "Servers", null) };
         screens.exitButton = screens.screens[5].button;
         // The intro plays when the home screen shows (it hears OnMainMenuScreenShow as the screen's child).
         Add<MainMenuIntro>(UI(screens.screens[1].screen, "Intro").gameObject);
@@ -296,7 +296,7 @@ public static class Scenes {
         var dedicated = Child(menu, "Dedicated");
         Add<DedicatedServerMainMenu>(dedicated);
         var auth = Child(dedicated, "Auth");
-        Add<MainMenuAuth>(auth);
+        var mainMenuAuth = Add<MainMenuAuth>(auth);
 
         var player = Child(auth, "Player");
         var gostek = MenuGostek(player);
@@ -315,28 +315,50 @@ public static class Scenes {
         mg.mainMenuPlayer = mp;
         var join = Child(general, "Join");
         Add<MainMenuJoin>(join).mainMenuPlayer = mp;
-        Add<DirectJoinMenu>(Child(join, "DirectJoin"));
+        var direct = Add<DirectJoinMenu>(Child(join, "DirectJoin"));
+        direct.joinButton.onClick.AddListener(direct.Join);
         CustomBattle(Child(join, "CustomBattle"));
         var news = Child(general, "News").AddComponent<MainMenuNews>();
-        news.newsLink = "";   // no run reaches past this machine
+        news.newsLink = new Uri(Path.Combine(Application.dataPath, "news.txt")).AbsoluteUri;   // the news shipped with the program
         news.news = List(news.gameObject, "news");
+        Widget<TMPro.TextMeshProUGUI>(news.news.item.gameObject, "Caption");   // a news line's text
         Wire(news);
+        foreach (var (name, click) in new (string, UnityEngine.Events.UnityAction)[] { ("Discord", news.DiscordClick), ("Newsletter", news.NewsletterClick),
+                ("Twitter", news.TwitterClick), ("Patron", news.PatronClick), ("Youtube", news.YoutubeClick), ("Steam", news.SteamClick),
+                ("Support", news.SupportClick), ("Version", news.VersionClick), ("Terms", news.TermsClick) })
+            Widget<Button>(news.gameObject, name).onClick.AddListener(click);
 
-        var start = Add<MainMenuStart>(Child(auth, "Start"));
+        // The host screen is the Start screen: its fields and the button that starts the game.
+        var start = Add<MainMenuStart>(screens.screens[0].screen);
         start.maxPlayersSlider.maxValue = byte.MaxValue;   // the slider holds GameServer.MaxPlayers (a byte)
+        Widget<Button>(start.gameObject, "Host").onClick.AddListener(start.StartGame);
         start.mainMenuPlayer = mp;
         start.mainMenuGeneral = mg;
         Add<MainMenuStartFromParam>(Child(auth, "StartFromParam"));
-        var games = Add<MainMenuGamesList>(Child(auth, "GamesList"));
+        // The games list is the Servers screen (the screen's show refreshes it): a header and a row a game.
+        var games = Add<MainMenuGamesList>(screens.screens[6].screen);
         games.mainMenuPlayer = mp;
         games.mainMenuJoin = join.GetComponent<MainMenuJoin>();
+        games.gamesList = List(games.gameObject, "Games");
+        var row = games.gamesList.item.gameObject;
+        row.AddComponent<Image>();
+        foreach (var column in new[] { "Region", "Name", "Players", "Gamemode", "Modifiers", "Mods", "Level", "Ping" })
+            Widget<Text>(UI(row, column).gameObject, "Text").text = column;   // the header keeps the column names
+        row.AddComponent<GameRowClick>().gamesList = games;
+        Widget<Button>(games.gameObject, "Refresh").onClick.AddListener(games.OnRefreshClick);
+        Widget<Button>(games.gameObject, "QuickJoin").onClick.AddListener(games.QuickJoin);
         var training = Add<MainMenuTraining>(Child(auth, "Training"));
         training.mainMenuStart = start;
+        training.difficultySlider.maxValue = 2;   // EASY, MEDIUM, HARD
         // The training screen's and the designer's buttons, as the inspector binds them (a local game first, as Play does).
         var local = join.GetComponent<MainMenuJoin>();
         Widget<Button>(training.gameObject, "Tutorial").onClick.AddListener(() => local.StartGame((Action)Delegate.CreateDelegate(typeof(Action), training, "StartTutorial")));
         Widget<Button>(training.gameObject, "BotMatch").onClick.AddListener(() => local.StartGame((Action)Delegate.CreateDelegate(typeof(Action), training, "StartTraining")));
         Widget<Button>(screens.screens[1].screen, "LevelDesigner").onClick.AddListener(mg.OnLevelDesignerClicked);
+        // The home screen's buttons: quick play, direct join and sign-in.
+        Widget<Button>(screens.screens[1].screen, "Play").onClick.AddListener(mg.Play);
+        Widget<Button>(screens.screens[1].screen, "Direct Join").onClick.AddListener(direct.Show);
+        Widget<Button>(screens.screens[1].screen, "Login").onClick.AddListener(mainMenuAuth.ShowLogin);
         var settings = Add<MainMenuSettings>(screens.screens[3].screen);
         Widget<Button>(settings.gameObject, "Game").onClick.AddListener(settings.SettingsClicked);
         Widget<Button>(screens.screens[5].screen, "Quit").onClick.AddListener(mg.OnExitGame);
@@ -346,6 +368,7 @@ public static class Scenes {
         login.loginButton.onClick.AddListener(login.OnClickedLogin);
         login.forgotButton.onClick.AddListener(login.OnForgotClicked);
         login.createAccountButton.onClick.AddListener(login.OnCreateNewAccountClicked);
+        Widget<Button>(login.loginWindow, "New Account").onClick.AddListener(login.OnNewAccountClicked);
         login.rememberToggle.onValueChanged.AddListener(on => login.OnRememberMeToggled());
         foreach (var i in new[] { login.emailInput, login.passwordInput }) i.onValueChanged.AddListener(t => login.EnableLoginButtonIfCredentials());
         foreach (var i in new[] { login.newEmailInput, login.newPasswordInput, login.newRepeatInput }) i.onValueChanged.AddListener(t => login.EnableCreateAccountButtonIfCredentials());
@@ -353,6 +376,7 @@ public static class Scenes {
         mg.mainMenuStart = start;
         mg.mainMenuGamesList = games;
         mg.mainMenuTraining = training;
+        mg.disabledInDemo = new[] { screens.screens[6].button.gameObject };   // the servers are for the full version
         return menu;
     }
 
@@ -376,16 +400,21 @@ public static class Scenes {
         var a = Add<GostekAppearance>(go);
         a.modelContainer = go.transform;
         a.prefabs = new[] { "Gostek" };
-        a.colors = new List<CustomColor> { new CustomColor { name = "skin", color = Global.defaultSkinColor } };
+        // The colour slots of the Soldier prefab, skin first.
+        a.colors = new List<CustomColor>();
+        foreach (var part in new[] { "skin", "hair", "hat", "chest", "pelvis", "upperarm", "forearm", "hand", "thigh", "calf", "foot", "jets" })
+            a.colors.Add(new CustomColor { name = part, color = Color.white });
         return a;
     }
 
-    /// <summary>A colour picker whose group holds its "Viewer" image (MainMenuPlayer looks it up two levels up).</summary>
+    /// <summary>A colour picker whose group holds its "Viewer" image (MainMenuPlayer looks it up two levels up), which shows the pick.</summary>
     static MattsCreations.ColorPicker ColorPicker(GameObject parent, string name) {
         var group = UI(parent, name).gameObject;
-        Widget<Image>(group, "Viewer");
+        var viewer = Widget<Image>(group, "Viewer");
         var holder = UI(group, "Holder").gameObject;
-        return Add<MattsCreations.ColorPicker>(UI(holder, "Picker").gameObject, false);
+        var picker = Add<MattsCreations.ColorPicker>(UI(holder, "Picker").gameObject, false);
+        picker.Viewer = viewer;
+        return picker;
     }
 
     static void CustomBattle(GameObject go) {
@@ -407,20 +436,30 @@ public static class Scenes {
         var panel = Widget<Image>(parent, name).gameObject;
         Add<CustomBattleTeam>(panel);
         Label(Widget<Button>(panel, "Add"));
-        var drag = Add<DraggableItem>(List(panel, "Players").item.gameObject);
+        var list = List(panel, "Players");
+        var drag = Add<DraggableItem>(list.item.gameObject);
+        drag.list = list;   // a player added here plays on this panel's team
         if (drag.OnRemoved == null) drag.OnRemoved = new DraggableItemEvent();
         return panel;
     }
 
-    /// <summary>A list whose item template holds the icon, description, toggle and label its users look up.</summary>
+    /// <summary>
+    /// A list whose item template holds the icon, description, toggle and label its users look up. The template is
+    /// kept switched on in a hidden holder, so that a row cloned from it is alive when ScrollableList.Add fills its
+    /// texts (the engine finds none under an inactive object); the list component is left unchecked, since its Start
+    /// would switch the template off.
+    /// </summary>
     static ScrollableList List(GameObject parent, string name) {
         var l = Add<ScrollableList>(UI(parent, name).gameObject);
+        l.enabled = false;
+        var templates = UI(l.gameObject, "Templates").gameObject;
+        templates.SetActive(false);
         var item = l.item.gameObject;
+        item.transform.SetParent(templates.transform, false);
         Label(item.AddComponent<Toggle>());
         Widget<Image>(item, "Item Icon");
         Widget<Text>(item, "Item Description");
         Label(Widget<Button>(UI(item, "Config").gameObject, "Button"));
-        item.SetActive(false);
         return l;
     }
 
@@ -525,6 +564,16 @@ public static class Scenes {
         play.AddComponent<DesignerRespawn>().camPrefab = Resources.Load<GameObject>("GameCamera");
         Activate(cam, sun, settings, tools);
     }
+}
+
+/// <summary>
+/// The games list row's click, as the inspector binds it on the row template (a call each cloned row keeps, which a
+/// listener added at run time is not): the clicked row joins its game.
+/// </summary>
+class GameRowClick : MonoBehaviour {
+    public MainMenuGamesList gamesList;
+
+    void Awake() => GetComponent<Toggle>().onValueChanged.AddListener(on => gamesList.OnGameItemClick());
 }
 
 /// <summary>

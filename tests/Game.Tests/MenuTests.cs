@@ -17,6 +17,7 @@ public class MenuTests {
     static T Find<T>() where T : Object => Object.FindObjectOfType<T>();
     static MainMenuScreens.Screen Screen(string name) => Find<MainMenuScreens>().screens.First(s => s.name == name);
     static string Popup => global::Popup.instance.popupText.text;
+    static Button Home(string name) => Screen(Global.HomeMenuScreen).screen.transform.Find(name).GetComponent<Button>();
     static string Ini => File.ReadAllText(Helper.GetFilenameInDataPath(Find<ConfigManager>().ConfigFileName));
 
     /// <summary>A click: the pointer selects the button, then it fires.</summary>
@@ -43,15 +44,15 @@ public class MenuTests {
     }
 
     static LoginMenu OpenLogin() {
-        Find<MainMenuAuth>().ShowLogin();
+        Click(Home("Login"));
         return Find<LoginMenu>();
     }
 
     static string NewEmail() => "m" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
 
     static void CreateAccount(string email, string password) {
-        var login = Find<LoginMenu>();
-        Find<MainMenuAuth>().ShowCreateAccount();
+        var login = OpenLogin();
+        Click(login.loginWindow.transform.Find("New Account").GetComponent<Button>());
         login.newEmailInput.text = email;
         login.newPasswordInput.text = password;
         login.newRepeatInput.text = password;
@@ -194,9 +195,11 @@ public class MenuTests {
         EventSystem.current.SetSelectedGameObject(null);
         Assert.Equal("Sarge", MainMenuPlayer.PlayerName);
 
-        player.hairColorPicker.Result = Color.red;
-        MattsCreations.ColorPicker.lastSelectedPicker = player.hairColorPicker.gameObject;
-        player.hairColorPicker.Event.Invoke();
+        player.hairColorPicker.Pick(Color.red);
+        player.chestColorPicker.Pick(Color.blue);   // a part with its own toggle
+        Assert.Equal(Color.red, player.gostek.GetColor("hair"));
+        Assert.Equal(Color.blue, player.gostek.GetColor("chest"));
+        Assert.Equal(Color.blue, MainMenuPlayer.ChestColor);
 
         player.bodySlider.value = 3;
         Assert.True(player.denied.activeSelf);
@@ -253,6 +256,7 @@ public class MenuTests {
         var boards = Find<MainMenuLeaderboards>();
         Assert.Contains(boards.killsLeaderboard.items, i => i.name == "1. " + name + " 100000");
         Assert.Contains(boards.matchesWonLeaderboard.items, i => i.name == "1. " + name + " 100000");
+        Assert.Contains(boards.killsLeaderboard.items, i => i.GetComponentInChildren<Text>().text == "1. " + name + " 100000");
     }
 
     [Fact]
@@ -268,5 +272,119 @@ public class MenuTests {
         Assert.True(Engine.quitRequested);
         Engine.Run();   // returns at once, closing the game
         Assert.Null(Object.FindObjectOfType<MainMenuScreens>());
+    }
+
+    static void FreePort() {
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)NetworkTests.FreePort();
+    }
+
+    [Fact]
+    public void QuickPlayStartsTheQuickLaunchMatch() {
+        FreePort();
+        Start();
+        Click(Home("Play"));
+        Assert.True(Run.Until(() => Object.FindObjectOfType<Match>() && Map.instance.levelName == MainMenuGeneral.QuickLaunchLevel, 1500));
+        Assert.Equal(MainMenuGeneral.QuickLaunchRules, GamesCycle.instance.game.rules);
+    }
+
+    [Fact]
+    public void ServersAreLockedInTheDemoAndTheFullVersionRefreshesTheGamesList() {
+        PlayFabClientAPI.ForgetAllCredentials();
+        Start();
+        Click(Screen("Servers").button);
+        Assert.Equal("Available in full version", Popup);
+        Assert.False(Screen("Servers").screen.activeSelf);
+
+        Global.Demo = false;   // only a test builds the full version
+        try {
+            Start();
+            Click(Screen("Servers").button);
+            var login = Find<LoginMenu>();
+            Assert.True(login.IsShowing());   // the list asks for a sign-in first
+            login.emailInput.text = "";
+            Click(login.loginButton);
+            Assert.True(Run.Until(() => Authenticator.IsAuthenticated));
+            var games = Find<MainMenuGamesList>();
+            Click(games.transform.Find("Refresh").GetComponent<Button>());
+            Assert.True(Run.Until(() => games.gamesList.items.Count > 0));
+            Assert.NotEqual("Retrieving list of game servers...", games.roomsStatusText.text);
+            Assert.Equal("Level", games.gamesList.items[0].Find("Level").GetComponentInChildren<Text>().text);   // the header
+        } finally {
+            Global.Demo = true;
+        }
+    }
+
+    [Fact]
+    public void TheHostScreenKeepsItsFieldsAndAsksForASignIn() {
+        PlayFabClientAPI.ForgetAllCredentials();
+        byte players = GameServer.MaxPlayers;
+        Start();
+        try {
+            Click(Screen("Start").button);
+            var host = Find<MainMenuStart>();
+            host.gameNameInput.text = "Night Ops";
+            host.maxPlayersSlider.value = 10;
+            Click(host.transform.Find("Host").GetComponent<Button>());
+            Assert.True(Find<LoginMenu>().IsShowing());
+
+            Click(Screen("Start").button);   // home, and back
+            Click(Screen("Start").button);
+            Assert.Equal("Night Ops", host.gameNameInput.text);
+            Assert.Equal("Night Ops", MainMenuStart.GameName);
+            Assert.Equal(10, GameServer.MaxPlayers);
+        } finally {
+            GameServer.MaxPlayers = players;
+            MainMenuStart.GameName = MainMenuStart.defaultRoomName;
+        }
+    }
+
+    [Fact]
+    public void TrainingDifficultyGoesUpToHard() {
+        Start();
+        var training = Find<MainMenuTraining>();
+        training.difficultySlider.value = 2;
+        Assert.Equal("HARD", training.difficultySlider.handleRect.GetComponentInChildren<Text>().text);
+        Assert.Equal(2, MainMenuTraining.BotDifficulty);
+    }
+
+    [Fact]
+    public void ABotAddedToTheSecondTeamPlaysOnIt() {
+        FreePort();
+        Start();
+        var cb = Find<CustomBattleSettings>();
+        cb.defaultBotsCount = 0;
+        Assert.True(Run.Until(() => cb.rulesList.items.Count > 0));
+        foreach (var (list, name) in new[] { (cb.rulesList, "CaptureTheFlag"), (cb.levelsList, "ctf_cobra") }) {
+            var row = list.items.First(r => r.name == name);
+            EventSystem.current.SetSelectedGameObject(row.gameObject);
+            row.GetComponent<Toggle>().isOn = true;
+            Run.Frames(2);
+        }
+        cb.botsButton.isOn = true;
+        Click(Find<CustomBattleBots>().teamPanels[1].GetComponentInChildren<Button>());
+        cb.play.onClick.Invoke();
+        Assert.True(Run.Until(() => Players.instance && Players.instance.GetBots().Count == 1, 1500));
+        Assert.Equal(1, (int)Players.instance.GetBots()[0].props["team"]);
+    }
+
+    [Fact]
+    public void NewsShowsTheShippedNewsWithoutItsTagsAndItsLinksOpen() {
+        var opened = new System.Collections.Generic.List<string>();
+        Application.LogCallback log = (text, trace, type) => { if (text.StartsWith("Application.OpenURL: ")) opened.Add(text.Substring(21)); };
+        Application.logMessageReceived += log;
+        try {
+            Start();
+            var news = Find<MainMenuNews>();
+            Assert.True(Run.Until(() => news.news.items.Count == 2));
+            Assert.Equal(new[] { "Welcome, soldier!", "What is new in this version" }, news.news.items.Select(i => i.GetComponentInChildren<TMPro.TMP_Text>().text));
+            var row = news.news.items[1];
+            EventSystem.current.SetSelectedGameObject(row.gameObject);
+            row.GetComponent<Toggle>().isOn = true;
+            Click(news.transform.Find("Discord").GetComponent<Button>());
+            Assert.Equal(new[] { "https://game.example/changelog.txt", news.discordLink }, opened);
+        } finally {
+            Application.logMessageReceived -= log;
+        }
     }
 }

@@ -95,14 +95,15 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
 
     /// <summary>The menu, signed in as a guest, joining by the direct-join screen.</summary>
     static void DirectJoin(string address, int port) {
+        MainMenuScreens.lastScreen = null;   // a new process opens on the home screen
         Run.Start();
         UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
         Assert.True(Until(() => Authenticator.IsAuthenticated));
         var join = UnityEngine.Object.FindObjectOfType<DirectJoinMenu>();
-        join.Show();
+        GameObject.Find("Direct Join").GetComponent<Button>().onClick.Invoke();
         join.addressInput.text = address;
         join.portInput.text = port.ToString();
-        join.Join();
+        join.joinButton.onClick.Invoke();
     }
 
     static string PopupText() => Popup.instance.IsOpen() ? Popup.instance.popupText.text : "";

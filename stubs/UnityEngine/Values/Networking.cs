@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's web requests (UnityEngine.Networking.UnityWebRequest, DownloadHandler,
 // UnityWebRequestAsyncOperation): replacement, real HTTP through HttpClient. Only hosts on this machine (localhost,
-// loopback addresses) are contacted; any other host fails at once as unreachable, so no run reaches past the machine.
+// loopback addresses) are contacted, and local files (file://) read as the engine reads them; any other host fails at
+// once as unreachable, so no run reaches past the machine.
 using System;
 using System.Net;
 using System.Net.Http;
@@ -59,6 +60,11 @@ namespace UnityEngine.Networking {
 
         async Task Send(UnityWebRequestAsyncOperation op, Uri uri) {
             try {
+                if (uri.IsFile) {
+                    if (downloadHandler != null) downloadHandler.bytes = await System.IO.File.ReadAllBytesAsync(uri.LocalPath, cancel.Token).ConfigureAwait(false);
+                    Finish(op, Result.Success, null);
+                    return;
+                }
                 using (var msg = new HttpRequestMessage(new HttpMethod(method), uri)) {
                     using (var resp = await client.SendAsync(msg, cancel.Token).ConfigureAwait(false)) {
                         byte[] body = await resp.Content.ReadAsByteArrayAsync(cancel.Token).ConfigureAwait(false);
@@ -86,10 +92,10 @@ namespace UnityEngine.Networking {
         static Uri ParseUrl(string url) {
             if (string.IsNullOrEmpty(url)) return null;
             if (!url.Contains("://")) url = "http://" + url;
-            return Uri.TryCreate(url, UriKind.Absolute, out Uri u) && (u.Scheme == "http" || u.Scheme == "https") ? u : null;
+            return Uri.TryCreate(url, UriKind.Absolute, out Uri u) && (u.Scheme == "http" || u.Scheme == "https" || u.IsFile) ? u : null;
         }
 
-        internal static bool IsLocal(Uri uri) => IsLocalHost(uri.Host);
+        internal static bool IsLocal(Uri uri) => uri.IsFile ? uri.IsLoopback : IsLocalHost(uri.Host);
         internal static bool IsLocalHost(string host) {
             host = host.Trim('[', ']');
             if (string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)) return true;
