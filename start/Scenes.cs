@@ -345,7 +345,9 @@ public static class Scenes {
         row.AddComponent<Image>();
         foreach (var column in new[] { "Region", "Name", "Players", "Gamemode", "Modifiers", "Mods", "Level", "Ping" })
             Widget<Text>(UI(row, column).gameObject, "Text").text = column;   // the header keeps the column names
-        row.AddComponent<GameRowClick>().gamesList = games;
+        var rowClick = row.AddComponent<ItemCall>();   // the row clicked joins its game
+        rowClick.target = games;
+        rowClick.handler = "OnGameItemClick";
         Widget<Button>(games.gameObject, "Refresh").onClick.AddListener(games.OnRefreshClick);
         Widget<Button>(games.gameObject, "QuickJoin").onClick.AddListener(games.QuickJoin);
         var training = Add<MainMenuTraining>(Child(auth, "Training"));
@@ -620,16 +622,6 @@ public static class Scenes {
 }
 
 /// <summary>
-/// The games list row's click, as the inspector binds it on the row template (a call each cloned row keeps, which a
-/// listener added at run time is not): the clicked row joins its game.
-/// </summary>
-class GameRowClick : MonoBehaviour {
-    public MainMenuGamesList gamesList;
-
-    void Awake() => GetComponent<Toggle>().onValueChanged.AddListener(on => gamesList.OnGameItemClick());
-}
-
-/// <summary>
 /// The menu animator's clip event (an asset in the original): the clip the "Click Menu Button" trigger plays calls
 /// SubtitleOut on the menu, which swaps the screen.
 /// </summary>
@@ -644,11 +636,15 @@ class MenuClipEvents : MonoBehaviour {
 
 /// <summary>
 /// A list item template's inspector call (a persistent listener in the original, which each clone of the template
-/// keeps): the item's toggle calls the named handler of its screen.
+/// keeps, where a listener added at run time is not): the item's toggle calls the named handler of its screen, with
+/// the toggle's state where the handler takes it.
 /// </summary>
 class ItemCall : MonoBehaviour {
     public MonoBehaviour target;
     public string handler;
 
-    void Awake() => GetComponent<Toggle>().onValueChanged.AddListener((UnityEngine.Events.UnityAction<bool>)Delegate.CreateDelegate(typeof(UnityEngine.Events.UnityAction<bool>), target, handler));
+    void Awake() {
+        var method = target.GetType().GetMethod(handler);
+        GetComponent<Toggle>().onValueChanged.AddListener(on => method.Invoke(target, method.GetParameters().Length == 0 ? null : new object[] { on }));
+    }
 }
