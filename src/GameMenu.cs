@@ -385,6 +385,7 @@ public class GameMenu : MonoBehaviour {
     /// starts, so nothing from the old match runs during the transition.
     /// </summary>
     void ReturnToMenu() {
+        HideMenu();
         GamesCycle.ChangingLevel = true;
         EventAggregator.publish = false;
         Timing.KillCoroutines();
@@ -410,7 +411,9 @@ public class GameMenu : MonoBehaviour {
     /// leftover match state.
     /// </summary>
     void OnDisconnectedFromServer(Exception e) {
-        Map.instance.Clear();
+        if (Map.instance) {
+            Map.instance.Clear();
+        }
         Players.instance.Clear();
         if (e != null) {
             Popup.instance.ShowOK("Disconnected from server...\n" + e.Message, OnConfirmedPopup);

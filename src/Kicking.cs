@@ -143,9 +143,11 @@ public class Kicking : MonoBehaviour {
         if (GameMenu.instance) {
             GameMenu.instance.ExitToMenu();
         }
-        while (Map.GetSceneName() != Global.MainMenuScene) {
+        // The return reloads the menu, whose loading replaces and then clears any popup: the reason waits
+        // until the menu is back and its loading popups are gone.
+        do {
             yield return new WaitForSeconds(0.15f);
-        }
+        } while (Map.GetSceneName() != Global.MainMenuScene || Popup.instance.IsOpen());
         if (Popup.instance) {
             Popup.instance.ShowOK(msg);
         }

@@ -234,8 +234,14 @@ public static class Scenes {
         chat.chatItem.AddComponent<Text>();   // a chat line's text (GameChat.AddChat)
         Add<Help>(menu);
         var hud = Canvas("HUD", ui);
-        hud.AddComponent<HUD>().keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
-        Wire(hud.GetComponent<HUD>());
+        var h = hud.AddComponent<HUD>();
+        h.keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
+        // The status line and the item preview each in a group of its own, which the HUD shows and hides whole.
+        var status = UI(hud, "Status").gameObject;
+        h.status = Widget<TMPro.TextMeshProUGUI>(status, "status");
+        h.statusShadow = UI(status, "statusShadow");
+        h.itemText = Widget<Text>(UI(hud, "Item").gameObject, "itemText");
+        Wire(h);
         var board = Add<Scoreboard>(Canvas("Scoreboard", ui));
         for (int t = 0; t < 2; t++) {   // a column per team, its hidden row template with the texts a row fills
             var panel = Widget<Image>(board.mainPanel, "Team" + t).rectTransform;

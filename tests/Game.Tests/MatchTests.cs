@@ -273,4 +273,52 @@ public class MatchTests {
         Input.SetKey(KeyCode.E, false);
         Assert.Equal(had - 1, (int)grenades.grenadesAmount);
     }
+
+    [Fact]
+    public void TheHudShowsTheSoldiersHealthAmmoAndJetsAsTheyChange() {
+        var soldier = StartMatch();
+        var hud = HUD.instance;
+        var weapon = soldier.GetComponent<GostekWeapon>().weapon;
+        Run.Frames(60);
+        Assert.True(hud.isActiveAndEnabled && hud.health.enabled && hud.ammo.enabled && hud.jets.enabled);
+        Assert.Equal("100", hud.health.text);
+        Assert.Equal(weapon.GetAmmoCount().ToString(), hud.ammo.text);
+        Assert.Equal("100", hud.jets.text);
+
+        DropAt("MedkitDrop", soldier);   // health up to twice the default
+        Input.SetMouseButton(0, true);   // a shot or more
+        Input.SetMouseButton(1, true);   // jets
+        Run.Frames(20);
+        Input.SetMouseButton(0, false);
+        Input.SetMouseButton(1, false);
+        Run.Frames(1);
+        Assert.Equal("200", hud.health.text);
+        Assert.NotEqual(weapon.clipCount.ToString(), hud.ammo.text);
+        Assert.Equal(weapon.GetAmmoCount().ToString(), hud.ammo.text);
+        Assert.Equal(Mathf.CeilToInt(soldier.GetComponent<GostekMovement>().jetsAmount * 100).ToString(), hud.jets.text);
+        Assert.NotEqual("100", hud.jets.text);
+    }
+
+    static UnityEngine.UI.Button MenuButton(GameObject panel, string name) => panel.transform.Find(name).GetComponent<UnityEngine.UI.Button>();
+
+    /// <summary>Esc opens the game menu; a click on one of its buttons.</summary>
+    static void MenuClick(Func<GameMenu, UnityEngine.UI.Button> button) {
+        Run.Frames(30);   // Esc again only after the double-key delay
+        Press(KeyCode.Escape);
+        Assert.True(GameMenu.instance.IsVisible());
+        button(GameMenu.instance).onClick.Invoke();
+    }
+
+    [Fact]
+    public void ExitReturnsToTheMenuAndTheNextMatchStartsWithTheGameMenuClosed() {
+        StartMatch();
+        MenuClick(m => MenuButton(m.mainMenu, "Exit"));
+        Assert.True(Run.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Global.MainMenuScene && Find<MainMenuGeneral>(), 600));
+        Assert.False(GameMenu.instance.IsVisible());
+        Run.Frames(10);
+        Find<MainMenuGeneral>().Play();
+        Assert.True(Run.Until(() => Weaponry.showing, 900));
+        Assert.False(GameMenu.instance.IsVisible());
+        Assert.True(GameMenu.instance.IsFocusOnGame());
+    }
 }
