@@ -220,7 +220,11 @@ public static class ConstructSerialization
         if (clear)
         {
             mgr.Clear();
-            mgr.map.Clear();
+            // The level comes back from the seed it was saved on (Generate clears the map first).
+            if (pack != null)
+                mgr.map.Generate(pack.seed);
+            else
+                mgr.map.Clear();
         }
 
         if (pack == null)

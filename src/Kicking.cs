@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Kicking : MonoBehaviour {
@@ -75,7 +76,8 @@ public class Kicking : MonoBehaviour {
             Debug.LogWarning("Master_Kick: player not found");
             return;
         }
-        Master_Kick((string)player.props["account"], reason, code, secs, player.id);
+        // Kept under the address that a new connection is checked by (NewConnection.Ban), as the handshake's kicks are.
+        Master_Kick(player.client != null ? player.client.RemoteEndPoints.First().Address.ToString() : (string)player.props["account"], reason, code, secs, player.id);
     }
 
     public bool IsKicked(string id) {

@@ -229,6 +229,8 @@ public class Match : Modifiable
 	public void Master_Restart()
 	{
 		Debug.Log("MATCH RESTART");	
+		// The rules and level in play load again, with the current game's modifiers.
+		GamesCycle.instance.Master_LoadGame(gameObject.name, Map.instance.mapSettingsName, GamesCycle.instance.game.modifiers);
 	}
 
 	private void Master_SwitchState(MatchState newState)

@@ -224,6 +224,9 @@ public static class Scenes {
         Widget<Button>(gm.mainMenu, "Exit").onClick.AddListener(gm.ExitToMenu);
         Widget<Button>(gm.adminMenu, "ChangeMap").onClick.AddListener(gm.OnChangeMapClicked);
         Widget<Button>(gm.adminMenu, "RestartMap").onClick.AddListener(gm.OnRestartMapClicked);
+        Widget<Button>(gm.adminMenu, "Kick").onClick.AddListener(gm.OnKickClicked);   // the player picked in playersDropdown
+        Widget<Button>(gm.adminMenu, "SaveConstruction").onClick.AddListener(gm.SaveConstruction);
+        Widget<Button>(gm.adminMenu, "LoadConstruction").onClick.AddListener(gm.LoadConstruction);
         var chatInput = Widget<InputField>(Widget<Image>(menu, "ChatInput").gameObject, "Input");
         Label(chatInput);
         chatInput.characterLimit = 128;

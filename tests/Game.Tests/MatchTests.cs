@@ -321,4 +321,31 @@ public class MatchTests {
         Assert.False(GameMenu.instance.IsVisible());
         Assert.True(GameMenu.instance.IsFocusOnGame());
     }
+
+    [Fact]
+    public void RestartMapLoadsTheSameGameAgain() {
+        var soldier = StartMatch();
+        var match = Find<Match>();
+        string level = Map.instance.mapSettingsName;
+        MenuClick(m => MenuButton(m.adminMenu, "RestartMap"));
+        Assert.True(Run.Until(() => !match && Find<Match>() && Weaponry.showing, 900));   // the game's start again
+        Assert.Equal(level, Map.instance.mapSettingsName);
+        Assert.Equal("OneManArmy", Find<Match>().name);
+        Assert.False(soldier);
+    }
+
+    [Fact]
+    public void ASavedConstructLoadsBackOnTheSameGround() {
+        var soldier = StartMatch();
+        Run.Frames(150);
+        Prefabs.instance.Master_InstantiateOnNetwork(new InstantiateParams { prefabName = "MedkitDrop", pos = soldier.transform.position + new Vector3(6f, 3f), ownerId = 65535 });
+        string ground = Ground();
+        MenuClick(m => MenuButton(m.adminMenu, "SaveConstruction"));   // the local game paused while the menu is open
+        Vector3 kit = GameObject.Find("MedkitDrop").transform.position;
+        Assert.True(System.IO.File.Exists("construct.json"));
+        Map.instance.Generate(Map.RandomSeed + 1);   // other ground meanwhile (a new game's)
+        MenuButton(GameMenu.instance.adminMenu, "LoadConstruction").onClick.Invoke();
+        Assert.Equal(ground, Ground());
+        Assert.Equal(0f, (kit - GameObject.Find("MedkitDrop").transform.position).magnitude, 2);
+    }
 }

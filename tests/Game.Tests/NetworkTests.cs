@@ -227,6 +227,51 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
         }
     }
 
+    /// <summary>
+    /// This program is a dedicated server whose admin opens the game menu (a server's menu takes no key, so its
+    /// ShowMenu message is sent) and kicks the player of a second program: this test, run again as that player.
+    /// </summary>
+    [Fact]
+    public void AdminKicksASecondProgramsPlayerWhoSeesTheReasonAndIsKeptOut() {
+        string server = Environment.GetEnvironmentVariable("KICKING_SERVER_PORT");
+        if (server != null) {   // the second program: joins, is kicked, comes back and is turned away
+            DirectJoin("127.0.0.1", int.Parse(server));
+            Assert.True(Until(() => PopupText().StartsWith("Master kicked you\nDuration: 60:00 minutes"), 60), PopupText());
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Popup.instance.popupOKButton.onClick.Invoke();
+            var join = UnityEngine.Object.FindObjectOfType<DirectJoinMenu>();   // the menu's join again, its last address kept
+            join.Show();
+            join.Join();
+            Assert.True(Until(() => PopupText().Contains("You got kicked from this game\nRemaining: 59:")), PopupText());
+            Assert.False(GameClient.instance.IsConnected());
+            return;
+        }
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)FreePort();
+        Run.Start("MainMenu", "-batchmode");
+        Process player = null;
+        try {
+            Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<Match>()));
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var arg in new[] { "test", typeof(NetworkTests).Assembly.Location, "--filter", "FullyQualifiedName=NetworkTests.AdminKicksASecondProgramsPlayerWhoSeesTheReasonAndIsKeptOut" })
+                start.ArgumentList.Add(arg);
+            start.Environment["KICKING_SERVER_PORT"] = GameServer.Port.ToString();
+            player = Process.Start(start);
+            var output = player.StandardOutput.ReadToEndAsync();
+            Assert.True(Until(() => Players.instance.players.Any(p => !p.IsBot() && p.controlled), 60));
+            var menu = GameMenu.instance;
+            menu.SendMessage("ShowMenu");
+            Assert.True(menu.adminMenu.activeInHierarchy);
+            menu.playersDropdown.value = menu.playersDropdown.options.FindIndex(o => o.text.StartsWith(Players.instance.players.First(p => !p.IsBot()).nick + "("));
+            menu.adminMenu.transform.Find("Kick").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Until(() => player.HasExited, 90));
+            Assert.True(player.ExitCode == 0, output.Result);
+        } finally {
+            Global.NoHUD = false;   // set by the dedicated server's HUD for its process
+            if (player != null && !player.HasExited) player.Kill(true);
+        }
+    }
+
     [Fact]
     public void ServerAtMaxPlayersRefusesTheNextClient() {
         using (var full = new DedicatedServer("127.0.0.1", "MaxPlayers = 1\n"))
