@@ -254,7 +254,10 @@ public static class Scenes {
             board.teamPanels.Add(new TeamPanel { teamNum = t, scoreboard = board, panel = panel, playerEntry = entry, playerEntries = new List<RectTransform>() });
         }
         Add<KillStatus>(UI(ui, "KillStatus").gameObject).killCam = Add<Camera>(Child(ui, "KillCam"), false);   // renders the killer into the banner
-        Add<InGameUI>(UI(ui, "InGameUI").gameObject);
+        var inGame = UI(ui, "InGameUI").gameObject.AddComponent<InGameUI>();
+        inGame.buttonPrefab = Resources.Load<GameObject>("InGameButton");
+        Wire(inGame);
+        Add<Gif>(UI(ui, "Gif").gameObject);   // its status and preview panels
         var cursor = UI(ui, "Cursor").gameObject;
         Add<LineRenderer>(cursor, false).positionCount = 2;   // the sniper line's two ends
         Add<GameCursor>(cursor).crosshair = Add<bl_UCrosshair>(UI(ui, "Crosshair").gameObject, false);

@@ -348,4 +348,32 @@ public class MatchTests {
         Assert.Equal(ground, Ground());
         Assert.Equal(0f, (kit - GameObject.Find("MedkitDrop").transform.position).magnitude, 2);
     }
+
+    [Fact]
+    public void F3WritesTheLastSecondsAsAGifFile() {
+        StartMatch();
+        Run.Frames(120);
+        Press(KeyCode.F3);
+        string folder = Helper.GetDataPath() + "Gifs";
+        Assert.True(Run.Until(() => System.IO.Directory.Exists(folder) && System.IO.Directory.GetFiles(folder, "*.gif").Length == 1, 60));
+        byte[] gif = System.IO.File.ReadAllBytes(System.IO.Directory.GetFiles(folder)[0]);
+        Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString(gif, 0, 6));
+        Assert.Equal(Gif.Width, BitConverter.ToUInt16(gif, 6));
+        Assert.Equal(Gif.Height, BitConverter.ToUInt16(gif, 8));
+        Assert.Equal(0x3B, gif[gif.Length - 1]);
+    }
+
+    [Fact]
+    public void AnInWorldButtonShowsItsLabelAndIconAndTakesAClick() {
+        var soldier = StartMatch();
+        bool clicked = false;
+        var button = InGameUI.instance.AddButton(soldier.transform, Vector2.up, "Grab button", "Grab", () => clicked = true, null);
+        Run.Frames(2);
+        Assert.Equal("Grab", button.button.GetComponentInChildren<UnityEngine.UI.Text>().text);
+        Assert.True(button.button.transform.Find("Icon").GetComponent<UnityEngine.UI.Image>().enabled);
+        Assert.True(button.button.gameObject.activeInHierarchy);
+        button.button.onClick.Invoke();
+        Assert.True(clicked);
+        Assert.True(InGameUI.instance.RemoveButton(button));
+    }
 }

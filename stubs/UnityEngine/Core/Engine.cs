@@ -80,7 +80,7 @@ namespace UnityEngine {
             buckets.Clear(); bucketCache.Clear(); active.Clear(); activeSnap = null; startQueue.Clear(); deferred.Clear();
             pendingDestroys.Clear(); cos.Clear(); invokes.Clear();
             noScene = deferDepth = fixedSteps = 0; loadingScene = null; quitRequested = false;
-            SceneManager.ResetState(); Time.ResetState(); Input.ResetState(); Resources.ResetState();
+            SceneManager.ResetState(); Time.ResetState(); Input.ResetState(); Resources.ResetState(); QualitySettings.ResetState();
         }
 
         static void DestroyAll() {

@@ -31,6 +31,7 @@ namespace UnityEngine {
         public static int vSyncCount = 1;
         public static int GetQualityLevel() => level;
         public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { level = Mathf.Clamp(index, 0, 5); }
+        internal static void ResetState() => level = 5;
     }
 
     public static class Graphics {
