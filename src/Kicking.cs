@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Kicking : MonoBehaviour {
@@ -75,7 +76,8 @@ public class Kicking : MonoBehaviour {
             Debug.LogWarning("Master_Kick: player not found");
             return;
         }
-        Master_Kick((string)player.props["account"], reason, code, secs, player.id);
+        // Kept under the address that a new connection is checked by (NewConnection.Ban), as the handshake's kicks are.
+        Master_Kick(player.client != null ? player.client.RemoteEndPoints.First().Address.ToString() : (string)player.props["account"], reason, code, secs, player.id);
     }
 
     public bool IsKicked(string id) {
@@ -143,9 +145,11 @@ public class Kicking : MonoBehaviour {
         if (GameMenu.instance) {
             GameMenu.instance.ExitToMenu();
         }
-        while (Map.GetSceneName() != Global.MainMenuScene) {
+        // The return reloads the menu, whose loading replaces and then clears any popup: the reason waits
+        // until the menu is back and its loading popups are gone.
+        do {
             yield return new WaitForSeconds(0.15f);
-        }
+        } while (Map.GetSceneName() != Global.MainMenuScene || Popup.instance.IsOpen());
         if (Popup.instance) {
             Popup.instance.ShowOK(msg);
         }

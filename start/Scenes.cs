@@ -225,6 +225,9 @@ public static class Scenes {
         Widget<Button>(gm.mainMenu, "Exit").onClick.AddListener(gm.ExitToMenu);
         Widget<Button>(gm.adminMenu, "ChangeMap").onClick.AddListener(gm.OnChangeMapClicked);
         Widget<Button>(gm.adminMenu, "RestartMap").onClick.AddListener(gm.OnRestartMapClicked);
+        Widget<Button>(gm.adminMenu, "Kick").onClick.AddListener(gm.OnKickClicked);   // the player picked in playersDropdown
+        Widget<Button>(gm.adminMenu, "SaveConstruction").onClick.AddListener(gm.SaveConstruction);
+        Widget<Button>(gm.adminMenu, "LoadConstruction").onClick.AddListener(gm.LoadConstruction);
         var chatInput = Widget<InputField>(Widget<Image>(menu, "ChatInput").gameObject, "Input");
         Label(chatInput);
         chatInput.characterLimit = 128;
@@ -235,8 +238,14 @@ public static class Scenes {
         chat.chatItem.AddComponent<Text>();   // a chat line's text (GameChat.AddChat)
         Add<Help>(menu);
         var hud = Canvas("HUD", ui);
-        hud.AddComponent<HUD>().keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
-        Wire(hud.GetComponent<HUD>());
+        var h = hud.AddComponent<HUD>();
+        h.keyIndicator = Add<UIFollow>(UI(hud, "KeyIndicator").gameObject);
+        // The status line and the item preview each in a group of its own, which the HUD shows and hides whole.
+        var status = UI(hud, "Status").gameObject;
+        h.status = Widget<TMPro.TextMeshProUGUI>(status, "status");
+        h.statusShadow = UI(status, "statusShadow");
+        h.itemText = Widget<Text>(UI(hud, "Item").gameObject, "itemText");
+        Wire(h);
         var board = Add<Scoreboard>(Canvas("Scoreboard", ui));
         for (int t = 0; t < 2; t++) {   // a column per team, its hidden row template with the texts a row fills
             var panel = Widget<Image>(board.mainPanel, "Team" + t).rectTransform;
@@ -246,7 +255,10 @@ public static class Scenes {
             board.teamPanels.Add(new TeamPanel { teamNum = t, scoreboard = board, panel = panel, playerEntry = entry, playerEntries = new List<RectTransform>() });
         }
         Add<KillStatus>(UI(ui, "KillStatus").gameObject).killCam = Add<Camera>(Child(ui, "KillCam"), false);   // renders the killer into the banner
-        Add<InGameUI>(UI(ui, "InGameUI").gameObject);
+        var inGame = UI(ui, "InGameUI").gameObject.AddComponent<InGameUI>();
+        inGame.buttonPrefab = Resources.Load<GameObject>("InGameButton");
+        Wire(inGame);
+        Add<Gif>(UI(ui, "Gif").gameObject);   // its status and preview panels
         var cursor = UI(ui, "Cursor").gameObject;
         Add<LineRenderer>(cursor, false).positionCount = 2;   // the sniper line's two ends
         Add<GameCursor>(cursor).crosshair = Add<bl_UCrosshair>(UI(ui, "Crosshair").gameObject, false);

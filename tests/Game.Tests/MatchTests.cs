@@ -273,4 +273,107 @@ public class MatchTests {
         Input.SetKey(KeyCode.E, false);
         Assert.Equal(had - 1, (int)grenades.grenadesAmount);
     }
+
+    [Fact]
+    public void TheHudShowsTheSoldiersHealthAmmoAndJetsAsTheyChange() {
+        var soldier = StartMatch();
+        var hud = HUD.instance;
+        var weapon = soldier.GetComponent<GostekWeapon>().weapon;
+        Run.Frames(60);
+        Assert.True(hud.isActiveAndEnabled && hud.health.enabled && hud.ammo.enabled && hud.jets.enabled);
+        Assert.Equal("100", hud.health.text);
+        Assert.Equal(weapon.GetAmmoCount().ToString(), hud.ammo.text);
+        Assert.Equal("100", hud.jets.text);
+
+        DropAt("MedkitDrop", soldier);   // health up to twice the default
+        Input.SetMouseButton(0, true);   // a shot or more
+        Input.SetMouseButton(1, true);   // jets
+        Run.Frames(20);
+        Input.SetMouseButton(0, false);
+        Input.SetMouseButton(1, false);
+        Run.Frames(1);
+        Assert.Equal("200", hud.health.text);
+        Assert.NotEqual(weapon.clipCount.ToString(), hud.ammo.text);
+        Assert.Equal(weapon.GetAmmoCount().ToString(), hud.ammo.text);
+        Assert.Equal(Mathf.CeilToInt(soldier.GetComponent<GostekMovement>().jetsAmount * 100).ToString(), hud.jets.text);
+        Assert.NotEqual("100", hud.jets.text);
+    }
+
+    static UnityEngine.UI.Button MenuButton(GameObject panel, string name) => panel.transform.Find(name).GetComponent<UnityEngine.UI.Button>();
+
+    /// <summary>Esc opens the game menu; a click on one of its buttons.</summary>
+    static void MenuClick(Func<GameMenu, UnityEngine.UI.Button> button) {
+        Run.Frames(30);   // Esc again only after the double-key delay
+        Press(KeyCode.Escape);
+        Assert.True(GameMenu.instance.IsVisible());
+        button(GameMenu.instance).onClick.Invoke();
+    }
+
+    [Fact]
+    public void ExitReturnsToTheMenuAndTheNextMatchStartsWithTheGameMenuClosed() {
+        StartMatch();
+        MenuClick(m => MenuButton(m.mainMenu, "Exit"));
+        Assert.True(Run.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Global.MainMenuScene && Find<MainMenuGeneral>(), 600));
+        Assert.False(GameMenu.instance.IsVisible());
+        Run.Frames(10);
+        Find<MainMenuGeneral>().Play();
+        Assert.True(Run.Until(() => Weaponry.showing, 900));
+        Assert.False(GameMenu.instance.IsVisible());
+        Assert.True(GameMenu.instance.IsFocusOnGame());
+    }
+
+    [Fact]
+    public void RestartMapLoadsTheSameGameAgain() {
+        var soldier = StartMatch();
+        var match = Find<Match>();
+        string level = Map.instance.mapSettingsName;
+        MenuClick(m => MenuButton(m.adminMenu, "RestartMap"));
+        Assert.True(Run.Until(() => !match && Find<Match>() && Weaponry.showing, 900));   // the game's start again
+        Assert.Equal(level, Map.instance.mapSettingsName);
+        Assert.Equal("OneManArmy", Find<Match>().name);
+        Assert.False(soldier);
+    }
+
+    [Fact]
+    public void ASavedConstructLoadsBackOnTheSameGround() {
+        var soldier = StartMatch();
+        Run.Frames(150);
+        Prefabs.instance.Master_InstantiateOnNetwork(new InstantiateParams { prefabName = "MedkitDrop", pos = soldier.transform.position + new Vector3(6f, 3f), ownerId = 65535 });
+        string ground = Ground();
+        MenuClick(m => MenuButton(m.adminMenu, "SaveConstruction"));   // the local game paused while the menu is open
+        Vector3 kit = GameObject.Find("MedkitDrop").transform.position;
+        Assert.True(System.IO.File.Exists("construct.json"));
+        Map.instance.Generate(Map.RandomSeed + 1);   // other ground meanwhile (a new game's)
+        MenuButton(GameMenu.instance.adminMenu, "LoadConstruction").onClick.Invoke();
+        Assert.Equal(ground, Ground());
+        Assert.Equal(0f, (kit - GameObject.Find("MedkitDrop").transform.position).magnitude, 2);
+    }
+
+    [Fact]
+    public void F3WritesTheLastSecondsAsAGifFile() {
+        StartMatch();
+        Run.Frames(120);
+        Press(KeyCode.F3);
+        string folder = Helper.GetDataPath() + "Gifs";
+        Assert.True(Run.Until(() => System.IO.Directory.Exists(folder) && System.IO.Directory.GetFiles(folder, "*.gif").Length == 1, 60));
+        byte[] gif = System.IO.File.ReadAllBytes(System.IO.Directory.GetFiles(folder)[0]);
+        Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString(gif, 0, 6));
+        Assert.Equal(Gif.Width, BitConverter.ToUInt16(gif, 6));
+        Assert.Equal(Gif.Height, BitConverter.ToUInt16(gif, 8));
+        Assert.Equal(0x3B, gif[gif.Length - 1]);
+    }
+
+    [Fact]
+    public void AnInWorldButtonShowsItsLabelAndIconAndTakesAClick() {
+        var soldier = StartMatch();
+        bool clicked = false;
+        var button = InGameUI.instance.AddButton(soldier.transform, Vector2.up, "Grab button", "Grab", () => clicked = true, null);
+        Run.Frames(2);
+        Assert.Equal("Grab", button.button.GetComponentInChildren<UnityEngine.UI.Text>().text);
+        Assert.True(button.button.transform.Find("Icon").GetComponent<UnityEngine.UI.Image>().enabled);
+        Assert.True(button.button.gameObject.activeInHierarchy);
+        button.button.onClick.Invoke();
+        Assert.True(clicked);
+        Assert.True(InGameUI.instance.RemoveButton(button));
+    }
 }
