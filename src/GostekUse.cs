@@ -371,6 +371,7 @@ public class GostekUse : Modifiable {
 			return false;
 		}
 
+		StartCoroutine(_DashUse(position, timeToMove, type, preserveMomentum, inDistance, success, failure));
 		return true;
 	}
 

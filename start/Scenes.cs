@@ -245,7 +245,9 @@ public static class Scenes {
             board.teamPanels.Add(new TeamPanel { teamNum = t, scoreboard = board, panel = panel, playerEntry = entry, playerEntries = new List<RectTransform>() });
         }
         Add<KillStatus>(UI(ui, "KillStatus").gameObject).killCam = Add<Camera>(Child(ui, "KillCam"), false);   // renders the killer into the banner
-        Add<InGameUI>(UI(ui, "InGameUI").gameObject);
+        var inGameUI = Add<InGameUI>(Canvas("InGameUI"));   // a root canvas of its own, kept over loads: it places its buttons by its root's rect
+        Label(Widget<Button>(inGameUI.buttonPrefab, "Button")); Widget<Image>(inGameUI.buttonPrefab, "Icon");   // an object's button (InGameUI.AddButton)
+        UnityEngine.Object.DontDestroyOnLoad(inGameUI.gameObject); Activate(inGameUI.gameObject);
         var cursor = UI(ui, "Cursor").gameObject;
         Add<LineRenderer>(cursor, false).positionCount = 2;   // the sniper line's two ends
         Add<GameCursor>(cursor).crosshair = Add<bl_UCrosshair>(UI(ui, "Crosshair").gameObject, false);

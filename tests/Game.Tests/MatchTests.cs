@@ -19,18 +19,18 @@ public class MatchTests {
         Run.Frames(1);
     }
 
-    /// <summary>Quick play from the main menu on a free loopback port, then the first weapon of the weaponry; the local soldier.</summary>
-    static Controls StartMatch(bool enemies = false) {
+    /// <summary>Quick play from the main menu on a free loopback port, then a weapon of the weaponry (the first); the local soldier.</summary>
+    static Controls StartMatch(bool enemies = false, KeyCode weapon = KeyCode.Alpha1) {
         // About one start in twenty the weaponry never shows (not found yet): a second start is taken then.
         for (int attempt = 1; ; attempt++) {
             try {
-                return TryStartMatch(enemies);
+                return TryStartMatch(enemies, weapon);
             } catch (Xunit.Sdk.XunitException) when (attempt < 2) {
             }
         }
     }
 
-    static Controls TryStartMatch(bool enemies) {
+    static Controls TryStartMatch(bool enemies, KeyCode weapon) {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         GameServer.Address = "127.0.0.1";
@@ -41,7 +41,7 @@ public class MatchTests {
         Find<MainMenuGeneral>().Play();
         Assert.True(Run.Until(() => Weaponry.showing));
         Run.Frames(40);
-        Press(KeyCode.Alpha1);
+        Press(weapon);
         Input.SetMouseButton(1, true);   // a right click closes the weaponry with the choice
         Run.Frames(2);
         Input.SetMouseButton(1, false);
@@ -246,7 +246,15 @@ public class MatchTests {
         Run.Frames(60);
         float before = standard.Health;
         DropAt("MedkitDrop", soldier);
-        Assert.True(Run.Until(() => standard.Health > before, 60));
+        var kit = GameObject.Find("MedkitDrop");
+        PutBeside(kit.transform, soldier, 3f);   // dropped a few steps away, above the ground
+        float height = kit.transform.position.y;
+        Run.Frames(120);
+        Assert.InRange(kit.transform.position.y, height - 0.5f, height + 0.5f);   // it floats where it was dropped
+        Input.SetKey(kit.transform.position.x > soldier.transform.position.x ? KeyCode.D : KeyCode.A, true);   // walked onto
+        Assert.True(Run.Until(() => standard.Health > before, 120));
+        Input.SetKey(KeyCode.D, false);
+        Input.SetKey(KeyCode.A, false);
         Assert.Equal(2f * standard.defaultHealth, (float)standard.Health);   // up to twice the default, the kit's maximum
         Assert.Null(GameObject.Find("MedkitDrop"));   // used up
     }
@@ -272,5 +280,94 @@ public class MatchTests {
         Assert.False(grenades.grenade);   // gone off
         Input.SetKey(KeyCode.E, false);
         Assert.Equal(had - 1, (int)grenades.grenadesAmount);
+    }
+
+    [Fact]
+    public void AWeaponWalkedOntoIsPickedUpWithTheDropKey() {
+        var soldier = StartMatch();
+        Run.Frames(60);
+        DropAt("AK-74", soldier);
+        var gun = GameObject.Find("AK-74").GetComponent<Item>();
+        PutBeside(gun, soldier, 2.5f);
+        Run.Frames(60);   // lying on the ground
+        Input.SetKey(gun.transform.position.x > soldier.transform.position.x ? KeyCode.D : KeyCode.A, true);
+        Assert.True(Run.Until(() => soldier.GetComponent<GostekPickup>().stayingOnItem == gun.gameObject, 90));
+        Input.SetKey(KeyCode.D, false);
+        Input.SetKey(KeyCode.A, false);
+        Press(KeyCode.F);   // the "Drop" action, over an item, takes it
+        Assert.Same(soldier.GetComponent<ItemPickup>(), gun.holder);
+        Assert.Same(gun, soldier.GetComponent<GostekWeapon>().weapon.item);
+    }
+
+    [Fact]
+    public void TheChosenPrimaryFiresTheOtherWeaponWaitsOnTheBackAndQSwitchesThem() {
+        var soldier = StartMatch(weapon: KeyCode.Alpha3);   // the Minigun; One Man Army adds its first primary
+        var weapons = soldier.GetComponent<GostekWeapon>();
+        var back = soldier.GetComponent<ItemPickup>().slots.First(s => s.slotType == ItemSlotType.Back);
+        Assert.True(Run.Until(() => weapons.weapon && back.item, 60));
+        Assert.Equal("Minigun", weapons.weapon.name);
+        Assert.Equal("MP5", back.item.name);
+        Run.Frames(30);
+        int ammo = weapons.weapon.ammo;
+        Input.SetMouseButton(0, true);
+        Assert.True(Run.Until(() => weapons.weapon.ammo < ammo, 60));
+        Input.SetMouseButton(0, false);
+
+        Press(KeyCode.Q);   // the "Change" action
+        Assert.True(Run.Until(() => weapons.weapon && weapons.weapon.name == "MP5", 60));
+        Assert.Equal("Minigun", back.item.name);
+    }
+
+    [Fact]
+    public void WithEmptyHandsAClickPunchesABot() {
+        var soldier = StartMatch(enemies: true);
+        var match = Find<Match>();
+        Assert.True(Run.Until(() => match.state == MatchState.InProgress && Players.instance.GetAliveBots().Count > 0, 1200));
+        Press(KeyCode.F);   // the weapon in hand dropped
+        Assert.Null(soldier.GetComponent<GostekWeapon>().weapon);
+        var bot = Players.instance.GetAliveBots()[0].controlled;
+        var standard = bot.GetComponent<StandardObject>();
+        PutBeside(bot, soldier, 1.2f);
+        float full = standard.Health;
+        Aim(bot);
+        Input.SetMouseButton(0, true);
+        Assert.True(Run.Until(() => { Aim(bot); return standard.Health < full; }, 60));
+        Input.SetMouseButton(0, false);
+        Assert.Equal(full - 0.25f, (float)standard.Health, 3);   // the soldier's punch
+    }
+
+    [Fact]
+    public void WithEmptyHandsAClickedWeaponIsGrabbedCarriedAtTheAimAndDroppedWithARightClick() {
+        var soldier = StartMatch();
+        Run.Frames(60);
+        Press(KeyCode.F);   // empty hands
+        DropAt("AK-74", soldier);
+        var gun = GameObject.Find("AK-74").GetComponent<Rigidbody2D>();
+        PutBeside(gun, soldier, 4f);
+        Run.Frames(60);   // lying on the ground
+        Assert.True(Run.Until(() => { Aim(gun); return soldier.GetComponent<GostekUse>().CanUse(); }, 60));
+        Input.SetMouseButton(0, true);
+        Run.Frames(2);
+        Input.SetMouseButton(0, false);
+        var button = InGameUI.instance.buttons.Single().button;   // shown over the weapon: a click on it grabs
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(button.gameObject);
+        button.onClick.Invoke();
+        var grab = soldier.GetComponent<GostekGrab>();
+        Assert.True(Run.Until(grab.IsGrabbing, 120));   // a dash to it, then the grab
+
+        // Carried where the soldier aims, below his middle as well as above, until let go with the "Jets" action.
+        foreach (var aim in new[] { new Vector3(2f, 0.5f), new Vector3(1f, 3f) }) {
+            for (int i = 0; i < 90; i++) {
+                Input.SetMousePosition(Camera.main.WorldToScreenPoint(soldier.transform.position + aim));
+                Run.Frames(1);
+            }
+            Assert.Same(gun, grab.GetGrabbedBody());
+            Assert.InRange(((Vector2)(gun.transform.position - soldier.transform.position - aim)).magnitude, 0f, 1f);
+        }
+        Input.SetMouseButton(1, true);
+        Run.Frames(2);
+        Input.SetMouseButton(1, false);
+        Assert.True(Run.Until(() => !grab.IsGrabbing(), 120));
+        Assert.Null(gun.transform.parent);
     }
 }
