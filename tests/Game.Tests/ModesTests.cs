@@ -210,4 +210,77 @@ public class ModesTests {
         Assert.Equal(new[] { "CaptureTheFlag", "OneManArmy" }, cb.rulesList.items.Select(r => r.name).OrderBy(n => n));
         Assert.Equal(new[] { "ctf_cobra", "oma_jarhead" }, cb.levels.Select(l => l.name).OrderBy(n => n));   // ctf_ash is in the data too
     }
+
+    [Fact]
+    public void CaptureTheFlagSpawnsThePlayerArmedWithItsFixedPrimary() {
+        var me = CustomBattle("CaptureTheFlag", "ctf_cobra");   // no weapons menu in this mode
+        var weapons = me.controlled.GetComponent<GostekWeapon>();
+        Assert.True(Run.Until(() => weapons.weapon, 300));
+        Assert.Equal("MP5", weapons.weapon.name);
+    }
+
+    /// <summary>Quick play with the INI's quick launch rules and level and one bot; the local player. The INI values are put back after.</summary>
+    static Player QuickPlay(string rules, string level) {
+        FreePort();
+        Run.Start();
+        (string, string, int) ini = (MainMenuGeneral.QuickLaunchRules, MainMenuGeneral.QuickLaunchLevel, MainMenuGeneral.QuickLaunchBots);
+        (MainMenuGeneral.QuickLaunchRules, MainMenuGeneral.QuickLaunchLevel, MainMenuGeneral.QuickLaunchBots) = (rules, level, 1);
+        try {
+            Find<MainMenuGeneral>().Play();
+            return Spawn();
+        } finally {
+            (MainMenuGeneral.QuickLaunchRules, MainMenuGeneral.QuickLaunchLevel, MainMenuGeneral.QuickLaunchBots) = ini;
+        }
+    }
+
+    [Fact]
+    public void DeathmatchEndsOnItsScoreLimitWithoutAnException() {
+        int exceptions = 0;
+        Application.LogCallback count = (text, stack, type) => { if (type == LogType.Exception) exceptions++; };
+        Application.logMessageReceived += count;
+        try {
+            var me = QuickPlay("Deathmatch", "oma_jarhead");
+            var match = Find<Match>();
+            Assert.True(match.scoreLimit > 0);
+            Assert.True(Run.Until(() => match.state == MatchState.InProgress && Players.instance.GetAliveBots().Count > 0, 1500));
+            match.scoreLimit = 1;   // a short match: one kill
+            var bot = Players.instance.GetAliveBots()[0].controlled;
+            var standard = bot.GetComponent<StandardObject>();
+            var beside = (Vector2)me.controlled.transform.position + new Vector2(5f, 0.5f);
+            bot.transform.position = beside;
+            bot.GetComponent<Rigidbody2D>().position = beside;
+            Input.SetMouseButton(0, true);
+            Assert.True(Run.Until(() => {
+                Input.SetMousePosition(Camera.main.WorldToScreenPoint(bot.transform.position));
+                return standard.Dead;
+            }, 600));
+            Input.SetMouseButton(0, false);
+            Assert.True(Run.Until(() => match.state == MatchState.Ended, 60));
+            Assert.Equal(1, (int)me.props["score"]);
+        } finally {
+            Application.logMessageReceived -= count;
+        }
+        Assert.Equal(0, exceptions);
+    }
+
+    [Fact]
+    public void CaptureTheBasesLoadsItsRulesAndAnEnemyBaseHeldAloneIsCaptured() {
+        var me = QuickPlay("CaptureTheBases", "ctb_ridge");
+        Assert.NotNull(Find<CaptureTheBases>());
+        var match = Find<Match>();
+        Assert.True(Run.Until(() => match.state == MatchState.InProgress && me.controlled && Players.instance.GetAliveBots().Count > 0, 1500));
+        int mine = (int)me.props["team"];
+        var teams = Players.instance.teams.teams;
+        int held = teams[mine].score;   // a point a base
+        var enemy = Object.FindObjectsOfType<BaseCapture>().Where(b => b.GetComponent<Team>().Number != mine).ToArray();
+        var front = enemy.Single(b => b.IsCapturable());
+        // An enemy bot is taken out of play at its rear base: the soldier is alone in the front one and not past every enemy (offside).
+        foreach (var bot in Players.instance.GetAliveBots().Where(b => (int)b.props["team"] != mine)) {
+            bot.controlled.transform.position = enemy.First(b => b != front).transform.position;
+            bot.controlled.gameObject.SetActive(false);
+        }
+        Move(me, front.transform.position);
+        Assert.True(Run.Until(() => front.GetComponent<Team>().Number == mine, 300));
+        Assert.Equal(held + 1, teams[mine].score);
+    }
 }
