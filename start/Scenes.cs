@@ -255,9 +255,11 @@ public static class Scenes {
             board.teamPanels.Add(new TeamPanel { teamNum = t, scoreboard = board, panel = panel, playerEntry = entry, playerEntries = new List<RectTransform>() });
         }
         Add<KillStatus>(UI(ui, "KillStatus").gameObject).killCam = Add<Camera>(Child(ui, "KillCam"), false);   // renders the killer into the banner
-        var inGame = UI(ui, "InGameUI").gameObject.AddComponent<InGameUI>();
+        var inGame = Canvas("InGameUI").AddComponent<InGameUI>();   // a root canvas of its own, kept over loads: it places its buttons by its root's rect
         inGame.buttonPrefab = Resources.Load<GameObject>("InGameButton");
         Wire(inGame);
+        UnityEngine.Object.DontDestroyOnLoad(inGame.gameObject);
+        Activate(inGame.gameObject);
         Add<Gif>(UI(ui, "Gif").gameObject);   // its status and preview panels
         var cursor = UI(ui, "Cursor").gameObject;
         Add<LineRenderer>(cursor, false).positionCount = 2;   // the sniper line's two ends
