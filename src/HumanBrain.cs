@@ -116,7 +116,10 @@ public class HumanBrain : Modifiable {
 		bot.hitImpacted.AddListener(OnHitImpacted);
 	}
 	private void OnDestroy () {
-		bot.hitImpacted.RemoveListener(OnHitImpacted);
+		// Start has not run when the soldier goes in the fixed step it became a bot's (a level
+		// change clears the map with DestroyImmediate in the same step): nothing was added then.
+		if (bot)
+			bot.hitImpacted.RemoveListener(OnHitImpacted);
 	}
 	private void OnHitImpacted (ImpactData impact) {
 		lastHitImpactedTime = Time.time;

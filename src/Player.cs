@@ -37,10 +37,13 @@ public class Player : MonoBehaviour {
     public float lastKillTime;
     public int recentKillCount;
 
+    // Kept once found, as a reference the player holds: a player that has left (destroyed) still
+    // answers with its properties to code that kept it, such as a join or respawn under way, whose
+    // queued respawn Respawning then drops.
     SyncedProperties _props;
     public SyncedProperties props {
         get {
-            if (_props == null) {
+            if (_props is null) {
                 _props = GetComponent<SyncedProperties>();
             }
             return _props;

@@ -19,6 +19,7 @@ namespace UnityEngine {
 
         protected Collider2D() { Physics2D.Added(this); }
         void OnEnable() { Physics2D.Added(this); }
+        void OnDisable() { Physics2D.Gone(this); }
         internal void Changed() { shapeVersion++; Physics2D.Added(this); }
 
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }

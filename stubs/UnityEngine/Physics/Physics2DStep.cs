@@ -4,6 +4,7 @@
 // the step are reported as OnCollision*2D / OnTrigger*2D messages.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine {
     public static partial class Physics2D {
@@ -238,8 +239,18 @@ namespace UnityEngine {
             }
             var before = touches;
             touches = now;
-            foreach (var kv in now) Send(kv.Value, before.ContainsKey(kv.Key) ? "Stay" : "Enter", false);
+            foreach (var kv in now.ToArray()) if (touches.ContainsKey(kv.Key)) Send(kv.Value, before.ContainsKey(kv.Key) ? "Stay" : "Enter", false);
             foreach (var kv in before) if (!now.ContainsKey(kv.Key)) Send(kv.Value, "Exit", true);
+        }
+
+        // As in the engine, a collider that is disabled, deactivated or destroyed ends its touches at once, while
+        // both objects still exist: the Exit messages go out then, not at the next step.
+        internal static void Gone(Collider2D c) {
+            foreach (var kv in touches.ToArray())
+                if (ReferenceEquals(kv.Value.a, c) || ReferenceEquals(kv.Value.b, c)) {
+                    touches.Remove(kv.Key);
+                    Send(kv.Value, "Exit", true);
+                }
         }
 
         static void Send(Touch t, string phase, bool exit) {
