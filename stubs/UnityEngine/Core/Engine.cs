@@ -61,7 +61,8 @@ namespace UnityEngine {
 
         public static void Step() => Frame(deltaTime);
 
-        public static void Run() {
+        /// <summary>Runs frames paced to the wall clock until Application.Quit; the start's own work runs between frames.</summary>
+        public static void Run(Action betweenFrames = null) {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             double next = 0;
             while (!quitRequested) {
@@ -71,6 +72,7 @@ namespace UnityEngine {
                 double wait = next - clock.Elapsed.TotalSeconds;
                 if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
                 else if (wait < -0.25) next = clock.Elapsed.TotalSeconds;
+                betweenFrames?.Invoke();
             }
             DestroyAll();
         }
