@@ -1,7 +1,14 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Net;
+using PlayFab.ClientModels;
 using UnityEngine;
 
 /// <summary>
-/// Holds references only; Start just locates the auth component.
+/// A start with "-join region/name" or "-create region/name" (or the game's URI): the parameters
+/// are read at start into the auth component, and acted on once signed in. A join joins the game
+/// of that name listed in that region; a create opens the host screen with that name.
 /// </summary>
 public class MainMenuStartFromParam : MonoBehaviour
 {
@@ -12,5 +19,62 @@ public class MainMenuStartFromParam : MonoBehaviour
 	private void Start()
 	{
 		mainMenuAuth = UnityEngine.Object.FindObjectOfType<MainMenuAuth>();
+		if (UriScheme.AppStartedFromUri() || UriScheme.AppStartedWithParams())
+		{
+			mainMenuAuth.startupParams = UriScheme.GetStartupParameters();
+		}
+		Authenticator.instance.OnAuthenticated.AddListener(OnAuthenticated);
+	}
+
+	private void OnDestroy()
+	{
+		if ((bool)Authenticator.instance)
+		{
+			Authenticator.instance.OnAuthenticated.RemoveListener(OnAuthenticated);
+		}
+	}
+
+	private void OnAuthenticated()
+	{
+		UriScheme.StartParams startParams = mainMenuAuth.startupParams;
+		if (!startParams.valid)
+		{
+			return;
+		}
+		if (startParams.create)
+		{
+			// As MainMenuStart.StartGame shows it; the typed name goes through the field's own check.
+			mainMenuStart.gameObject.SetActive(true);
+			mainMenuStart.gameNameInput.text = startParams.gamename;
+		}
+		else
+		{
+			StartCoroutine(JoinListedGame(startParams));
+		}
+	}
+
+	/// <summary>
+	/// Refreshes the games list and joins the game whose name and region match, as a click on its
+	/// row would. The region is compared as the list shows it, in any case ("singapore" or
+	/// "Singapore").
+	/// </summary>
+	private IEnumerator JoinListedGame(UriScheme.StartParams startParams)
+	{
+		MainMenuGamesList gamesList = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>();
+		List<GameInfo> before = gamesList.games;
+		gamesList.OnRefreshClick();
+		// The answer comes as a new list.
+		while (gamesList.games == before)
+		{
+			yield return null;
+		}
+		GameInfo game = gamesList.games.Find(g => g.Tags["Name"] == startParams.gamename &&
+			string.Equals(g.Region.ToString(), startParams.region, StringComparison.OrdinalIgnoreCase));
+		if (game == null)
+		{
+			Debug.LogWarning("Game to join not listed: " + startParams.region + "/" + startParams.gamename);
+			yield break;
+		}
+		gamesList.mainMenuJoin.JoinGame(IPAddress.Parse(gamesList.GetGameIP(game)), (ushort)game.ServerPort.Value);
 	}
 }

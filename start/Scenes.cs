@@ -326,7 +326,7 @@ public static class Scenes {
         start.maxPlayersSlider.maxValue = byte.MaxValue;   // the slider holds GameServer.MaxPlayers (a byte)
         start.mainMenuPlayer = mp;
         start.mainMenuGeneral = mg;
-        Add<MainMenuStartFromParam>(Child(auth, "StartFromParam"));
+        Add<MainMenuStartFromParam>(Child(auth, "StartFromParam")).mainMenuStart = start;
         var games = Add<MainMenuGamesList>(Child(auth, "GamesList"));
         games.mainMenuPlayer = mp;
         games.mainMenuJoin = join.GetComponent<MainMenuJoin>();

@@ -1,9 +1,12 @@
-// Stand-in for the PlayFab client API and its backend (PlayFab.PlayFabClientAPI): stand-in that answers from this
-// process's own state (accounts, sessions, display names, statistics, the games list of registered servers and
-// the cloud script functions the game calls); no network. Callbacks come on a later frame on the main thread.
+// Stand-in for the PlayFab client API and its backend (PlayFab.PlayFabClientAPI): stand-in that answers from the
+// service's state (accounts, sessions, display names, statistics, the games list of registered servers and the
+// cloud script functions the game calls), one backend for every program on this machine: a JSON file in the
+// system's temp folder, read and written under a lock file. No network. Callbacks come on a later frame on the
+// main thread.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -17,7 +20,27 @@ namespace PlayFab {
         class Account {
             public string PlayFabId, CustomId, Email, Password, Username, DisplayName;
             public bool Banned;
-            public readonly Dictionary<string, int> Statistics = new Dictionary<string, int>();
+            public Dictionary<string, int> Statistics = new Dictionary<string, int>();
+        }
+
+        // What the service holds. A session lasts a day; a game leaves the list when its server has sent no
+        // heartbeat, registration or tags for three of its heartbeats (30 s each).
+        class State {
+            public int LastId, LastLobby;
+            public List<Account> Accounts = new List<Account>();
+            public Dictionary<string, Session> Sessions = new Dictionary<string, Session>();
+            public Dictionary<string, Registration> Lobbies = new Dictionary<string, Registration>();
+        }
+
+        class Session {
+            public string PlayFabId;
+            public DateTime Since;
+        }
+
+        class Registration {
+            public GameInfo Game;
+            public string Owner;
+            public DateTime Beat;
         }
 
         class Fault : Exception {
@@ -29,12 +52,12 @@ namespace PlayFab {
             }
         }
 
-        static readonly List<Account> accounts = new List<Account>();
-        static readonly Dictionary<string, Account> sessions = new Dictionary<string, Account>();
-        static readonly Dictionary<string, GameInfo> lobbies = new Dictionary<string, GameInfo>();
-        static readonly Dictionary<string, string> lobbyOwners = new Dictionary<string, string>();
-        static Account current;
-        static int lastId, lastLobby;
+        static readonly string file = Path.Combine(Path.GetTempPath(), "playfab-standin.json");
+        static readonly JsonSerializerSettings json = new JsonSerializerSettings { Converters = { new StringEnumConverter() } };
+        static State state;   // as read for the call under way
+        static List<Account> accounts => state.Accounts;
+        static Dictionary<string, Registration> lobbies => state.Lobbies;
+        static string current;   // this program's signed-in account
 
         public static bool IsClientLoggedIn() {
             return current != null;
@@ -148,7 +171,7 @@ namespace PlayFab {
             Action<PlayFabError> errorCallback) {
             Answer("/Client/GetCurrentGames", () => {
                 Current();
-                List<GameInfo> games = lobbies.Values.Where(g =>
+                List<GameInfo> games = lobbies.Values.Select(l => l.Game).Where(g =>
                     (string.IsNullOrEmpty(request.BuildVersion) || g.BuildVersion == request.BuildVersion)
                     && (string.IsNullOrEmpty(request.GameMode) || g.GameMode == request.GameMode)
                     && (request.Region == null || g.Region == request.Region)
@@ -186,13 +209,12 @@ namespace PlayFab {
                         Tags = Tags(args), PlayerUserIds = new List<string>()
                     };
                     string id = Text(args, "LobbyId");
-                    if (!lobbies.ContainsKey(id ?? "") || lobbyOwners[id] != caller.PlayFabId) id = (++lastLobby).ToString(CultureInfo.InvariantCulture);
-                    lobbies[id] = game;
-                    lobbyOwners[id] = caller.PlayFabId;
+                    if (!lobbies.ContainsKey(id ?? "") || lobbies[id].Owner != caller.PlayFabId) id = (++state.LastLobby).ToString(CultureInfo.InvariantCulture);
+                    lobbies[id] = new Registration { Game = game, Owner = caller.PlayFabId, Beat = DateTime.UtcNow };
                     return new JsonObject { { "LobbyId", id } };
                 }
                 case "server_settags":
-                    Lobby(args, caller).Tags = Tags(args);
+                    Lobby(args, caller).Game.Tags = Tags(args);
                     return new JsonObject { { "LobbyId", Text(args, "LobbyId") } };
                 case "server_heartbeat":
                     Lobby(args, caller);
@@ -203,8 +225,9 @@ namespace PlayFab {
                     return new JsonObject();
                 case "server_validate": {
                     string ticket = Text(args, "SessionTicket");
-                    if (ticket == null || !sessions.TryGetValue(ticket, out Account account))
-                        throw new Fault(PlayFabErrorCode.InvalidSessionTicket, "Invalid session ticket");
+                    Account account = ticket != null && state.Sessions.TryGetValue(ticket, out Session session)
+                        ? accounts.Find(a => a.PlayFabId == session.PlayFabId) : null;
+                    if (account == null) throw new Fault(PlayFabErrorCode.InvalidSessionTicket, "Invalid session ticket");
                     return new JsonObject { { "UserInfo", UserInfo(account) } };
                 }
                 case "server_getuseraccountinfo": {
@@ -223,11 +246,12 @@ namespace PlayFab {
             return info;
         }
 
-        static GameInfo Lobby(JsonObject args, Account caller) {
+        static Registration Lobby(JsonObject args, Account caller) {
             string id = Text(args, "LobbyId");
-            if (id == null || !lobbies.TryGetValue(id, out GameInfo game) || lobbyOwners[id] != caller.PlayFabId)
+            if (id == null || !lobbies.TryGetValue(id, out Registration lobby) || lobby.Owner != caller.PlayFabId)
                 throw new Fault(PlayFabErrorCode.InvalidParams, "Lobby " + id + " not found");
-            return game;
+            lobby.Beat = DateTime.UtcNow;
+            return lobby;
         }
 
         static Dictionary<string, string> Tags(JsonObject args) {
@@ -280,21 +304,22 @@ namespace PlayFab {
         }
 
         static Account NewAccount() {
-            Account account = new Account { PlayFabId = (0x4A3C0000000000L + ++lastId).ToString("X", CultureInfo.InvariantCulture) };
+            Account account = new Account { PlayFabId = (0x4A3C0000000000L + ++state.LastId).ToString("X", CultureInfo.InvariantCulture) };
             accounts.Add(account);
             return account;
         }
 
         static string SignIn(Account account) {
             string ticket = account.PlayFabId + "-" + Guid.NewGuid().ToString("N");
-            sessions[ticket] = account;
-            current = account;
+            state.Sessions[ticket] = new Session { PlayFabId = account.PlayFabId, Since = DateTime.UtcNow };
+            current = account.PlayFabId;
             return ticket;
         }
 
         static Account Current() {
-            if (current == null) throw new Fault(PlayFabErrorCode.NotAuthenticated, "Must be logged in to call this method");
-            return current;
+            Account account = current == null ? null : accounts.Find(a => a.PlayFabId == current);
+            if (account == null) throw new Fault(PlayFabErrorCode.NotAuthenticated, "Must be logged in to call this method");
+            return account;
         }
 
         static Account FindEmail(string email) {
@@ -310,12 +335,35 @@ namespace PlayFab {
                 new Dictionary<string, List<string>> { { field, new List<string> { message } } });
         }
 
-        // Does the work now and answers on a later frame with the result or the error.
+        // Holds the lock file while it reads the state, does the work and writes the state back whole (a new file
+        // moved over the old one), so that programs on this machine take their turns.
+        static T Shared<T>(Func<T> work) {
+            FileStream held = null;
+            while (held == null) {
+                try {
+                    held = new FileStream(file + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                } catch (IOException) {
+                    System.Threading.Thread.Sleep(2);
+                }
+            }
+            using (held) {
+                state = (File.Exists(file) ? JsonConvert.DeserializeObject<State>(File.ReadAllText(file), json) : null) ?? new State();
+                foreach (var s in state.Sessions.Where(s => DateTime.UtcNow - s.Value.Since > TimeSpan.FromDays(1)).ToList()) state.Sessions.Remove(s.Key);
+                foreach (var l in lobbies.Where(l => DateTime.UtcNow - l.Value.Beat > TimeSpan.FromSeconds(90)).ToList()) lobbies.Remove(l.Key);
+                T result = work();
+                string temp = file + "." + Environment.ProcessId + ".tmp";
+                File.WriteAllText(temp, JsonConvert.SerializeObject(state, json));
+                File.Move(temp, file, true);
+                return result;
+            }
+        }
+
+        // Does the work now on the shared state and answers on a later frame with the result or the error.
         static void Answer<T>(string endpoint, Func<T> work, Action<T> resultCallback, Action<PlayFabError> errorCallback) {
             T result = default(T);
             PlayFabError error = null;
             try {
-                result = work();
+                result = Shared(work);
             } catch (Fault f) {
                 error = f.error;
                 error.ApiEndpoint = endpoint;

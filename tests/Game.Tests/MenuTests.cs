@@ -242,17 +242,19 @@ public class MenuTests {
         Assert.True(Authenticator.IsAuthenticated);
         string name = "Top" + Guid.NewGuid().ToString("N").Substring(0, 6);
         Authenticator.ChangeDisplayName(name);
+        // The backend is one for every program on this machine and keeps its leaderboards: a value above those of earlier runs.
+        int value = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 10);
         PlayFabClientAPI.UpdatePlayerStatistics(new UpdatePlayerStatisticsRequest {
             Statistics = new System.Collections.Generic.List<StatisticUpdate> {
-                new StatisticUpdate { StatisticName = "kills", Value = 100000 }, new StatisticUpdate { StatisticName = "matches_won", Value = 100000 } }
+                new StatisticUpdate { StatisticName = "kills", Value = value }, new StatisticUpdate { StatisticName = "matches_won", Value = value } }
         }, null, null);
         Run.Frames(2);
 
         Click(Screen("Leaderboards").button);
         Run.Frames(3);
         var boards = Find<MainMenuLeaderboards>();
-        Assert.Contains(boards.killsLeaderboard.items, i => i.name == "1. " + name + " 100000");
-        Assert.Contains(boards.matchesWonLeaderboard.items, i => i.name == "1. " + name + " 100000");
+        Assert.Contains(boards.killsLeaderboard.items, i => i.name.EndsWith(". " + name + " " + value));
+        Assert.Contains(boards.matchesWonLeaderboard.items, i => i.name.EndsWith(". " + name + " " + value));
     }
 
     [Fact]

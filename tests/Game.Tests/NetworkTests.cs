@@ -69,9 +69,13 @@ public class DedicatedServer : IDisposable {
     }
 }
 
-/// <summary>The server the tests share: loopback, the settings a new user has.</summary>
+/// <summary>
+/// The server the tests share: loopback, the settings a new user has but a name of its own, since the games list
+/// is one for every program on this machine.
+/// </summary>
 public sealed class LoopbackServer : DedicatedServer {
-    public LoopbackServer() : base("127.0.0.1", "") { }
+    public static readonly string Name = "Loopback " + Guid.NewGuid().ToString("N").Substring(0, 8);
+    public LoopbackServer() : base("127.0.0.1", "Name = " + Name + "\n") { }
 }
 
 public class NetworkTests : IClassFixture<LoopbackServer> {
@@ -211,10 +215,11 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
     [Fact]
     public void ClientWithOtherFilesIsKickedShownTheReasonAndTimeAndKeptOut() {
         // Over IPv6 loopback the server does not count the client as local, so it checks the client's files.
-        using (var v6 = new DedicatedServer("::1", "UseIPv6 = True\n")) {
+        using (var v6 = new DedicatedServer("::1", "UseIPv6 = True\n[Global]\nNetDebug = True\n")) {
             DirectJoin("0:0:0:0:0:0:0:1", v6.port);
 
             Assert.True(Until(() => PopupText().Contains("(code: 7)")), v6.Log);
+            Assert.True(v6.Waits("Recieved client validation from Playfab"), v6.Log);   // the ticket this process signed in with
             Assert.Contains("Bad Auth", PopupText());
             Assert.Contains("Duration: 1:00 minutes", PopupText());
             Assert.False(GameClient.instance.IsConnected());
@@ -250,5 +255,96 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
         Assert.True(Net.IsLocalhost);
         Assert.Equal(GameServer.Port, GameServer.instance.sv.Port);
         Assert.Equal(Player.Seclev.Admin, (Player.Seclev)Players.instance.GetLocalPlayer().props["seclev"]);
+    }
+
+    /// <summary>The start's "-join region/name" or "-create region/name", as UriScheme reads them from the program's command line.</summary>
+    static void StartWith(bool create, string region, string name) {
+        Run.Start();
+        UnityEngine.Object.FindObjectOfType<MainMenuAuth>().startupParams = new UriScheme.StartParams { valid = true, create = create, region = region, gamename = name };
+    }
+
+    [Fact]
+    public void StartedToJoinAGameByNameTheClientJoinsItFromTheGamesListOnceSignedIn() {
+        // The server registers in the games list with its first heartbeat, 30 s after its start.
+        Assert.True(server.Waits("JOIN THIS SERVER AT", 0, 60), server.Log);
+        StartWith(false, "singapore", LoopbackServer.Name);
+        var list = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>();
+        UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
+
+        Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
+        var listed = list.games.Single(g => g.Tags["Name"] == LoopbackServer.Name);   // listed by the other program
+        Assert.Equal(("127.0.0.1", server.port), (listed.ServerIPV4Address, listed.ServerPort.Value));
+        Assert.True(server.Waits("A local admin joined the server " + Players.instance.GetLocalPlayer().nick), server.Log);
+    }
+
+    [Fact]
+    public void StartedToCreateAGameTheHostScreenOpensWithItsNameOnceSignedIn() {
+        StartWith(true, "singapore", "Night Ops");
+        var host = UnityEngine.Object.FindObjectOfType<MainMenuStart>();
+        Assert.NotEqual("Night Ops", host.gameNameInput.text);
+
+        UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
+        Assert.True(Until(() => host.gameNameInput.text == "Night Ops"));
+        Assert.True(host.gameObject.activeInHierarchy);
+        Assert.Equal("Night Ops", MainMenuStart.GameName);
+    }
+
+    [Fact]
+    public void CtrlCQuitsTheProgramWhichWritesItsSettings() {
+        string home = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+        string ini = Path.Combine(home, "Game", "config.ini"), json = Path.Combine(home, "Game", "client.json");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+        start.Environment["XDG_DATA_HOME"] = home;
+        using (var program = Process.Start(start)) {
+            program.OutputDataReceived += (s, e) => { };
+            program.ErrorDataReceived += (s, e) => { };
+            program.BeginOutputReadLine();
+            program.BeginErrorReadLine();
+            var clock = Stopwatch.StartNew();
+            while (!(File.Exists(ini) && File.Exists(json)) && clock.Elapsed.TotalSeconds < 20) Thread.Sleep(50);   // the main menu's first start writes them
+            Thread.Sleep(500);
+            File.Delete(ini);
+            File.Delete(json);
+
+            Process.Start("kill", "-INT " + program.Id).WaitForExit();
+            Assert.True(program.WaitForExit(20000));
+            Assert.Equal(0, program.ExitCode);
+        }
+        Assert.True(File.Exists(ini) && File.Exists(json));
+    }
+
+    [Fact]
+    public void BotsLeavingWhileTheyJoinAndTheNextGameLoadingLogNoException() {
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)FreePort();
+        Run.Start();
+        var battle = UnityEngine.Object.FindObjectOfType<CustomBattleSettings>();
+        battle.defaultBotsCount = 3;
+        Assert.True(Run.Until(() => battle.rulesList.items.Count > 0));
+        foreach (var (list, name) in new[] { (battle.rulesList, "CaptureTheFlag"), (battle.levelsList, "ctf_cobra") }) {
+            var row = list.items.First(r => r.name == name);
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(row.gameObject);
+            row.GetComponent<Toggle>().isOn = true;
+            Run.Frames(2);
+        }
+        var exceptions = new List<string>();
+        Application.LogCallback onLog = (m, trace, type) => { if (type == LogType.Exception) exceptions.Add(m + "\n" + trace); };
+        Application.logMessageReceived += onLog;
+        try {
+            battle.play.onClick.Invoke();
+            Assert.True(Run.Until(() => Players.instance && Players.instance.GetBots().Count == 3, 1500));
+            // Two bots leave while they wait to join (2 s), as when humans come in.
+            SickDev.DevConsole.DevConsole.singleton.ExecuteIfCommand("RemBot");
+            SickDev.DevConsole.DevConsole.singleton.ExecuteIfCommand("RemBot");
+            Match match = null;
+            Assert.True(Run.Until(() => (match = FindMatch()) && match.state == MatchState.InProgress && UnityEngine.Object.FindObjectsOfType<GostekPush>().Length > 0, 1500));
+            Run.Frames(120);   // the bot stands on the ground
+            match.endCondition = true;
+            Assert.True(Run.Until(() => !match && FindMatch(), 1500));
+            Assert.Empty(exceptions);
+        } finally {
+            Application.logMessageReceived -= onLog;
+        }
     }
 }
