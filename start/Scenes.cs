@@ -349,7 +349,7 @@ public static class Scenes {
         Widget<Button>(start.gameObject, "Host").onClick.AddListener(start.StartGame);
         start.mainMenuPlayer = mp;
         start.mainMenuGeneral = mg;
-        Add<MainMenuStartFromParam>(Child(auth, "StartFromParam"));
+        Add<MainMenuStartFromParam>(Child(auth, "StartFromParam")).mainMenuStart = start;
         // The games list is the Servers screen (the screen's show refreshes it): a header and a row a game.
         var games = Add<MainMenuGamesList>(screens.screens[6].screen);
         games.mainMenuPlayer = mp;
