@@ -60,7 +60,7 @@ public class MainMenuStartFromParam : MonoBehaviour
 	/// </summary>
 	private IEnumerator JoinListedGame(UriScheme.StartParams startParams)
 	{
-		MainMenuGamesList gamesList = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>();
+		MainMenuGamesList gamesList = UnityEngine.Object.FindObjectOfType<MainMenuGeneral>().mainMenuGamesList;   // its screen may be hidden
 		List<GameInfo> before = gamesList.games;
 		gamesList.OnRefreshClick();
 		// The answer comes as a new list.

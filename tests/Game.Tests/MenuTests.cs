@@ -301,30 +301,12 @@ public class MenuTests {
     }
 
     [Fact]
-    public void ServersAreLockedInTheDemoAndTheFullVersionRefreshesTheGamesList() {
+    public void ServersAreLockedInTheDemo() {
         PlayFabClientAPI.ForgetAllCredentials();
         Start();
         Click(Screen("Servers").button);
         Assert.Equal("Available in full version", Popup);
         Assert.False(Screen("Servers").screen.activeSelf);
-
-        Global.Demo = false;   // only a test builds the full version
-        try {
-            Start();
-            Click(Screen("Servers").button);
-            var login = Find<LoginMenu>();
-            Assert.True(login.IsShowing());   // the list asks for a sign-in first
-            login.emailInput.text = "";
-            Click(login.loginButton);
-            Assert.True(Run.Until(() => Authenticator.IsAuthenticated));
-            var games = Find<MainMenuGamesList>();
-            Click(games.transform.Find("Refresh").GetComponent<Button>());
-            Assert.True(Run.Until(() => games.gamesList.items.Count > 0));
-            Assert.NotEqual("Retrieving list of game servers...", games.roomsStatusText.text);
-            Assert.Equal("Level", games.gamesList.items[0].Find("Level").GetComponentInChildren<Text>().text);   // the header
-        } finally {
-            Global.Demo = true;
-        }
     }
 
     [Fact]

@@ -7,7 +7,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using PlayFab.ClientModels;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -127,6 +129,7 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
     public void DedicatedServerRegistersInTheGamesListAndMovesToTheNextGameWhenTheMatchEnds() {
         GameServer.Address = "127.0.0.1";
         GameServer.Port = (ushort)FreePort();
+        GameServer.Name = "Admin's server";   // its own, not the last joined server's name this process keeps
         Run.Start("MainMenu", "-batchmode");
         try {
             ServerRegistersAndMovesOn();
@@ -254,6 +257,7 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
         }
         GameServer.Address = "127.0.0.1";
         GameServer.Port = (ushort)FreePort();
+        GameServer.Name = "Admin's server";   // its own, not the last joined server's name this process keeps
         Run.Start("MainMenu", "-batchmode");
         Process player = null;
         try {
@@ -309,12 +313,44 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
         UnityEngine.Object.FindObjectOfType<MainMenuAuth>().startupParams = new UriScheme.StartParams { valid = true, create = create, region = region, gamename = name };
     }
 
+    static string Column(Transform row, string name) => row.Find(name).GetComponentInChildren<Text>().text;
+
+    [Fact]
+    public void TheGamesListShowsTheServerAnotherProgramRegisteredSortsAndARowClickJoinsIt() {
+        // The server registers in the games list with its first heartbeat, 30 s after its start.
+        Assert.True(server.Waits("JOIN THIS SERVER AT", 0, 60), server.Log);
+        Global.Demo = false;   // the servers are for the full version: only a test builds it
+        try {
+            MainMenuScreens.lastScreen = null;   // a new process opens on the home screen
+            Run.Start();
+            UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
+            Assert.True(Until(() => Authenticator.IsAuthenticated));
+            var servers = UnityEngine.Object.FindObjectOfType<MainMenuScreens>().screens.First(s => s.name == "Servers").button;
+            servers.Select();   // the pointer on it
+            servers.onClick.Invoke();   // the screen's show refreshes the list
+            MainMenuGamesList list = null;
+            Assert.True(Until(() => (list = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>()) && list.gamesList.items.Skip(1).Any(r => Column(r, "Name") == LoopbackServer.Name)));
+            list.gamesList.items[0].Find("Name").GetComponent<Button>().onClick.Invoke();   // the header sorts by name
+            var names = list.gamesList.items.Skip(1).Select(r => Column(r, "Name")).ToList();
+            Assert.Equal(names.OrderBy(n => n), names);
+
+            var row = list.gamesList.items.First(r => Column(r, "Name") == LoopbackServer.Name);
+            Assert.Equal("127.0.0.1", list.GetGameIP((GameInfo)row.GetComponent<TagObject>().tagObject));
+            EventSystem.current.SetSelectedGameObject(row.gameObject);
+            row.GetComponent<Toggle>().isOn = true;
+            Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
+            Assert.True(server.Waits("A local admin joined the server " + Players.instance.GetLocalPlayer().nick), server.Log);
+        } finally {
+            Global.Demo = true;
+        }
+    }
+
     [Fact]
     public void StartedToJoinAGameByNameTheClientJoinsItFromTheGamesListOnceSignedIn() {
         // The server registers in the games list with its first heartbeat, 30 s after its start.
         Assert.True(server.Waits("JOIN THIS SERVER AT", 0, 60), server.Log);
         StartWith(false, "singapore", LoopbackServer.Name);
-        var list = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>();
+        var list = UnityEngine.Object.FindObjectOfType<MainMenuGeneral>().mainMenuGamesList;
         UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
 
         Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
@@ -326,7 +362,7 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
     [Fact]
     public void StartedToCreateAGameTheHostScreenOpensWithItsNameOnceSignedIn() {
         StartWith(true, "singapore", "Night Ops");
-        var host = UnityEngine.Object.FindObjectOfType<MainMenuStart>();
+        var host = UnityEngine.Object.FindObjectOfType<MainMenuGeneral>().mainMenuStart;
         Assert.NotEqual("Night Ops", host.gameNameInput.text);
 
         UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
