@@ -71,11 +71,19 @@ public class ModesTests {
         Run.Frames(2);
     }
 
-    /// <summary>The soldier goes onto a flag, and again if the landing missed it, until the touch has done its work.</summary>
+    /// <summary>
+    /// The soldier is put a little beside a flag and walks onto it (a landing right on its pole may slide off it), again
+    /// if the walk missed it, until the touch has done its work.
+    /// </summary>
     static bool Touch(Player p, Flag f, System.Func<bool> done) {
         for (int i = 0; i < 3 && !done(); i++) {
-            Move(p, f.transform.position);
-            Run.Until(done, 60);
+            float side = p.controlled.transform.position.x < f.transform.position.x ? -1f : 1f;   // the side it comes from
+            Move(p, f.transform.position + Vector3.right * side * 2f);
+            KeyCode toward = side < 0 ? KeyCode.D : KeyCode.A;
+            Input.SetKey(toward, true);
+            for (int frame = 0; frame < 90 && !done(); frame++) Run.Frames(1);
+            Input.SetKey(toward, false);
+            Run.Until(done, 30);
         }
         return done();
     }
