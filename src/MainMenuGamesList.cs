@@ -286,7 +286,7 @@ public class MainMenuGamesList : MonoBehaviour
         }
     }
 
-    void Join(GameInfo game)
+    public void Join(GameInfo game)
     {
         if (game == null)
             return;

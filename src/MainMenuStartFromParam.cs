@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Net;
 using PlayFab.ClientModels;
 using UnityEngine;
 
@@ -75,6 +74,6 @@ public class MainMenuStartFromParam : MonoBehaviour
 			Debug.LogWarning("Game to join not listed: " + startParams.region + "/" + startParams.gamename);
 			yield break;
 		}
-		gamesList.mainMenuJoin.JoinGame(IPAddress.Parse(gamesList.GetGameIP(game)), (ushort)game.ServerPort.Value);
+		gamesList.Join(game);
 	}
 }
