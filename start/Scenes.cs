@@ -359,9 +359,7 @@ public static class Scenes {
         row.AddComponent<Image>();
         foreach (var column in new[] { "Region", "Name", "Players", "Gamemode", "Modifiers", "Mods", "Level", "Ping" })
             Widget<Text>(UI(row, column).gameObject, "Text").text = column;   // the header keeps the column names
-        var rowClick = row.AddComponent<ItemCall>();   // the row clicked joins its game
-        rowClick.target = games;
-        rowClick.handler = "OnGameItemClick";
+        Call(row, games, "OnGameItemClick");   // the row clicked joins its game
         Widget<Button>(games.gameObject, "Refresh").onClick.AddListener(games.OnRefreshClick);
         Widget<Button>(games.gameObject, "QuickJoin").onClick.AddListener(games.QuickJoin);
         var training = Add<MainMenuTraining>(Child(auth, "Training"));
@@ -581,10 +579,15 @@ public static class Scenes {
     /// <summary>A list of the game's choice whose items' toggles call the screen's handler.</summary>
     static ScrollableList Choices(SelectGame screen, string name, string handler) {
         var list = List(screen.gameObject, name);
-        var call = list.item.gameObject.AddComponent<ItemCall>();
-        call.target = screen;
-        call.handler = handler;
+        Call(list.item.gameObject, screen, handler);
         return list;
+    }
+
+    /// <summary>A list item template's toggle bound to a handler, as the inspector binds it (see ItemCall).</summary>
+    static void Call(GameObject item, MonoBehaviour target, string handler) {
+        var call = item.AddComponent<ItemCall>();
+        call.target = target;
+        call.handler = handler;
     }
 
     /// <summary>A team's list of players, whose rows the host drags to the other team.</summary>
