@@ -6,18 +6,12 @@ using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
 using Xunit;
+using static Run;
 using Object = UnityEngine.Object;
 
 /// <summary>In a quick-play match: ground, movement, shooting, kills, camera, emotes, network state, bots, modes.</summary>
 public class MatchTests {
     static T Find<T>() where T : Object => Object.FindObjectOfType<T>();
-
-    static void Press(KeyCode key, int frames = 2) {
-        Input.SetKey(key, true);
-        Run.Frames(frames);
-        Input.SetKey(key, false);
-        Run.Frames(1);
-    }
 
     /// <summary>Quick play from the main menu on a free loopback port, then a weapon of the weaponry (the first); the local soldier.</summary>
     static Controls StartMatch(bool enemies = false, KeyCode weapon = KeyCode.Alpha1) {
@@ -397,14 +391,6 @@ public class MatchTests {
     }
 
     static UnityEngine.UI.Button MenuButton(GameObject panel, string name) => panel.transform.Find(name).GetComponent<UnityEngine.UI.Button>();
-
-    /// <summary>Esc opens the game menu; a click on one of its buttons.</summary>
-    static void MenuClick(Func<GameMenu, UnityEngine.UI.Button> button) {
-        Run.Frames(30);   // Esc again only after the double-key delay
-        Press(KeyCode.Escape);
-        Assert.True(GameMenu.instance.IsVisible());
-        button(GameMenu.instance).onClick.Invoke();
-    }
 
     [Fact]
     public void ExitReturnsToTheMenuAndTheNextMatchStartsWithTheGameMenuClosed() {

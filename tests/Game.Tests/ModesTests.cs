@@ -5,18 +5,12 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Run;
 using Object = UnityEngine.Object;
 
 /// <summary>Game modes and match flow from the custom battle and quick play: CTF, phases and cycle, the in-game menu, Deathmatch.</summary>
 public class ModesTests {
     static T Find<T>() where T : Object => Object.FindObjectOfType<T>();
-
-    static void Press(KeyCode key) {
-        Input.SetKey(key, true);
-        Run.Frames(2);
-        Input.SetKey(key, false);
-        Run.Frames(1);
-    }
 
     static void FreePort() {
         var free = new TcpListener(IPAddress.Loopback, 0);
@@ -86,15 +80,6 @@ public class ModesTests {
             Run.Until(done, 30);
         }
         return done();
-    }
-
-    /// <summary>The in-game menu opened by Esc, and a click on one of its buttons.</summary>
-    static void MenuClick(System.Func<GameMenu, Button> button) {
-        Run.Frames(30);   // Esc again only after the double-key delay
-        Press(KeyCode.Escape);
-        Assert.True(GameMenu.instance.IsVisible());
-        button(GameMenu.instance).onClick.Invoke();
-        Run.Frames(2);
     }
 
     [Fact]

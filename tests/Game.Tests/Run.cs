@@ -25,6 +25,23 @@ static class Run {
         }
     }
 
+    /// <summary>A key held for some frames, then let go.</summary>
+    public static void Press(KeyCode key, int frames = 2) {
+        Input.SetKey(key, true);
+        Frames(frames);
+        Input.SetKey(key, false);
+        Frames(1);
+    }
+
+    /// <summary>The in-game menu opened by Esc, and a click on one of its buttons.</summary>
+    public static void MenuClick(Func<GameMenu, UnityEngine.UI.Button> button) {
+        Frames(30);   // Esc again only after the double-key delay
+        Press(KeyCode.Escape);
+        Assert.True(GameMenu.instance.IsVisible());
+        button(GameMenu.instance).onClick.Invoke();
+        Frames(2);
+    }
+
     public static void Frames(int count) {
         for (int i = 0; i < count; i++) {
             Engine.Step();
