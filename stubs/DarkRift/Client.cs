@@ -74,8 +74,9 @@ namespace DarkRift.Client.Unity {
                     ushort id = Link.ReceiveId(s);
                     s.ReceiveTimeout = 0;
                     // As the library's, the state follows the connection at once, before the server's
-                    // ClientConnected is raised on the main thread (a local game is told apart by it).
+                    // ClientConnected, which waits for the id sent back (a local game is told apart by it).
                     if (mine == st.attempt) { st.client.ID = id; st.connectionState = ConnectionState.Connected; }
+                    Link.SendId(s, id);
                     Socket ok = s;
                     st.events.Enqueue(() => Connected(st, mine, ok, id, callback));
                 } catch (Exception e) {

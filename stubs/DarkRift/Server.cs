@@ -80,17 +80,27 @@ namespace DarkRift.Server {
                     Thread.Sleep(10);
                     continue;
                 }
+                ushort id;
                 lock (gate) {
                     if (closed) { s.Close(); return; }
-                    ushort id = nextId++;
-                    try {
-                        Link.SendId(s, id);
-                        var c = new Client(this, id, new Link(s));
-                        events.Enqueue(() => manager.Add(c));
-                    } catch (Exception) {
-                        s.Close();
-                    }
+                    id = nextId++;
                 }
+                ThreadPool.QueueUserWorkItem(_ => Handshake(s, id));
+            }
+        }
+
+        // The client is told its id and answers with it once its side is connected: as the library's, the server's
+        // ClientConnected follows the client's connection (a local game is told apart by it).
+        void Handshake(Socket s, ushort id) {
+            try {
+                Link.SendId(s, id);
+                s.ReceiveTimeout = 10000;
+                if (Link.ReceiveId(s) != id) throw new SocketException((int)SocketError.ProtocolNotSupported);
+                s.ReceiveTimeout = 0;
+                var c = new Client(this, id, new Link(s));
+                events.Enqueue(() => manager.Add(c));
+            } catch (Exception) {
+                s.Close();
             }
         }
 

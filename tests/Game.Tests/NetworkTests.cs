@@ -287,6 +287,9 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
         using (var full = new DedicatedServer("127.0.0.1", "MaxPlayers = 1\n"))
         using (var first = new TcpClient()) {
             first.Connect(IPAddress.Loopback, full.port);
+            var id = new byte[2];
+            first.GetStream().ReadExactly(id);   // a client of its own: the id it is given, sent back
+            first.GetStream().Write(id);
             DirectJoin("127.0.0.1", full.port);
 
             Assert.True(Until(() => PopupText().Contains("Server has reached max players")), full.Log);
