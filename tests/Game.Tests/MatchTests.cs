@@ -15,16 +15,6 @@ public class MatchTests {
 
     /// <summary>Quick play from the main menu on a free loopback port, then a weapon of the weaponry (the first); the local soldier.</summary>
     static Controls StartMatch(bool enemies = false, KeyCode weapon = KeyCode.Alpha1) {
-        // About one start in twenty the weaponry never shows (not found yet): a second start is taken then.
-        for (int attempt = 1; ; attempt++) {
-            try {
-                return TryStartMatch(enemies, weapon);
-            } catch (Xunit.Sdk.XunitException) when (attempt < 2) {
-            }
-        }
-    }
-
-    static Controls TryStartMatch(bool enemies, KeyCode weapon) {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         GameServer.Address = "127.0.0.1";
