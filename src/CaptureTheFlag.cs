@@ -28,21 +28,7 @@ public class CaptureTheFlag : Modifiable
 
         if (Net.IsServer)
         {
-            // On the server, the existing flags on each base are cleared and the base respawn
-            // points are switched off. Flags are recreated later in FixedUpdate.
-            BaseCapture[] bases = FindObjectsOfType<BaseCapture>();
-
-            foreach (BaseCapture c in bases)
-            {
-                c.DestroyFlag();
-                this.bases.Add(c);
-
-                Respawn[] respawns = c.GetComponentsInChildren<Respawn>();
-                foreach(Respawn r in respawns)
-                {
-                    r.gameObject.SetActive(false);
-                }
-            }
+            SetupBases();
         }
 
         // With no "Soldier" spawn points, players respawn at random spots.
@@ -54,6 +40,27 @@ public class CaptureTheFlag : Modifiable
         EventAggregator.AddListener(EventAggregator.Events.FlagPicked, OnFlagGrabbed);
         EventAggregator.AddListener(EventAggregator.Events.StandardObjectCreated, OnCreateGameObject);
         EventAggregator.AddListener(EventAggregator.Events.StandardObjectDestroyed, OnDestroyedGameObject);
+    }
+
+    /// <summary>
+    /// On the server, the existing flags on each new base are cleared and the base respawn points
+    /// are switched off. Flags are recreated later in FixedUpdate.
+    /// </summary>
+    void SetupBases()
+    {
+        foreach (BaseCapture c in FindObjectsOfType<BaseCapture>())
+        {
+            if (!bases.Add(c))
+                continue;
+
+            c.DestroyFlag();
+
+            Respawn[] respawns = c.GetComponentsInChildren<Respawn>();
+            foreach(Respawn r in respawns)
+            {
+                r.gameObject.SetActive(false);
+            }
+        }
     }
 
     void OnDestroy()
@@ -96,11 +103,18 @@ public class CaptureTheFlag : Modifiable
             // instance.
             if ((opt++ % 50) == 0)
             {
+                // A level generated again (a loaded construct's) brings new bases for the ones gone.
+                if (bases.RemoveWhere(b => b == null) > 0)
+                    SetupBases();
+
                 foreach (BaseCapture bc in bases)
                 {
-                    // A base is given a new flag when it has none or its flag object is marked
-                    // dead.
-                    if ((bc.flag == null) || (bc.flag.GetComponent<StandardObject>().Dead))
+                    // A base is given a loose flag of its team (a loaded one) when it has none, or
+                    // a new flag when there is none or its flag object is marked dead.
+                    Flag loose = flags.FirstOrDefault(f => f && !f.baseCapture && f.team.Number == bc.GetComponent<Team>().Number);
+                    if ((bc.flag == null) && loose)
+                        bc.InitLooseFlag(loose);
+                    else if ((bc.flag == null) || (bc.flag.GetComponent<StandardObject>().Dead))
                         bc.Master_CreateFlag();
                 }
             }

@@ -222,7 +222,16 @@ public static class ConstructSerialization
             mgr.Clear();
             // The level comes back from the seed it was saved on (Generate clears the map first).
             if (pack != null)
+            {
                 mgr.map.Generate(pack.seed);
+                // The soldiers went with the map: their players spawn again, none waiting for a
+                // spawn as on a level load.
+                foreach (Player player in Players.instance.players)
+                {
+                    player.waitingForSpawn = false;
+                    RespawningCommon.SpawnPlayer(player, RespawningCommon.setup.GetRespawnTime());
+                }
+            }
             else
                 mgr.map.Clear();
         }

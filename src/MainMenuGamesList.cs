@@ -225,7 +225,13 @@ public class MainMenuGamesList : MonoBehaviour
     void GetCurrentGames()
     {
         retreiving = true;
-        PlayFab.PlayFabClientAPI.GetCurrentGames(new CurrentGamesRequest()
+        PlayFab.PlayFabClientAPI.GetCurrentGames(CurrentGames(), GotCurrentGames, OnPlayFabError);
+    }
+
+    /// <summary>The request for the games the list shows.</summary>
+    public static CurrentGamesRequest CurrentGames()
+    {
+        return new CurrentGamesRequest()
         {
                 BuildVersion = "default",
                 GameMode = null,
@@ -245,10 +251,7 @@ public class MainMenuGamesList : MonoBehaviour
                     },
                     Excludes = new List<Container_Dictionary_String_String>()
                 }
-            },
-            GotCurrentGames,
-            OnPlayFabError
-        );
+            };
     }
 
     private void GotCurrentGames(CurrentGamesResult result)

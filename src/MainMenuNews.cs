@@ -17,9 +17,9 @@ public class MainMenuNews : MonoBehaviour
     /// <summary>
     /// Empty newsLink hides the news list; the link is passed as given to the download.
     /// </summary>
-    public string newsLink = "https:/game.example/news.txt";
-    public string termsLink = "https:/game.example/terms.txt";
-    public string versionLink = "https:/game.example/changelog.txt";
+    public string newsLink = "https://game.example/news.txt";
+    public string termsLink = "https://game.example/terms.txt";
+    public string versionLink = "https://game.example/changelog.txt";
     public ScrollableList news;
     public Text versionText;
 

@@ -1,6 +1,5 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
+using PlayFab;
 using PlayFab.ClientModels;
 using UnityEngine;
 
@@ -48,32 +47,28 @@ public class MainMenuStartFromParam : MonoBehaviour
 		}
 		else
 		{
-			StartCoroutine(JoinListedGame(startParams));
+			JoinListedGame(startParams);
 		}
 	}
 
 	/// <summary>
-	/// Refreshes the games list and joins the game whose name and region match, as a click on its
-	/// row would. The region is compared as the list shows it, in any case ("singapore" or
-	/// "Singapore").
+	/// Asks for the games the games list shows (its screen stays as it is) and joins the game
+	/// whose name and region match, as a click on its row would. The region is compared as the
+	/// list shows it, in any case ("singapore" or "Singapore").
 	/// </summary>
-	private IEnumerator JoinListedGame(UriScheme.StartParams startParams)
+	private void JoinListedGame(UriScheme.StartParams startParams)
 	{
 		MainMenuGamesList gamesList = UnityEngine.Object.FindObjectOfType<MainMenuGeneral>().mainMenuGamesList;   // its screen may be hidden
-		List<GameInfo> before = gamesList.games;
-		gamesList.OnRefreshClick();
-		// The answer comes as a new list.
-		while (gamesList.games == before)
+		PlayFabClientAPI.GetCurrentGames(MainMenuGamesList.CurrentGames(), result =>
 		{
-			yield return null;
-		}
-		GameInfo game = gamesList.games.Find(g => g.Tags["Name"] == startParams.gamename &&
-			string.Equals(g.Region.ToString(), startParams.region, StringComparison.OrdinalIgnoreCase));
-		if (game == null)
-		{
-			Debug.LogWarning("Game to join not listed: " + startParams.region + "/" + startParams.gamename);
-			yield break;
-		}
-		gamesList.Join(game);
+			GameInfo game = result.Games.Find(g => g.Tags["Name"] == startParams.gamename &&
+				string.Equals(g.Region.ToString(), startParams.region, StringComparison.OrdinalIgnoreCase));
+			if (game == null)
+			{
+				Debug.LogWarning("Game to join not listed: " + startParams.region + "/" + startParams.gamename);
+				return;
+			}
+			gamesList.Join(game);
+		}, gamesList.OnPlayFabError);
 	}
 }

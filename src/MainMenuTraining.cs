@@ -112,6 +112,7 @@ public class MainMenuTraining : MonoBehaviour
 
 	private void StartTraining()
 	{
+		Bots.instance.difficulty = BotDifficulty;
 		cycle.Master_LoadLimbo();
 	}
 

@@ -476,11 +476,10 @@ public class Map : MonoBehaviour
 			terrain.Clear();
 		}
 		ClearMirrored();
-		// Objects are removed from the end because GetRidOf may shrink the dictionary; the last
-		// entry is never visited by this test.
+		// Objects are removed from the end because GetRidOf may shrink the dictionary.
 		for (int num = NetworkObject.objs.Count - 1; num >= 0; num--)
 		{
-			if (num >= 0 && num < NetworkObject.objs.Count - 1)
+			if (num >= 0 && num < NetworkObject.objs.Count)
 			{
 				KeyValuePair<ushort, NetworkObject> keyValuePair = NetworkObject.objs.ElementAt(num);
 				if ((bool)keyValuePair.Value)

@@ -338,6 +338,7 @@ public static class Scenes {
         news.news = List(news.gameObject, "news");
         Widget<TMPro.TextMeshProUGUI>(news.news.item.gameObject, "Caption");   // a news line's text
         Wire(news);
+        mp.pledgeWebsite = news.patronLink;   // Become a Patron! opens the patron page the news panel links to
         foreach (var (name, click) in new (string, UnityEngine.Events.UnityAction)[] { ("Discord", news.DiscordClick), ("Newsletter", news.NewsletterClick),
                 ("Twitter", news.TwitterClick), ("Patron", news.PatronClick), ("Youtube", news.YoutubeClick), ("Steam", news.SteamClick),
                 ("Support", news.SupportClick), ("Version", news.VersionClick), ("Terms", news.TermsClick) })

@@ -1,8 +1,8 @@
 // Stand-in for the PlayFab client API and its backend (PlayFab.PlayFabClientAPI): stand-in that answers from the
-// service's state (accounts, sessions, display names, statistics, the games list of registered servers and the
-// cloud script functions the game calls), one backend for every program on this machine: a JSON file in the
-// system's temp folder, read and written under a lock file. No network. Callbacks come on a later frame on the
-// main thread.
+// service's state (accounts, sessions, display names, statistics, the games list of registered servers with the
+// players they validated, and the cloud script functions the game calls), one backend for every program on this
+// machine: a JSON file in the system's temp folder, read and written under a lock file. No network. Callbacks come
+// on a later frame on the main thread.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -41,6 +41,7 @@ namespace PlayFab {
             public GameInfo Game;
             public string Owner;
             public DateTime Beat;
+            public Dictionary<string, string> Players = new Dictionary<string, string>();   // by player id, the session each joined with
         }
 
         class Fault : Exception {
@@ -58,6 +59,7 @@ namespace PlayFab {
         static List<Account> accounts => state.Accounts;
         static Dictionary<string, Registration> lobbies => state.Lobbies;
         static string current;   // this program's signed-in account
+        static string registered;   // the game this program registered as a server
 
         public static bool IsClientLoggedIn() {
             return current != null;
@@ -171,13 +173,12 @@ namespace PlayFab {
             Action<PlayFabError> errorCallback) {
             Answer("/Client/GetCurrentGames", () => {
                 Current();
-                List<GameInfo> games = lobbies.Values.Select(l => l.Game).Where(g =>
+                List<GameInfo> games = lobbies.Values.Select(Copy).Where(g =>
                     (string.IsNullOrEmpty(request.BuildVersion) || g.BuildVersion == request.BuildVersion)
                     && (string.IsNullOrEmpty(request.GameMode) || g.GameMode == request.GameMode)
                     && (request.Region == null || g.Region == request.Region)
                     && (request.TagFilter?.Includes == null || request.TagFilter.Includes.All(f => HasTags(g, f)))
-                    && (request.TagFilter?.Excludes == null || !request.TagFilter.Excludes.Any(f => HasTags(g, f))))
-                    .Select(Copy).ToList();
+                    && (request.TagFilter?.Excludes == null || !request.TagFilter.Excludes.Any(f => HasTags(g, f)))).ToList();
                 return new CurrentGamesResult { Games = games, GameCount = games.Count, PlayerCount = games.Sum(g => g.PlayerUserIds.Count) };
             }, resultCallback, errorCallback);
         }
@@ -206,11 +207,12 @@ namespace PlayFab {
                         ServerIPV4Address = Text(args, "ServerIPV4Address"), ServerIPV6Address = Text(args, "ServerIPV6Address"),
                         ServerPort = args.TryGetValue("ServerPort", out object port) && port != null
                             ? Convert.ToInt32(port, CultureInfo.InvariantCulture) : throw new Fault(PlayFabErrorCode.InvalidParams, "ServerPort is required"),
-                        Tags = Tags(args), PlayerUserIds = new List<string>()
+                        Tags = Tags(args)
                     };
                     string id = Text(args, "LobbyId");
                     if (!lobbies.ContainsKey(id ?? "") || lobbies[id].Owner != caller.PlayFabId) id = (++state.LastLobby).ToString(CultureInfo.InvariantCulture);
                     lobbies[id] = new Registration { Game = game, Owner = caller.PlayFabId, Beat = DateTime.UtcNow };
+                    registered = id;
                     return new JsonObject { { "LobbyId", id } };
                 }
                 case "server_settags":
@@ -228,6 +230,10 @@ namespace PlayFab {
                     Account account = ticket != null && state.Sessions.TryGetValue(ticket, out Session session)
                         ? accounts.Find(a => a.PlayFabId == session.PlayFabId) : null;
                     if (account == null) throw new Fault(PlayFabErrorCode.InvalidSessionTicket, "Invalid session ticket");
+                    // The player counts on the calling server's game alone, while this session lives.
+                    foreach (Registration lobby in lobbies.Values) lobby.Players.Remove(account.PlayFabId);
+                    if (registered != null && lobbies.TryGetValue(registered, out Registration own) && own.Owner == caller.PlayFabId)
+                        own.Players[account.PlayFabId] = ticket;
                     return new JsonObject { { "UserInfo", UserInfo(account) } };
                 }
                 case "server_getuseraccountinfo": {
@@ -269,11 +275,13 @@ namespace PlayFab {
             return filter?.Data == null || filter.Data.All(t => game.Tags.TryGetValue(t.Key, out string v) && v == t.Value);
         }
 
-        static GameInfo Copy(GameInfo g) {
+        static GameInfo Copy(Registration lobby) {
+            GameInfo g = lobby.Game;
             return new GameInfo {
                 BuildVersion = g.BuildVersion, GameMode = g.GameMode, Region = g.Region,
                 ServerIPV4Address = g.ServerIPV4Address, ServerIPV6Address = g.ServerIPV6Address, ServerPort = g.ServerPort,
-                Tags = new Dictionary<string, string>(g.Tags), PlayerUserIds = new List<string>(g.PlayerUserIds)
+                Tags = new Dictionary<string, string>(g.Tags),
+                PlayerUserIds = lobby.Players.Where(p => state.Sessions.ContainsKey(p.Value)).Select(p => p.Key).ToList()
             };
         }
 

@@ -375,8 +375,10 @@ public class MenuTests {
             var row = news.news.items[1];
             EventSystem.current.SetSelectedGameObject(row.gameObject);
             row.GetComponent<Toggle>().isOn = true;
-            Click(news.transform.Find("Discord").GetComponent<Button>());
-            Assert.Equal(new[] { "https://game.example/changelog.txt", news.discordLink }, opened);
+            foreach (var link in new[] { "Discord", "Version", "Terms" })
+                Click(news.transform.Find(link).GetComponent<Button>());
+            Click(Find<MainMenuPlayer>().BecomePatronButton);
+            Assert.Equal(new[] { "https://game.example/changelog.txt", news.discordLink, "https://game.example/changelog.txt", "https://game.example/terms.txt", news.patronLink }, opened);
         } finally {
             Application.logMessageReceived -= log;
         }

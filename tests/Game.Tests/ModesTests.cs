@@ -252,10 +252,34 @@ public class ModesTests {
     }
 
     [Fact]
+    public void AConstructLoadedDuringTheMatchHoldsItsFlagsOnceOnTheBasesAndTheSoldiersPlayOn() {
+        var me = CustomBattle("CaptureTheFlag", "ctf_cobra");
+        System.Func<bool> playing = () => Find<Match>().state == MatchState.InProgress && Object.FindObjectsOfType<BaseCapture>().All(b => b.flag);
+        Assert.True(Run.Until(playing, 3000));
+        MenuClick(m => MenuButton(m.adminMenu, "SaveConstruction"));
+        var saved = Object.FindObjectsOfType<Flag>().Select(f => f.GetComponent<NetworkObject>().Id).OrderBy(id => id).ToArray();
+        MenuButton(GameMenu.instance.adminMenu, "RestartMap").onClick.Invoke();
+        Run.Frames(2);
+        Spawn();
+        Assert.True(Run.Until(playing, 3000));
+        var before = Object.FindObjectsOfType<NetworkObject>();
+        MenuClick(m => MenuButton(m.adminMenu, "LoadConstruction"));
+        Assert.All(before, o => Assert.False(o));   // the map cleared to its last object
+        Press(KeyCode.Escape);
+        Assert.True(Run.Until(() => me.controlled && Object.FindObjectsOfType<BaseCapture>().All(b => b.flag), 1500));
+        Run.Frames(60);
+        Assert.Equal(saved, Object.FindObjectsOfType<Flag>().Select(f => f.GetComponent<NetworkObject>().Id).OrderBy(id => id));
+        Assert.All(Object.FindObjectsOfType<BaseCapture>(), b => Assert.Contains(b.flag.GetComponent<NetworkObject>().Id, saved));
+        var ids = Object.FindObjectsOfType<NetworkObject>().Select(o => o.Id).ToList();
+        Assert.Equal(ids.Count, ids.Distinct().Count());
+    }
+
+    [Fact]
     public void TheBotMatchOpensTheLobbyWhereAModeALevelAndTheTeamsArePickedAndStartsTheMatchWithItsBots() {
         FreePort();
         MainMenuScreens.lastScreen = null;
         Run.Start();
+        Find<MainMenuTraining>().difficultySlider.value = 2;   // HARD
         Click("BotMatch");
         SelectGame select = null;
         Assert.True(Run.Until(() => (select = Find<SelectGame>()) && select.gamemodes.items.Count > 0, 1500));
@@ -273,6 +297,7 @@ public class ModesTests {
         MenuButton(teams.gameObject, "OK").onClick.Invoke();
         Assert.True(Run.Until(() => Find<Match>() && Map.instance && Map.instance.levelName == "ctf_cobra" && Players.instance.GetAliveBots().Count > 0, 1500));
         Assert.Equal("CaptureTheFlag", GameObject.FindGameObjectWithTag("Rules").name);
+        Assert.Equal(2, Bots.instance.difficulty);
     }
 
     [Fact]

@@ -318,21 +318,27 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
 
     static string Column(Transform row, string name) => row.Find(name).GetComponentInChildren<Text>().text;
 
+    /// <summary>A new process's menu, signed in as a guest, on the Servers screen until a row shows the named game.</summary>
+    static MainMenuGamesList OpenServers(string name, string players = "") {
+        MainMenuScreens.lastScreen = null;   // a new process opens on the home screen
+        Run.Start();
+        UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
+        Assert.True(Until(() => Authenticator.IsAuthenticated));
+        var servers = UnityEngine.Object.FindObjectOfType<MainMenuScreens>().screens.First(s => s.name == "Servers").button;
+        servers.Select();   // the pointer on it
+        servers.onClick.Invoke();   // the screen's show refreshes the list
+        MainMenuGamesList list = null;
+        Assert.True(Until(() => (list = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>()) && list.gamesList.items.Skip(1).Any(r => Column(r, "Name") == name && Column(r, "Players").StartsWith(players))));
+        return list;
+    }
+
     [Fact]
     public void TheGamesListShowsTheServerAnotherProgramRegisteredSortsAndARowClickJoinsIt() {
         // The server registers in the games list with its first heartbeat, 30 s after its start.
         Assert.True(server.Waits("JOIN THIS SERVER AT", 0, 60), server.Log);
         Global.Demo = false;   // the servers are for the full version: only a test builds it
         try {
-            MainMenuScreens.lastScreen = null;   // a new process opens on the home screen
-            Run.Start();
-            UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
-            Assert.True(Until(() => Authenticator.IsAuthenticated));
-            var servers = UnityEngine.Object.FindObjectOfType<MainMenuScreens>().screens.First(s => s.name == "Servers").button;
-            servers.Select();   // the pointer on it
-            servers.onClick.Invoke();   // the screen's show refreshes the list
-            MainMenuGamesList list = null;
-            Assert.True(Until(() => (list = UnityEngine.Object.FindObjectOfType<MainMenuGamesList>()) && list.gamesList.items.Skip(1).Any(r => Column(r, "Name") == LoopbackServer.Name)));
+            var list = OpenServers(LoopbackServer.Name);
             list.gamesList.items[0].Find("Name").GetComponent<Button>().onClick.Invoke();   // the header sorts by name
             var names = list.gamesList.items.Skip(1).Select(r => Column(r, "Name")).ToList();
             Assert.Equal(names.OrderBy(n => n), names);
@@ -348,18 +354,44 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
         }
     }
 
+    /// <summary>
+    /// Over IPv6 loopback the server validates the joining player's ticket (and turns this test host away for its
+    /// files): the games list counts the player on that server, and QuickJoin, which takes a server with players, goes there.
+    /// </summary>
+    [Fact]
+    public void AValidatedPlayerCountsInTheGamesListAndQuickJoinTakesItsServer() {
+        string name = "IPv6 " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        using (var v6 = new DedicatedServer("::1", "UseIPv6 = True\nName = " + name + "\n[Global]\nNetDebug = True\n")) {
+            Assert.True(v6.Waits("JOIN THIS SERVER AT", 0, 60), v6.Log);
+            DirectJoin("0:0:0:0:0:0:0:1", v6.port);
+            Assert.True(Until(() => PopupText().Contains("Bad Auth")), v6.Log);
+            Assert.True(v6.Waits("Recieved client validation from Playfab"), v6.Log);
+            Global.Demo = false;
+            try {
+                OpenServers(name, "1/").QuickJoin();
+                Assert.True(Until(() => PopupText().Contains("You got kicked from this game")), v6.Log);   // its kick holds this address
+            } finally {
+                Global.Demo = true;
+            }
+        }
+    }
+
     [Fact]
     public void StartedToJoinAGameByNameTheClientJoinsItFromTheGamesListOnceSignedIn() {
         // The server registers in the games list with its first heartbeat, 30 s after its start.
         Assert.True(server.Waits("JOIN THIS SERVER AT", 0, 60), server.Log);
         StartWith(false, "singapore", LoopbackServer.Name);
-        var list = UnityEngine.Object.FindObjectOfType<MainMenuGeneral>().mainMenuGamesList;
-        UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
-
-        Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
-        var listed = list.games.Single(g => g.Tags["Name"] == LoopbackServer.Name);   // listed by the other program
-        Assert.Equal(("127.0.0.1", server.port), (listed.ServerIPV4Address, listed.ServerPort.Value));
+        var exceptions = new List<string>();
+        Application.LogCallback onLog = (m, trace, type) => { if (type == LogType.Exception) exceptions.Add(m + "\n" + trace); };
+        Application.logMessageReceived += onLog;
+        try {
+            UnityEngine.Object.FindObjectOfType<LoginMenu>().OnGuestClicked();
+            Assert.True(Until(() => Players.instance && Players.instance.GetLocalPlayer()), server.Log);
+        } finally {
+            Application.logMessageReceived -= onLog;
+        }
         Assert.True(server.Waits("A local admin joined the server " + Players.instance.GetLocalPlayer().nick), server.Log);
+        Assert.Empty(exceptions);   // the games list's hidden screen is left as it is
     }
 
     [Fact]
