@@ -109,13 +109,16 @@ public class CaptureTheFlag : Modifiable
 
                 foreach (BaseCapture bc in bases)
                 {
-                    // A base is given a loose flag of its team (a loaded one) when it has none, or
-                    // a new flag when there is none or its flag object is marked dead.
-                    Flag loose = flags.FirstOrDefault(f => f && !f.baseCapture && f.team.Number == bc.GetComponent<Team>().Number);
-                    if ((bc.flag == null) && loose)
-                        bc.InitLooseFlag(loose);
-                    else if ((bc.flag == null) || (bc.flag.GetComponent<StandardObject>().Dead))
-                        bc.Master_CreateFlag();
+                    // A base is given a new flag when it has none or its flag object is marked
+                    // dead; one with none takes a loose flag of its team (a loaded one) first.
+                    if ((bc.flag == null) || (bc.flag.GetComponent<StandardObject>().Dead))
+                    {
+                        Flag loose = bc.flag == null ? flags.FirstOrDefault(f => f && !f.baseCapture && f.team.Number == bc.GetComponent<Team>().Number) : null;
+                        if (loose)
+                            bc.InitLooseFlag(loose);
+                        else
+                            bc.Master_CreateFlag();
+                    }
                 }
             }
         }
