@@ -20,10 +20,12 @@ public class TeamBotPath : IShortestPath<Waypoint, Waypoint.Connection>
 
     public List<Waypoint.Connection> Expand(Waypoint state)
     {
-        // With nothing to ignore, the waypoint's own list is returned unfiltered, with no
-        // inactive-target or barrier check.
+        // With nothing to ignore, a copy of the active connections is returned, filtered by
+        // barriers only and not shuffled.
         if (ignoreConnections.Count == 0) {
-            return state.connections;
+            List<Waypoint.Connection> cons = state.GetActiveConnections();
+            BotPath.RemoveOutsideOfBarriers(barriers, cons);
+            return cons;
         }
 
         List<Waypoint.Connection> activeConnections = state.GetActiveConnections();
