@@ -107,8 +107,10 @@ public class Available : Modifiable
 	{
 		if (primaryWeapons.Count == 0)
 			return "";
+		if (primaryWeapons.All(x => exclude.Contains(x, System.StringComparer.OrdinalIgnoreCase)))
+			return "";
 		string result = "";
-		// Loops forever if every entry is excluded. The empty string is used as the "not yet
+		// Returns an empty string if every entry is excluded. The empty string is used as the "not yet
 		// chosen" marker.
 		while(result == "" || exclude.Contains(result, System.StringComparer.OrdinalIgnoreCase))
 			result = primaryWeapons[Maths.Random(primaryWeapons.Count)];
@@ -118,6 +120,8 @@ public class Available : Modifiable
 	public string GetRandomSecondary(List<string> exclude)
 	{
         if (secondaryWeapons.Count == 0)
+            return "";
+        if (secondaryWeapons.All(x => exclude.Contains(x, System.StringComparer.OrdinalIgnoreCase)))
             return "";
         string result = "";
         while (result == "" || exclude.Contains(result, System.StringComparer.OrdinalIgnoreCase))
