@@ -148,7 +148,7 @@ public class BaseCamera : MonoBehaviour
 
 		// Restores the view saved by the last OnDisable; before the first disable these fields
 		// still hold default values.
-		if(restoreTransform)
+		if(restoreTransform && thisZoom > 0f)
 		{
 			cam.transform.position = thisPos;
 			cam.transform.rotation = thisRot;
