@@ -409,14 +409,14 @@ public class BaseCapture : PumpObject
 			GameObject gameObjectFromId = NetworkObject.GetGameObjectFromId(id);
 			if ((bool)gameObjectFromId)
 			{
-				flag = gameObjectFromId.GetComponent<Flag>();
-				if (flag == null)
+				Flag newFlag = gameObjectFromId.GetComponent<Flag>();
+				if (newFlag == null)
 				{
 					Debug.LogWarning("Flag component not found for base");
 				}
 				else
 				{
-					InitLooseFlag(flag);
+					InitLooseFlag(newFlag);
 				}
 			}
 			else
