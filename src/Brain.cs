@@ -71,10 +71,12 @@ public class Brain
 
 	static int Compare(float x, float y)
 	{
-		// Lower x sorts after, giving descending order. Ties return -1.
+		// Lower x sorts after, giving descending order. Ties return 0.
 		if (x < y)
 			return 1;
+		if (x > y)
+			return -1;
 
-		return -1;
+		return 0;
 	}
 }
