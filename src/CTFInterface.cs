@@ -54,6 +54,7 @@ public class CTFInterface : MonoBehaviour {
         for(int i = 0; i < teams.teams.Count; i++) {
             TeamInterface I = teamInterfaces[i];
             TeamData t = teams.teams[i];
+            I.icon.enabled = I.shadow.enabled = I.score.enabled = true;
             I.score.text = "" + t.score;
             // The score limit text is appended only after the last team's score.
             if(i == teams.teams.Count - 1) {
