@@ -324,7 +324,7 @@ public class CaptureTheBases : Modifiable {
                         hud.SetDirection(targetFlag.transform.position.x < local.transform.position.x ? -1 : 1, 0);
                     } else {
                         if(direction < 12f) {
-                            if((team0Offside && localTeam == 1) || (team1Offside && localTeam == 0)) {
+                            if((team0Offside && localTeam == 0) || (team1Offside && localTeam == 1)) {
                                 hud.Powerup("YOU ARE OFFSIDE!", .1f);
                                 hud.SetDirection(localTeam == 0 ? -1 : 1, 0);
                             }
@@ -335,7 +335,7 @@ public class CaptureTheBases : Modifiable {
                 // My base captured
                 for(int i = 0; i < bases.Count; i++) {
                     Base b = bases[i];
-                    if(b.flag.Capturable && b.baseCapture.AllowCapturing() && b.baseCapture.attackers > 0 && b.flag.team.Number != localTeam) {
+                    if(b.flag.Capturable && b.baseCapture != null && b.baseCapture.AllowCapturing() && b.baseCapture.attackers > 0 && b.flag.team.Number != localTeam) {
                         hud.Powerup("CAPTURING...   ", b.baseCapture.timeToCapture - b.baseCapture.captureTime, capturingColor);
                         hud.SetDirection(0, 0);
                     }
@@ -344,7 +344,7 @@ public class CaptureTheBases : Modifiable {
                 // Distract capturing
                 for(int i = 0; i < bases.Count; i++) {
                     Base b = bases[i];
-                    if(b.flag.Capturable && b.baseCapture.attackers > 0 && b.flag.team.Number == localTeam) {
+                    if(b.flag.Capturable && b.baseCapture != null && b.baseCapture.attackers > 0 && b.flag.team.Number == localTeam) {
                         // When lockdowns are off and another flag is still at risk, this base
                         // shows a lockdown message instead of a countdown.
                         if(allowLockdowns || AreFlagsSafeBesides(b.flag)) {
