@@ -156,8 +156,11 @@ public class CaptureTheFlag : Modifiable
         HUD.instance.Notify(flagName + " captured", GetFlagColor(scorer));
 
         //Effects
-        Effect(bases.ElementAt(scorer).transform.position, scoredOn.Number);
-        Effect(bases.ElementAt(scoredOn.Number).transform.position, scorer);
+        Flag scorerFlag = flags.FirstOrDefault(f => f && f.baseCapture && f.team && f.team.Number == scorer);
+        if (scorerFlag)
+            Effect(scorerFlag.baseCapture.transform.position, scoredOn.Number);
+        if (flag.baseCapture)
+            Effect(flag.baseCapture.transform.position, scorer);
 
         //Reset other flag
         flag.Return();
