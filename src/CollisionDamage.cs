@@ -114,7 +114,8 @@ public class CollisionDamage : Modifiable
         if (!enabled || !Helper.IsInLayer(collisionLayer, col.gameObject.layer))
             return;
 
-        Damage(col, col.transform.position, body.velocity);
+        collisions++;
+        Damage(col, transform.position, body.velocity);
     }
 
     void OnTriggerExit2D(Collider2D col)
