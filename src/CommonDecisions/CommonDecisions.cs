@@ -222,7 +222,7 @@ namespace CommonDecisions
             {
                 float minHeight = 2;
                 bool inWayOfTarget = (dx > 0 && actualVelocity.x > 0) || (dx < 0 && actualVelocity.x < 0);
-                bool reachable = dx < 5;
+                bool reachable = Mathf.Abs(dx) < 5;
 
                 //jeżeli do platformy mam mniej niż 2m a nad platformą mam 2m to nie ruszaj się na boki.
                 if (globals.GetDistanceToGround() < minHeight && dy > minHeight && !inWayOfTarget | reachable && globals.seesTarget == false)
