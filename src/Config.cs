@@ -83,10 +83,18 @@ public class ConfigManager : MonoBehaviour
                 object val = fieldsMap[section][key].GetValue(fieldsMap[section][key]);
 
                 if (val != null) {
-                    // Colors are written as hex so SetValue can read them back in base 16. Other
-                    // types use ToString, e.g. a Vector2 gives "(1.0, 2.0)".
+                    // Colors are written as hex so SetValue can read them back in base 16. Vectors
+                    // and quaternions use round-trip float text. Other types use ToString.
                     if (val.GetType() == typeof(Color)) {
                         id.Sections.GetSectionData(section).Keys.AddKey(key, ((Color) val).ToHexString());
+                    } else if (val is Vector2) {
+                        id.Sections.GetSectionData(section).Keys.AddKey(key, ((Vector2) val).ToString("R"));
+                    } else if (val is Vector3) {
+                        id.Sections.GetSectionData(section).Keys.AddKey(key, ((Vector3) val).ToString("R"));
+                    } else if (val is Vector4) {
+                        id.Sections.GetSectionData(section).Keys.AddKey(key, ((Vector4) val).ToString("R"));
+                    } else if (val is Quaternion) {
+                        id.Sections.GetSectionData(section).Keys.AddKey(key, ((Quaternion) val).ToString("R"));
                     } else
                         id.Sections.GetSectionData(section).Keys.AddKey(key, val.ToString());
                 }
@@ -151,7 +159,16 @@ public class ConfigManager : MonoBehaviour
                     if (fieldsMap.ContainsKey(section.SectionName))
                     {
                         if (fieldsMap[section.SectionName].ContainsKey(key.KeyName))
-                            SetValue(fieldsMap[section.SectionName][key.KeyName], key.Value);
+                        {
+                            try
+                            {
+                                SetValue(fieldsMap[section.SectionName][key.KeyName], key.Value);
+                            }
+                            catch (Exception e)
+                            {
+                                Debug.LogWarning("AutoConfig: key: " + key.KeyName + " could not be read: " + e.Message);
+                            }
+                        }
                         else
                             Debug.LogWarning("AutoConfig: key: " + key.KeyName + " not found");
                     }
@@ -169,7 +186,7 @@ public class ConfigManager : MonoBehaviour
         Type fType = fInfo.FieldType;
 
         // Each type is checked on its own, and an unmatched type leaves the field unchanged. A
-        // parse exception leaves LoadFromConfig and skips the remaining keys.
+        // parse exception is thrown to the caller.
         if (fType == typeof(string))
             fInfo.SetValue(fInfo, value);
         if (fType == typeof(Int32))

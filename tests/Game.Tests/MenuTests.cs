@@ -221,6 +221,14 @@ public class MenuTests {
         Assert.Contains("PlayerName = Sarge", Ini);
         Assert.Contains("HeadSize = 1\n", Ini);
         Assert.Contains("HairColor = FF0000\n", Ini);
+
+        // A new start reads it back, also past a value that cannot be read.
+        string ini = Helper.GetFilenameInDataPath(Find<ConfigManager>().ConfigFileName);
+        Engine.Reset();   // the game closed, saving its settings
+        File.WriteAllText(ini, File.ReadAllText(ini).Replace("AntiLagAdjustment = 0", "AntiLagAdjustment = x"));
+        MainMenuPlayer.HairColor = Global.defaultHairColor;
+        Restart();
+        Assert.Equal(Color.red, MainMenuPlayer.HairColor);
     }
 
     [Fact]
