@@ -66,6 +66,8 @@ public class ConsoleUnity : MonoBehaviour
         if (System.Console.CursorLeft != 0)
             input.ClearLine();
 
+        System.Console.WriteLine(message);
+
         input.RedrawInputLine();
     }
 

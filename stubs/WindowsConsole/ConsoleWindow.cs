@@ -1,5 +1,6 @@
 // Stand-in for the server console window pair (namespace Windows: ConsoleWindow, ConsoleInput): replacement.
-// In batch mode the process already runs in a terminal, so the window writes nothing. The input collects lines
+// In batch mode the process already runs in a terminal, which is the window: while it is open the engine leaves the
+// main thread's log lines to the game's own handler, which writes them there. The input collects lines
 // from standard input and raises OnInputText on the main thread from Update: piped input is read on a background
 // thread; a terminal is polled key by key from Update (a blocked reader would stall the terminal's cursor queries),
 // echoing the line being typed.
@@ -12,9 +13,9 @@ namespace Windows {
     public class ConsoleWindow {
         public string title;
 
-        public void Initialize() { }
+        public void Initialize() { UnityEngine.Debug.consoleWindow = true; }
         public void SetTitle(string title) { this.title = title; }
-        public void Shutdown() { }
+        public void Shutdown() { UnityEngine.Debug.consoleWindow = false; }
     }
 
     public class ConsoleInput {

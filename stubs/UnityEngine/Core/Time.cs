@@ -81,8 +81,11 @@ namespace UnityEngine {
     public static class Debug {
         static readonly object gate = new object();
         public static bool isDebugBuild => false;
+        /// <summary>Set while the server console window is open: the game's log handler writes the main thread's lines there.</summary>
+        internal static bool consoleWindow;
 
         internal static void Write(LogType type, string message, string stackTrace) {
+            if (!consoleWindow || (Environment.CurrentManagedThreadId != Engine.mainThread && Engine.mainThread >= 0))
             lock (gate) {
                 Console.Out.WriteLine("[" + type + "] " + message);
                 if (type == LogType.Exception && !string.IsNullOrEmpty(stackTrace)) Console.Out.WriteLine(stackTrace);
