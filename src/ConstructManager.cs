@@ -131,7 +131,7 @@ public class ConstructManager : MonoBehaviour
         {
             ConstructBody[] elements = Resources.LoadAll("", typeof(ConstructBody)).Cast<ConstructBody>().ToArray();
             // A byte counter would wrap and never end with 256 or more prefabs.
-            for (byte i = 0; i < elements.Length; i++)
+            for (int i = 0; i < elements.Length; i++)
             {
                 elementPrefabs.Add(elements[i].gameObject.name);
             }
