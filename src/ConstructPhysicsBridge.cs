@@ -298,19 +298,19 @@ public class ConstructPhysicsBridge : Modifiable
             {
                 float sep = controlled ? Mathf.Clamp(cp.separation, -0.2f, 0.2f) : Mathf.Clamp(cp.separation, -0.01f, 0.01f);
                 // Penetration beyond 0.2 breaks this body's own constraint.
-                if (Mathf.Abs(cp.separation) > 0.2f || con.IsDanglingEnd())
+                if (construct != null && (Mathf.Abs(cp.separation) > 0.2f || con.IsDanglingEnd()))
                     construct.constraint.removed = true;
                 if (!con.p1.immovable)
                 {
-                    con.p1.pos -= p1Frac * cp.normal * sep;
+                    con.p1.pos -= p2Frac * cp.normal * sep;
                     Vector2 velo = con.p1.GetVelocity();
-                    con.p1.SetVelocity(velo - velo * p1Frac * collisionFriction);
+                    con.p1.SetVelocity(velo - velo * p2Frac * collisionFriction);
                 }
                 if (!con.p2.immovable)
                 {
-                    con.p2.pos -= p2Frac * cp.normal * sep;
+                    con.p2.pos -= p1Frac * cp.normal * sep;
                     Vector2 velo = con.p2.GetVelocity();
-                    con.p2.SetVelocity(velo - velo * p2Frac * collisionFriction);
+                    con.p2.SetVelocity(velo - velo * p1Frac * collisionFriction);
                 }
                 collisionNormal += cp.normal;
             }
