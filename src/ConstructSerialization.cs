@@ -282,12 +282,17 @@ public static class ConstructSerialization
 
         foreach (var rope in pack.ropes)
         {
-            // If the attachment id is not among the loaded objects, the indexer throws.
-            var ropeAttachment1 = NetworkObject.GetGameObjectFromId(idsMap[rope.ropeAttachment1Id]);
+            // If an attachment id is not among the loaded objects, the rope is skipped.
+            ushort ra1Id;
+            if (!idsMap.TryGetValue(rope.ropeAttachment1Id, out ra1Id)) continue;
+            var ropeAttachment1 = NetworkObject.GetGameObjectFromId(ra1Id);
             if (!ropeAttachment1) continue;
             var ra1 = ropeAttachment1.GetComponent<RopeAttachment>();
             // Both 0 and ushort.MaxValue mean there is no second attachment.
-            var ropeAttachment2 = rope.ropeAttachment2Id > 0 && rope.ropeAttachment2Id != ushort.MaxValue ? NetworkObject.GetGameObjectFromId(idsMap[rope.ropeAttachment2Id]) : null;
+            bool hasRa2 = rope.ropeAttachment2Id > 0 && rope.ropeAttachment2Id != ushort.MaxValue;
+            ushort ra2Id = 0;
+            if (hasRa2 && !idsMap.TryGetValue(rope.ropeAttachment2Id, out ra2Id)) continue;
+            var ropeAttachment2 = hasRa2 ? NetworkObject.GetGameObjectFromId(ra2Id) : null;
             var ra2 = ropeAttachment2 ? ropeAttachment2.GetComponent<RopeAttachment>() : null;
 
             // A partId of 0 means no part here. Ropes saved without a part use ushort.MaxValue,
