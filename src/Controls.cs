@@ -151,12 +151,15 @@ public class Controls : MonoBehaviour {
             // the previous input is left as it was.
             if (GameMenu.instance == null || !GameMenu.instance.IsFocusOnGame() || Time.timeScale.AlmostEquals(0, 0.001f)) {
                 ClearInput();
+                Array.Clear(input.keys, 0, input.keys.Length);
                 return;
             }
         }
         // Copies before overwriting, so JustPressed and JustReleased compare this step with the
         // last one.
-        prevInput.Clone(input);
+        if (useFix) {
+            prevInput.Clone(input);
+        }
 
         if (!lockedAxis) {
             input.h = inputPlayer.GetAxis("Move");
