@@ -37,6 +37,8 @@ public class ConveyorBelt : Modifiable
 	public void SetSpeed(float speed)
 	{
 		_SetSpeed(speed);
+		if (construct && construct.constraint != null)
+			SetSpeedRecursive(null, speed);
 	}
 
 	/// <summary>
