@@ -97,8 +97,9 @@ public class Costs : Modifiable {
                 var c = costsDict[k.item];
                 for(int j = 0; j < k.resources.Count; j++) {
                     var m = k.resources[j];
-                    // Resource names here are not lower-cased, while Get and Modify look them up
-                    // lower-cased, so configured names need to be lower case to be found.
+                    // Resource names are lower-cased here, as Get and Modify look them up
+                    // lower-cased.
+                    m.resource = m.resource.ToLower();
                     if(!c.ContainsKey(m.resource)) {
                         c.Add(m.resource, m.amount);
                     } else {
