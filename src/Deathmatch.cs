@@ -191,6 +191,10 @@ public class Deathmatch : Modifiable
         // Damage is divided per axis by 1 + scale·(size − 1). A unit-size target takes full
         // damage; at scale 2 and size 1.5 on both axes the divisor is 2·2 = 4. Sizes below 1 raise
         // damage, and a size of 0.5 at scale 2 makes a factor zero.
-        ev.Data.damage /= (1.0f + agarDamageScale * (ev.Data.hit.transform.root.localScale.x - 1.0f)) * (1.0f + agarDamageScale * (ev.Data.hit.transform.root.localScale.y - 1.0f));
+        // A factor that is not positive leaves the damage unscaled.
+        float factorX = 1.0f + agarDamageScale * (ev.Data.hit.transform.root.localScale.x - 1.0f);
+        float factorY = 1.0f + agarDamageScale * (ev.Data.hit.transform.root.localScale.y - 1.0f);
+        if (factorX > 0.0f && factorY > 0.0f)
+            ev.Data.damage /= factorX * factorY;
 	}
 }
