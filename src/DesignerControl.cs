@@ -154,9 +154,12 @@ public class DesignerControl : MonoBehaviour
             }
         }
 
-        // Needs an object tagged Sun to exist after the import, otherwise the GetComponent call
-        // fails.
-        RenderSettings.sun = GameObject.FindGameObjectWithTag("Sun").GetComponent<Light>();
+        // The light on the object tagged Sun, when the import has one, becomes the render sun.
+        GameObject sunObject = GameObject.FindGameObjectWithTag("Sun");
+        if (sunObject)
+        {
+            RenderSettings.sun = sunObject.GetComponent<Light>();
+        }
 
         yield return Timing.WaitForOneFrame;
 
