@@ -35,7 +35,7 @@ public class DesignerTiles : MonoBehaviour
             Vector2 chunkSize = new Vector2(chunkTiles * scale.x, chunkTiles * scale.y);
             // Chunk position in tile units, e.g. tile 37 with chunk size 16 falls in the chunk
             // starting at 32.
-            Vector3Int chunkPos = new Vector3Int(Mathf.FloorToInt(worldMouse.x / chunkSize.x), Mathf.FloorToInt(worldMouse.y / chunkSize.y), 0) * chunkTiles;
+            Vector3Int chunkPos = new Vector3Int(Mathf.FloorToInt(Mathf.RoundToInt(worldMouse.x / (chunkSize.x / chunkTiles)) / (float)chunkTiles), Mathf.FloorToInt(Mathf.RoundToInt(worldMouse.y / (chunkSize.y / chunkTiles)) / (float)chunkTiles), 0) * chunkTiles;
 
             if(voxels.GetChunk(chunkPos.x, chunkPos.y, 0))
             {
