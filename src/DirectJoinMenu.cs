@@ -50,10 +50,11 @@ public class DirectJoinMenu : MonoBehaviour
 	{
 		JoinAddress = addressInput.text;
 		ushort.TryParse(portInput.text, out JoinPort);
-		if (JoinAddress.Length > 7 && JoinPort > 0)
+		IPAddress joinIp;
+		if (JoinAddress.Length > 7 && JoinPort > 0 && IPAddress.TryParse(JoinAddress, out joinIp))
 		{
 			Debug.Log("join " + JoinAddress + ":" + JoinPort);
-			join.JoinGame(IPAddress.Parse(JoinAddress), JoinPort);
+			join.JoinGame(joinIp, JoinPort);
 		}
 	}
 
