@@ -123,7 +123,10 @@ public class Flag : Modifiable
 			cloth.AddWind(wtotal);
 		}
 
-		render.material.SetColor("_Color", team.GetColor());
+		if (team)
+		{
+			render.material.SetColor("_Color", team.GetColor());
+		}
 	}
 
 	float GetTeamDirection()
