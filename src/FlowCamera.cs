@@ -88,9 +88,9 @@ public class FlowCamera : MonoBehaviour
         // Only x and y follow the target; the camera's z depth is kept.
         pos.y += direction.y;
 
-        // If TargetFov equals the current field of view when set, initialFovDistance is 0 and this
-        // gives NaN. The curve value is then clamped to 0.01, so the change stays small.
-        amount = 1.0f - (GetFovTargetDistance() / initialFovDistance);
+        // If TargetFov equals the current field of view when set, initialFovDistance is 0, so amount
+        // is taken as 1 and the change is 0. The curve value is clamped to at least 0.01.
+        amount = initialFovDistance > 0 ? 1.0f - (GetFovTargetDistance() / initialFovDistance) : 1.0f;
         float fovDir = (Mathf.Sign(fov - cam.fieldOfView) * 0.1f * Mathf.Max(0.01f, targetCurve.Evaluate(amount)) * initialFovDistance) * fovSpeedFactor;
         cam.fieldOfView += fovDir;
         
