@@ -48,7 +48,8 @@ public class Free2DCamera : BaseCamera
 	protected override void OnEnable()
 	{
 		base.OnEnable();
-		// Starts from the current FOV so enabling does not trigger a zoom jump.
+		// Starts from the current FOV and position so enabling does not trigger a zoom or pan jump.
 		freeCamZoomTarget = cam.fieldOfView;
+		freeCamPosition = cam.transform.position;
 	}
 }
