@@ -93,9 +93,9 @@ public class GenerateWaypoints : MonoBehaviour
 				this.wayMgr.CreateWaypoint(pos, "waypoint");
 			}
 			// Then pair them up...
-			for (int i = 0; i < baseSpawns.Count; ++i) {
+			if (baseSpawns.Count > 0) {
 				// Looks only around the seam between the halves, within jump distance of the map's
-				// right edge; the call does not depend on i.
+				// right edge; the query is run once.
 				var neighbors = this.wayMgr.GetManhattanDistanceWaypoints(new Vector2(bounds.size.x, bounds.center.y), jumpXDist, bounds.size.y, baseSpawns);
 				foreach (var neighbor in neighbors) {
 					// The mirror of base waypoint k sits at index baseSpawns.Count + k, because
