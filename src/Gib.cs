@@ -41,7 +41,9 @@ public class Gib : MonoBehaviour {
                 // them along.
                 gibBody.velocity += body.velocity.AsVector3();
                 // The explosion radius is the collider's width.
-                gibBody.AddExplosionForce(explosionForce, transform.position, collider.bounds.size.x, upwardExplosionModifier);
+                if (collider != null) {
+                    gibBody.AddExplosionForce(explosionForce, transform.position, collider.bounds.size.x, upwardExplosionModifier);
+                }
             }
 
             Destroy(gib, secsToStay);
