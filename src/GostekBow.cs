@@ -224,6 +224,7 @@ public class GostekBow : Modifiable {
     void BowEnd() {
         if (loadArrow) {
             this.PoolDestroy(loadArrow);
+            loadArrow = null;
         }
     }
 
