@@ -318,6 +318,10 @@ public class GostekGrab : Seats
         }
 
         var grabbed = GetGrabbedBody(0);
+        if (!grabbed)
+        {
+            return true;
+        }
         var grabCol = grabbed.GetComponent<Collider2D>();
 
         PhysUtils.Collides(grabCol, cant);
