@@ -93,7 +93,7 @@ public class GostekMenu : Modifiable
 
     private void LateUpdate()
     {
-        if (!controls.IsLocal() || GameCursor.instance == null)
+        if (!controls.IsLocal() || menu == null || GameCursor.instance == null)
         {
             return;
         }

@@ -213,7 +213,7 @@ public class GostekUse : Modifiable {
     }
 
     public bool IsUI() {
-        return controls.IsLocal() && allowUse && (Cursor.visible || controls.used > 0 || canUse || RadialMenu.instance.IsVisible() || (DesignerControl.instance && DesignerControl.instance.control != DesignerControl.ControlStyle.Play));
+        return controls.IsLocal() && allowUse && (Cursor.visible || controls.used > 0 || canUse || (RadialMenu.instance && RadialMenu.instance.IsVisible()) || (DesignerControl.instance && DesignerControl.instance.control != DesignerControl.ControlStyle.Play));
     }
 
     public void Lock() {

@@ -78,7 +78,7 @@ public class Weaponry : MonoBehaviour
             return;
         }
         // Radial menu input is handled only on clients, and only while the menu is active.
-        if (menu.IsActive())
+        if (menu && menu.IsActive())
         {
             menu.HandleSelectorMovement();
             if (Input.GetMouseButtonDown(0))
