@@ -84,15 +84,15 @@ public class GostekMovement : Modifiable {
 
 	[Header("Drag coeeficients")]
 	[JsonProperty("GroundDrag"), CustomRange(0f, 1f, min:0f, max: 1f)]
-	public ObscuredFloat groundDrag = 0.9935f;
+	public ObscuredFloat groundDrag = 0.0065f;
 	[JsonProperty("CrouchDrag"), CustomRange(0f, 1f, min:0f, max: 1f)]
-	public ObscuredFloat crouchDrag = 0.95f;
+	public ObscuredFloat crouchDrag = 0.05f;
 	[JsonProperty("AirDrag"), CustomRange(0f, 1f, min:0f, max: 1f)]
-	public ObscuredFloat airDrag = 0.997f;
+	public ObscuredFloat airDrag = 0.003f;
 	[JsonProperty("StopDrag"), CustomRange(0f, 1f, min:0f, max: 1f)]
 	public ObscuredFloat stopDrag = 0.7f;
 	[JsonProperty("SupermanDrag"), CustomRange(0f, 1f, min:0f, max: 1f)]
-	public ObscuredFloat supermanDrag = 0.997f;
+	public ObscuredFloat supermanDrag = 0.003f;
 	[JsonProperty("ToStopSecs"), CustomRange(0f, 1f, min:0f, max: 1f)]
 	public ObscuredFloat toStopSecs = 0.1f;
 	
