@@ -109,9 +109,9 @@ public class GostekPickup : Modifiable
                 //Not Dead
                 if (body && !standard.Dead) {
 
-                    // The item is placed one second of travel along dropVel from the soldier, e.g.
-                    // dropVel (17,3) puts it 17 units right and 3 up.
-                    Vector3 throwPos = transform.position + new Vector3(dropVel.x, dropVel.y, 0f);
+                    // The item starts at the soldier and leaves with dropVel, e.g.
+                    // dropVel (17,3) moves it 17 units right and 3 up per second.
+                    Vector3 throwPos = transform.position;
 
                     itemBody.position = throwPos;
                     itemBody.velocity = dropVel;
