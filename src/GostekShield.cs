@@ -92,6 +92,8 @@ public class GostekShield : Modifiable {
 
             shield = null;
             shieldBody = null;
+            shieldOn = false;
+            shieldTime = 0f;
         
         }
 
