@@ -487,7 +487,7 @@ public class HumanBrain : Modifiable {
 				globals.controls.input.aimWorld = human.LerpAim(globals.pos - dir);
 			} else {
 				//Crouch if moving towards explosive
-				if ((globals.body.velocity.x <= 0.0f && dir.x > 0) || (globals.body.velocity.x >= 0.0f && dir.x < 0)) {
+				if ((globals.body.velocity.x >= 0.0f && dir.x > 0) || (globals.body.velocity.x <= 0.0f && dir.x < 0)) {
 					controls.SetKey(InputCode.Crouch, true);
 				}
 				globals.controls.input.aimWorld = human.LerpAim(t.pos);
