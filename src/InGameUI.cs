@@ -78,7 +78,7 @@ public class InGameUI : MonoBehaviour
 
     public InGameButton AddButton(Transform parent, Vector2 offset, string name, string label, UnityEngine.Events.UnityAction clickCallback, Sprite spriteIcon, GameObject prefab = null)
     {
-        // Buttons are parented next to buttonsRoot, not inside it, so Clear does not destroy them.
+        // Buttons are parented next to buttonsRoot, not inside it; Clear destroys them through the buttons list.
         var go = GameObject.Instantiate(prefab ? prefab : buttonPrefab, buttonsRoot.transform.parent);
         go.name = name;
         var text = go.GetComponentInChildren<Text>();
@@ -90,10 +90,6 @@ public class InGameUI : MonoBehaviour
         {
             icon.sprite = spriteIcon;
             icon.enabled = true;
-        }
-        else
-        {
-            icon.enabled = false;
         }
 
         var b = new InGameButton();
@@ -131,21 +127,30 @@ public class InGameUI : MonoBehaviour
 
 	void Clear()
 	{
+		foreach (var b in buttons)
+		{
+			if (b.button)
+			{
+				Destroy(b.button.gameObject);
+			}
+		}
+		buttons.Clear();
+
 		if (buttonsRoot)
 		{
-			foreach (Transform t in buttonsRoot)
+			for (int i = buttonsRoot.childCount - 1; i >= 0; i--)
 			{
 				// Immediate destruction so the children are gone before new ones are added in the
 				// same frame.
-				DestroyImmediate(t.gameObject);
+				DestroyImmediate(buttonsRoot.GetChild(i).gameObject);
 			}
 		}
 
 		if (roomsRoot)
 		{
-			foreach (Transform t in roomsRoot)
+			for (int i = roomsRoot.childCount - 1; i >= 0; i--)
 			{
-				DestroyImmediate(t.gameObject);
+				DestroyImmediate(roomsRoot.GetChild(i).gameObject);
 			}
 		}
 	}
