@@ -76,9 +76,8 @@ public class Indicator : MonoBehaviour
 		
 		if (image && image.enabled)
 		{
-			// The UI path bobs from its current position each frame, unlike the sprite path which
-			// starts from the stored offset.
-			Vector3 root = rect.position * transform.root.localScale.y;
+			// The UI path bobs from the stored offset, like the sprite path.
+			Vector3 root = transform.root.position + offset * transform.root.localScale.y;
 			
 			// Bob it!
 			root.y += Mathf.Cos(Time.time * speed) * variance;
