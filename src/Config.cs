@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -252,7 +253,7 @@ public class ParsePrimitives
         // The split limit puts any extra commas into the last part, which float.Parse then
         // rejects. E.g. "(1.0, 2.0)" gives "1.0" and " 2.0".
         string[] spl = str.Split(new[] {','}, 2);
-        return new Vector2(float.Parse(spl[0]), float.Parse(spl[1]));
+        return new Vector2(float.Parse(spl[0], CultureInfo.InvariantCulture), float.Parse(spl[1], CultureInfo.InvariantCulture));
     }
 
     public static Vector3 ParseVector3(string str)
@@ -260,7 +261,7 @@ public class ParsePrimitives
         str = str.Replace("(", "");
         str = str.Replace(")", "");
         string[] spl = str.Split(new[] {','}, 3);
-        return new Vector3(float.Parse(spl[0]), float.Parse(spl[1]), float.Parse(spl[2]));
+        return new Vector3(float.Parse(spl[0], CultureInfo.InvariantCulture), float.Parse(spl[1], CultureInfo.InvariantCulture), float.Parse(spl[2], CultureInfo.InvariantCulture));
     }
 
     public static Vector4 ParseVector4(string str)
@@ -268,7 +269,7 @@ public class ParsePrimitives
         str = str.Replace("(", "");
         str = str.Replace(")", "");
         string[] spl = str.Split(new[] {','}, 4);
-        return new Vector4(float.Parse(spl[0]), float.Parse(spl[1]), float.Parse(spl[2]), float.Parse(spl[3]));
+        return new Vector4(float.Parse(spl[0], CultureInfo.InvariantCulture), float.Parse(spl[1], CultureInfo.InvariantCulture), float.Parse(spl[2], CultureInfo.InvariantCulture), float.Parse(spl[3], CultureInfo.InvariantCulture));
     }
 
 
@@ -276,7 +277,7 @@ public class ParsePrimitives
         str = str.Replace("(", "");
         str = str.Replace(")", "");
         string[] spl = str.Split(new[] { ',' }, 4);
-        return new Quaternion(float.Parse(spl[0]), float.Parse(spl[1]), float.Parse(spl[2]), float.Parse(spl[3]));
+        return new Quaternion(float.Parse(spl[0], CultureInfo.InvariantCulture), float.Parse(spl[1], CultureInfo.InvariantCulture), float.Parse(spl[2], CultureInfo.InvariantCulture), float.Parse(spl[3], CultureInfo.InvariantCulture));
     }
 
     public static Color ParseColor(string str)
@@ -285,6 +286,6 @@ public class ParsePrimitives
         str = str.Replace("RGBA(", "");
         str = str.Replace(")", "");
         string[] spl = str.Split(new[] { ',' }, 4);
-        return new Color(float.Parse(spl[0]), float.Parse(spl[1]), float.Parse(spl[2]), float.Parse(spl[3]));
+        return new Color(float.Parse(spl[0], CultureInfo.InvariantCulture), float.Parse(spl[1], CultureInfo.InvariantCulture), float.Parse(spl[2], CultureInfo.InvariantCulture), float.Parse(spl[3], CultureInfo.InvariantCulture));
     }
 }

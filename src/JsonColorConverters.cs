@@ -1,5 +1,6 @@
 using UnityEngine;
 using System;
+using System.Globalization;
 using UnityEngine.Rendering;
 using Beebyte.Obfuscator;
 using CodeStage.AntiCheat.ObscuredTypes;
@@ -80,17 +81,16 @@ class DecimalConverter : JsonConverter
     {
         if (value.GetType() == typeof(decimal))
         {
-            // The formats follow the current culture, so a comma decimal separator would produce
-            // invalid JSON.
-            writer.WriteRawValue(((decimal)value).ToString("0.0##"));
+            // The formats use the invariant culture, so the decimal separator is always a dot.
+            writer.WriteRawValue(((decimal)value).ToString("0.0##", CultureInfo.InvariantCulture));
         }
         else if (value.GetType() == typeof(float))
         {
-            writer.WriteRawValue(((float)value).ToString("0.0##"));
+            writer.WriteRawValue(((float)value).ToString("0.0##", CultureInfo.InvariantCulture));
         }
         else if (value.GetType() == typeof(double))
         {
-            writer.WriteRawValue(((double)value).ToString("0.0##"));
+            writer.WriteRawValue(((double)value).ToString("0.0##", CultureInfo.InvariantCulture));
         }
     }
 }
