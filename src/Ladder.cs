@@ -67,6 +67,7 @@ public class Ladder : MonoBehaviour
 			segment.SetActive(false);
 			return;
 		}
+		segment.SetActive(true);
 		segments.Add(segment);
 		for (int j = 1; j < count; j++)
 		{
