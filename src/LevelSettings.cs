@@ -51,7 +51,7 @@ public class LevelSettings : ObjectSerializer
         if (!File.Exists(GetFile()))
         {
             SaveObjectsToFile();
-            SaveObjectsToSeparateFiles(levelsPath);
+            SaveObjectsToSeparateFiles(Helper.GetFilenameInBasePath(levelsPath));
         }
         LoadObjectsFromFiles();
         SceneManager.sceneLoaded += OnSceneLoaded;
@@ -118,7 +118,7 @@ public class LevelSettings : ObjectSerializer
             {
                 //Instatiate level prefab if custom
                 Transform t = Resources.Load<Transform>(levelName);
-                if (t == null)
+                if (t == null && !levels.ContainsKey(levelName))
                 {
                     // .transform is read before the null check, so a name with no entry in the
                     // modifier fails at this line.
@@ -231,13 +231,12 @@ public class LevelSettings : ObjectSerializer
 
     public Transform GetLevelPrefab(string name)
     {
-        // The match ignores case, but the lookup uses the exact name passed in, so a name that
-        // differs only by case can fail the Prefabs lookup.
+        // The match ignores case and returns the matched level prefab.
         foreach (Transform t in LevelSettings.instance.levelPrefabs)
         {
             if (t.name.ToLower() == name.ToLower())
             {
-                return Prefabs.instance.objects[name];
+                return t;
             }
         }
         return null;
