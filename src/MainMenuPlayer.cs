@@ -550,16 +550,16 @@ public class MainMenuPlayer : MonoBehaviour
                 allowedColors.Add(c);
         }
 
-        // Side is one less than the ceiling of the square root, so the image holds at most (side)²
-        // colours and drops the rest. For example, 10 allowed colours give ceil(3.16) - 1 = 2, a
-        // 2x2 image of the first 4 colours. With 1 colour the side is 0, and with 0 colours it is
-        // -1.
-        var w = Mathf.CeilToInt(Mathf.Sqrt(allowedColors.Count)) - 1;
+        // Side is the ceiling of the square root, at least 1, so the image holds every allowed
+        // colour. For example, 10 allowed colours give ceil(3.16) = 4, a 4x4 image whose last
+        // pixels repeat the last colour, so a loaded palette gains no other colour.
+        var w = Mathf.Max(1, Mathf.CeilToInt(Mathf.Sqrt(allowedColors.Count)));
         var h = w;
         var tex = new Texture2D(w, h, TextureFormat.RGB24, false);
         for (int x = 0; x < w; x++)
             for (int y = 0; y < h; y++)
-                tex.SetPixel(x, y, allowedColors[y * h + x]);
+                if (allowedColors.Count > 0)
+                    tex.SetPixel(x, y, allowedColors[Mathf.Min(y * h + x, allowedColors.Count - 1)]);
         tex.Apply();
         var bytes = tex.EncodeToPNG();
         var path = Screenshot.GetScreenshotFilename("Palette_");
