@@ -41,7 +41,7 @@ public class NetworkRPC : MonoBehaviour {
                         parameters.Add(Pump.UnpackObject(paramInfos[i].ParameterType, Pump.temp));
                     }
                     var shouldReturnToSender = cached.method.Invoke(cached.monoBehaviour, paramInfos.Length == 0 ? null : parameters.ToArray());
-                    if (shouldReturnToSender == null) {
+                    if (shouldReturnToSender == null && Net.IsServer) {
                         ServerSend(data, senderId);
                     }
                     return;
@@ -80,6 +80,7 @@ public class NetworkRPC : MonoBehaviour {
             monoBehaviours.Add(mono);
         }
         foreach (var monoBehaviour in monoBehaviours) {
+            if (monoBehaviour == null) continue;
             var split = method.Split(':');
             var m = monoBehaviour.GetType().GetMethod(split[split.Length - 1], BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
             if (m != null) {
