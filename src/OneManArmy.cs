@@ -577,8 +577,8 @@ public class OneManArmy : Modifiable
 			return Vector2.zero;
 
 		var points = new List<Waypoint>();
-		// At most 20 candidates, always at least one fewer than the waypoints found.
-		int lastWaypoint = Mathf.Min(20, wps.Count - 1);
+		// At most 20 candidates, one fewer than the waypoints found unless only one was found.
+		int lastWaypoint = Mathf.Max(1, Mathf.Min(20, wps.Count - 1));
 
 		if (!player.IsBot())
 		{
