@@ -284,7 +284,7 @@ public class Part
                 foreach (var con in constraints)
                 {
                     // Beams attached to this part never collide with it.
-                    if (con.body.gameObject == hit.collider.transform.gameObject)
+                    if (con.body && con.body.gameObject == hit.collider.transform.gameObject)
                         return true;
                 }
 
@@ -308,7 +308,7 @@ public class Part
         // Pending force is added because GetVelocity shows only last step's motion.
         Vector2 vel = GetVelocity() + 0.1f * acceleration / mass; //take acceleration into account, because it's not factored into
         if (vel.sqrMagnitude < sleepFactor)
-            sleepCoef *= 0.01f;
+            sleepCoef -= 0.01f;
         else
             sleepCoef = 1f;
         // Despite its name, wakeUp is true when the part should sleep. Its threshold shrinks with
