@@ -15,11 +15,13 @@ public static class PhysUtils
     public static IEnumerator IgnoreUntilStoppedColliding(Collider2D bodyCol, LayerMask ignoreOnBuilt)
     {
         var count = Collides(bodyCol, ignoreOnBuilt);
+        var hits = new Collider2D[count];
+        System.Array.Copy(colliders, hits, count);
         for (var i = 0; i < count; ++i)
         {
             // Waits for each ignored pair in turn, so later colliders stay ignored until earlier
             // pairs have separated.
-            yield return IgnoreCollisionsUntilStoppedColliding(bodyCol, colliders[i]);
+            yield return IgnoreCollisionsUntilStoppedColliding(bodyCol, hits[i]);
         }
         yield return null;
     }
