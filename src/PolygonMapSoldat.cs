@@ -297,7 +297,7 @@ public static class PolygonMapSoldat
     /// </summary>
     public static pms Load(string filename)
     {
-        using (BinaryReader reader = new BinaryReader(File.Open(filename, FileMode.Open)))
+        using (BinaryReader reader = new BinaryReader(File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
         {
             pms p = new pms();
             p.version = reader.ReadInt32();
