@@ -88,7 +88,7 @@ public class MainMenuAuth : MonoBehaviour
 
 	public static bool HandleConnectPopUp()
 	{
-		if (Input.GetKey(KeyCode.Escape) || Time.time - Popup.instance.lastPopupTime > 10)
+		if (Input.GetKey(KeyCode.Escape) || Time.realtimeSinceStartup - Popup.instance.lastPopupTime > 10)
 			return false;
 
 		return true;

@@ -176,7 +176,7 @@ public class Popup : MonoBehaviour
 	{
 		Timing.KillCoroutines(lastPopopWaitFunc);
 		popupWindow.SetActive(value: false);
-		lastEscTime = Time.time;
+		lastEscTime = Time.realtimeSinceStartup;
 	}
 
 	public void ClearPopupIfNonModal()
@@ -271,7 +271,7 @@ public class Popup : MonoBehaviour
 		InputOKEvent = null;
 		InputBackEvent = null;
 		// Input times use Time.time while popup ones use realtimeSinceStartup; the guard compares
-		// against lastEscTime set from Time.time.
+		// against lastEscTime set from realtimeSinceStartup.
 		lastPopupTime = Time.time;
 		input.Select();
 		Debug.Log("Input: " + text);
@@ -281,7 +281,7 @@ public class Popup : MonoBehaviour
 	[SkipRename]
 	public void OnInputOK()
 	{
-		if (!(Time.time - lastEscTime < doubleKeyDelay))
+		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
 			inputWindow.SetActive(value: false);
 			InputOKEvent?.Invoke(input.text);
@@ -291,7 +291,7 @@ public class Popup : MonoBehaviour
 	[SkipRename]
 	public void OnInputBack()
 	{
-		if (!(Time.time - lastEscTime < doubleKeyDelay))
+		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
 			inputWindow.SetActive(value: false);
 			InputBackEvent?.Invoke();

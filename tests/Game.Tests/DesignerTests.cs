@@ -33,6 +33,7 @@ public class DesignerTests {
     /// <summary>A name typed into the popup's input and confirmed (after the popup's guard time).</summary>
     static void Answer(string text) {
         Run.Frames(15);
+        System.Threading.Thread.Sleep(250);
         Popup.instance.input.text = text;
         Popup.instance.inputOKButton.onClick.Invoke();
         Run.Frames(5);

@@ -294,6 +294,16 @@ public class MenuTests {
         Assert.Null(Object.FindObjectOfType<MainMenuScreens>());
     }
 
+    [Fact]
+    public void EnterAnswersAPopupAndNotTheOneItsAnswerOpens() {
+        Start();
+        global::Popup.instance.ShowYesNo("Sure?", () => global::Popup.instance.ShowOK("Done"), null);
+        System.Threading.Thread.Sleep(250);   // the popup ignores an answer in its first 0.2 s
+        Run.Press(KeyCode.Return);
+        Assert.True(global::Popup.instance.popupWindow.activeSelf);
+        Assert.Equal("Done", Popup);
+    }
+
     static void FreePort() {
         GameServer.Address = "127.0.0.1";
         GameServer.Port = (ushort)NetworkTests.FreePort();
