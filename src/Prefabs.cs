@@ -34,6 +34,10 @@ public class Prefabs : MonoBehaviour {
     }
 
     void OnDestroy() {
+        if (GameClient.instance != null) {
+            GameClient.instance.Messaged.RemoveListener(OnMessageFromServer);
+        }
+
         if (instance == this) {
             instance = null;
         }
