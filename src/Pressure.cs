@@ -24,12 +24,23 @@ public class Pressure : CollisionGather
 		recursed = false;
 	}
 
+	static readonly System.Collections.Generic.List<Pressure> visited = new System.Collections.Generic.List<Pressure>();
+
 	/// <summary>
 	/// Sums this body's mass, scaled by the transfer factor, with everything stacked on it in the
-	/// pressure layer. A body already visited this step adds 0, so cycles end; e.g. mass 2, factor
+	/// pressure layer. A body already visited in the current query adds 0, so cycles end; e.g. mass 2, factor
 	/// 0.5, one neighbour of mass 3 with no Pressure gives 4.
 	/// </summary>
 	public static float GetCollectiveMass(Rigidbody2D body)
+	{
+		float ret = Sum(body);
+		foreach (var p in visited)
+			if (p) p.recursed = false;
+		visited.Clear();
+		return ret;
+	}
+
+	static float Sum(Rigidbody2D body)
 	{
 		var pressure = body.GetComponent<Pressure>();
 		var ret = body.mass;
@@ -37,6 +48,7 @@ public class Pressure : CollisionGather
 		{
 			if (pressure.recursed) return 0;
 			pressure.recursed = true;
+			visited.Add(pressure);
 			ret = body.mass * pressure.collisionForceTransfer;
 
 			foreach (var pair in pressure.collided)
@@ -44,7 +56,7 @@ public class Pressure : CollisionGather
 				var other = pair.Value;
 				if (other.collider && Helper.IsInLayer(pressure.pressureLayer, other.collider.gameObject.layer))
 				{
-					ret += GetCollectiveMass(other.body);
+					ret += Sum(other.body);
 				}
 			}
 		}
