@@ -65,6 +65,12 @@ public class Pump : MonoBehaviour
       EventAggregator.RemoveListener(EventAggregator.Events.OnGlobalPlayerAdded, OnLevelLoaded);
 
 		SceneManager.sceneLoaded -= OnSceneLoaded;
+		if (GameClient.instance != null) {
+			GameClient.instance.Messaged.RemoveListener(OnMessageFromServer);
+		}
+		if (GameServer.instance != null) {
+			GameServer.instance.Messaged.RemoveListener(OnMessageFromClient);
+		}
 		if (instance == this) {
 			instance = null;
 		}
@@ -238,7 +244,15 @@ public class Pump : MonoBehaviour
 				UpdateState();
 			}
 		} else if (eventCode == Net.Events.Greet) {
-			stateCounter = 0;
+			bool othersConnected = false;
+			foreach (Player player in Players.instance.players) {
+				if (player.id != senderId && !player.IsBot()) {
+					othersConnected = true;
+				}
+			}
+			if (!othersConnected) {
+				stateCounter = 0;
+			}
 			stateCounters.Clear();
 		}
 	}
