@@ -43,12 +43,13 @@ public class Ragdoll3D : MonoBehaviour
 		// Disable returns early unless ragdoll is true, so the flag is set first to force the
 		// animated state to be applied once at startup.
 		ragdoll = true;
+		ragdollCount++;
 		Disable();
     }
 
 	/// <summary>
 	/// Shared by all instances and capped in IsTooMuchRagdolls. Enable increments it only on a real
-	/// switch, but OnDestroy always decrements it.
+	/// switch, and Disable or OnDestroy decrement it only while ragdolled.
 	/// </summary>
 	private static int ragdollCount = 0;
 
@@ -63,7 +64,8 @@ public class Ragdoll3D : MonoBehaviour
 			}
 		}
 
-		ragdollCount--;
+		if (ragdoll)
+			ragdollCount--;
 	}
 
 	void FixedUpdate()
@@ -100,6 +102,7 @@ public class Ragdoll3D : MonoBehaviour
             return;
 
 		ragdollize = ragdoll = false;
+		ragdollCount--;
 		
 		if (hitBox)
 			hitBox.gameObject.SetActive(true);
@@ -165,6 +168,9 @@ public class Ragdoll3D : MonoBehaviour
         
         animator.enabled = false;
 
+		Vector2 velocity2D = rigidBody2D ? rigidBody2D.velocity : Vector2.zero;
+		float angularVelocity2D = rigidBody2D ? rigidBody2D.angularVelocity : 0f;
+
 		foreach (Rigidbody body in bodies)
 		{
             if (body && body.gameObject.layer == ragdollLayerInt)
@@ -173,12 +179,11 @@ public class Ragdoll3D : MonoBehaviour
                 body.isKinematic = false;
 
                 // Launch velocity = 2D velocity + random spread up to 66% of its speed per axis +
-                // half of (finalPush + random finalPush). This uses rigidBody2D, which is only
-                // null-checked above.
-                body.velocity = rigidBody2D.velocity.AsVector3() + Maths.GetRandomVector(Vector3.one * (rigidBody2D.velocity.magnitude * 0.66f)) + (finalPush + Maths.GetRandomVector(finalPush)) * 0.5f;
+                // half of (finalPush + random finalPush). The 2D velocity is zero without a 2D body.
+                body.velocity = velocity2D.AsVector3() + Maths.GetRandomVector(Vector3.one * (velocity2D.magnitude * 0.66f)) + (finalPush + Maths.GetRandomVector(finalPush)) * 0.5f;
                 // Set is called on a copy returned by the property, so the body's angular velocity
                 // is left as it was.
-                body.angularVelocity.Set(0, 0, rigidBody2D.angularVelocity + Maths.Random(500f));
+                body.angularVelocity.Set(0, 0, angularVelocity2D + Maths.Random(500f));
                 body.constraints = RigidbodyConstraints.None;
             }
 		}
