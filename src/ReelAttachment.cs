@@ -262,6 +262,10 @@ public class ReelAttachment : RopeAttachment
         reeled = false;
         foreach (var pair in ropes)
         {
+            if (pair.partAttachment2 != null)
+            {
+                ReelClearFromPart(fromReel, pair.partAttachment2);
+            }
             if (pair.ropeAttachment1)
             {
                 var ra = pair.ropeAttachment1 as ReelAttachment;
@@ -277,6 +281,34 @@ public class ReelAttachment : RopeAttachment
                 {
                     ra.ReelClear(fromReel);
                 }
+            }
+        }
+        Part p = GetAttachedPart();
+        if (p != null)
+        {
+            foreach (var c in p.constraints)
+            {
+                if (c.pull && !c.push)
+                {
+                    ReelClearFromPart(fromReel, c.p1);
+                    ReelClearFromPart(fromReel, c.p2);
+                }
+            }
+        }
+    }
+
+    private void ReelClearFromPart(ReelAttachment fromReel, Part p)
+    {
+        if (p == null)
+        {
+            return;
+        }
+        foreach (var att in p.attachments)
+        {
+            var ra = att.GetComponent<ReelAttachment>();
+            if (ra && ra.reeled)
+            {
+                ra.ReelClear(fromReel);
             }
         }
     }
