@@ -66,10 +66,11 @@ public class Respawning : Modifiable {
                 var respawnPoint = r.getRespawnPoint(r.prefabName, ownerPlayer,
                     ownerPlayer ? (int) ownerPlayer.props["team"] : r.team);
 
-                // A zero point means no spawn was found: the entry restarts its wait but stays out
-                // of the queue, since it was already removed.
+                // A zero point means no spawn was found: the entry restarts its wait and is put
+                // back into the queue.
                 if (Extensions.AlmostEquals(respawnPoint, Vector2.zero, 1e-5f)) {
                     r.timeOfAdd = Time.time;
+                    queue.Add(r);
                     if (ownerPlayer && ownerPlayer.IsLocal()) {
                         HUD.instance.Powerup(noSpawnText, 3f);
                     }
@@ -97,10 +98,10 @@ public class Respawning : Modifiable {
 
     private void RespawnGameObject(string prefabName, int team, ushort ownerId, float waitSecs,
         Func<string, Player, int, Vector2> getRespawnPoint) {
-        // A new request for the same owner replaces any pending one, keeping at most one queued
-        // entry per owner.
+        // A new request for the same owning player replaces any pending one, keeping at most one
+        // queued entry per owning player.
         for (var i = queue.Count - 1; i >= 0; i--) {
-            if (queue[i].ownerId == ownerId) {
+            if (ownerId != 65535 && queue[i].ownerId == ownerId) {
                 queue.RemoveAt(i);
             }
         }

@@ -176,12 +176,18 @@ public class ModesTests {
         var me = CustomBattle("CaptureTheFlag", "ctf_cobra");
         int persistent = Object.FindObjectsOfType<Persistent>().Length, servers = Object.FindObjectsOfType<GameServer>().Length;
 
-        // Suicide: the soldier dies and the player is spawned again; the menu closes.
+        // Suicide: the soldier dies and the player is spawned again, also when the first spawn point sought is not
+        // found; the menu closes.
+        var respawning = RespawningCommon.setup.respawning;
+        var chooser = respawning.defaultRespawnChooser;
+        int tries = 0;
+        respawning.defaultRespawnChooser = (prefab, p, t) => p == me && ++tries == 1 ? Vector2.zero : chooser(prefab, p, t);
         var soldier = me.controlled;
         MenuClick(m => m.suicideButton);
         Assert.False(GameMenu.instance.IsVisible());
         Assert.True(!soldier || soldier.GetComponent<StandardObject>().Dead);   // dead, its body maybe gone
         Assert.True(Run.Until(() => me.controlled && me.controlled != soldier, 900));
+        Assert.Equal(2, tries);
 
         // The host's admin menu: the picked player goes to the other team (and respawns there).
         int team = (int)me.props["team"];
