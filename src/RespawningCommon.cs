@@ -258,9 +258,8 @@ public static class RespawningCommon
     {
         foreach (var player in players)
         {
-            // The direction starts at the player root, but the ray is cast from the controlled
-            // body.
-            var dir = point - player.transform.position.AsVector2();
+            // The direction starts at the controlled body, where the ray is cast from.
+            var dir = point - player.controlled.transform.position.AsVector2();
             var dist = Maths.Normalize(ref dir);
 
             //let's check if any player can see this point
