@@ -159,6 +159,9 @@ public class RoomBase : ButtonsItem {
 			if (Net.IsServer) {
 				if (weapon) {
 					var pickup = go.GetComponent<ItemPickup>();
+					if (pickup && pickup.GetItemWithName(itemName)) {
+						return false;
+					}
 					// Only gives the weapon if the holder lacks it; existing items are recycled
 					// first so their cost comes back.
 					if (pickup && !pickup.GetItemWithName(itemName)) {
