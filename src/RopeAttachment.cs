@@ -632,7 +632,7 @@ public class RopeAttachment : Modifiable
 		// This falls back to pairs owned by the other attachment that point back at this one.
 		foreach (RopePair rope in ropeAtt2.ropes)
 		{
-            if (rope.ropeAttachment1 == ropeAtt2 && rope.partAttachment2 == part)
+            if (rope.ropeAttachment1 == ropeAtt2 && rope.ropeAttachment2 == this && rope.partAttachment2 == part)
                 return rope;
 		}
 		return (RopePair)null;
@@ -651,11 +651,11 @@ public class RopeAttachment : Modifiable
 	{
 		ropeAtt2 = null;
 		part = null;
-		// An id of 0 means none and is never looked up. A missing attachment is only logged, and
-		// the result stays true.
-		if (viewId2 > (ushort)0)
+		// An id of 0 or ushort.MaxValue means none and is never looked up. A missing attachment is
+		// only logged, and the result stays true.
+		if (viewId2 > (ushort)0 && viewId2 != ushort.MaxValue)
 			ropeAtt2 = GetRopeAttachmentFromViewId(viewId2);
-		if (partId > (ushort)0)
+		if (partId > (ushort)0 && partId != ushort.MaxValue)
 		{
 			part = ConstructUtils.GetPart(ConstructManager.instance.parts, partId);
 			if (part == null)
