@@ -32,6 +32,7 @@ namespace RuntimeInspectorNamespace
             // SupportsType accepts only ExternalSetting, so this cast holds for bound values.
             ext = (ExternalSetting)Value;
 
+            button.onClick.RemoveAllListeners();
             button.onClick.AddListener(ext.onClick);
 
             // The button needs a Text child to show the label.
