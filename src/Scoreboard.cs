@@ -201,9 +201,9 @@ public class Scoreboard : MonoBehaviour {
 
         foreach (TeamPanel teamPanel in teamPanels)
         {
-            // Panel tints use teamNum as an index into teams.teams, so each panel's teamNum must
-            // be within the team count.
-            if (teams && teams.GetTeamsCount() > 1)
+            // Panel tints use teamNum as an index into teams.teams, so panels whose teamNum is
+            // beyond the team count keep their tint.
+            if (teams && teams.GetTeamsCount() > 1 && teamPanel.teamNum < teams.teams.Count)
                 teamPanel.panel.GetComponent<Image>().color = teams.teams[teamPanel.teamNum].color; 
             teamPanel.UpdatePlayerEntries ();
         }
