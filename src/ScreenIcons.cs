@@ -174,6 +174,7 @@ public class ScreenIcons : MonoBehaviour {
                         // first 0.18 s. The continue skips the team and flag filters while
                         // alerting.
                         itemImage.sprite = Mathf.Repeat(Time.time, 0.35f) < 0.18f ? icon.spriteAlert : icon.sprite;
+                        itemImage.enabled = true;
                         continue;
                     }
                     else
