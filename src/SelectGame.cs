@@ -482,8 +482,8 @@ public class SelectGame : FlowScreen
 
     /// <summary>
     /// Levels stay usable only when their name starts with Global.LevelPrefix followed by the game
-    /// mode name. If the selected level becomes unusable, the first usable level is marked as well.
-    /// The old level is not cleared.
+    /// mode name. If the selected level becomes unusable, it is cleared and the first usable level
+    /// is marked instead.
     /// </summary>
     void FilterLevels(string gamemode)
     {
@@ -506,6 +506,7 @@ public class SelectGame : FlowScreen
             if (!toggle.interactable && IsItemSelected(child))
             {
                 // Deselect it
+                SetItemSelected(levels, child, false);
                 toDeselect = true;
             }
         }
