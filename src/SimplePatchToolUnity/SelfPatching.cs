@@ -104,6 +104,8 @@ namespace SimplePatchToolUnity
                 selfPatcherExecutable = Helper.GetFilenameInBasePath(selfPatcherExecutable);
                 InitializePatcher();
 
+                updateButton.onClick.RemoveListener(UpdateButtonClicked);
+                dismissButton.onClick.RemoveListener(DismissButtonClicked);
                 updateButton.onClick.AddListener(UpdateButtonClicked);
                 dismissButton.onClick.AddListener(DismissButtonClicked);
             }
@@ -133,8 +135,8 @@ namespace SimplePatchToolUnity
 			patcher.UseInstallerPatch(true);
 			patcher.UseRepairPatch(true);
 
-			// An exception from CheckForUpdates is only logged as a warning. No coroutine starts,
-			// so allDone keeps its current value.
+			// An exception from CheckForUpdates is logged as a warning. No coroutine starts,
+			// so allDone is set here.
 			try
 			{
 				if(patcher.CheckForUpdates(checkVersionOnly))
@@ -149,6 +151,7 @@ namespace SimplePatchToolUnity
 			catch (Exception e)
 			{
 				Debug.LogWarning("Couldn't auto-update " + e.Message);
+				allDone = true;
 			}
 		}
 
@@ -243,6 +246,7 @@ namespace SimplePatchToolUnity
 		void DismissButtonClicked()
 		{
 			updatePanel.SetActive(false);
+			allDone = true;
 		}
 
         [Beebyte.Obfuscator.SkipRenameAttribute]
