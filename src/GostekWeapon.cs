@@ -180,6 +180,7 @@ public class GostekWeapon : Modifiable {
 	}
 
 	void OnBulletFire(StandardBullet bullet) {
+		bullet.OnImpact.RemoveAllListeners();
 		bullet.OnImpact.AddListener(OnBulletImpact);
 	}
 

@@ -159,6 +159,7 @@ public class StandardBullet : Modifiable
 		enabled = true;
 
 		verlet.enabled = true;
+		verlet.RayCollided.RemoveListener(OnCollided);
 		verlet.RayCollided.AddListener(OnCollided);
 
 		Explosion explosion = GetComponent<Explosion>();
@@ -292,6 +293,9 @@ public class StandardBullet : Modifiable
 			ragdollHit = true;
 			return; //ragdolls are like air, no need to stop
 		}
+
+		if(!data.hit.collider)
+			return; //ragdolls are like air, no need to stop
 
 		//Ricochet?
 		if(Helper.IsInLayer(Map.instance.groundLayer, data.hit.collider.gameObject.layer) && !dropping)

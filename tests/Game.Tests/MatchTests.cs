@@ -142,8 +142,15 @@ public class MatchTests {
         float full = standard.Health;
         Input.SetMouseButton(0, true);
         Assert.True(Run.Until(() => { Aim(bot); return standard.Health < full; }, 120));
-        Assert.True(Run.Until(() => { Aim(bot); return standard.Dead; }, 600));
+        float first = full - standard.Health, last = standard.Health;
+        var hits = new System.Collections.Generic.List<float>();   // the health each later hit takes
+        Assert.True(Run.Until(() => {
+            Aim(bot);
+            if (standard.Health < last) { hits.Add(last - standard.Health); last = standard.Health; }
+            return standard.Dead;
+        }, 600));
         Input.SetMouseButton(0, false);
+        Assert.All(hits, h => Assert.Equal(first, h, 3));   // a bullet fired again from the pool hits once
 
         Assert.Equal(1, (int)soldier.player.props["kills"]);
         Assert.Equal(1, (int)enemy.props["deaths"]);
