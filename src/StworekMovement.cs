@@ -69,7 +69,7 @@ public class StworekMovement : MonoBehaviour {
         v.grounded = v.onwall = v.onLeftWall = v.onRightWall = v.facingGround = false;
 
         RaycastHit2D hit;
-        v.groundNormal = Vector2.right;
+        v.groundNormal = Vector2.up;
 
         Vector2 origin = body.position + capsule.offset;
         Vector2 offset = new Vector2(0f, 0.5f);
@@ -119,7 +119,7 @@ public class StworekMovement : MonoBehaviour {
 
             float velocity = Mathf.Abs(body.velocity.x);
             // Force runs along the ground surface, rotated 90 degrees from its normal;
-            // groundNormal defaults to right so in the air this points straight down-right
+            // groundNormal defaults to up so in the air this
             // rotation gives plain sideways push.
             Vector2 moveForce = v.groundNormal.Rotate(-90f) * controls.input.h * (v.facingGround ? this.moveForce : this.airForce) * moveCurve.Evaluate(Time.time - v.moveTime) * velocityCurve.Evaluate(velocity);
             body.AddForce(moveForce);
