@@ -59,6 +59,8 @@ public class SyncedProperties : MonoBehaviour
 
     private void OnDestroy()
     {
+        GameServer.instance.Messaged.RemoveListener(OnMessageFromClient);
+        GameClient.instance.Messaged.RemoveListener(OnMessageFromServer);
         if (id != ushort.MaxValue)
         {
             all.Remove(Id);
@@ -169,6 +171,18 @@ public class SyncedProperties : MonoBehaviour
         }
     }
 
+    private void UnpackFrom(BitPacker packer, ushort senderId)
+    {
+        foreach (KeyValuePair<string, Property> p in props)
+        {
+            object unpacked = Pump.UnpackObject(p.Value.value.GetType(), packer);
+            if (p.Value.ownerId == senderId && !IsMine(p.Value))
+            {
+                Set(p.Value, unpacked);
+            }
+        }
+    }
+
     public void Master_SyncProps(ushort syncToPlayerID = ushort.MaxValue)
     {
         Pump.temp.Clear();
@@ -239,7 +253,15 @@ public class SyncedProperties : MonoBehaviour
             case Net.Events.PlayerProperty:
                 {
                     Pump.temp.Unpack(data, data.Length);
-                    Receive_Sync(data);
+                    int objectId = Pump.temp.ReadInt();
+                    if (all.TryGetValue(objectId, out SyncedProperties sp))
+                    {
+                        sp.UnpackFrom(Pump.temp, senderId);
+                    }
+                    else
+                    {
+                        Debug.LogError("Synced properties not found id " + objectId);
+                    }
                 }
                 break;
         }
