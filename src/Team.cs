@@ -129,8 +129,8 @@ public class Team : Modifiable
 
     void ChangeMaterials(int newNumber)
     {
-        // Needs at least two materials. newNumber indexes teamsMaterials, so it has to be below
-        // the array length.
+        // Needs at least two materials. The parity of newNumber selects the entry in
+        // teamsMaterials.
         if (teamsMaterials == null ||  teamsMaterials.Length < 2 || newNumber % 2 == number % 2) return;
         MeshRenderer[] renderers = GetComponentsInChildren<MeshRenderer>();
 
@@ -145,7 +145,7 @@ public class Team : Modifiable
                     System.Collections.Generic.List<Material> list = new System.Collections.Generic.List<Material>();
                     for (int j = 0; j < rd.sharedMaterials.Length; j++)
                         list.Add(rd.sharedMaterials[j]);
-                    list[i] = teamsMaterials[newNumber];
+                    list[i] = teamsMaterials[newNumber % 2];
                     rd.sharedMaterials = list.ToArray();
                 }
             }
