@@ -148,7 +148,7 @@ public class TeamResources : Modifiable {
         }
         bool changed = Set(team, name, add, true);
         if (changed) {
-            var amount = resourcesDict[team][name];
+            var amount = resourcesDict[team][name.ToLower()];
             Master_Sync(team, name, amount);
             return amount;
         }
