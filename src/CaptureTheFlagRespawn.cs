@@ -80,9 +80,9 @@ public class CaptureTheFlagRespawn : Modifiable
         // last call with a 9 s wave, the wait is 6 s.
         float respawnTime = (elapsedTime > playersRespawnSecs) ? playersRespawnSecs : playersRespawnSecs - elapsedTime;
 
-        // Every call restarts the wave timer, so each death measures from the previous death, not
-        // from a fixed schedule.
-        lastRespawnTime = Time.time;
+        // The wave timer restarts only when the previous wave has ended.
+        if (elapsedTime > playersRespawnSecs)
+            lastRespawnTime = Time.time;
 
         //Add a little variation
         return respawnTime + UnityEngine.Random.Range(0.1f, 0.3f);

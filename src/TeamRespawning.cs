@@ -32,16 +32,18 @@ public class TeamRespawning : StandardRespawning {
     }
 
     /// <summary>
-    /// Waves are shared: a death soon after the last one waits only for the rest of the current
-    /// wave. Example: 5 s plus 0.5 s for each of 4 players is 7 s; a death 3 s after the last call
+    /// Waves are shared: a death during a running wave waits only for the rest of that
+    /// wave. Example: 5 s plus 0.5 s for each of 4 players is 7 s; a death 3 s after the wave start
     /// waits 4 s plus 0.1–0.3 s of jitter.
     /// </summary>
     protected override float GetRespawnTime() {
         var sinceLast = Time.time - lastRespawnTime;
         var totalSecs = waveRespawnSecs + playerIncreaseRespawnSecs * Players.instance.GetPlayersCount();
         var remaining = sinceLast > totalSecs ? totalSecs : (totalSecs - sinceLast);
-        // Every call restarts the wave clock, even for deaths in the same wave.
-        lastRespawnTime = Time.time;
+        // The wave clock restarts only when the previous wave has ended.
+        if (sinceLast > totalSecs) {
+            lastRespawnTime = Time.time;
+        }
         return remaining + UnityEngine.Random.Range(0.1f, 0.3f);
     }
 

@@ -128,6 +128,16 @@ public class ModesTests {
     }
 
     [Fact]
+    public void DeathsDuringOneRespawnWaveAllComeBackAtItsEnd() {
+        CustomBattle("CaptureTheFlag", "ctf_cobra");
+        float start = Time.time, waveEnd = start + RespawningCommon.setup.GetRespawnTime();   // a death in the wave
+        foreach (float part in new[] { 0.4f, 0.8f }) {   // two more deaths before it ends
+            Run.Until(() => Time.time > start + part * (waveEnd - start));
+            Assert.InRange(Time.time + RespawningCommon.setup.GetRespawnTime(), waveEnd - 0.25f, waveEnd + 0.25f);
+        }
+    }
+
+    [Fact]
     public void SavedPresetsAreListedAtOnceAndTheSoldierSpawnsWithItsModifiedHealth() {
         var me = CustomBattle("CaptureTheFlag", "ctf_cobra", cb => {
             Pick(cb.rulesList, "CaptureTheFlag");
