@@ -174,8 +174,8 @@ public class Weaponry : MonoBehaviour
             for (int i = 0; i < available.primaryWeapons.Count; ++i)
             {
                 string wep = available.primaryWeapons[i];
-                // Entries that are empty or have no prefab are skipped, so the radial index can
-                // drift from the primaryWeapons index that ClickWeapon reads.
+                // Entries that are empty or have no prefab are skipped, and ClickWeapon skips
+                // them the same way when it maps the radial index back to primaryWeapons.
                 if (!string.IsNullOrEmpty(wep) && Prefabs.instance.objects.ContainsKey(wep))
                 {
                     Tran tran = new Tran()
@@ -227,7 +227,7 @@ public class Weaponry : MonoBehaviour
     {
         // With nothing chosen, the available default weapon is picked first, so the server always
         // receives a name.
-        if (string.IsNullOrEmpty(selectedWeapon))
+        if (string.IsNullOrEmpty(selectedWeapon) && Players.instance.GetLocalPlayer())
         {
             Client_SelectWeapon("");
         }
@@ -298,7 +298,17 @@ public class Weaponry : MonoBehaviour
         {
             // Selection waits until the radial menu has vanished or the mouse is held. It runs in
             // the FixedUpdate segment.
-            Timing.RunCoroutine(SelectAfterMenuVanished(available.primaryWeapons[i]), Segment.FixedUpdate);
+            string picked = null;
+            for (int k = 0, n = 0; k < available.primaryWeapons.Count; ++k)
+            {
+                string wep = available.primaryWeapons[k];
+                if (!string.IsNullOrEmpty(wep) && Prefabs.instance.objects.ContainsKey(wep) && n++ == i)
+                {
+                    picked = wep;
+                    break;
+                }
+            }
+            Timing.RunCoroutine(SelectAfterMenuVanished(picked), Segment.FixedUpdate);
             Exit();
         }
     }
@@ -316,14 +326,14 @@ public class Weaponry : MonoBehaviour
     {
         Player local = Players.instance.GetLocalPlayer();
         UpdateAvailableWeapons();
-        // Null or empty means take the default weapon. This needs Available to exist, because only
+        // Null or empty means take the default weapon when Available exists, because only
         // UpdateAvailableWeapons looks it up.
-        if (string.IsNullOrEmpty(name))
+        if (string.IsNullOrEmpty(name) && available)
         {
             name = available.GetDefaultWeapon();
         }
         selectedWeapon = name;
-        selectedWeapon2 = available.GetDefaultWeapon();
+        selectedWeapon2 = available ? available.GetDefaultWeapon() : "";
 
         // The choice is written into the local player's props as well as being sent.
         local.props["weapon"] = name;
