@@ -153,7 +153,7 @@ public class DeathScreen : MonoBehaviour
             }
             // Bullet time only starts from normal speed, so overlapping kills do not stack
             // slow-downs.
-            if (deathBulletTime && UnityEngine.Time.timeScale >= 1f && IsNecessaryConditionsForTheEmergenceOfTheVeryImportantOrganKundaBuffer(globalDieEvent.DamagePlayer))
+            if (deathBulletTime && UnityEngine.Time.timeScale >= 1f && IsLastSurvivorKill(globalDieEvent.DamagePlayer))
             {
                 if (bulletTimeScreenEffects)
                 {
@@ -334,7 +334,7 @@ public class DeathScreen : MonoBehaviour
         cam.followLerp = oldCamLerp;
     }
 
-    private bool IsNecessaryConditionsForTheEmergenceOfTheVeryImportantOrganKundaBuffer(Player killer)
+    private bool IsLastSurvivorKill(Player killer)
     {
         // Bullet time needs a known killer and only happens on the local host.
         if (killer == null || !Net.IsLocalhost)

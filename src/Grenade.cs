@@ -90,8 +90,8 @@ public class Grenade : Modifiable {
 		// would skip between steps.
 		if (prevPosition.sqrMagnitude > 0F && !explosion.destroyed && transform.parent == null) { //HITSCAN hit detection for fast moving items
 			Vector2 dir = body.velocity;
-			float magnitUwU = Maths.Normalize(ref dir);
-			Hit.Raycast(prevPosition, body.velocity, magnitUwU * Time.fixedDeltaTime, explodeOnContactLayer, false, gameObject, RayCollided, lagSecs);
+			float speed = Maths.Normalize(ref dir);
+			Hit.Raycast(prevPosition, body.velocity, speed * Time.fixedDeltaTime, explodeOnContactLayer, false, gameObject, RayCollided, lagSecs);
 		}
 
 		prevPosition = body.position;
@@ -116,10 +116,10 @@ public class Grenade : Modifiable {
 
 	void GoThroughPlatform() {
 		Vector2 dir = body.velocity;
-		float magnitUwU = Maths.Normalize(ref dir);
+		float speed = Maths.Normalize(ref dir);
 		// Looks two steps ahead so collision with a platform can be turned off before the grenade
 		// reaches it.
-		int hits = Physics2D.RaycastNonAlloc(body.position, dir, PhysUtils.colResults, magnitUwU * Time.fixedDeltaTime * 2, platformsLayer);
+		int hits = Physics2D.RaycastNonAlloc(body.position, dir, PhysUtils.colResults, speed * Time.fixedDeltaTime * 2, platformsLayer);
 		Collider2D col;
 		for(int i = 0; i < hits; i++) {
 			col = PhysUtils.colResults[i].collider;

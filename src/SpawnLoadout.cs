@@ -38,10 +38,10 @@ public class SpawnLoadout : Modifiable
         // The listener can outlive the component, so a destroyed instance must ignore the event.
         if (this == null) return; //most events are not removed on destroy
 
-        Timing.RunCoroutine(AvoidAllSortsOfShit(e as GlobalAssignPlayerEvent));
+        Timing.RunCoroutine(GiveWeaponsWhenReady(e as GlobalAssignPlayerEvent));
     }
 
-    private IEnumerator<float> AvoidAllSortsOfShit(GlobalAssignPlayerEvent ev)
+    private IEnumerator<float> GiveWeaponsWhenReady(GlobalAssignPlayerEvent ev)
     {
         string wep1 = "";
         string wep2 = "";

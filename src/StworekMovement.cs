@@ -134,8 +134,8 @@ public class StworekMovement : MonoBehaviour {
             }
 
             // Jumping leans up to 22.5 degrees toward the held direction.
-            const float journalAngle = 22.5f;
-            Vector2 jump = Vector2.up.Rotate(controls.input.h * -journalAngle) * jumpForce * jumpCurve.Evaluate(Time.time - v.jumpTime);
+            const float jumpLeanAngle = 22.5f;
+            Vector2 jump = Vector2.up.Rotate(controls.input.h * -jumpLeanAngle) * jumpForce * jumpCurve.Evaluate(Time.time - v.jumpTime);
             body.AddForce(jump);
         } else if (v.facingGround) {
             v.jumpTime = 0f;
