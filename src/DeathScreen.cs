@@ -27,7 +27,7 @@ public class DeathScreen : MonoBehaviour
 
     private UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration chromatic;
 
-    private UnityStandardAssets.CinematicEffects.TonemappingColorGrading color;
+    private UnityStandardAssets.CinematicEffects.TonemappingColorGrading colorGrading;
 
     private CoroutineHandle intensifyHandle = default(CoroutineHandle);
 
@@ -105,10 +105,10 @@ public class DeathScreen : MonoBehaviour
             defaults.chromaticBlur = chromatic.blur;
             defaults.chromaticAberration = chromatic.chromaticAberration;
         }
-        color = cam.transform.root.GetComponent<UnityStandardAssets.CinematicEffects.TonemappingColorGrading>();
-        if (color)
+        colorGrading = cam.transform.root.GetComponent<UnityStandardAssets.CinematicEffects.TonemappingColorGrading>();
+        if (colorGrading)
         {
-            defaults.saturation = color.colorGrading.basics.saturation;
+            defaults.saturation = colorGrading.colorGrading.basics.saturation;
         }
     }
 
@@ -248,13 +248,13 @@ public class DeathScreen : MonoBehaviour
                 chromatic.blur = Mathf.Lerp(chromatic.blur, effects.chromaticBlur, speed);
                 chromatic.chromaticAberration = Mathf.Lerp(chromatic.chromaticAberration, effects.chromaticAberration, speed);
             }
-            if ((bool)color)
+            if ((bool)colorGrading)
             {
                 // The settings are copied out, changed and assigned back, because changing the
                 // copy alone does not reach the component.
-                UnityStandardAssets.CinematicEffects.TonemappingColorGrading.ColorGradingSettings settings = color.colorGrading;
-                settings.basics.saturation = Mathf.Lerp(color.colorGrading.basics.saturation, effects.saturation, speed);
-                color.colorGrading = settings;
+                UnityStandardAssets.CinematicEffects.TonemappingColorGrading.ColorGradingSettings settings = colorGrading.colorGrading;
+                settings.basics.saturation = Mathf.Lerp(colorGrading.colorGrading.basics.saturation, effects.saturation, speed);
+                colorGrading.colorGrading = settings;
             }
             // Waits one frame. Lerping without deltaTime makes the fade depend on frame rate.
             yield return float.NegativeInfinity;
