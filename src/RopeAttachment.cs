@@ -73,31 +73,31 @@ public class RopeAttachment : Modifiable
 		{
 			if (pair.ropeAttachment1 != this)
 				continue;
-			Transform transform1 = pair.rope.rope1.transform;
-			Transform transform2 = pair.rope.rope2.transform;
+			Transform ropeEnd1 = pair.rope.rope1.transform;
+			Transform ropeEnd2 = pair.rope.rope2.transform;
 			// Anchors are stored in this object's local space, so they follow it as it moves and
 			// rotates.
-			Vector2 vector2_1 = transform.TransformPoint(pair.anchor1);
-			Vector2 vector2_2;
-			Rigidbody2D rigidbody2D = null;
-			Vector2 a = Vector2.zero;
-			float num1 = 0.0f;
+			Vector2 start = transform.TransformPoint(pair.anchor1);
+			Vector2 end;
+			Rigidbody2D otherBody = null;
+			Vector2 direction = Vector2.zero;
+			float length = 0.0f;
 			// A pair ends either on a construction part or on another RopeAttachment. When
 			// partAttachment2 is set, its world position is the far end and no anchor2 offset
 			// applies.
 			if (pair.partAttachment2 != null)
 			{
-				vector2_2 = pair.partAttachment2.pos;
-				a = vector2_2 - vector2_1;
-				float magnitude = Maths.Normalize(ref a);
+				end = pair.partAttachment2.pos;
+				direction = end - start;
+				float magnitude = Maths.Normalize(ref direction);
 				// Both rope ends are pushed sideways along the perpendicular by their radii. This
 				// lets a strand leave the edge of a round body instead of its centre; a negative
 				// radius puts it on the opposite side.
-				Vector2 vector = Vector2.Perpendicular(a).AsVector3();
-				transform1.position = vector2_1 + vector * pair.radius1;
-				transform2.position = vector2_2 + vector * pair.radius2;
-				rigidbody2D = pair.partAttachment2.GetRigidBody();
-				num1 = magnitude;
+				Vector2 vector = Vector2.Perpendicular(direction).AsVector3();
+				ropeEnd1.position = start + vector * pair.radius1;
+				ropeEnd2.position = end + vector * pair.radius2;
+				otherBody = pair.partAttachment2.GetRigidBody();
+				length = magnitude;
 			}
 			else
 			{
@@ -105,18 +105,18 @@ public class RopeAttachment : Modifiable
 				// RemoveBroken drops it.
 				if (!pair.ropeAttachment2)
 					continue;
-				Vector2 vector2_3 = pair.ropeAttachment2.transform.TransformPoint(pair.anchor2);
-				Vector2 vector2_4 = vector2_3 - vector2_1;
-				float magnitude = Maths.Normalize(ref vector2_4);
+				Vector2 otherAnchor = pair.ropeAttachment2.transform.TransformPoint(pair.anchor2);
+				Vector2 otherDir = otherAnchor - start;
+				float magnitude = Maths.Normalize(ref otherDir);
 				Vector2 v;
-				v.x = -vector2_4.y;
-				v.y = vector2_4.x;
-				transform1.position = vector2_1 + v * pair.radius1;
-				transform2.position = vector2_3 + v * pair.radius2;
-				rigidbody2D = pair.ropeAttachment2.body;
-				num1 = magnitude;
-				vector2_2 = vector2_3;
-				a = vector2_4;
+				v.x = -otherDir.y;
+				v.y = otherDir.x;
+				ropeEnd1.position = start + v * pair.radius1;
+				ropeEnd2.position = otherAnchor + v * pair.radius2;
+				otherBody = pair.ropeAttachment2.body;
+				length = magnitude;
+				end = otherAnchor;
+				direction = otherDir;
 			}
 			// With no joint there is no length limit. The current span becomes the rope length and
 			// tension is zero.
@@ -128,29 +128,29 @@ public class RopeAttachment : Modifiable
 			}
 			else
 			{
-				// A positive a1 means the ends are farther apart than the joint length.
-				float a1 = num1 - pair.joint.distance;
+				// A positive stretch means the ends are farther apart than the joint length.
+				float stretch = length - pair.joint.distance;
 				if (pair.rope.dynamicTension)
-					pair.rope.CalcTension(a1);
+					pair.rope.CalcTension(stretch);
 				// The pull grows with the square root of the stretch and is capped at 1 unit. For
 				// example, a stretch of 0.25 gives a factor of 0.5 and a stretch of 4 gives 1. It
 				// is scaled by this body's mass, or 0 without a body.
-				Vector2 force = a * Mathf.Sign(a1) * Mathf.Min(Mathf.Sqrt(Mathf.Abs(a1)), 1f) * ropeForce * (body?body.mass:0f);
+				Vector2 force = direction * Mathf.Sign(stretch) * Mathf.Min(Mathf.Sqrt(Mathf.Abs(stretch)), 1f) * ropeForce * (body?body.mass:0f);
 				// A slack rope only pushes with pushForce, which is 0, so slack produces no force.
-				// a1 is then cleared so the damping below ignores slack.
-				if ((double)a1 < 0.0)
+				// stretch is then cleared so the damping below ignores slack.
+				if ((double)stretch < 0.0)
 				{
 					force *= pushForce;
-					a1 = 0.0f;
+					stretch = 0.0f;
 				}
 				// Velocity damping shrinks as the stretch grows. A stretch of 5 gives 1 - 0.1 =
 				// 0.9 per step; a stretch of 50 gives 0, and anything past 50 makes the factor
 				// negative.
-				float num2 = 1f - Mathf.Abs(a1) * 0.02f;
+				float damping = 1f - Mathf.Abs(stretch) * 0.02f;
 				// Ropes shorter than 1 are damped more. A joint distance of 0.25 multiplies the
 				// factor by 0.5.
 				if ((double)pair.joint.distance < 1.0)
-					num2 *= Mathf.Sqrt(pair.joint.distance);
+					damping *= Mathf.Sqrt(pair.joint.distance);
 				// Parts are driven by force, scaled by partForceMultiply. Loose bodies are only
 				// damped, and the DistanceJoint2D holds them to length.
 				Part attachedPart = GetAttachedPart();
@@ -158,8 +158,8 @@ public class RopeAttachment : Modifiable
 					attachedPart.AddForce(force * partForceMultiply);
 				else if ((bool)body)
 				{
-					body.velocity *= num2;
-					body.angularVelocity *= num2 * 0.995f;
+					body.velocity *= damping;
+					body.angularVelocity *= damping * 0.995f;
 				}
 				// The opposite end gets the equal and opposite force, or the same damping.
 				if ((bool)pair.ropeAttachment2)
@@ -167,10 +167,10 @@ public class RopeAttachment : Modifiable
 					Part attachedPart2 = pair.ropeAttachment2.GetAttachedPart();
 					if (attachedPart2 != null)
 						attachedPart2.AddForce(-force * partForceMultiply);
-					else if ((bool)rigidbody2D)
+					else if ((bool)otherBody)
 					{
-						rigidbody2D.velocity *= num2;
-						rigidbody2D.angularVelocity *= num2 * 0.995f;
+						otherBody.velocity *= damping;
+						otherBody.angularVelocity *= damping * 0.995f;
 					}
 				}
 				else
@@ -574,18 +574,18 @@ public class RopeAttachment : Modifiable
 		// With no anchors defined, the object's own transform is the anchor.
 		if (this.anchors.Length == 0)
 			return this.transform;
-		float num1 = float.PositiveInfinity;
-		Transform transform = this.transform;
+		float closestSqrDistance = float.PositiveInfinity;
+		Transform closest = this.transform;
 		foreach (Transform anchor in this.anchors)
 		{
 			float sqrMagnitude = (pos - anchor.position.AsVector2()).sqrMagnitude;
-			if ((double)sqrMagnitude < (double)num1)
+			if ((double)sqrMagnitude < (double)closestSqrDistance)
 			{
-				transform = anchor;
-				num1 = sqrMagnitude;
+				closest = anchor;
+				closestSqrDistance = sqrMagnitude;
 			}
 		}
-		return transform;
+		return closest;
 	}
 
 	public Vector2 GetClosestAnchorPos(Vector2 pos)
@@ -601,11 +601,11 @@ public class RopeAttachment : Modifiable
 
 	public float GetLongestRopeLength()
 	{
-		float num = 0.0f;
+		float longest = 0.0f;
 		foreach (RopePair rope in this.ropes)
 		{
-			if ((double)rope.distance > (double)num)
-				num = rope.distance;
+			if ((double)rope.distance > (double)longest)
+				longest = rope.distance;
 		}
 		Part attachedPart;
 		if ((attachedPart = this.GetAttachedPart()) != null)
@@ -613,11 +613,11 @@ public class RopeAttachment : Modifiable
 			foreach (Constraint constraint in attachedPart.constraints)
 			{
 				// Pull constraints on the attached part count toward the longest length as well.
-				if (constraint.pull && (double)constraint.distance > (double)num)
-					num = constraint.distance;
+				if (constraint.pull && (double)constraint.distance > (double)longest)
+					longest = constraint.distance;
 			}
 		}
-		return num;
+		return longest;
 	}
 
 	public RopePair FindRope(RopeAttachment ropeAtt2, Part part)
@@ -673,9 +673,9 @@ public class RopeAttachment : Modifiable
 			return (RopeAttachment)null;
 		foreach (ConstructAttachment attachment in p.attachments)
 		{
-			RopeAttachment component = attachment.GetComponent<RopeAttachment>();
-			if ((bool)component)
-				return component;
+			RopeAttachment ropeAttachment = attachment.GetComponent<RopeAttachment>();
+			if ((bool)ropeAttachment)
+				return ropeAttachment;
 		}
 		return (RopeAttachment)null;
 	}
