@@ -71,36 +71,36 @@ public class Ladder : MonoBehaviour
 		segments.Add(segment);
 		for (int j = 1; j < count; j++)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate(segment, segment.transform.parent);
+			GameObject copy = UnityEngine.Object.Instantiate(segment, segment.transform.parent);
 			Vector3 localPosition = new Vector3(displaceHorizontal ? ((float)j * segmentBounds.size.x) : 0f, displaceVertical ? ((float)j * segmentBounds.size.y) : 0f, 0f);
 			if (!localTransform)
 			{
-				gameObject.transform.position = segment.transform.position + localPosition;
+				copy.transform.position = segment.transform.position + localPosition;
 			}
 			else
 			{
-				gameObject.transform.localPosition = localPosition;
+				copy.transform.localPosition = localPosition;
 			}
-			gameObject.transform.rotation = segment.transform.rotation;
-			gameObject.transform.localScale = segment.transform.localScale;
-			segments.Add(gameObject);
+			copy.transform.rotation = segment.transform.rotation;
+			copy.transform.localScale = segment.transform.localScale;
+			segments.Add(copy);
 		}
 		this.remainder = remainder;
 		// The last segment moves back by the remainder, so a negative value from GenerateInHeight
 		// pushes it forward along the axis.
 		if (remainder > 0f)
 		{
-			GameObject gameObject2 = segments[segments.Count - 1];
-			Vector2 vector = gameObject2.transform.localPosition;
+			GameObject last = segments[segments.Count - 1];
+			Vector2 position = last.transform.localPosition;
 			if (displaceVertical)
 			{
-				vector.y -= remainder;
+				position.y -= remainder;
 			}
 			if (displaceHorizontal)
 			{
-				vector.x -= remainder;
+				position.x -= remainder;
 			}
-			gameObject2.transform.localPosition = vector;
+			last.transform.localPosition = position;
 		}
 		// Break listeners are added at most once, in Start or in Generate, whichever runs first.
 		if (addBreakEvent)
@@ -127,10 +127,10 @@ public class Ladder : MonoBehaviour
 	{
 		for (int i = 0; i < segments.Count; i++)
 		{
-			Break componentInChildren = segments[i].GetComponentInChildren<Break>();
-			if ((bool)componentInChildren)
+			Break breakable = segments[i].GetComponentInChildren<Break>();
+			if ((bool)breakable)
 			{
-				componentInChildren.OnBreak.AddListener(OnSegmentBreak);
+				breakable.OnBreak.AddListener(OnSegmentBreak);
 			}
 		}
 		addBreakEvent = false;
@@ -142,9 +142,9 @@ public class Ladder : MonoBehaviour
 	/// </summary>
 	private void OnSegmentBreak(Break broken)
 	{
-		for (int num = segments.Count - 1; num >= 0; num--)
+		for (int brokenIndex = segments.Count - 1; brokenIndex >= 0; brokenIndex--)
 		{
-			GameObject gameObject = segments[num];
+			GameObject gameObject = segments[brokenIndex];
 			if (!gameObject)
 			{
 				continue;
@@ -154,31 +154,31 @@ public class Ladder : MonoBehaviour
 			{
 				continue;
 			}
-			segments[num] = null;
-			for (int num2 = num - 1; num2 >= 0; num2--)
+			segments[brokenIndex] = null;
+			for (int gapIndex = brokenIndex - 1; gapIndex >= 0; gapIndex--)
 			{
-				if (segments[num2] == null)
+				if (segments[gapIndex] == null)
 				{
-					for (int num3 = num - 1; num3 > num2; num3--)
+					for (int j = brokenIndex - 1; j > gapIndex; j--)
 					{
-						GameObject obj = segments[num3];
-						if (!(obj == null) && !(obj.GetComponent<Break>() == null))
+						GameObject runSegment = segments[j];
+						if (!(runSegment == null) && !(runSegment.GetComponent<Break>() == null))
 						{
-							segments[num3].GetComponent<Break>().Explode(component.transform.position, 0f);
-							segments[num3] = null;
+							segments[j].GetComponent<Break>().Explode(component.transform.position, 0f);
+							segments[j] = null;
 						}
 					}
 					return;
 				}
 			}
-			for (int num2 = num + 1; num2 < segments.Count; num2++)
+			for (int gapIndex = brokenIndex + 1; gapIndex < segments.Count; gapIndex++)
 			{
-				if (segments[num2] == null)
+				if (segments[gapIndex] == null)
 				{
-					for (int i = num + 1; i < num2; i++)
+					for (int i = brokenIndex + 1; i < gapIndex; i++)
 					{
-						GameObject obj2 = segments[i];
-						if (!(obj2 == null) && !(obj2.GetComponent<Break>() == null))
+						GameObject runSegment = segments[i];
+						if (!(runSegment == null) && !(runSegment.GetComponent<Break>() == null))
 						{
 							segments[i].GetComponent<Break>().Explode(component.transform.position, 0f);
 							segments[i] = null;
