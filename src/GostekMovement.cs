@@ -1231,14 +1231,14 @@ public class GostekMovement : Modifiable {
 			destOffset.y = initialCapsuleOffset.y - destSize.y * rollCollisionModifier;
 		}
 		else {
-			float mpYsize = v.crouch ? initialCapsuleSize.y * 1.15f : initialCapsuleSize.y * 1.55f;
+			float targetHeight = v.crouch ? initialCapsuleSize.y * 1.15f : initialCapsuleSize.y * 1.55f;
 
 			destSize.x = initialCapsuleSize.x * (v.superman ? 0.5f : 1f);
-			destSize.y = mpYsize;
+			destSize.y = targetHeight;
 
 			// Standing height is 1.55× and crouching 1.15× the initial capsule height. The offset
 			// is set so the bottom stays near the feet.
-			destOffset.y = ((float)mpYsize - (float)intitialHeight) * 0.5f - 0.1f;
+			destOffset.y = ((float)targetHeight - (float)intitialHeight) * 0.5f - 0.1f;
 		}
 
 		// Size and offset ease 20% toward the target each step instead of jumping, so they settle

@@ -47,8 +47,8 @@ public class TestAntiLag : MonoBehaviour
 				// index shifts.
 				break;
 			}
-			GostekMovement component = rigidbody2D.GetComponent<GostekMovement>();
-			if (component.transform.position.x > spawnPoint.position.x - 4f && component.v.grounded)
+			GostekMovement movement = rigidbody2D.GetComponent<GostekMovement>();
+			if (movement.transform.position.x > spawnPoint.position.x - 4f && movement.v.grounded)
 			{
 				rigidbody2D.velocity = Vector2.zero;
 				rigidbody2D.angularVelocity = 0f;
@@ -62,9 +62,9 @@ public class TestAntiLag : MonoBehaviour
 		// The null check protects the listener when it fires after this component is destroyed.
 		if (!(this == null) && base.enabled)
 		{
-			Rigidbody2D component = e.Sender.GetComponent<Rigidbody2D>();
-			component.GetComponent<GostekBot>().brain.dontShoot = true;
-			bots.Add(component);
+			Rigidbody2D body = e.Sender.GetComponent<Rigidbody2D>();
+			body.GetComponent<GostekBot>().brain.dontShoot = true;
+			bots.Add(body);
 		}
 	}
 }

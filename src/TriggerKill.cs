@@ -25,10 +25,10 @@ public class TriggerKill : MonoBehaviour
 		}
 		if (Helper.IsInLayer(killLayer, col.gameObject.layer))
 		{
-			StandardObject componentInParent = col.gameObject.GetComponentInParent<StandardObject>();
-			if ((bool)componentInParent)
+			StandardObject victim = col.gameObject.GetComponentInParent<StandardObject>();
+			if ((bool)victim)
 			{
-				componentInParent.Master_SetHealth((float)componentInParent.Health - takeHealth);
+				victim.Master_SetHealth((float)victim.Health - takeHealth);
 			}
 			// The timer restarts on any matching layer, even when nothing in the parents has
 			// health.

@@ -84,23 +84,23 @@ public class WheelAttachment : ReelAttachment
 			{
 				if (this.bridge.collisions > 0)
 				{
-					Vector2 vector2 = attachedPart.GetVelocity();
-					Vector2 v = Vector2.Perpendicular(this.bridge.collisionNormal) * amount / this.bridge.wheelTurnFactor;
+					Vector2 partVelocity = attachedPart.GetVelocity();
+					Vector2 targetVelocity = Vector2.Perpendicular(this.bridge.collisionNormal) * amount / this.bridge.wheelTurnFactor;
 					// Velocity is only raised toward the target, never reduced. For example, a
 					// current speed of 1 with a target of 2 and lerp 0.1 gives 1.1 along the
 					// target direction.
-					if ((double)this.velocityModifier > 0.0 && (double)vector2.sqrMagnitude < (double)v.sqrMagnitude * (double)this.velocityModifier * (double)this.velocityModifier)
-						attachedPart.SetVelocity(Vector2.Lerp(vector2, v * this.velocityModifier, this.velocityLerp));
-					attachedPart.AddForce(this.body.mass * v * this.forceModifier / Time.fixedDeltaTime);
+					if ((double)this.velocityModifier > 0.0 && (double)partVelocity.sqrMagnitude < (double)targetVelocity.sqrMagnitude * (double)this.velocityModifier * (double)this.velocityModifier)
+						attachedPart.SetVelocity(Vector2.Lerp(partVelocity, targetVelocity * this.velocityModifier, this.velocityLerp));
+					attachedPart.AddForce(this.body.mass * targetVelocity * this.forceModifier / Time.fixedDeltaTime);
 				}
 			}
 		}
 		// Small reel amounts below 0.1 leave the conveyor speed unchanged.
 		if (!amount.AlmostEquals(0.0f, 0.1f))
 		{
-			ConveyorBelt componentInParent = this.GetComponentInParent<ConveyorBelt>();
-			if ((bool)(Object)componentInParent)
-				componentInParent.SetSpeed(amount * -this.conveyorModifier);
+			ConveyorBelt conveyor = this.GetComponentInParent<ConveyorBelt>();
+			if ((bool)(Object)conveyor)
+				conveyor.SetSpeed(amount * -this.conveyorModifier);
 		}
 		if (pair == null)
 			return;
