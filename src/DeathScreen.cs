@@ -121,16 +121,16 @@ public class DeathScreen : MonoBehaviour
         {
             return;
         }
-        if ((bool)component)
+        if (component)
         {
             // Screen effects for bullet time are only used when the death is not the local
             // player's; the local player's own death uses the death effects instead.
             bulletTimeScreenEffects = true;
             Player player = component.player;
-            if ((bool)player && player.IsLocal())
+            if (player && player.IsLocal())
             {
                 killed = component;
-                if ((bool)globalDieEvent.DamagePlayer)
+                if (globalDieEvent.DamagePlayer)
                 {
                     killer = globalDieEvent.DamagePlayer.controlled;
                 }
@@ -161,7 +161,7 @@ public class DeathScreen : MonoBehaviour
                     intensifyHandle = Timing.RunCoroutine(Intensify(effectsChangeSpeed, bullet));
                 }
                 bulletTimeKilled = component;
-                if ((bool)globalDieEvent.DamagePlayer)
+                if (globalDieEvent.DamagePlayer)
                 {
                     bulletTimeKiller = globalDieEvent.DamagePlayer.controlled;
                 }
@@ -176,12 +176,12 @@ public class DeathScreen : MonoBehaviour
         float time = UnityEngine.Time.time;
         // These waits run on scaled time, so they last longer during bullet time.
         yield return Timing.WaitForSeconds(0.5f);
-        if ((bool)killed)
+        if (killed)
         {
             GostekHit gh = killed.GetComponent<GostekHit>();
             // The camera stays on the body for up to waitSecs, or until the body drops or is
             // dismembered.
-            while ((bool)gh && !gh.droppedAfterDeath && !gh.ragdoll.IsDismembered() && UnityEngine.Time.time - time < waitSecs)
+            while (gh && !gh.droppedAfterDeath && !gh.ragdoll.IsDismembered() && UnityEngine.Time.time - time < waitSecs)
             {
                 yield return Timing.WaitForSeconds(0.1f);
             }
@@ -196,7 +196,7 @@ public class DeathScreen : MonoBehaviour
         {
             // The camera is switched to the killer only when it is not already following a local
             // player.
-            if ((bool)killer && (bool)cam && (!cam.Target || ((bool)cam.Target && !cam.Target.IsLocal())))
+            if (killer && cam && (!cam.Target || (cam.Target && !cam.Target.IsLocal())))
             {
                 cam.Target = killer;
             }
@@ -208,7 +208,7 @@ public class DeathScreen : MonoBehaviour
                 float minDistance = float.PositiveInfinity;
                 foreach (Player player in Players.instance.players)
                 {
-                    if ((bool)player.controlled)
+                    if (player.controlled)
                     {
                         StandardObject so = player.controlled.GetComponent<StandardObject>();
                         if (!so.Dead)
@@ -226,7 +226,7 @@ public class DeathScreen : MonoBehaviour
             }
             cam.SetTargetFOV(killerFieldOfView);
         }
-        else if ((bool)cam.Target && cam.Target.GetComponent<StandardObject>().Dead)
+        else if (cam.Target && cam.Target.GetComponent<StandardObject>().Dead)
         {
             cam.Target = null;
             Timing.KillCoroutines(intensifyHandle);
@@ -242,13 +242,13 @@ public class DeathScreen : MonoBehaviour
         while (l < 0.999f)
         {
             l = Mathf.Lerp(l, 1f, speed);
-            if ((bool)chromatic)
+            if (chromatic)
             {
                 chromatic.intensity = Mathf.Lerp(chromatic.intensity, effects.vignette, speed);
                 chromatic.blur = Mathf.Lerp(chromatic.blur, effects.chromaticBlur, speed);
                 chromatic.chromaticAberration = Mathf.Lerp(chromatic.chromaticAberration, effects.chromaticAberration, speed);
             }
-            if ((bool)colorGrading)
+            if (colorGrading)
             {
                 // The settings are copied out, changed and assigned back, because changing the
                 // copy alone does not reach the component.
@@ -268,7 +268,7 @@ public class DeathScreen : MonoBehaviour
             return;
         }
         // When the camera goes back to a local player, the effects return to the defaults.
-        if ((bool)cam && (bool)cam.Target && cam.Target.IsLocal())
+        if (cam && cam.Target && cam.Target.IsLocal())
         {
             Timing.KillCoroutines(intensifyHandle);
             intensifyHandle = Timing.RunCoroutine(Intensify(effectsChangeSpeed, defaults));
@@ -287,14 +287,14 @@ public class DeathScreen : MonoBehaviour
             aSource.pitch = UnityEngine.Time.timeScale;
         }
         Controls oldTarget = cam.Target;
-        if (bulletTimeScreenEffects && (bool)bulletTimeKilled && (bool)bulletTimeKiller && bulletTimeKiller.IsLocal())
+        if (bulletTimeScreenEffects && bulletTimeKilled && bulletTimeKiller && bulletTimeKiller.IsLocal())
         {
             cam.Target = bulletTimeKilled;
         }
         // The wait is multiplied by the time scale because it runs on scaled time. Example: 1.1 s
         // at 0.3 waits 0.33 game seconds, about 1.1 real seconds.
         yield return Timing.WaitForSeconds(secs * UnityEngine.Time.timeScale);
-        if ((bool)oldTarget && (bool)cam && (!cam.Target || ((bool)cam.Target && !cam.Target.IsLocal())))
+        if (oldTarget && cam && (!cam.Target || (cam.Target && !cam.Target.IsLocal())))
         {
             cam.Target = oldTarget;
         }
@@ -321,7 +321,7 @@ public class DeathScreen : MonoBehaviour
         {
             Timing.KillCoroutines(intensifyHandle);
             intensifyHandle = Timing.RunCoroutine(Intensify(effectsChangeSpeed, defaults));
-            if ((bool)oldTarget && (bool)cam && (!cam.Target || ((bool)cam.Target && !cam.Target.IsLocal())))
+            if (oldTarget && cam && (!cam.Target || (cam.Target && !cam.Target.IsLocal())))
             {
                 cam.Target = oldTarget;
             }
@@ -348,7 +348,7 @@ public class DeathScreen : MonoBehaviour
         // It is used only when the killer is the last player still alive with health above zero.
         foreach (Player pl in Players.instance.players)
         {
-            if (pl != killer && (bool)pl.controlled && (float)pl.controlled.GetComponent<StandardObject>().Health > 0f)
+            if (pl != killer && pl.controlled && (float)pl.controlled.GetComponent<StandardObject>().Health > 0f)
             {
                 return false;
             }

@@ -54,7 +54,7 @@ public class Ladder : MonoBehaviour
 		// Index 0 is the template segment and is reused instead of destroyed.
 		for (int i = 1; i < segments.Count; i++)
 		{
-			if ((bool)segments[i])
+			if (segments[i])
 			{
 				UnityEngine.Object.Destroy(segments[i]);
 			}
@@ -128,7 +128,7 @@ public class Ladder : MonoBehaviour
 		for (int i = 0; i < segments.Count; i++)
 		{
 			Break breakable = segments[i].GetComponentInChildren<Break>();
-			if ((bool)breakable)
+			if (breakable)
 			{
 				breakable.OnBreak.AddListener(OnSegmentBreak);
 			}

@@ -156,18 +156,18 @@ public class RopeAttachment : Modifiable
 				Part attachedPart = GetAttachedPart();
 				if (attachedPart != null)
 					attachedPart.AddForce(force * partForceMultiply);
-				else if ((bool)body)
+				else if (body)
 				{
 					body.velocity *= damping;
 					body.angularVelocity *= damping * 0.995f;
 				}
 				// The opposite end gets the equal and opposite force, or the same damping.
-				if ((bool)pair.ropeAttachment2)
+				if (pair.ropeAttachment2)
 				{
 					Part attachedPart2 = pair.ropeAttachment2.GetAttachedPart();
 					if (attachedPart2 != null)
 						attachedPart2.AddForce(-force * partForceMultiply);
-					else if ((bool)otherBody)
+					else if (otherBody)
 					{
 						otherBody.velocity *= damping;
 						otherBody.angularVelocity *= damping * 0.995f;
@@ -188,7 +188,7 @@ public class RopeAttachment : Modifiable
 		// Anchors arrive as world positions and are sent to clients in each object's local space.
 		// With no second attachment, anchor2 is zero.
 		anchor1 = transform.InverseTransformPoint(anchor1).AsVector2();
-		anchor2 = (bool)ropeOther ? ropeOther.transform.InverseTransformPoint(anchor2).AsVector2() : Vector2.zero;
+		anchor2 = ropeOther ? ropeOther.transform.InverseTransformPoint(anchor2).AsVector2() : Vector2.zero;
 		this.Master_MakeRope(partOther, ropeOther, anchor1, anchor2, ropePrefab, this.radius, jointDistance);
 		return true;
 	}
@@ -199,9 +199,9 @@ public class RopeAttachment : Modifiable
 		// so that clients snap both objects to the server's pose before measuring rope lengths.
 		NetworkRPC.Call(this, "RopeAttachment:RPC_MakeRope", 
 			transform.position.AsVector2(), 
-			(bool)ropeOther ? ropeOther.transform.position.AsVector2() : Vector2.zero, 
+			ropeOther ? ropeOther.transform.position.AsVector2() : Vector2.zero, 
 			partOther != null ? partOther.refId : ushort.MaxValue, 
-			(bool)ropeOther ? ropeOther.net.Id : ushort.MaxValue, 
+			ropeOther ? ropeOther.net.Id : ushort.MaxValue, 
 			anchor1, anchor2, ropePrefab, radius, jointDistance);
 	}
 
@@ -269,7 +269,7 @@ public class RopeAttachment : Modifiable
 			// The same RopePair object is shared by every attachment it touches. Only
 			// ropeAttachment1 simulates it and plays the attach sound.
 			this.ropes.Add(pair);
-			if ((bool)ropeOther)
+			if (ropeOther)
 				ropeOther.ropes.Add(pair);
 			// Other attachments mounted on the target part also track the pair, so they count it
 			// as a connection and can break it.
@@ -291,7 +291,7 @@ public class RopeAttachment : Modifiable
 				distanceJoint2D.enableCollision = true;
 				distanceJoint2D.anchor = pair.anchor1;
 				distanceJoint2D.connectedAnchor = pair.anchor2;
-				distanceJoint2D.connectedBody = (bool)ropeOther ? ropeOther.body : partOther != null ? partOther.GetRigidBody() : null;
+				distanceJoint2D.connectedBody = ropeOther ? ropeOther.body : partOther != null ? partOther.GetRigidBody() : null;
 				if (distanceJoint2D.connectedBody == null)
 					Debug.LogWarning("RopeAttachment no joint connectedBody" + net.Id);
 				if ((double)jointDistance > 0.0)
@@ -324,7 +324,7 @@ public class RopeAttachment : Modifiable
 		{
 			// While the object is held without manipulate, and when it is released, every joint
 			// length resets to the current span. Moving the object this way re-sizes the rope.
-			if ((bool)rope.joint)
+			if (rope.joint)
 				rope.distance = rope.joint.distance = this.GetActualDistance(rope);
 		}
 	}
@@ -336,7 +336,7 @@ public class RopeAttachment : Modifiable
 		if (pair.broken)
 			return;
 		pair.broken = true;
-		if ((bool)pair.rope)
+		if (pair.rope)
 			pair.rope.Break();
 		// Connected strands, such as a wheel's second strand, break together with this one.
 		for (int index = 0; index < pair.connected.Count; ++index)
@@ -344,7 +344,7 @@ public class RopeAttachment : Modifiable
 			if (!(pair.connected[index] == null))
 				pair.connected[index].Break();
 		}
-		if ((bool)pair.joint)
+		if (pair.joint)
 			UnityEngine.Object.Destroy(pair.joint);
 		pair.joint = null;
 	}
@@ -417,7 +417,7 @@ public class RopeAttachment : Modifiable
 
 	public void OnUnGrabbed(GostekGrab grab)
 	{
-		if ((bool)this.grabber && !this.grabber.manipulate)
+		if (this.grabber && !this.grabber.manipulate)
 			this.RecalculateJoints();
 		this.grabber = (GostekGrab)null;
 	}
@@ -526,7 +526,7 @@ public class RopeAttachment : Modifiable
 
 	public Part GetAttachedPart()
 	{
-		if (!(bool)attachment)
+		if (!attachment)
 			return null;
 		return attachment.GetAttachedPart();
 	}
@@ -538,7 +538,7 @@ public class RopeAttachment : Modifiable
 		// The converted anchors are not used in the match below. A pair is a duplicate when it has
 		// the same two ends in either direction, whatever the anchors.
 		anchor1 = transform.InverseTransformPoint(anchor1).AsVector2();
-		anchor2 = (bool)ropeOther ? ropeOther.transform.InverseTransformPoint(anchor2).AsVector2() : Vector2.zero;
+		anchor2 = ropeOther ? ropeOther.transform.InverseTransformPoint(anchor2).AsVector2() : Vector2.zero;
 		foreach (RopePair rope in ropes)
 		{
 			if ((rope.ropeAttachment1 == this && rope.ropeAttachment2 == ropeOther || rope.ropeAttachment1 == ropeOther && rope.ropeAttachment2 == this) && rope.partAttachment2 == partOther)
@@ -554,7 +554,7 @@ public class RopeAttachment : Modifiable
 
 	public bool CanAttach()
 	{
-		return (!this.onlyWhenAttachedToPart || (bool)this.attachment && this.attachment.IsAttached()) && this.CanHaveMoreConnections();
+		return (!this.onlyWhenAttachedToPart || this.attachment && this.attachment.IsAttached()) && this.CanHaveMoreConnections();
 	}
 
 	public bool CanHaveMoreConnections()
@@ -641,7 +641,7 @@ public class RopeAttachment : Modifiable
 	public static RopeAttachment GetRopeAttachmentFromViewId(ushort viewId)
 	{
 		GameObject gameObjectFromId = NetworkObject.GetGameObjectFromId(viewId);
-		if ((bool)gameObjectFromId && (bool)gameObjectFromId.GetComponent<RopeAttachment>())
+		if (gameObjectFromId && gameObjectFromId.GetComponent<RopeAttachment>())
 			return gameObjectFromId.GetComponent<RopeAttachment>();
 		Debug.LogError("Rope attachment not found for " + viewId);
 		return (RopeAttachment)null;
@@ -674,7 +674,7 @@ public class RopeAttachment : Modifiable
 		foreach (ConstructAttachment attachment in p.attachments)
 		{
 			RopeAttachment ropeAttachment = attachment.GetComponent<RopeAttachment>();
-			if ((bool)ropeAttachment)
+			if (ropeAttachment)
 				return ropeAttachment;
 		}
 		return (RopeAttachment)null;

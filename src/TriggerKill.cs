@@ -26,7 +26,7 @@ public class TriggerKill : MonoBehaviour
 		if (Helper.IsInLayer(killLayer, col.gameObject.layer))
 		{
 			StandardObject victim = col.gameObject.GetComponentInParent<StandardObject>();
-			if ((bool)victim)
+			if (victim)
 			{
 				victim.Master_SetHealth((float)victim.Health - takeHealth);
 			}

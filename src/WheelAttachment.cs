@@ -71,16 +71,16 @@ public class WheelAttachment : ReelAttachment
 			return;
 		this.body.WakeUp();
 		amount *= this.reelAmountModifier;
-		if ((bool)(Object)this.body)
+		if (this.body)
 		{
 			// The wheel spins freely only when it is not touching anything.
-			if (!(Object)this.bridge || this.bridge.collisions == 0)
+			if (!this.bridge || this.bridge.collisions == 0)
 				this.body.angularVelocity = amount;
 		}
 		Part attachedPart = this.GetAttachedPart();
 		if (attachedPart != null)
 		{
-			if ((bool) (Object)this.bridge)
+			if (this.bridge)
 			{
 				if (this.bridge.collisions > 0)
 				{
@@ -99,7 +99,7 @@ public class WheelAttachment : ReelAttachment
 		if (!amount.AlmostEquals(0.0f, 0.1f))
 		{
 			ConveyorBelt conveyor = this.GetComponentInParent<ConveyorBelt>();
-			if ((bool)(Object)conveyor)
+			if (conveyor)
 				conveyor.SetSpeed(amount * -this.conveyorModifier);
 		}
 		if (pair == null)
