@@ -273,7 +273,7 @@ public class GostekMovement : Modifiable {
 
 			// Derived from the capsule height divided by 0.564, and used as the reference height
 			// for the standing capsule offset.
-			intitialHeight = capsule.size.y / (float)0.564f;
+			intitialHeight = capsule.size.y / 0.564f;
 		}
 
 		var appearance = GetComponentInChildren<GostekAppearance>();
@@ -1238,7 +1238,7 @@ public class GostekMovement : Modifiable {
 
 			// Standing height is 1.55× and crouching 1.15× the initial capsule height. The offset
 			// is set so the bottom stays near the feet.
-			destOffset.y = ((float)targetHeight - (float)intitialHeight) * 0.5f - 0.1f;
+			destOffset.y = (targetHeight - intitialHeight) * 0.5f - 0.1f;
 		}
 
 		// Size and offset ease 20% toward the target each step instead of jumping, so they settle
@@ -1248,7 +1248,7 @@ public class GostekMovement : Modifiable {
 
 		// The hitbox keeps its own width and is 20% taller than the collision capsule.
 		destSize.x = initialHitBoxSize.x;
-		destSize.y = (float)destSize.y * 1.2f;
+		destSize.y = destSize.y * 1.2f;
 
 		hitBox.size = Vector2.Lerp(hitBox.size, destSize, lerpFactor);
 		hitBox.offset = Vector2.Lerp(hitBox.offset, destOffset, lerpFactor);

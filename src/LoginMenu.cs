@@ -231,7 +231,7 @@ public class LoginMenu : MonoBehaviour
 	[Obfuscator.SkipRename]
 	public void OnGuestClicked()
 	{
-		popup.Show(autoGuestLogin ? "Connecting..." : "Logging in as Guest...", 0f, (Action)null);
+		popup.Show(autoGuestLogin ? "Connecting..." : "Logging in as Guest...", 0f, null);
 		LoginEmail = "";
 		LoginPassword = "";
 		auth.Authenticate("", "", OnAuthenticateSuccess, mainMenuAuth.OnAuthenticateFailure, mainMenuAuth.OnAuthenticateLog);

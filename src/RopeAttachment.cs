@@ -138,7 +138,7 @@ public class RopeAttachment : Modifiable
 				Vector2 force = direction * Mathf.Sign(stretch) * Mathf.Min(Mathf.Sqrt(Mathf.Abs(stretch)), 1f) * ropeForce * (body?body.mass:0f);
 				// A slack rope only pushes with pushForce, which is 0, so slack produces no force.
 				// stretch is then cleared so the damping below ignores slack.
-				if ((double)stretch < 0.0)
+				if (stretch < 0.0)
 				{
 					force *= pushForce;
 					stretch = 0.0f;
@@ -149,7 +149,7 @@ public class RopeAttachment : Modifiable
 				float damping = 1f - Mathf.Abs(stretch) * 0.02f;
 				// Ropes shorter than 1 are damped more. A joint distance of 0.25 multiplies the
 				// factor by 0.5.
-				if ((double)pair.joint.distance < 1.0)
+				if (pair.joint.distance < 1.0)
 					damping *= Mathf.Sqrt(pair.joint.distance);
 				// Parts are driven by force, scaled by partForceMultiply. Loose bodies are only
 				// damped, and the DistanceJoint2D holds them to length.
@@ -294,13 +294,13 @@ public class RopeAttachment : Modifiable
 				distanceJoint2D.connectedBody = ropeOther ? ropeOther.body : partOther != null ? partOther.GetRigidBody() : null;
 				if (distanceJoint2D.connectedBody == null)
 					Debug.LogWarning("RopeAttachment no joint connectedBody" + net.Id);
-				if ((double)jointDistance > 0.0)
+				if (jointDistance > 0.0)
 					distanceJoint2D.distance = jointDistance;
 				else
 					distanceJoint2D.distance = this.GetActualDistance(pair);
 				// distance is passed only when rebuilding from join data. That keeps the server's
 				// rope length instead of re-measuring it on the client.
-				if ((double)distance > 0.0)
+				if (distance > 0.0)
 					pair.distance = distance;
 				else
 					pair.distance = this.GetActualDistance(pair);
@@ -419,7 +419,7 @@ public class RopeAttachment : Modifiable
 	{
 		if (this.grabber && !this.grabber.manipulate)
 			this.RecalculateJoints();
-		this.grabber = (GostekGrab)null;
+		this.grabber = null;
 	}
 
 
@@ -579,7 +579,7 @@ public class RopeAttachment : Modifiable
 		foreach (Transform anchor in this.anchors)
 		{
 			float sqrMagnitude = (pos - anchor.position.AsVector2()).sqrMagnitude;
-			if ((double)sqrMagnitude < (double)closestSqrDistance)
+			if (sqrMagnitude < closestSqrDistance)
 			{
 				closest = anchor;
 				closestSqrDistance = sqrMagnitude;
@@ -604,7 +604,7 @@ public class RopeAttachment : Modifiable
 		float longest = 0.0f;
 		foreach (RopePair rope in this.ropes)
 		{
-			if ((double)rope.distance > (double)longest)
+			if (rope.distance > longest)
 				longest = rope.distance;
 		}
 		Part attachedPart;
@@ -613,7 +613,7 @@ public class RopeAttachment : Modifiable
 			foreach (Constraint constraint in attachedPart.constraints)
 			{
 				// Pull constraints on the attached part count toward the longest length as well.
-				if (constraint.pull && (double)constraint.distance > (double)longest)
+				if (constraint.pull && constraint.distance > longest)
 					longest = constraint.distance;
 			}
 		}
@@ -635,7 +635,7 @@ public class RopeAttachment : Modifiable
             if (rope.ropeAttachment1 == ropeAtt2 && rope.ropeAttachment2 == this && rope.partAttachment2 == part)
                 return rope;
 		}
-		return (RopePair)null;
+		return null;
 	}
 
 	public static RopeAttachment GetRopeAttachmentFromViewId(ushort viewId)
@@ -644,7 +644,7 @@ public class RopeAttachment : Modifiable
 		if (gameObjectFromId && gameObjectFromId.GetComponent<RopeAttachment>())
 			return gameObjectFromId.GetComponent<RopeAttachment>();
 		Debug.LogError("Rope attachment not found for " + viewId);
-		return (RopeAttachment)null;
+		return null;
 	}
 
 	public static bool GetPartOrRopeAttachment(ushort viewId2, ushort partId, out RopeAttachment ropeAtt2, out Part part)
@@ -653,9 +653,9 @@ public class RopeAttachment : Modifiable
 		part = null;
 		// An id of 0 or ushort.MaxValue means none and is never looked up. A missing attachment is
 		// only logged, and the result stays true.
-		if (viewId2 > (ushort)0 && viewId2 != ushort.MaxValue)
+		if (viewId2 > 0 && viewId2 != ushort.MaxValue)
 			ropeAtt2 = GetRopeAttachmentFromViewId(viewId2);
-		if (partId > (ushort)0 && partId != ushort.MaxValue)
+		if (partId > 0 && partId != ushort.MaxValue)
 		{
 			part = ConstructUtils.GetPart(ConstructManager.instance.parts, partId);
 			if (part == null)
@@ -670,14 +670,14 @@ public class RopeAttachment : Modifiable
 	public static RopeAttachment GetRopeAttachmentFromPart(Part p)
 	{
 		if (p == null)
-			return (RopeAttachment)null;
+			return null;
 		foreach (ConstructAttachment attachment in p.attachments)
 		{
 			RopeAttachment ropeAttachment = attachment.GetComponent<RopeAttachment>();
 			if (ropeAttachment)
 				return ropeAttachment;
 		}
-		return (RopeAttachment)null;
+		return null;
 	}
 
 	[Serializable]

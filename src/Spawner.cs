@@ -95,7 +95,7 @@ public class Spawner : Modifiable
         if (obj && obj.prefabName == prefabName)
         {
             spawned.Add(e.Sender);
-            UberAudio.AudioManager.Instance.Play(sound, (GameObject)null, true);
+            UberAudio.AudioManager.Instance.Play(sound, null, true);
         }
     }
 

@@ -61,7 +61,7 @@ public class WheelAttachment : ReelAttachment
 		base.PairBreak(pair);
 		// Both strands break together, so both slots are cleared. The next two ropes form a new
 		// pair.
-		this.pair2 = this.pair1 = (RopeAttachment.RopePair)null;
+		this.pair2 = this.pair1 = null;
 	}
 
 	private void OnWheelReel(RopePair pair, ReelAttachment fromReel, float amount)
@@ -89,7 +89,7 @@ public class WheelAttachment : ReelAttachment
 					// Velocity is only raised toward the target, never reduced. For example, a
 					// current speed of 1 with a target of 2 and lerp 0.1 gives 1.1 along the
 					// target direction.
-					if ((double)this.velocityModifier > 0.0 && (double)partVelocity.sqrMagnitude < (double)targetVelocity.sqrMagnitude * (double)this.velocityModifier * (double)this.velocityModifier)
+					if (this.velocityModifier > 0.0 && partVelocity.sqrMagnitude < (double)targetVelocity.sqrMagnitude * (double)this.velocityModifier * (double)this.velocityModifier)
 						attachedPart.SetVelocity(Vector2.Lerp(partVelocity, targetVelocity * this.velocityModifier, this.velocityLerp));
 					attachedPart.AddForce(this.body.mass * targetVelocity * this.forceModifier / Time.fixedDeltaTime);
 				}
