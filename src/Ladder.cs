@@ -162,7 +162,7 @@ public class Ladder : MonoBehaviour
 					for (int j = brokenIndex - 1; j > gapIndex; j--)
 					{
 						GameObject runSegment = segments[j];
-						if (!(runSegment == null) && !(runSegment.GetComponent<Break>() == null))
+						if (runSegment != null && runSegment.GetComponent<Break>() != null)
 						{
 							segments[j].GetComponent<Break>().Explode(component.transform.position, 0f);
 							segments[j] = null;
@@ -178,7 +178,7 @@ public class Ladder : MonoBehaviour
 					for (int i = brokenIndex + 1; i < gapIndex; i++)
 					{
 						GameObject runSegment = segments[i];
-						if (!(runSegment == null) && !(runSegment.GetComponent<Break>() == null))
+						if (runSegment != null && runSegment.GetComponent<Break>() != null)
 						{
 							segments[i].GetComponent<Break>().Explode(component.transform.position, 0f);
 							segments[i] = null;

@@ -341,7 +341,7 @@ public class RopeAttachment : Modifiable
 		// Connected strands, such as a wheel's second strand, break together with this one.
 		for (int index = 0; index < pair.connected.Count; ++index)
 		{
-			if (!(pair.connected[index] == null))
+			if (pair.connected[index] != null)
 				pair.connected[index].Break();
 		}
 		if (pair.joint)

@@ -60,7 +60,7 @@ public class TestAntiLag : MonoBehaviour
 	private void OnPlayerAssigned(IGameEvent e)
 	{
 		// The null check protects the listener when it fires after this component is destroyed.
-		if (!(this == null) && enabled)
+		if (this != null && enabled)
 		{
 			Rigidbody2D body = e.Sender.GetComponent<Rigidbody2D>();
 			body.GetComponent<GostekBot>().brain.dontShoot = true;
