@@ -154,7 +154,7 @@ public class Grenade : Modifiable {
 
 	public void WriteCreateData(BitPacker cd) {
 		// 65535 stands for no holder.
-		cd.WriteUShort(grenadeHolder ? grenadeHolder.net.Id : (ushort)65535);
+		cd.WriteUShort(grenadeHolder ? grenadeHolder.net.Id : ushort.MaxValue);
 		cd.WriteFloat(cookTime);
 		cd.WriteFloat(body.velocity.x);
 		cd.WriteFloat(body.velocity.y);

@@ -653,7 +653,7 @@ public class RopeAttachment : Modifiable
 		part = null;
 		// An id of 0 or ushort.MaxValue means none and is never looked up. A missing attachment is
 		// only logged, and the result stays true.
-		if (viewId2 > 0 && viewId2 != ushort.MaxValue)
+		if (viewId2 > NetworkObject.INVALID_ID && viewId2 != ushort.MaxValue)
 			ropeAtt2 = GetRopeAttachmentFromViewId(viewId2);
 		if (partId > 0 && partId != ushort.MaxValue)
 		{

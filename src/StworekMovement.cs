@@ -63,7 +63,7 @@ public class StworekMovement : MonoBehaviour {
         v.angularVelocity = body.angularVelocity;
         // Layer 2 is set while raycasting and restored below, so the rays skip this object's own
         // collider when it would otherwise match collisionLayer.
-        gameObject.layer = 2;
+        gameObject.layer = PhysUtils.IGNORE_LAYER;
 
         v.touchingMap = col.IsTouchingLayers(collisionLayer);
         v.grounded = v.onwall = v.onLeftWall = v.onRightWall = v.facingGround = false;
