@@ -104,11 +104,11 @@ public class Map : MonoBehaviour
 		wayMgr = GetComponentInChildren<WaypointManager>();
 		terrain = GetComponentInChildren<TerrainGenerator>();
 		GameObject[] array = special;
-		foreach (GameObject gameObject in array)
+		foreach (GameObject specialObject in array)
 		{
-			if ((bool)gameObject)
+			if ((bool)specialObject)
 			{
-				gameObject.SetActive(false);
+				specialObject.SetActive(false);
 			}
 		}
 		if ((bool)dome && QualitySettings.GetQualityLevel() > 0)
@@ -163,12 +163,12 @@ public class Map : MonoBehaviour
 		}
 		else
 		{
-			MapSettings[] array = UnityEngine.Object.FindObjectsOfType<MapSettings>();
-			foreach (MapSettings mapSettings2 in array)
+			MapSettings[] allSettings = UnityEngine.Object.FindObjectsOfType<MapSettings>();
+			foreach (MapSettings candidate in allSettings)
 			{
-				if (MultiTagsHelperMethods.HasTag(mapSettings2.gameObject, "Map"))
+				if (MultiTagsHelperMethods.HasTag(candidate.gameObject, "Map"))
 				{
-					mapSettings = mapSettings2;
+					mapSettings = candidate;
 				}
 			}
 			if (mapSettings == null)
@@ -190,10 +190,10 @@ public class Map : MonoBehaviour
 			// MapSettings objects are destroyed after being applied.
 			GamesCycle.instance.recdMapSettings = null;
 			StartFromSettings(mapSettings);
-			MapSettings[] array = UnityEngine.Object.FindObjectsOfType<MapSettings>();
-			foreach (MapSettings mapSettings3 in array)
+			MapSettings[] allSettings = UnityEngine.Object.FindObjectsOfType<MapSettings>();
+			foreach (MapSettings candidate in allSettings)
 			{
-				UnityEngine.Object.Destroy(mapSettings3.gameObject);
+				UnityEngine.Object.Destroy(candidate.gameObject);
 			}
 		}
 		else if (generate)
@@ -269,9 +269,9 @@ public class Map : MonoBehaviour
 	{
 		TimeMeasure.Start();
 		ClearMirrored();
-		MapAlign[] componentsInChildren = GetComponentsInChildren<MapAlign>();
+		MapAlign[] aligners = GetComponentsInChildren<MapAlign>();
 		List<Transform> list = new List<Transform>();
-		MapAlign[] array = componentsInChildren;
+		MapAlign[] array = aligners;
 		foreach (MapAlign mapAlign in array)
 		{
 			// An aligner is skipped when mirroring is off and it does not force it, or when it may
@@ -316,50 +316,50 @@ public class Map : MonoBehaviour
 
 	private GameObject Mirror(GameObject orig, Vector3 boundsPos, Bounds objBounds, bool mirrorZ)
 	{
-		GameObject gameObject = UnityEngine.Object.Instantiate(orig, orig.transform.parent);
-		gameObject.name = orig.name;
-		mirrored.Add(gameObject);
-		Vector3 position = gameObject.transform.position;
+		GameObject copy = UnityEngine.Object.Instantiate(orig, orig.transform.parent);
+		copy.name = orig.name;
+		mirrored.Add(copy);
+		Vector3 position = copy.transform.position;
 		// The mirror axis is the object's right edge plus its width, but never less than the map
 		// width (doubled when mirroring); with empty map bounds the map width is always used.
-		float num = boundsPos.x + (objBounds.center.x + objBounds.extents.x) + objBounds.size.x;
-		float num2 = bounds.size.x * ((!mirror) ? 1 : 2);
-		if (num < num2 || bounds.size.x <= 0f)
+		float mirrorAxisX = boundsPos.x + (objBounds.center.x + objBounds.extents.x) + objBounds.size.x;
+		float minAxisX = bounds.size.x * ((!mirror) ? 1 : 2);
+		if (mirrorAxisX < minAxisX || bounds.size.x <= 0f)
 		{
-			num = num2;
+			mirrorAxisX = minAxisX;
 		}
 		// Reflecting x about the axis: axis 80 and x 10 place the copy at 70.
-		position.x = num - orig.transform.position.x;
-		gameObject.transform.position = position;
-		Vector3 eulerAngles = gameObject.transform.eulerAngles;
+		position.x = mirrorAxisX - orig.transform.position.x;
+		copy.transform.position = position;
+		Vector3 eulerAngles = copy.transform.eulerAngles;
 		eulerAngles.z *= -1f;
-		gameObject.transform.eulerAngles = eulerAngles;
-		Vector3 localScale = gameObject.transform.localScale;
+		copy.transform.eulerAngles = eulerAngles;
+		Vector3 localScale = copy.transform.localScale;
 		localScale.x *= -1f;
 		if (mirrorZ)
 		{
 			localScale.z *= -1f;
 		}
-		gameObject.transform.localScale = localScale;
-		Team[] componentsInChildren = gameObject.GetComponentsInChildren<Team>();
-		foreach (Team team in componentsInChildren)
+		copy.transform.localScale = localScale;
+		Team[] teams = copy.GetComponentsInChildren<Team>();
+		foreach (Team team in teams)
 		{
 			// Every copy belongs to team 1, whatever its source team.
 			team.Number = 1;
 		}
-		DesignerDraggable component = gameObject.GetComponent<DesignerDraggable>();
-		if ((bool)component)
+		DesignerDraggable draggable = copy.GetComponent<DesignerDraggable>();
+		if ((bool)draggable)
 		{
 			// Flagged so MapObjects.Refresh does not save the copy.
-			component.mirrored = true;
+			draggable.mirrored = true;
 		}
-		return gameObject;
+		return copy;
 	}
 
 	private void SetupNetworkObjects()
 	{
-		NetworkObject[] array = UnityEngine.Object.FindObjectsOfType<NetworkObject>();
-		foreach (NetworkObject networkObject in array)
+		NetworkObject[] networkObjects = UnityEngine.Object.FindObjectsOfType<NetworkObject>();
+		foreach (NetworkObject networkObject in networkObjects)
 		{
 			networkObject.Id = NetworkObject.GetNewId();
 		}
@@ -423,8 +423,8 @@ public class Map : MonoBehaviour
 		this.bounds.size = size2;
 		// After adding heightAdd, the centre is moved so the bottom sits at local y 0: height 50
 		// gives centre y 25.
-		float num = center3.y - this.bounds.extents.y;
-		center3.y -= num;
+		float bottomOffset = center3.y - this.bounds.extents.y;
+		center3.y -= bottomOffset;
 		this.bounds.center = center3;
 	}
 
@@ -477,11 +477,11 @@ public class Map : MonoBehaviour
 		}
 		ClearMirrored();
 		// Objects are removed from the end because GetRidOf may shrink the dictionary.
-		for (int num = NetworkObject.objs.Count - 1; num >= 0; num--)
+		for (int i = NetworkObject.objs.Count - 1; i >= 0; i--)
 		{
-			if (num >= 0 && num < NetworkObject.objs.Count)
+			if (i >= 0 && i < NetworkObject.objs.Count)
 			{
-				KeyValuePair<ushort, NetworkObject> keyValuePair = NetworkObject.objs.ElementAt(num);
+				KeyValuePair<ushort, NetworkObject> keyValuePair = NetworkObject.objs.ElementAt(i);
 				if ((bool)keyValuePair.Value)
 				{
 					StandardObject.GetRidOf(keyValuePair.Value.gameObject);
@@ -521,12 +521,12 @@ public class Map : MonoBehaviour
 	private void SetBackgroundStatic()
 	{
 		Transform[] objectsInLayer = GetObjectsInLayer(base.gameObject, 17);
-		foreach (Transform transform in objectsInLayer)
+		foreach (Transform objectInLayer in objectsInLayer)
 		{
 			// Networked objects move, so only the others become static.
-			if (transform.gameObject.GetComponent<NetworkObject>() == null)
+			if (objectInLayer.gameObject.GetComponent<NetworkObject>() == null)
 			{
-				transform.gameObject.isStatic = true;
+				objectInLayer.gameObject.isStatic = true;
 			}
 		}
 	}
@@ -573,12 +573,12 @@ public class Map : MonoBehaviour
 	private static Transform[] GetObjectsInLayer(GameObject root, int layer)
 	{
 		List<Transform> list = new List<Transform>();
-		Transform[] componentsInChildren = root.GetComponentsInChildren<Transform>();
-		foreach (Transform transform in componentsInChildren)
+		Transform[] transforms = root.GetComponentsInChildren<Transform>();
+		foreach (Transform candidate in transforms)
 		{
-			if (transform.gameObject.layer == layer)
+			if (candidate.gameObject.layer == layer)
 			{
-				list.Add(transform);
+				list.Add(candidate);
 			}
 		}
 		return list.ToArray();
