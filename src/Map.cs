@@ -106,16 +106,16 @@ public class Map : MonoBehaviour
 		GameObject[] array = special;
 		foreach (GameObject specialObject in array)
 		{
-			if ((bool)specialObject)
+			if (specialObject)
 			{
 				specialObject.SetActive(false);
 			}
 		}
-		if ((bool)dome && QualitySettings.GetQualityLevel() > 0)
+		if (dome && QualitySettings.GetQualityLevel() > 0)
 		{
 			dome.SetActive(true);
 		}
-		if ((bool)optionalBackground)
+		if (optionalBackground)
 		{
 			optionalBackground.gameObject.SetActive(true);
 		}
@@ -136,7 +136,7 @@ public class Map : MonoBehaviour
 					rules = GameObject.FindGameObjectWithTag("Rules").name
 				};
 				GamesCycle.instance.cycle.Add(GamesCycle.instance.game);
-				if ((bool)optionalBackground)
+				if (optionalBackground)
 				{
 					optionalBackground.gameObject.SetActive(false);
 				}
@@ -157,7 +157,7 @@ public class Map : MonoBehaviour
 		debugSeed = 0;
 		debugPrefab = "";
 		MapSettings mapSettings = null;
-		if ((bool)GamesCycle.instance && (bool)GamesCycle.instance.recdMapSettings)
+		if (GamesCycle.instance && GamesCycle.instance.recdMapSettings)
 		{
 			mapSettings = GamesCycle.instance.recdMapSettings;
 		}
@@ -179,12 +179,12 @@ public class Map : MonoBehaviour
 		if (Net.IsEditor && !string.IsNullOrEmpty(debugPrefab))
 		{
 			Transform levelPrefab = LevelSettings.instance.GetLevelPrefab(debugPrefab);
-			if ((bool)levelPrefab)
+			if (levelPrefab)
 			{
 				mapSettings = levelPrefab.GetComponent<MapSettings>();
 			}
 		}
-		if ((bool)mapSettings)
+		if (mapSettings)
 		{
 			// Received settings are consumed once so the next level does not reuse them; all
 			// MapSettings objects are destroyed after being applied.
@@ -245,14 +245,14 @@ public class Map : MonoBehaviour
 		InitRandom(seed);
 		UpdateTerrain();
 		OnPreGenerate.Invoke();
-		if ((bool)voxels)
+		if (voxels)
 		{
 			voxels.Generate(seed);
 		}
 		CalculateLocalBounds();
 		OnGenerated.Invoke();
 		Mirror();
-		if ((bool)reverbZone)
+		if (reverbZone)
 		{
 			reverbZone.transform.position = bounds.center;
 			AudioReverbZone audioReverbZone = reverbZone;
@@ -348,7 +348,7 @@ public class Map : MonoBehaviour
 			team.Number = 1;
 		}
 		DesignerDraggable draggable = copy.GetComponent<DesignerDraggable>();
-		if ((bool)draggable)
+		if (draggable)
 		{
 			// Flagged so MapObjects.Refresh does not save the copy.
 			draggable.mirrored = true;
@@ -463,15 +463,15 @@ public class Map : MonoBehaviour
 		OnClear.Invoke();
 		// Zero size stops bounds handling until bounds are recomputed.
 		bounds.size = Vector2.zero;
-		if ((bool)construct)
+		if (construct)
 		{
 			construct.Clear();
 		}
-		if ((bool)voxels)
+		if (voxels)
 		{
 			voxels.Clear();
 		}
-		if ((bool)terrain)
+		if (terrain)
 		{
 			terrain.Clear();
 		}
@@ -482,7 +482,7 @@ public class Map : MonoBehaviour
 			if (i >= 0 && i < NetworkObject.objs.Count)
 			{
 				KeyValuePair<ushort, NetworkObject> keyValuePair = NetworkObject.objs.ElementAt(i);
-				if ((bool)keyValuePair.Value)
+				if (keyValuePair.Value)
 				{
 					StandardObject.GetRidOf(keyValuePair.Value.gameObject);
 				}
@@ -533,7 +533,7 @@ public class Map : MonoBehaviour
 
 	private void OptionalBackgroundSet()
 	{
-		if ((bool)optionalBackground)
+		if (optionalBackground)
 		{
 			bool activeInHierarchy = optionalBackground.gameObject.activeInHierarchy;
 			optionalBackground.gameObject.SetActive(GameSettings.instance.UseForcedBackground);
