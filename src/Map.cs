@@ -210,7 +210,7 @@ public class Map : MonoBehaviour
 
 	private void StartFromSettings(MapSettings ms)
 	{
-		MapSettings.ApplyTo(ms, base.gameObject, false);
+		MapSettings.ApplyTo(ms, gameObject, false);
 		if (ms.generate)
 		{
 			Regenerate(this, ms, terrain, RandomSeed);
@@ -395,13 +395,13 @@ public class Map : MonoBehaviour
 	public void CalculateLocalBounds()
 	{
 		// Rotation is zeroed while measuring and restored afterwards.
-		Quaternion rotation = base.transform.rotation;
-		base.transform.rotation = Quaternion.Euler(0f, 0f, 0f);
-		Bounds bounds = new Bounds(base.transform.position, Vector3.zero);
+		Quaternion rotation = transform.rotation;
+		transform.rotation = Quaternion.Euler(0f, 0f, 0f);
+		Bounds bounds = new Bounds(transform.position, Vector3.zero);
 		// Width and height are voxel counts times chunk size times scale; depth 1000 keeps all z
 		// values inside.
 		bounds.size = new Vector3((float)voxels.worldWidth * (float)voxels.chunkSize * voxels.transform.localScale.x, (float)voxels.worldHeight * (float)voxels.chunkSize * voxels.transform.localScale.y, 1000f);
-		Vector3 center = bounds.center - base.transform.position;
+		Vector3 center = bounds.center - transform.position;
 		center.z = 0f;
 		bounds.center = center;
 		if (bounds.size.z < 0.1f)
@@ -411,7 +411,7 @@ public class Map : MonoBehaviour
 			bounds.size = size;
 		}
 		Debug.Log("The local bounds of this map is " + bounds);
-		base.transform.rotation = rotation;
+		transform.rotation = rotation;
 		this.bounds = bounds;
 		Vector3 center2 = this.bounds.center;
 		// Centring x on the extent puts the left edge at local x 0.
@@ -520,7 +520,7 @@ public class Map : MonoBehaviour
 
 	private void SetBackgroundStatic()
 	{
-		Transform[] objectsInLayer = GetObjectsInLayer(base.gameObject, 17);
+		Transform[] objectsInLayer = GetObjectsInLayer(gameObject, 17);
 		foreach (Transform objectInLayer in objectsInLayer)
 		{
 			// Networked objects move, so only the others become static.
@@ -553,7 +553,7 @@ public class Map : MonoBehaviour
 
 	private void OnDrawGizmos()
 	{
-		DrawBounds(base.transform, bounds, Color.cyan);
+		DrawBounds(transform, bounds, Color.cyan);
 	}
 
 	public Bounds GetNonMirroredBounds()
