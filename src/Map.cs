@@ -103,8 +103,7 @@ public class Map : MonoBehaviour
 		construct = GetComponentInChildren<ConstructManager>();
 		wayMgr = GetComponentInChildren<WaypointManager>();
 		terrain = GetComponentInChildren<TerrainGenerator>();
-		GameObject[] array = special;
-		foreach (GameObject specialObject in array)
+		foreach (GameObject specialObject in special)
 		{
 			if (specialObject)
 			{
@@ -255,9 +254,7 @@ public class Map : MonoBehaviour
 		if (reverbZone)
 		{
 			reverbZone.transform.position = bounds.center;
-			AudioReverbZone audioReverbZone = reverbZone;
-			float num = reverbZone.maxDistance = bounds.size.magnitude;
-			audioReverbZone.minDistance = num;
+			reverbZone.minDistance = reverbZone.maxDistance = bounds.size.magnitude;
 		}
 		SetBackgroundStatic();
 		SetupNetworkObjects();
@@ -271,8 +268,7 @@ public class Map : MonoBehaviour
 		ClearMirrored();
 		MapAlign[] aligners = GetComponentsInChildren<MapAlign>();
 		List<Transform> list = new List<Transform>();
-		MapAlign[] array = aligners;
-		foreach (MapAlign mapAlign in array)
+		foreach (MapAlign mapAlign in aligners)
 		{
 			// An aligner is skipped when mirroring is off and it does not force it, or when it may
 			// not mirror out of bounds and its right edge is not inside the half width plus one
