@@ -38,15 +38,15 @@ public class MapBarriers : MonoBehaviour
 
 	public void AddBarrier(Vector2 pos, float angle)
 	{
-		GameObject gameObject = UnityEngine.Object.Instantiate(barrierPrefab, pos, Quaternion.Euler(0f, 0f, angle), base.transform);
-		barriers.Add(gameObject);
-		targets.Add(gameObject.transform.position);
-		ProtoShape2D componentInChildren = gameObject.GetComponentInChildren<ProtoShape2D>();
-		if ((bool)componentInChildren)
+		GameObject barrier = UnityEngine.Object.Instantiate(barrierPrefab, pos, Quaternion.Euler(0f, 0f, angle), base.transform);
+		barriers.Add(barrier);
+		targets.Add(barrier.transform.position);
+		ProtoShape2D shape = barrier.GetComponentInChildren<ProtoShape2D>();
+		if ((bool)shape)
 		{
-			componentInChildren.gradientRotation += angle;
-			componentInChildren.UpdateMaterialSettings();
-			componentInChildren.UpdateMesh();
+			shape.gradientRotation += angle;
+			shape.UpdateMaterialSettings();
+			shape.UpdateMesh();
 		}
 	}
 

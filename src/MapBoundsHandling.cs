@@ -61,61 +61,61 @@ public class MapBoundsHandling : MonoBehaviour
 
 	private void Master_DestroyObjectsOutOfBounds()
 	{
-		foreach (StandardObject @object in objects)
+		foreach (StandardObject standardObject in objects)
 		{
 			// Only unparented, living objects with a network link are checked; children follow
 			// their parent instead.
-			if (!(@object.transform.parent != null) && !@object.Dead && (bool)@object.net && !map.bounds.Contains(@object.Center))
+			if (!(standardObject.transform.parent != null) && !standardObject.Dead && (bool)standardObject.net && !map.bounds.Contains(standardObject.Center))
 			{
 				// Vertical and horizontal clamps are independent, so an object past a corner is
 				// pulled back on both axes. Clamping runs before the destroy test, which reads the
 				// new centre.
-				if (@object.Center.y < map.bounds.min.y && collideObjectsOutOfBoundsBottom)
+				if (standardObject.Center.y < map.bounds.min.y && collideObjectsOutOfBoundsBottom)
 				{
-					Vector3 position = @object.transform.position;
+					Vector3 position = standardObject.transform.position;
 					position.y = map.bounds.min.y;
-					@object.transform.position = position;
-					Rigidbody2D component = @object.GetComponent<Rigidbody2D>();
-					component.velocity = new Vector2(component.velocity.x, 0f);
+					standardObject.transform.position = position;
+					Rigidbody2D body = standardObject.GetComponent<Rigidbody2D>();
+					body.velocity = new Vector2(body.velocity.x, 0f);
 				}
-				else if (@object.Center.y > map.bounds.max.y && collideObjectsOutOfBoundsTop)
+				else if (standardObject.Center.y > map.bounds.max.y && collideObjectsOutOfBoundsTop)
 				{
-					Vector3 position2 = @object.transform.position;
+					Vector3 position2 = standardObject.transform.position;
 					position2.y = map.bounds.max.y;
-					@object.transform.position = position2;
-					Rigidbody2D component2 = @object.GetComponent<Rigidbody2D>();
-					component2.velocity = new Vector2(component2.velocity.x, 0f);
+					standardObject.transform.position = position2;
+					Rigidbody2D body = standardObject.GetComponent<Rigidbody2D>();
+					body.velocity = new Vector2(body.velocity.x, 0f);
 				}
-				if (@object.Center.x < map.bounds.min.x && collideObjectsOutOfBoundsLeft)
+				if (standardObject.Center.x < map.bounds.min.x && collideObjectsOutOfBoundsLeft)
 				{
-					Vector3 position3 = @object.transform.position;
+					Vector3 position3 = standardObject.transform.position;
 					position3.x = map.bounds.min.x;
-					@object.transform.position = position3;
-					Rigidbody2D component3 = @object.GetComponent<Rigidbody2D>();
-					component3.velocity = new Vector2(0f, component3.velocity.y);
+					standardObject.transform.position = position3;
+					Rigidbody2D body = standardObject.GetComponent<Rigidbody2D>();
+					body.velocity = new Vector2(0f, body.velocity.y);
 				}
-				else if (@object.Center.x > map.bounds.max.x && collideObjectsOutOfBoundsRight)
+				else if (standardObject.Center.x > map.bounds.max.x && collideObjectsOutOfBoundsRight)
 				{
-					Vector3 position4 = @object.transform.position;
+					Vector3 position4 = standardObject.transform.position;
 					position4.x = map.bounds.max.x;
-					@object.transform.position = position4;
-					Rigidbody2D component4 = @object.GetComponent<Rigidbody2D>();
-					component4.velocity = new Vector2(0f, component4.velocity.y);
+					standardObject.transform.position = position4;
+					Rigidbody2D body = standardObject.GetComponent<Rigidbody2D>();
+					body.velocity = new Vector2(0f, body.velocity.y);
 				}
 				// A side with both collide and destroy set clamps first, so destruction then
 				// depends on whether the clamped centre is still outside.
-				if ((@object.Center.y < map.bounds.min.y && destroyObjectsOutOfBoundsBottom) || (@object.Center.y > map.bounds.max.y && destroyObjectsOutOfBoundsTop) || (@object.Center.x > map.bounds.max.x && destroyObjectsOutOfBoundsRight) || (@object.Center.x < map.bounds.min.x && destroyObjectsOutOfBoundsLeft))
+				if ((standardObject.Center.y < map.bounds.min.y && destroyObjectsOutOfBoundsBottom) || (standardObject.Center.y > map.bounds.max.y && destroyObjectsOutOfBoundsTop) || (standardObject.Center.x > map.bounds.max.x && destroyObjectsOutOfBoundsRight) || (standardObject.Center.x < map.bounds.min.x && destroyObjectsOutOfBoundsLeft))
 				{
-					@object.Master_DeathAndDestroy();
+					standardObject.Master_DeathAndDestroy();
 					// On clients with a RigidbodyPump the object is reverted after the destroy
 					// call; the log line appears only on the server or without a pump.
-					if (!Net.IsServer && (bool)@object.GetComponent<RigidbodyPump>())
+					if (!Net.IsServer && (bool)standardObject.GetComponent<RigidbodyPump>())
 					{
-						@object.GetComponent<RigidbodyPump>().Revert();
+						standardObject.GetComponent<RigidbodyPump>().Revert();
 					}
 					else
 					{
-						Global.DebugLog(@object.gameObject.name + " out of bounds " + @object.Center);
+						Global.DebugLog(standardObject.gameObject.name + " out of bounds " + standardObject.Center);
 					}
 				}
 			}

@@ -32,8 +32,8 @@ public class MapObjects : MonoBehaviour
 	public void Refresh()
 	{
 		System.Collections.Generic.List<Object> list = new System.Collections.Generic.List<Object>();
-		DesignerDraggable[] array = UnityEngine.Object.FindObjectsOfType<DesignerDraggable>();
-		foreach (DesignerDraggable designerDraggable in array)
+		DesignerDraggable[] draggables = UnityEngine.Object.FindObjectsOfType<DesignerDraggable>();
+		foreach (DesignerDraggable designerDraggable in draggables)
 		{
 			// Mirrored copies are left out because Mirror rebuilds them; only objects with
 			// KeepOnGround are saved.
@@ -60,18 +60,18 @@ public class MapObjects : MonoBehaviour
 		Object[] array = objects;
 		foreach (Object obj in array)
 		{
-			bool flag = false;
+			bool isDuplicate = false;
 			foreach (Object item in list)
 			{
 				// Objects match when prefab, position, rotation, scale and background all agree;
 				// snap is ignored. Only the first of each match is created.
 				if (obj != item && obj.prefab == item.prefab && obj.position == item.position && obj.rotation == item.rotation && obj.scale == item.scale && obj.background == item.background)
 				{
-					flag = true;
+					isDuplicate = true;
 					break;
 				}
 			}
-			if (flag)
+			if (isDuplicate)
 			{
 				Debug.LogWarning("AddObjects: Duplicate object found " + obj.prefab);
 				continue;
@@ -92,11 +92,11 @@ public class MapObjects : MonoBehaviour
 				r.transform.position = obj.position;
 				r.transform.eulerAngles = obj.rotation;
 				r.transform.localScale = obj.scale;
-				Ladder component = r.GetComponent<Ladder>();
-				if ((bool)component)
+				Ladder ladder = r.GetComponent<Ladder>();
+				if ((bool)ladder)
 				{
 					// Ladders are rebuilt at a fixed width of 12 after their scale is applied.
-					component.GenerateInWidth(12f);
+					ladder.GenerateInWidth(12f);
 				}
 			});
 		}
