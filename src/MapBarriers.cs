@@ -42,7 +42,7 @@ public class MapBarriers : MonoBehaviour
 		barriers.Add(barrier);
 		targets.Add(barrier.transform.position);
 		ProtoShape2D shape = barrier.GetComponentInChildren<ProtoShape2D>();
-		if ((bool)shape)
+		if (shape)
 		{
 			shape.gradientRotation += angle;
 			shape.UpdateMaterialSettings();

@@ -65,7 +65,7 @@ public class MapBoundsHandling : MonoBehaviour
 		{
 			// Only unparented, living objects with a network link are checked; children follow
 			// their parent instead.
-			if (!(standardObject.transform.parent != null) && !standardObject.Dead && (bool)standardObject.net && !map.bounds.Contains(standardObject.Center))
+			if (!(standardObject.transform.parent != null) && !standardObject.Dead && standardObject.net && !map.bounds.Contains(standardObject.Center))
 			{
 				// Vertical and horizontal clamps are independent, so an object past a corner is
 				// pulled back on both axes. Clamping runs before the destroy test, which reads the
@@ -109,7 +109,7 @@ public class MapBoundsHandling : MonoBehaviour
 					standardObject.Master_DeathAndDestroy();
 					// On clients with a RigidbodyPump the object is reverted after the destroy
 					// call; the log line appears only on the server or without a pump.
-					if (!Net.IsServer && (bool)standardObject.GetComponent<RigidbodyPump>())
+					if (!Net.IsServer && standardObject.GetComponent<RigidbodyPump>())
 					{
 						standardObject.GetComponent<RigidbodyPump>().Revert();
 					}

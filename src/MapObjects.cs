@@ -93,7 +93,7 @@ public class MapObjects : MonoBehaviour
 				r.transform.eulerAngles = obj.rotation;
 				r.transform.localScale = obj.scale;
 				Ladder ladder = r.GetComponent<Ladder>();
-				if ((bool)ladder)
+				if (ladder)
 				{
 					// Ladders are rebuilt at a fixed width of 12 after their scale is applied.
 					ladder.GenerateInWidth(12f);
