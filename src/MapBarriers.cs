@@ -38,7 +38,7 @@ public class MapBarriers : MonoBehaviour
 
 	public void AddBarrier(Vector2 pos, float angle)
 	{
-		GameObject barrier = UnityEngine.Object.Instantiate(barrierPrefab, pos, Quaternion.Euler(0f, 0f, angle), base.transform);
+		GameObject barrier = UnityEngine.Object.Instantiate(barrierPrefab, pos, Quaternion.Euler(0f, 0f, angle), transform);
 		barriers.Add(barrier);
 		targets.Add(barrier.transform.position);
 		ProtoShape2D shape = barrier.GetComponentInChildren<ProtoShape2D>();

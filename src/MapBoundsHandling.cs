@@ -53,7 +53,7 @@ public class MapBoundsHandling : MonoBehaviour
 	{
 		// Bounds are skipped while a level change is in progress and while they are empty, since
 		// Clear sets the size to zero and every object would then count as outside.
-		if (!GamesCycle.ChangingLevel && !(map == null) && map.bounds.size.sqrMagnitude > 0.1f)
+		if (!GamesCycle.ChangingLevel && map != null && map.bounds.size.sqrMagnitude > 0.1f)
 		{
 			Master_DestroyObjectsOutOfBounds();
 		}
@@ -65,7 +65,7 @@ public class MapBoundsHandling : MonoBehaviour
 		{
 			// Only unparented, living objects with a network link are checked; children follow
 			// their parent instead.
-			if (!(standardObject.transform.parent != null) && !standardObject.Dead && standardObject.net && !map.bounds.Contains(standardObject.Center))
+			if (standardObject.transform.parent == null && !standardObject.Dead && standardObject.net && !map.bounds.Contains(standardObject.Center))
 			{
 				// Vertical and horizontal clamps are independent, so an object past a corner is
 				// pulled back on both axes. Clamping runs before the destroy test, which reads the
@@ -131,7 +131,7 @@ public class MapBoundsHandling : MonoBehaviour
 	public void OnCreateGameObject(IGameEvent ev)
 	{
 		// The listener can outlive this component, so a destroyed instance ignores the event.
-		if (!(this == null) && ShouldBoundHandle(ev.Sender))
+		if (this != null && ShouldBoundHandle(ev.Sender))
 		{
 			objects.Add(ev.Sender.GetComponent<StandardObject>());
 		}
@@ -139,7 +139,7 @@ public class MapBoundsHandling : MonoBehaviour
 
 	public void OnDestroyedGameObject(IGameEvent ev)
 	{
-		if (!(this == null) && ShouldBoundHandle(ev.Sender))
+		if (this != null && ShouldBoundHandle(ev.Sender))
 		{
 			objects.Remove(ev.Sender.GetComponent<StandardObject>());
 		}

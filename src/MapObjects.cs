@@ -37,7 +37,7 @@ public class MapObjects : MonoBehaviour
 		{
 			// Mirrored copies are left out because Mirror rebuilds them; only objects with
 			// KeepOnGround are saved.
-			if (!designerDraggable.mirrored && !(designerDraggable.GetComponent<KeepOnGround>() == null))
+			if (!designerDraggable.mirrored && designerDraggable.GetComponent<KeepOnGround>() != null)
 			{
 				Object item = new Object
 				{
@@ -57,8 +57,7 @@ public class MapObjects : MonoBehaviour
 	public void AddObjects(bool designer)
 	{
 		System.Collections.Generic.List<Object> list = new System.Collections.Generic.List<Object>();
-		Object[] array = objects;
-		foreach (Object obj in array)
+		foreach (Object obj in objects)
 		{
 			bool isDuplicate = false;
 			foreach (Object item in list)
