@@ -516,7 +516,7 @@ public class Map : MonoBehaviour
 
 	private void SetBackgroundStatic()
 	{
-		Transform[] objectsInLayer = GetObjectsInLayer(gameObject, 17);
+		Transform[] objectsInLayer = GetObjectsInLayer(gameObject, (int)Layer.BackPlatform);
 		foreach (Transform objectInLayer in objectsInLayer)
 		{
 			// Networked objects move, so only the others become static.

@@ -46,7 +46,7 @@ public class MapObjects : MonoBehaviour
 					rotation = designerDraggable.transform.eulerAngles,
 					scale = designerDraggable.transform.localScale,
 					snap = designerDraggable.GetComponent<KeepOnGround>().enabled,
-					background = (designerDraggable.gameObject.layer == 17)
+					background = (designerDraggable.gameObject.layer == (int)Layer.BackPlatform)
 				};
 				list.Add(item);
 			}
@@ -113,7 +113,7 @@ public class MapObjects : MonoBehaviour
 		go.transform.parent = Map.instance.generated;
 		if (obj != null && obj.background)
 		{
-			go.layer = 17;
+			go.layer = (int)Layer.BackPlatform;
 		}
 	}
 }
