@@ -138,22 +138,22 @@ public class WaypointManager : MonoBehaviour
 
 	public Waypoint CreateWaypoint(Vector3 _position, string name = "waypoint")
 	{
-		GameObject gameObject = new GameObject();
-		if(gameObject)
+		GameObject waypointObject = new GameObject();
+		if(waypointObject)
 		{
-			Waypoint component = gameObject.AddComponent<Waypoint>();
-			gameObject.isStatic = true;
+			Waypoint waypoint = waypointObject.AddComponent<Waypoint>();
+			waypointObject.isStatic = true;
 			// The count includes the waypoint just added, so subtracting one gives a zero-based
 			// index; with three existing waypoints the new one is named "waypoint 3".
-			int num = Object.FindObjectsOfType<Waypoint>().Length - 1;
-			gameObject.name = name + " " + num;
-			gameObject.transform.parent = base.transform;
-			gameObject.transform.position = _position;
-			gameObject.layer = LayerMask.NameToLayer("Waypoints");
-			component.groundLayer = LayerMask.GetMask("Ground", "Buildable");
-			component.refIndex = num;
-			AddWaypoint(component);
-			return component;
+			int index = Object.FindObjectsOfType<Waypoint>().Length - 1;
+			waypointObject.name = name + " " + index;
+			waypointObject.transform.parent = base.transform;
+			waypointObject.transform.position = _position;
+			waypointObject.layer = LayerMask.NameToLayer("Waypoints");
+			waypoint.groundLayer = LayerMask.GetMask("Ground", "Buildable");
+			waypoint.refIndex = index;
+			AddWaypoint(waypoint);
+			return waypoint;
 		}
 		return null;
 	}
@@ -192,13 +192,13 @@ public class WaypointManager : MonoBehaviour
 	public Waypoint FindClosestWaypointFromList(Vector3 pos, List<Waypoint> list)
 	{
 		Waypoint result = null;
-		float num = float.PositiveInfinity;
+		float closestSqrDistance = float.PositiveInfinity;
 		foreach(Waypoint item in list)
 		{
 			float sqrMagnitude = (item.transform.position - pos).sqrMagnitude;
-			if(sqrMagnitude < num)
+			if(sqrMagnitude < closestSqrDistance)
 			{
-				num = sqrMagnitude;
+				closestSqrDistance = sqrMagnitude;
 				result = item;
 			}
 		}
@@ -208,21 +208,21 @@ public class WaypointManager : MonoBehaviour
 	public Waypoint FindClosestWaypointFromList(Vector3 pos, List<Waypoint> list, bool visible)
 	{
 		Waypoint result = null;
-		float num = float.PositiveInfinity;
+		float closestSqrDistance = float.PositiveInfinity;
 		foreach(Waypoint item in list)
 		{
-			Vector3 vector = item.transform.position - pos;
-			float sqrMagnitude = vector.sqrMagnitude;
-			if(sqrMagnitude < num)
+			Vector3 direction = item.transform.position - pos;
+			float sqrMagnitude = direction.sqrMagnitude;
+			if(sqrMagnitude < closestSqrDistance)
 			{
 				// The ray is cast only as far as the waypoint, so ground beyond it does not count
 				// as blocking.
-				bool flag = Physics2D.RaycastNonAlloc(pos, vector.normalized, PhysUtils.colResults, Mathf.Sqrt(sqrMagnitude), (int)Map.instance.groundLayer) > 0;
+				bool blocked = Physics2D.RaycastNonAlloc(pos, direction.normalized, PhysUtils.colResults, Mathf.Sqrt(sqrMagnitude), (int)Map.instance.groundLayer) > 0;
 				// visible picks waypoints with no ground between them and pos; false picks only
 				// blocked ones.
-				if((visible && !flag) || (!visible && flag))
+				if((visible && !blocked) || (!visible && blocked))
 				{
-					num = sqrMagnitude;
+					closestSqrDistance = sqrMagnitude;
 					result = item;
 				}
 			}
@@ -235,17 +235,17 @@ public class WaypointManager : MonoBehaviour
 	/// </summary>
 	public List<Waypoint> GetManhattanDistanceWaypoints(Vector3 pos, float distanceX, float distanceY, List<Waypoint> list)
 	{
-		List<Waypoint> list2 = new List<Waypoint>();
+		List<Waypoint> result = new List<Waypoint>();
 		foreach(Waypoint item in list)
 		{
-			Vector3 vector = item.transform.position - pos;
-			float num = Mathf.Abs(vector.x);
-			Mathf.Abs(vector.y);
-			if(num <= distanceX)
+			Vector3 offset = item.transform.position - pos;
+			float dx = Mathf.Abs(offset.x);
+			Mathf.Abs(offset.y);
+			if(dx <= distanceX)
 			{
-				list2.Add(item);
+				result.Add(item);
 			}
 		}
-		return list2;
+		return result;
 	}
 }
