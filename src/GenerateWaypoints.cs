@@ -96,7 +96,7 @@ public class GenerateWaypoints : MonoBehaviour
 			if (baseSpawns.Count > 0) {
 				// Looks only around the seam between the halves, within jump distance of the map's
 				// right edge; the query is run once.
-				var neighbors = this.wayMgr.GetManhattanDistanceWaypoints(new Vector2(bounds.size.x, bounds.center.y), jumpXDist, bounds.size.y, baseSpawns);
+				var neighbors = this.wayMgr.GetWaypointsWithinHorizontalDistance(new Vector2(bounds.size.x, bounds.center.y), jumpXDist, bounds.size.y, baseSpawns);
 				foreach (var neighbor in neighbors) {
 					// The mirror of base waypoint k sits at index baseSpawns.Count + k, because
 					// mirrors are created right after the base points.
@@ -118,7 +118,7 @@ public class GenerateWaypoints : MonoBehaviour
 			// Base waypoints are read by index; this matches baseSpawns only while they were the
 			// first ones created.
 			var spawn = this.wayMgr.waypoints[i]; // access by index in case we need to connect mirrored spawns
-			var neighbors = this.wayMgr.GetManhattanDistanceWaypoints(spawn.transform.position, jumpXDist, jumpYDist, baseSpawns);
+			var neighbors = this.wayMgr.GetWaypointsWithinHorizontalDistance(spawn.transform.position, jumpXDist, jumpYDist, baseSpawns);
 			foreach (var neighbor in neighbors) {
 				if (neighbor == spawn)
 					continue;

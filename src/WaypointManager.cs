@@ -233,7 +233,7 @@ public class WaypointManager : MonoBehaviour
 	/// <summary>
 	/// Only the horizontal distance filters; distanceY has no effect on the result.
 	/// </summary>
-	public List<Waypoint> GetManhattanDistanceWaypoints(Vector3 pos, float distanceX, float distanceY, List<Waypoint> list)
+	public List<Waypoint> GetWaypointsWithinHorizontalDistance(Vector3 pos, float distanceX, float distanceY, List<Waypoint> list)
 	{
 		List<Waypoint> result = new List<Waypoint>();
 		foreach(Waypoint item in list)
