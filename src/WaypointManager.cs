@@ -147,7 +147,7 @@ public class WaypointManager : MonoBehaviour
 			// index; with three existing waypoints the new one is named "waypoint 3".
 			int index = Object.FindObjectsOfType<Waypoint>().Length - 1;
 			waypointObject.name = name + " " + index;
-			waypointObject.transform.parent = base.transform;
+			waypointObject.transform.parent = transform;
 			waypointObject.transform.position = _position;
 			waypointObject.layer = LayerMask.NameToLayer("Waypoints");
 			waypoint.groundLayer = LayerMask.GetMask("Ground", "Buildable");
