@@ -57,39 +57,39 @@ public class ScaleCharacter : MonoBehaviour
 	{
 		initUpperArms = new List<Vector3>();
 		Transform[] array = upperArms;
-		foreach (Transform transform in array)
+		foreach (Transform upperArm in array)
 		{
-			initUpperArms.Add(transform.transform.localScale);
+			initUpperArms.Add(upperArm.transform.localScale);
 		}
 		initForeArms = new List<Vector3>();
 		array = foreArms;
-		foreach (Transform transform2 in array)
+		foreach (Transform foreArm in array)
 		{
-			initForeArms.Add(transform2.transform.localScale);
+			initForeArms.Add(foreArm.transform.localScale);
 		}
 		initHands = new List<Vector3>();
 		array = hands;
-		foreach (Transform transform3 in array)
+		foreach (Transform hand in array)
 		{
-			initHands.Add(transform3.transform.localScale);
+			initHands.Add(hand.transform.localScale);
 		}
 		initThighs = new List<Vector3>();
 		array = thighs;
-		foreach (Transform transform4 in array)
+		foreach (Transform thigh in array)
 		{
-			initThighs.Add(transform4.transform.localScale);
+			initThighs.Add(thigh.transform.localScale);
 		}
 		initCalves = new List<Vector3>();
 		array = calves;
-		foreach (Transform transform5 in array)
+		foreach (Transform calf in array)
 		{
-			initCalves.Add(transform5.transform.localScale);
+			initCalves.Add(calf.transform.localScale);
 		}
 		initFeet = new List<Vector3>();
 		array = feet;
-		foreach (Transform transform6 in array)
+		foreach (Transform foot in array)
 		{
-			initFeet.Add(transform6.transform.localScale);
+			initFeet.Add(foot.transform.localScale);
 		}
 		initChest = chest.transform.localScale;
 		initPelvis = pelvis.transform.localScale;
@@ -132,10 +132,10 @@ public class ScaleCharacter : MonoBehaviour
 		}
 		// The chest takes 66% of chestScale and 34% of legsScale; the pelvis takes the opposite
 		// mix. With legs 1.5 and chest 0.5 the chest gets 0.84 and the pelvis 1.16.
-		float num = 0.66f;
-		float scale = legsScale * (1f - num) + chestScale * num;
+		float chestShare = 0.66f;
+		float scale = legsScale * (1f - chestShare) + chestScale * chestShare;
 		ScaleXY(chest, initChest, scale);
-		float scale2 = legsScale * num + chestScale * (1f - num);
+		float scale2 = legsScale * chestShare + chestScale * (1f - chestShare);
 		ScaleXY(pelvis, initPelvis, scale2);
 		ScaleXYZ(head, initHead, headScale);
 	}
