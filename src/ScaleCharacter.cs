@@ -56,38 +56,32 @@ public class ScaleCharacter : MonoBehaviour
 	private void Awake()
 	{
 		initUpperArms = new List<Vector3>();
-		Transform[] array = upperArms;
-		foreach (Transform upperArm in array)
+		foreach (Transform upperArm in upperArms)
 		{
 			initUpperArms.Add(upperArm.transform.localScale);
 		}
 		initForeArms = new List<Vector3>();
-		array = foreArms;
-		foreach (Transform foreArm in array)
+		foreach (Transform foreArm in foreArms)
 		{
 			initForeArms.Add(foreArm.transform.localScale);
 		}
 		initHands = new List<Vector3>();
-		array = hands;
-		foreach (Transform hand in array)
+		foreach (Transform hand in hands)
 		{
 			initHands.Add(hand.transform.localScale);
 		}
 		initThighs = new List<Vector3>();
-		array = thighs;
-		foreach (Transform thigh in array)
+		foreach (Transform thigh in thighs)
 		{
 			initThighs.Add(thigh.transform.localScale);
 		}
 		initCalves = new List<Vector3>();
-		array = calves;
-		foreach (Transform calf in array)
+		foreach (Transform calf in calves)
 		{
 			initCalves.Add(calf.transform.localScale);
 		}
 		initFeet = new List<Vector3>();
-		array = feet;
-		foreach (Transform foot in array)
+		foreach (Transform foot in feet)
 		{
 			initFeet.Add(foot.transform.localScale);
 		}
