@@ -122,16 +122,16 @@ public class ConstructBody : Modifiable
 		ParticleSystem[] array = particles;
 		foreach (ParticleSystem particleSystem in array)
 		{
-			GameObject gameObject = Object.Instantiate(particleSystem.gameObject, particleSystem.transform.position, particleSystem.transform.rotation, Map.instance.particlesTemp);
-			if ((bool)gameObject)
+			GameObject copy = Object.Instantiate(particleSystem.gameObject, particleSystem.transform.position, particleSystem.transform.rotation, Map.instance.particlesTemp);
+			if ((bool)copy)
 			{
-				gameObject.transform.localScale = particleSystem.transform.lossyScale;
-				ParticleSystem particleSystem2 = gameObject.GetComponent<ParticleSystem>();
-				ParticleSystem.MainModule main = particleSystem2.main;
+				copy.transform.localScale = particleSystem.transform.lossyScale;
+				ParticleSystem copySystem = copy.GetComponent<ParticleSystem>();
+				ParticleSystem.MainModule main = copySystem.main;
 				// The copy emits the count of its first burst once, then destroys itself after the
 				// main duration.
-				particleSystem2.Emit((int)particleSystem2.emission.GetBurst(0).maxCount);
-				Object.Destroy(particleSystem2.gameObject, particleSystem2.main.duration);
+				copySystem.Emit((int)copySystem.emission.GetBurst(0).maxCount);
+				Object.Destroy(copySystem.gameObject, copySystem.main.duration);
 			}
 		}
 	}
@@ -153,11 +153,11 @@ public class ConstructBody : Modifiable
 		}
 		// The ratio deltaTime/fixedDeltaTime is the lerp factor; from FixedUpdate it is 1, so the
 		// endpoints snap.
-		float num = Time.deltaTime / Time.fixedDeltaTime;
-		constraint.interP1 = Vector2.Lerp(constraint.interP1, constraint.p1.pos, num);
-		constraint.interP2 = Vector2.Lerp(constraint.interP2, constraint.p2.pos, num);
-		Vector2 vector = constraint.interP2 - constraint.interP1;
-		Vector3 position = constraint.interP1 + vector * 0.5f;
+		float lerpFactor = Time.deltaTime / Time.fixedDeltaTime;
+		constraint.interP1 = Vector2.Lerp(constraint.interP1, constraint.p1.pos, lerpFactor);
+		constraint.interP2 = Vector2.Lerp(constraint.interP2, constraint.p2.pos, lerpFactor);
+		Vector2 span = constraint.interP2 - constraint.interP1;
+		Vector3 position = constraint.interP1 + span * 0.5f;
 		base.transform.position = Vector3.Lerp(base.transform.position, position, step);
 		float z = Mathf.Atan2(constraint.p2.pos.y - constraint.p1.pos.y, constraint.p2.pos.x - constraint.p1.pos.x) * 57.29578f;
 		Quaternion localRotation = base.transform.localRotation;
@@ -167,7 +167,7 @@ public class ConstructBody : Modifiable
 		base.transform.localRotation = Quaternion.Lerp(localRotation, quaternion, step);
 		// Scale x tracks the endpoint distance; for example, endpoints 3 units apart give length
 		// 3.
-		float x = Mathf.Lerp(base.transform.localScale.x, vector.magnitude, step);
+		float x = Mathf.Lerp(base.transform.localScale.x, span.magnitude, step);
 		ConstructUtils.SetModelLength(base.gameObject, x);
 		if ((bool)rope)
 		{
@@ -183,8 +183,8 @@ public class ConstructBody : Modifiable
 		{
 			Vector2 velocity = constraint.p1.GetVelocity();
 			Vector2 velocity2 = constraint.p2.GetVelocity();
-			FracturedObject[] componentsInChildren = GetComponentsInChildren<FracturedObject>();
-			foreach (FracturedObject fracturedObject in componentsInChildren)
+			FracturedObject[] fracturedObjects = GetComponentsInChildren<FracturedObject>();
+			foreach (FracturedObject fracturedObject in fracturedObjects)
 			{
 				// The explode force grows with constraint stress.
 				fracturedObject.Explode(base.transform.position, element.forces.defaultExplodeForce + element.forces.stressExplodeForce * constraint.GetStress(), 0.2f);
@@ -196,12 +196,12 @@ public class ConstructBody : Modifiable
 						continue;
 					}
 					fracturedChunk.transform.parent = Map.instance.constructTemp;
-					Vector2 vector = fracturedChunk.transform.position.AsVector2() - constraint.p1.pos;
+					Vector2 offset = fracturedChunk.transform.position.AsVector2() - constraint.p1.pos;
 					// Each chunk takes the endpoint velocities blended by its distance fraction
 					// from p1. For example, 25% along the beam gets 0.75·v1 + 0.25·v2, turned from
 					// per-step displacement into velocity.
-					float num = vector.magnitude / constraint.distance;
-					fracturedChunk.body.velocity += ((velocity * (1f - num) + velocity2 * num) / Time.fixedDeltaTime).AsVector3();
+					float fraction = offset.magnitude / constraint.distance;
+					fracturedChunk.body.velocity += ((velocity * (1f - fraction) + velocity2 * fraction) / Time.fixedDeltaTime).AsVector3();
 				}
 			}
 		}
@@ -209,8 +209,8 @@ public class ConstructBody : Modifiable
 		{
 			Poof();
 		}
-		StandardBullet[] componentsInChildren2 = GetComponentsInChildren<StandardBullet>();
-		foreach (StandardBullet standardBullet in componentsInChildren2)
+		StandardBullet[] bullets = GetComponentsInChildren<StandardBullet>();
+		foreach (StandardBullet standardBullet in bullets)
 		{
 			Object.Destroy(standardBullet.gameObject);
 		}
@@ -276,8 +276,8 @@ public class ConstructBody : Modifiable
 		}
 		// If a body already exists on this constraint the call does nothing, which prevents
 		// duplicate spawns.
-		ConstructBody componentInChildren = constraint.body;
-		if (componentInChildren != null)
+		ConstructBody existingBody = constraint.body;
+		if (existingBody != null)
 		{
 			return;
 		}
@@ -289,22 +289,22 @@ public class ConstructBody : Modifiable
 		System.Action<GameObject> callback = delegate(GameObject model)
 		{
 			model.transform.parent = Map.instance.constructTemp;
-			ConstructBody componentInChildren2 = model.GetComponentInChildren<ConstructBody>();
-			componentInChildren2.Init(constraint, serial, effects);
-			componentInChildren2.OnBuild.Invoke();
+			ConstructBody body = model.GetComponentInChildren<ConstructBody>();
+			body.Init(constraint, serial, effects);
+			body.OnBuild.Invoke();
 			// The constraint's strength and stiffness come from the spawned element, so they are
 			// valid only after this callback has run.
-			constraint.strength = componentInChildren2.element.forces.strength;
-			constraint.constraint = componentInChildren2.element.forces.constraint;
-			CollisionDamage component = model.GetComponent<CollisionDamage>();
-			if ((bool)component)
+			constraint.strength = body.element.forces.strength;
+			constraint.constraint = body.element.forces.constraint;
+			CollisionDamage collisionDamage = model.GetComponent<CollisionDamage>();
+			if ((bool)collisionDamage)
 			{
-				component.damageOwner = Players.instance.GetPlayerByID(serial.ownerId);
+				collisionDamage.damageOwner = Players.instance.GetPlayerByID(serial.ownerId);
 			}
-			if (effects && componentInChildren2.element.building.ignoreOnBuilt != 0)
+			if (effects && body.element.building.ignoreOnBuilt != 0)
 			{
 				Collider2D collider = constraint.body.GetComponent<Collider2D>();
-				componentInChildren2.StartCoroutine(PhysUtils.IgnoreUntilStoppedColliding(collider, componentInChildren2.element.building.ignoreOnBuilt));
+				body.StartCoroutine(PhysUtils.IgnoreUntilStoppedColliding(collider, body.element.building.ignoreOnBuilt));
 			}
 			EventAggregator.Publish(EventAggregator.Events.GLOBAL_CONSTRUCT_CREATED, new GlobalConstructEvent(constraint.parent.gameObject, constraint));
 			init?.Invoke(model);
