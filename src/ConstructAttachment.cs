@@ -132,7 +132,7 @@ public class ConstructAttachment : ButtonsItem
 		standard.Died.RemoveListener(OnDied);
 		// Detaching is skipped during global teardown or when the object is already tagged
 		// destroyed, since the manager or part may no longer be valid then.
-		if ((bool)ConstructManager.instance && !Persistent.DESTROYED && !MultiTagsHelperMethods.HasTag(base.gameObject, StandardObject.DESTROYED))
+		if (ConstructManager.instance && !Persistent.DESTROYED && !MultiTagsHelperMethods.HasTag(base.gameObject, StandardObject.DESTROYED))
 		{
 			Detach();
 			ConstructManager.instance.NewBody.RemoveListener(OnNewBody);
@@ -145,13 +145,13 @@ public class ConstructAttachment : ButtonsItem
 		base.FixedUpdate();
 		// The carrying GostekGrab is fetched every step, so IsGrabbed turns true only after the
 		// first physics step following SetGrabber.
-		if ((bool)grabber.controls)
+		if (grabber.controls)
 		{
 			grabber.gostekGrab = grabber.controls.GetComponent<GostekGrab>();
 			OnGrabbed();
 			// While manipulate is on, an unattached object is dropped from the carrier instead of
 			// being placed.
-			if ((bool)grabber.gostekGrab && attached.part == null && grabber.gostekGrab.manipulate)
+			if (grabber.gostekGrab && attached.part == null && grabber.gostekGrab.manipulate)
 			{
 				grabber.gostekGrab.Master_Drop(body);
 			}
@@ -291,7 +291,7 @@ public class ConstructAttachment : ButtonsItem
 		}
 		// The GostekUse lock taken here is released when RPC_AttachToPart arrives.
 		NetworkRPC.Call(this, "RPC_AttachToPart", part.refId, fixedAngleAdd);
-		if ((bool)grabber.controls)
+		if (grabber.controls)
 		{
 			grabber.controls.GetComponent<GostekUse>().Lock();
 		}
@@ -301,7 +301,7 @@ public class ConstructAttachment : ButtonsItem
 	[PunRPC]
 	private void RPC_AttachToPart(ushort partId, float angle)
 	{
-		if ((bool)grabber.controls)
+		if (grabber.controls)
 		{
 			grabber.controls.GetComponent<GostekUse>().Unlock();
 		}
@@ -336,11 +336,11 @@ public class ConstructAttachment : ButtonsItem
 		}
 		angle = Maths.ClampRotation(angle);
 		// The server relays the attach to clients when construct sync is on.
-		if ((bool)Net.IsServer && (bool)ConstructManager.instance.syncEnabled)
+		if (Net.IsServer && ConstructManager.instance.syncEnabled)
 		{
 			ConstructManager.instance.sync.Master_SendAttachToPart(this, part, angle);
 		}
-		if ((bool)grabber.gostekGrab)
+		if (grabber.gostekGrab)
 		{
 			grabber.gostekGrab.Drop(body, false);
 			UberAudio.AudioManager.Instance.Play("Attach:Generic", base.gameObject);
@@ -379,7 +379,7 @@ public class ConstructAttachment : ButtonsItem
 			}
 		}
 		attached.part = part;
-		if ((bool)bridge)
+		if (bridge)
 		{
 			bridge.AddPart(part);
 		}
@@ -425,12 +425,12 @@ public class ConstructAttachment : ButtonsItem
 			{
 				base.gameObject.layer = originalLayer;
 			}
-			if ((bool)attached.joint)
+			if (attached.joint)
 			{
 				attached.joint.enabled = false;
 				Object.Destroy(attached.joint);
 			}
-			if ((bool)bridge)
+			if (bridge)
 			{
 				bridge.RemovePart(attached.part);
 			}
@@ -542,7 +542,7 @@ public class ConstructAttachment : ButtonsItem
 			Drawing2D.ClearViewport();
 			return;
 		}
-		if (grabbed.part != null && (bool)grabber.gostekGrab)
+		if (grabbed.part != null && grabber.gostekGrab)
 		{
 			RectTransform component = obj.GetComponent<RectTransform>();
 			Drawing2D.SetViewport(Drawing2D.GetWorldRect(component).position, Screen.width, Screen.height);

@@ -123,7 +123,7 @@ public class ConstructBody : Modifiable
 		foreach (ParticleSystem particleSystem in array)
 		{
 			GameObject copy = Object.Instantiate(particleSystem.gameObject, particleSystem.transform.position, particleSystem.transform.rotation, Map.instance.particlesTemp);
-			if ((bool)copy)
+			if (copy)
 			{
 				copy.transform.localScale = particleSystem.transform.lossyScale;
 				ParticleSystem copySystem = copy.GetComponent<ParticleSystem>();
@@ -169,7 +169,7 @@ public class ConstructBody : Modifiable
 		// 3.
 		float x = Mathf.Lerp(base.transform.localScale.x, span.magnitude, step);
 		ConstructUtils.SetModelLength(base.gameObject, x);
-		if ((bool)rope)
+		if (rope)
 		{
 			rope.CalcTension(constraint.difference + 0.1f);
 		}
@@ -231,7 +231,7 @@ public class ConstructBody : Modifiable
 
 	public void FreeChunkCollision(FracturedChunk.CollisionInfo info)
 	{
-		if ((bool)impact && !FracturedObject.LimitEffects())
+		if (impact && !FracturedObject.LimitEffects())
 		{
 			impact.HitEffects(info.collisionPoint, 1f, Vector2.up, Quaternion.identity, ImpactEffectMask.Explosion);
 		}
@@ -282,7 +282,7 @@ public class ConstructBody : Modifiable
 			return;
 		}
 		// Only the server rebroadcasts, and it does so before the asynchronous instantiation.
-		if ((bool)Net.IsServer && (bool)mgr.syncEnabled)
+		if (Net.IsServer && mgr.syncEnabled)
 		{
 			constraint.parent.sync.Master_SendBody(serial);
 		}
@@ -297,7 +297,7 @@ public class ConstructBody : Modifiable
 			constraint.strength = body.element.forces.strength;
 			constraint.constraint = body.element.forces.constraint;
 			CollisionDamage collisionDamage = model.GetComponent<CollisionDamage>();
-			if ((bool)collisionDamage)
+			if (collisionDamage)
 			{
 				collisionDamage.damageOwner = Players.instance.GetPlayerByID(serial.ownerId);
 			}
