@@ -95,7 +95,7 @@ public class ConstructBody : Modifiable
 		UpdateModel(1f);
 		if (effects)
 		{
-			UberAudio.AudioManager.Instance.Play(fx.effects.buildSound, base.gameObject);
+			UberAudio.AudioManager.Instance.Play(fx.effects.buildSound, gameObject);
 			StartCoroutine(Poof(0.1f));
 		}
 		con.parent.NewBody.Invoke(this);
@@ -158,17 +158,17 @@ public class ConstructBody : Modifiable
 		constraint.interP2 = Vector2.Lerp(constraint.interP2, constraint.p2.pos, lerpFactor);
 		Vector2 span = constraint.interP2 - constraint.interP1;
 		Vector3 position = constraint.interP1 + span * 0.5f;
-		base.transform.position = Vector3.Lerp(base.transform.position, position, step);
+		transform.position = Vector3.Lerp(transform.position, position, step);
 		float z = Mathf.Atan2(constraint.p2.pos.y - constraint.p1.pos.y, constraint.p2.pos.x - constraint.p1.pos.x) * 57.29578f;
-		Quaternion localRotation = base.transform.localRotation;
+		Quaternion localRotation = transform.localRotation;
 		// Inverted beams are flipped 180° on X and Y, mirroring the model while keeping the Z
 		// angle.
 		Quaternion quaternion = Quaternion.Euler(invert ? 180 : 0, invert ? 180 : 0, z);
-		base.transform.localRotation = Quaternion.Lerp(localRotation, quaternion, step);
+		transform.localRotation = Quaternion.Lerp(localRotation, quaternion, step);
 		// Scale x tracks the endpoint distance; for example, endpoints 3 units apart give length
 		// 3.
-		float x = Mathf.Lerp(base.transform.localScale.x, span.magnitude, step);
-		ConstructUtils.SetModelLength(base.gameObject, x);
+		float x = Mathf.Lerp(transform.localScale.x, span.magnitude, step);
+		ConstructUtils.SetModelLength(gameObject, x);
 		if (rope)
 		{
 			rope.CalcTension(constraint.difference + 0.1f);
@@ -177,7 +177,7 @@ public class ConstructBody : Modifiable
 
 	public void Destruct(bool effects, bool destroy = true)
 	{
-		EventAggregator.Publish(EventAggregator.Events.GLOBAL_CONSTRUCT_DESTROYED, new GlobalConstructEvent(base.gameObject, constraint));
+		EventAggregator.Publish(EventAggregator.Events.GLOBAL_CONSTRUCT_DESTROYED, new GlobalConstructEvent(gameObject, constraint));
 		UpdateModel(1f);
 		if (effects)
 		{
@@ -187,7 +187,7 @@ public class ConstructBody : Modifiable
 			foreach (FracturedObject fracturedObject in fracturedObjects)
 			{
 				// The explode force grows with constraint stress.
-				fracturedObject.Explode(base.transform.position, element.forces.defaultExplodeForce + element.forces.stressExplodeForce * constraint.GetStress(), 0.2f);
+				fracturedObject.Explode(transform.position, element.forces.defaultExplodeForce + element.forces.stressExplodeForce * constraint.GetStress(), 0.2f);
 				FracturedChunk[] listFracturedChunks = fracturedObject.ListFracturedChunks;
 				foreach (FracturedChunk fracturedChunk in listFracturedChunks)
 				{
@@ -217,15 +217,15 @@ public class ConstructBody : Modifiable
 		if (destroy)
 		{
 			// With effects on, the object lingers for 5 s so the chunks can play out.
-			Object.Destroy(base.gameObject, effects ? 5f : 0f);
+			Object.Destroy(gameObject, effects ? 5f : 0f);
 		}
 		if (rope != null)
 		{
 			rope.Break();
 		}
-		Helper.SetAllColliders(base.gameObject, false);
-		Helper.SetAllBodies2D(base.gameObject, false);
-		base.enabled = false;
+		Helper.SetAllColliders(gameObject, false);
+		Helper.SetAllBodies2D(gameObject, false);
+		enabled = false;
 		OnDestruct.Invoke();
 	}
 
