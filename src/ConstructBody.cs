@@ -250,13 +250,13 @@ public class ConstructBody : Modifiable
 			intersects = bounds.Intersects(bounds2);
 			if (intersects)
 			{
-				Physics2D.IgnoreCollision(builder, bodyCol, ignore: true);
+				Physics2D.IgnoreCollision(builder, bodyCol, true);
 			}
 			yield return null;
 		}
 		if (bodyCol != null && builder != null)
 		{
-			Physics2D.IgnoreCollision(builder, bodyCol, ignore: false);
+			Physics2D.IgnoreCollision(builder, bodyCol, false);
 		}
 	}
 
