@@ -119,8 +119,7 @@ public class ConstructBody : Modifiable
 			return;
 		}
 		particles = GetComponentsInChildren<ParticleSystem>();
-		ParticleSystem[] array = particles;
-		foreach (ParticleSystem particleSystem in array)
+		foreach (ParticleSystem particleSystem in particles)
 		{
 			GameObject copy = Object.Instantiate(particleSystem.gameObject, particleSystem.transform.position, particleSystem.transform.rotation, Map.instance.particlesTemp);
 			if (copy)
