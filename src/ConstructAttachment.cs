@@ -253,10 +253,10 @@ public class ConstructAttachment : ButtonsItem
 			// callback sends the RPC, so every peer attaches together.
 			if (grabber.controls.IsLocal() && grabber.controls.JustPressed(InputCode.Fire1) && grabbed.canAttach)
 			{
-				GostekUse component = grabber.gostekGrab.GetComponent<GostekUse>();
-				if (!component.rpcLocked)
+				GostekUse gostekUse = grabber.gostekGrab.GetComponent<GostekUse>();
+				if (!gostekUse.rpcLocked)
 				{
-					component.DashUse(grabbed.part.pos, component.dashSecs, GostekUse.DashType.StopOnObstacles, 0f, component.dashMinDistance, AttachToPartDash(grabbed.part, body.rotation), OnDashBlocked());
+					gostekUse.DashUse(grabbed.part.pos, gostekUse.dashSecs, GostekUse.DashType.StopOnObstacles, 0f, gostekUse.dashMinDistance, AttachToPartDash(grabbed.part, body.rotation), OnDashBlocked());
 				}
 			}
 		}
@@ -358,11 +358,11 @@ public class ConstructAttachment : ButtonsItem
 		body.constraints = RigidbodyConstraints2D.None;
 		if (type != Type.None)
 		{
-			GameObject gameObject = part.GetGameObject();
+			GameObject partObject = part.GetGameObject();
 			if (type == Type.Hinge)
 			{
 				HingeJoint2D hingeJoint2D = base.gameObject.AddComponent<HingeJoint2D>();
-				hingeJoint2D.connectedBody = gameObject.GetComponent<Rigidbody2D>();
+				hingeJoint2D.connectedBody = partObject.GetComponent<Rigidbody2D>();
 				hingeJoint2D.anchor = (hingeJoint2D.connectedAnchor = Vector2.zero);
 				attached.joint = hingeJoint2D;
 			}
@@ -370,7 +370,7 @@ public class ConstructAttachment : ButtonsItem
 			{
 				TargetJoint2D targetJoint2D = base.gameObject.AddComponent<TargetJoint2D>();
 				attached.joint = targetJoint2D;
-				targetJoint2D.connectedBody = gameObject.GetComponent<Rigidbody2D>();
+				targetJoint2D.connectedBody = partObject.GetComponent<Rigidbody2D>();
 				// A high frequency with critical damping holds the target rigidly; maxForce caps
 				// how hard the joint can pull.
 				targetJoint2D.maxForce = 1000f;
@@ -492,8 +492,8 @@ public class ConstructAttachment : ButtonsItem
 			{
 				float constraintAngle = GetConstraintAngle(c);
 				float constraintAngle2 = GetConstraintAngle(part.constraints[1]);
-				float num = constraintAngle2 - constraintAngle;
-				fixedAngleAdd -= num;
+				float angleDelta = constraintAngle2 - constraintAngle;
+				fixedAngleAdd -= angleDelta;
 			}
 		}
 	}
@@ -518,39 +518,39 @@ public class ConstructAttachment : ButtonsItem
 
 	public void ReadCreateData(BitPacker cd)
 	{
-		short num = cd.ReadShort();
+		short partId = cd.ReadShort();
 		float angle = cd.ReadShortFloat();
-		if (num >= 0)
+		if (partId >= 0)
 		{
-			Part part = ConstructUtils.GetPart(ConstructManager.instance.parts, num);
+			Part part = ConstructUtils.GetPart(ConstructManager.instance.parts, partId);
 			if (part != null)
 			{
 				AttachToPart(part, angle);
 			}
 			else
 			{
-				Debug.LogError("ConstructAttachment: attach part not found on createdata; id " + num + " name " + base.gameObject.name);
+				Debug.LogError("ConstructAttachment: attach part not found on createdata; id " + partId + " name " + base.gameObject.name);
 			}
 		}
 	}
 
 	private void OnGUI()
 	{
-		GameObject obj = (HUD.instance ? HUD.instance.gameObject : null);
-		if (Global.NoHUD || obj == null || grabber.controls == null || !grabber.controls.IsLocal() || Cursor.visible)
+		GameObject hudObject = (HUD.instance ? HUD.instance.gameObject : null);
+		if (Global.NoHUD || hudObject == null || grabber.controls == null || !grabber.controls.IsLocal() || Cursor.visible)
 		{
 			Drawing2D.ClearViewport();
 			return;
 		}
 		if (grabbed.part != null && grabber.gostekGrab)
 		{
-			RectTransform component = obj.GetComponent<RectTransform>();
-			Drawing2D.SetViewport(Drawing2D.GetWorldRect(component).position, Screen.width, Screen.height);
+			RectTransform hudRect = hudObject.GetComponent<RectTransform>();
+			Drawing2D.SetViewport(Drawing2D.GetWorldRect(hudRect).position, Screen.width, Screen.height);
 			Color color = (grabbed.inDistance && grabbed.canAttach) ? Color.white : Color.red;
-			Drawing2D.DrawCircle(Drawing2D.WorldToCanvas(grabber.cursor, component), 16f, 16, color, 8f);
+			Drawing2D.DrawCircle(Drawing2D.WorldToCanvas(grabber.cursor, hudRect), 16f, 16, color, 8f);
 			if (!grabbed.inDistance)
 			{
-				GostekUse.DrawTooFar(grabber.gostekGrab.transform.position, grabber.cursor, grabber.gostekGrab.maxDistance, Color.red, component);
+				GostekUse.DrawTooFar(grabber.gostekGrab.transform.position, grabber.cursor, grabber.gostekGrab.maxDistance, Color.red, hudRect);
 			}
 			Drawing2D.ClearViewport();
 		}
