@@ -132,7 +132,7 @@ public class ConstructAttachment : ButtonsItem
 		standard.Died.RemoveListener(OnDied);
 		// Detaching is skipped during global teardown or when the object is already tagged
 		// destroyed, since the manager or part may no longer be valid then.
-		if (ConstructManager.instance && !Persistent.DESTROYED && !MultiTagsHelperMethods.HasTag(base.gameObject, StandardObject.DESTROYED))
+		if (ConstructManager.instance && !Persistent.DESTROYED && !MultiTagsHelperMethods.HasTag(gameObject, StandardObject.DESTROYED))
 		{
 			Detach();
 			ConstructManager.instance.NewBody.RemoveListener(OnNewBody);
@@ -343,16 +343,16 @@ public class ConstructAttachment : ButtonsItem
 		if (grabber.gostekGrab)
 		{
 			grabber.gostekGrab.Drop(body, false);
-			UberAudio.AudioManager.Instance.Play("Attach:Generic", base.gameObject);
+			UberAudio.AudioManager.Instance.Play("Attach:Generic", gameObject);
 		}
 		SetGrabber(null);
 		// The order matters: collisions with the part are ignored before the body is parented and
 		// moved onto it, so it is not pushed away.
 		ignore.IgnoreConstructCollisions(part, colliders, true);
-		base.transform.parent = part.GetGameObject().transform;
-		base.transform.position = part.pos;
+		transform.parent = part.GetGameObject().transform;
+		transform.position = part.pos;
 		body.rotation = (fixedAngleAdd = angle);
-		base.transform.rotation = Quaternion.Euler(0f, 0f, angle);
+		transform.rotation = Quaternion.Euler(0f, 0f, angle);
 		body.velocity = Vector2.zero;
 		body.angularVelocity = 0f;
 		body.constraints = RigidbodyConstraints2D.None;
@@ -361,14 +361,14 @@ public class ConstructAttachment : ButtonsItem
 			GameObject partObject = part.GetGameObject();
 			if (type == Type.Hinge)
 			{
-				HingeJoint2D hingeJoint2D = base.gameObject.AddComponent<HingeJoint2D>();
+				HingeJoint2D hingeJoint2D = gameObject.AddComponent<HingeJoint2D>();
 				hingeJoint2D.connectedBody = partObject.GetComponent<Rigidbody2D>();
 				hingeJoint2D.anchor = (hingeJoint2D.connectedAnchor = Vector2.zero);
 				attached.joint = hingeJoint2D;
 			}
 			else if (type == Type.Target)
 			{
-				TargetJoint2D targetJoint2D = base.gameObject.AddComponent<TargetJoint2D>();
+				TargetJoint2D targetJoint2D = gameObject.AddComponent<TargetJoint2D>();
 				attached.joint = targetJoint2D;
 				targetJoint2D.connectedBody = partObject.GetComponent<Rigidbody2D>();
 				// A high frequency with critical damping holds the target rigidly; maxForce caps
@@ -397,10 +397,10 @@ public class ConstructAttachment : ButtonsItem
 		// without a Detach would overwrite the saved values.
 		freezeRotation = body.freezeRotation;
 		body.freezeRotation = false;
-		originalLayer = base.gameObject.layer;
+		originalLayer = gameObject.layer;
 		if (attachmentLayer)
 		{
-			base.gameObject.layer = LayerMask.NameToLayer("Attachment");
+			gameObject.layer = LayerMask.NameToLayer("Attachment");
 		}
 		Attachd.Invoke(this);
 	}
@@ -419,11 +419,11 @@ public class ConstructAttachment : ButtonsItem
 			{
 				colliders[0].enabled = true;
 			}
-			base.transform.parent = null;
+			transform.parent = null;
 			body.freezeRotation = freezeRotation;
 			if (attachmentLayer)
 			{
-				base.gameObject.layer = originalLayer;
+				gameObject.layer = originalLayer;
 			}
 			if (attached.joint)
 			{
@@ -436,7 +436,7 @@ public class ConstructAttachment : ButtonsItem
 			}
 			if ((float)standard.Health > 0f)
 			{
-				UberAudio.AudioManager.Instance.Play("Detach:Generic", base.gameObject);
+				UberAudio.AudioManager.Instance.Play("Detach:Generic", gameObject);
 			}
 			// Arms the ignorePartSecs re-attach cooldown for this part.
 			grabbed.detachedTime = Time.time;
@@ -529,7 +529,7 @@ public class ConstructAttachment : ButtonsItem
 			}
 			else
 			{
-				Debug.LogError("ConstructAttachment: attach part not found on createdata; id " + partId + " name " + base.gameObject.name);
+				Debug.LogError("ConstructAttachment: attach part not found on createdata; id " + partId + " name " + gameObject.name);
 			}
 		}
 	}
