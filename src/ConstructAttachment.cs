@@ -210,7 +210,7 @@ public class ConstructAttachment : ButtonsItem
 
 	private void OnGrabbed()
 	{
-		if (!(grabber.controls == null) && !(grabber.gostekGrab == null) && !grabber.gostekGrab.manipulate)
+		if (grabber.controls != null && grabber.gostekGrab != null && !grabber.gostekGrab.manipulate)
 		{
 			// The aim point is the nearest part within 1.4 units; parts that already hold an
 			// attachment, or the recently detached one, are rejected in TryAttach.
@@ -232,7 +232,7 @@ public class ConstructAttachment : ButtonsItem
 		{
 			grabbed.part = null;
 		}
-		if (!(grabbed.part != null))
+		if (grabbed.part == null)
 		{
 			return;
 		}
@@ -407,7 +407,7 @@ public class ConstructAttachment : ButtonsItem
 
 	public void Detach()
 	{
-		if (!(attached.part == null))
+		if (attached.part != null)
 		{
 			Detached.Invoke(this);
 			ignore.IgnoreConstructCollisions(attached.part, colliders, false);
@@ -479,7 +479,7 @@ public class ConstructAttachment : ButtonsItem
 	private void OnDelCon(Constraint c)
 	{
 		Part part = attached.part;
-		if (!(part == null))
+		if (part != null)
 		{
 			// Losing the last constraint on the part detaches the object. If the first constraint
 			// is removed, constraints[1] becomes the reference, so the offset is shifted by the
