@@ -32,7 +32,7 @@ public class BaseCapture : PumpObject
 	[ReadOnly]
 	public float capturePercent;
 
-	private int opt;
+	private int fixedStepCount;
 
 	[NonSerialized]
 	public Flag flag;
@@ -146,23 +146,23 @@ public class BaseCapture : PumpObject
 			}
 			return;
 		}
-		opt++;
+		fixedStepCount++;
 		// Sensing runs on one fixed step in ten, offset by net.Id so bases spread the physics
 		// queries over different frames; between scans the attacker and defender counts hold their
 		// last values.
-		if ((opt + net.Id) % 10 == 0)
+		if ((fixedStepCount + net.Id) % 10 == 0)
 		{
 			attackers = (defenders = 0);
 			capturable = (flag.Capturable = IsCapturable());
 			if (capturable)
 			{
-				int num = Physics2D.OverlapCircleNonAlloc(flag.transform.position, flag.baseRadius, PhysUtils.colliders);
-				for (int i = 0; i < num; i++)
+				int hitCount = Physics2D.OverlapCircleNonAlloc(flag.transform.position, flag.baseRadius, PhysUtils.colliders);
+				for (int i = 0; i < hitCount; i++)
 				{
-					GameObject gameObject = PhysUtils.colliders[i].gameObject;
-					if (gameObject.HasTag("Player") && !gameObject.GetComponent<StandardObject>().Dead)
+					GameObject hitObject = PhysUtils.colliders[i].gameObject;
+					if (hitObject.HasTag("Player") && !hitObject.GetComponent<StandardObject>().Dead)
 					{
-						if (IsFriendly(gameObject))
+						if (IsFriendly(hitObject))
 						{
 							defenders++;
 						}
@@ -245,23 +245,23 @@ public class BaseCapture : PumpObject
 		captureTime = 0f;
 		// Swapping the counts keeps them true for the new owner until the next scan refreshes
 		// them.
-		int num2 = defenders;
+		int oldDefenders = defenders;
 		defenders = attackers;
-		attackers = num2;
+		attackers = oldDefenders;
 		if (Net.IsServer)
 		{
 			// Score goes to players within twice the base radius who now match the base's team,
 			// i.e. the capturers.
-			int num3 = Physics2D.OverlapCircleNonAlloc(flag.transform.position, flag.baseRadius * 2f, PhysUtils.colliders);
-			for (int i = 0; i < num3; i++)
+			int hitCount = Physics2D.OverlapCircleNonAlloc(flag.transform.position, flag.baseRadius * 2f, PhysUtils.colliders);
+			for (int i = 0; i < hitCount; i++)
 			{
-				GameObject gameObject = PhysUtils.colliders[i].gameObject;
-				if (gameObject.HasTag("Player") && IsFriendly(gameObject))
+				GameObject hitObject = PhysUtils.colliders[i].gameObject;
+				if (hitObject.HasTag("Player") && IsFriendly(hitObject))
 				{
-					Controls component = gameObject.GetComponent<Controls>();
-					if ((bool)component && (bool)component.player)
+					Controls playerControls = hitObject.GetComponent<Controls>();
+					if ((bool)playerControls && (bool)playerControls.player)
 					{
-						component.player.props["score"] = (int)component.player.props["score"] + 10;
+						playerControls.player.props["score"] = (int)playerControls.player.props["score"] + 10;
 					}
 				}
 			}
@@ -269,12 +269,12 @@ public class BaseCapture : PumpObject
 		Player localPlayer = Players.instance.GetLocalPlayer();
 		if ((bool)localPlayer)
 		{
-			bool flag = (int)localPlayer.props["team"] == teamNumber;
+			bool isLocalTeam = (int)localPlayer.props["team"] == teamNumber;
 			if ((bool)HUD.instance && (bool)Players.instance.teams)
 			{
-				HUD.instance.Notify(flag ? "Base Captured!" : "Base Lost", Players.instance.teams.teams[teamNumber].color, 0f);
+				HUD.instance.Notify(isLocalTeam ? "Base Captured!" : "Base Lost", Players.instance.teams.teams[teamNumber].color, 0f);
 			}
-			AudioManager.Instance.Play(flag ? "Flag:Returned" : "Flag:Grabbed", null, true);
+			AudioManager.Instance.Play(isLocalTeam ? "Flag:Returned" : "Flag:Grabbed", null, true);
 		}
 		EventAggregator.Publish(EventAggregator.Events.BASE_STATE_CHANGED, new BaseGameEvent(base.gameObject));
 	}
@@ -294,32 +294,32 @@ public class BaseCapture : PumpObject
 		{
 			return false;
 		}
-		Flag flag = null;
+		Flag frontmost = null;
 		// A base is capturable only when it is its team's frontmost flag: the largest x for team
 		// 0, the smallest x for team 1.
-		float num = ((team.Number == 0) ? float.NegativeInfinity : float.PositiveInfinity);
+		float frontmostX = ((team.Number == 0) ? float.NegativeInfinity : float.PositiveInfinity);
 		Flag[] array = flags;
-		foreach (Flag flag2 in array)
+		foreach (Flag candidate in array)
 		{
-			if (!flag2 || team.Number != flag2.GetComponent<Team>().Number)
+			if (!candidate || team.Number != candidate.GetComponent<Team>().Number)
 			{
 				continue;
 			}
 			if (team.Number == 0)
 			{
-				if (flag2.transform.position.x > num)
+				if (candidate.transform.position.x > frontmostX)
 				{
-					num = flag2.transform.position.x;
-					flag = flag2;
+					frontmostX = candidate.transform.position.x;
+					frontmost = candidate;
 				}
 			}
-			else if (team.Number == 1 && flag2.transform.position.x < num)
+			else if (team.Number == 1 && candidate.transform.position.x < frontmostX)
 			{
-				num = flag2.transform.position.x;
-				flag = flag2;
+				frontmostX = candidate.transform.position.x;
+				frontmost = candidate;
 			}
 		}
-		return flag == this.flag;
+		return frontmost == this.flag;
 	}
 
 	public bool IsSafe()
@@ -342,15 +342,15 @@ public class BaseCapture : PumpObject
 		{
 			return;
 		}
-		bool flag = Players.instance.GetLocalPlayerControlled() != null;
-		indicator.gameObject.SetActive(flag);
-		if (flag)
+		bool hasControlled = Players.instance.GetLocalPlayerControlled() != null;
+		indicator.gameObject.SetActive(hasControlled);
+		if (hasControlled)
 		{
-			bool flag2 = (int)Players.instance.GetLocalPlayer().props["team"] == team.Number;
+			bool isOwnBase = (int)Players.instance.GetLocalPlayer().props["team"] == team.Number;
 			Vector3 eulerAngles = indicator.rotation.eulerAngles;
 			// The indicator shows only at -90, when the base is capturable and is either an enemy
 			// base or a friendly one under threat.
-			eulerAngles.z = ((!(capturable && (!flag2 || !IsSafe()))) ? 0 : (-90));
+			eulerAngles.z = ((!(capturable && (!isOwnBase || !IsSafe()))) ? 0 : (-90));
 			if (!eulerAngles.z.AlmostEquals(-90f, 0.001f))
 			{
 				indicator.gameObject.SetActive(false);
