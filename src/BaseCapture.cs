@@ -134,11 +134,11 @@ public class BaseCapture : PumpObject
 			{
 				flag.Capturable = true;
 				flag.safe = true;
-				if ((bool)indicator)
+				if (indicator)
 				{
 					flag.gameObject.RemoveTag(ScreenIcons.ALERT_TAG);
 					indicator.gameObject.SetActive(false);
-					if ((bool)animate)
+					if (animate)
 					{
 						animate.transform.localPosition = animateStartPos;
 					}
@@ -231,7 +231,7 @@ public class BaseCapture : PumpObject
 				captureTime = 0f;
 			}
 		}
-		if ((bool)animate)
+		if (animate)
 		{
 			animate.transform.localPosition = Vector3.Lerp(animateStartPos, animateEndPos, captureTime / timeToCapture);
 		}
@@ -259,7 +259,7 @@ public class BaseCapture : PumpObject
 				if (hitObject.HasTag("Player") && IsFriendly(hitObject))
 				{
 					Controls playerControls = hitObject.GetComponent<Controls>();
-					if ((bool)playerControls && (bool)playerControls.player)
+					if (playerControls && playerControls.player)
 					{
 						playerControls.player.props["score"] = (int)playerControls.player.props["score"] + 10;
 					}
@@ -267,10 +267,10 @@ public class BaseCapture : PumpObject
 			}
 		}
 		Player localPlayer = Players.instance.GetLocalPlayer();
-		if ((bool)localPlayer)
+		if (localPlayer)
 		{
 			bool isLocalTeam = (int)localPlayer.props["team"] == teamNumber;
-			if ((bool)HUD.instance && (bool)Players.instance.teams)
+			if (HUD.instance && Players.instance.teams)
 			{
 				HUD.instance.Notify(isLocalTeam ? "Base Captured!" : "Base Lost", Players.instance.teams.teams[teamNumber].color, 0f);
 			}
@@ -407,7 +407,7 @@ public class BaseCapture : PumpObject
 				break;
 			}
 			GameObject gameObjectFromId = NetworkObject.GetGameObjectFromId(id);
-			if ((bool)gameObjectFromId)
+			if (gameObjectFromId)
 			{
 				Flag newFlag = gameObjectFromId.GetComponent<Flag>();
 				if (newFlag == null)
@@ -444,7 +444,7 @@ public class BaseCapture : PumpObject
 
 	public void DestroyFlag()
 	{
-		if ((bool)flag)
+		if (flag)
 		{
 			UnityEngine.Object.Destroy(flag.gameObject);
 			flag = null;
