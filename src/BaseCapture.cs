@@ -91,7 +91,7 @@ public class BaseCapture : PumpObject
 
 	private void Disable()
 	{
-		base.enabled = false;
+		enabled = false;
 		if (indicator)
 		{
 			indicator.gameObject.SetActive(false);
@@ -276,7 +276,7 @@ public class BaseCapture : PumpObject
 			}
 			AudioManager.Instance.Play(isLocalTeam ? "Flag:Returned" : "Flag:Grabbed", null, true);
 		}
-		EventAggregator.Publish(EventAggregator.Events.BASE_STATE_CHANGED, new BaseGameEvent(base.gameObject));
+		EventAggregator.Publish(EventAggregator.Events.BASE_STATE_CHANGED, new BaseGameEvent(gameObject));
 	}
 
 	private bool IsFriendly(GameObject go)
@@ -356,7 +356,7 @@ public class BaseCapture : PumpObject
 				indicator.gameObject.SetActive(false);
 				return;
 			}
-			indicator.sprite.flipX = base.transform.localScale.x < 0f;
+			indicator.sprite.flipX = transform.localScale.x < 0f;
 			if (team.Number != 0 && eulerAngles.z > -90f)
 			{
 				indicator.sprite.flipX = !indicator.sprite.flipX;
@@ -434,7 +434,7 @@ public class BaseCapture : PumpObject
 	public void InitLooseFlag(Flag newFlag)
 	{
 		DestroyFlag();
-		newFlag.transform.position = base.transform.position;
+		newFlag.transform.position = transform.position;
 		newFlag.Capturable = true;
 		newFlag.baseCapture = this;
 		newFlag.GetComponent<Team>().Number = team.Number;
@@ -459,7 +459,7 @@ public class BaseCapture : PumpObject
 			Prefabs.instance.Master_InstantiateOnNetwork(new InstantiateParams
 			{
 				prefabName = flagPrefab,
-				pos = base.transform.position,
+				pos = transform.position,
 				preSendInit = delegate(GameObject go)
 				{
 					InitLooseFlag(go.GetComponent<Flag>());
