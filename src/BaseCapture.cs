@@ -186,8 +186,7 @@ public class BaseCapture : PumpObject
 		{
 			flag.safe = false;
 			flag.gameObject.AddTag(ScreenIcons.ALERT_TAG);
-			Respawn[] array = respawns;
-			foreach (Respawn respawn in array)
+			foreach (Respawn respawn in respawns)
 			{
 				respawn.enabled = false;
 			}
@@ -196,8 +195,7 @@ public class BaseCapture : PumpObject
 		{
 			flag.safe = true;
 			flag.gameObject.RemoveTag(ScreenIcons.ALERT_TAG);
-			Respawn[] array = respawns;
-			foreach (Respawn respawn2 in array)
+			foreach (Respawn respawn2 in respawns)
 			{
 				respawn2.enabled = true;
 			}
@@ -298,8 +296,7 @@ public class BaseCapture : PumpObject
 		// A base is capturable only when it is its team's frontmost flag: the largest x for team
 		// 0, the smallest x for team 1.
 		float frontmostX = ((team.Number == 0) ? float.NegativeInfinity : float.PositiveInfinity);
-		Flag[] array = flags;
-		foreach (Flag candidate in array)
+		foreach (Flag candidate in flags)
 		{
 			if (!candidate || team.Number != candidate.GetComponent<Team>().Number)
 			{
