@@ -347,7 +347,7 @@ public class BaseCapture : PumpObject
 			Vector3 eulerAngles = indicator.rotation.eulerAngles;
 			// The indicator shows only at -90, when the base is capturable and is either an enemy
 			// base or a friendly one under threat.
-			eulerAngles.z = ((!(capturable && (!isOwnBase || !IsSafe()))) ? 0 : (-90));
+			eulerAngles.z = ((capturable && (!isOwnBase || !IsSafe())) ? (-90) : 0);
 			if (!eulerAngles.z.AlmostEquals(-90f, 0.001f))
 			{
 				indicator.gameObject.SetActive(false);
