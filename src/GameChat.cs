@@ -361,7 +361,7 @@ public class GameChat : MonoBehaviour
 		this.mainChat.anchoredPosition = anchoredPosition;
 	}
 
-	public bool IsVisible()
+	public bool IsTyping()
 	{
 		return this.input.isFocused;
 	}

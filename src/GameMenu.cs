@@ -99,7 +99,7 @@ public class GameMenu : MonoBehaviour {
         // Esc toggles only while the game camera has focus and chat is closed, and not within the
         // double-key delay after the last toggle; the delay is scaled by timeScale, so while
         // paused (timeScale 0) the wait is zero.
-        if (cam && !cam.outOfFocus && !chat.IsVisible() && Input.GetKeyDown(KeyCode.Escape) && Time.time >= lastEscTime + Popup.doubleKeyDelay*Time.timeScale) {
+        if (cam && !cam.outOfFocus && !chat.IsTyping() && Input.GetKeyDown(KeyCode.Escape) && Time.time >= lastEscTime + Popup.doubleKeyDelay*Time.timeScale) {
             if (menuObject.activeInHierarchy) {
                 HideMenu();
             }else {
@@ -307,7 +307,7 @@ public class GameMenu : MonoBehaviour {
         cam = Camera.main ? Camera.main.GetComponentInChildren<GameCamera>() : null;
         // Returns false while any overlay has input: popup, chat, other UI, dev console or this
         // menu.
-        return cam && !cam.outOfFocus && !popup.IsOpen() && !chat.IsVisible() && !Helper.IsUIActive() &&  !DevConsole.singleton.isOpen && !IsVisible();
+        return cam && !cam.outOfFocus && !popup.IsOpen() && !chat.IsTyping() && !Helper.IsUIActive() &&  !DevConsole.singleton.isOpen && !IsVisible();
     }
 
     [Beebyte.Obfuscator.SkipRename]

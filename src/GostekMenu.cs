@@ -53,7 +53,7 @@ public class GostekMenu : Modifiable
 
     private void Update()
     {
-        if (!controls.IsLocal() || menu == null || GameChat.instance.IsVisible())
+        if (!controls.IsLocal() || menu == null || GameChat.instance.IsTyping())
         {
             return;
         }

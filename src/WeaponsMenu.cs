@@ -67,7 +67,7 @@ public class WeaponsMenu : MonoBehaviour
 	{
 		// Input and animation pause while the game menu or chat is open, so number keys typed
 		// there do not pick a weapon.
-		if (!IsVisible() || GameMenu.instance.IsVisible() || GameChat.instance.IsVisible()) {
+		if (!IsVisible() || GameMenu.instance.IsVisible() || GameChat.instance.IsTyping()) {
 			return;
 		}
 
