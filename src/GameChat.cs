@@ -231,20 +231,20 @@ public class GameChat : MonoBehaviour
 			{
 				color = Global.MasterMessageColor;
 			}
-			GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.chatItem.gameObject, this.chatContent, false);
-			Text componentInChildren = gameObject.GetComponentInChildren<Text>();
-			componentInChildren.text = text;
-			componentInChildren.color = color;
+			GameObject line = UnityEngine.Object.Instantiate<GameObject>(this.chatItem.gameObject, this.chatContent, false);
+			Text label = line.GetComponentInChildren<Text>();
+			label.text = text;
+			label.color = color;
 			// A 5% margin over the text's preferred width keeps the last glyph from wrapping or
 			// clipping.
-			gameObject.GetComponent<RectTransform>().sizeDelta = new Vector2(componentInChildren.preferredWidth * 1.05f, gameObject.GetComponent<RectTransform>().sizeDelta.y);
-			gameObject.SetActive(true);
+			line.GetComponent<RectTransform>().sizeDelta = new Vector2(label.preferredWidth * 1.05f, line.GetComponent<RectTransform>().sizeDelta.y);
+			line.SetActive(true);
 			this.chats.Insert(0, new GameChat.Chat
 			{
 				text = text,
 				color = color,
 				player = player,
-				chatItem = gameObject
+				chatItem = line
 			});
 			// Once rows exceed screen height divided by row height, the oldest row is destroyed;
 			// e.g. 1080 / 30 allows 36.
@@ -408,17 +408,17 @@ public class GameChat : MonoBehaviour
 			bool hasControlled = controlled;
 			if (hasControlled)
 			{
-				PlayerEmoticon componentInChildren = controlled.GetComponentInChildren<PlayerEmoticon>();
-				bool hasEmoticon = componentInChildren;
+				PlayerEmoticon emoticon = controlled.GetComponentInChildren<PlayerEmoticon>();
+				bool hasEmoticon = emoticon;
 				if (hasEmoticon)
 				{
 					if (on)
 					{
-						componentInChildren.ShowEmoticon(this.chatEmoticonIndex);
+						emoticon.ShowEmoticon(this.chatEmoticonIndex);
 					}
 					else
 					{
-						componentInChildren.HideEmoticon();
+						emoticon.HideEmoticon();
 					}
 				}
 			}

@@ -50,11 +50,11 @@ public class GameCursor : MonoBehaviour
 
 	private void LateUpdate()
 	{
-		GameCamera instance = GameCamera.instance;
-		bool notLocalControl = !instance || !instance.Target || !instance.Target.player || !instance.Target.player.IsLocal() || instance.Target.lockedAxis || instance.Target.lockedMouse;
+		GameCamera gameCamera = GameCamera.instance;
+		bool notLocalControl = !gameCamera || !gameCamera.Target || !gameCamera.Target.player || !gameCamera.Target.player.IsLocal() || gameCamera.Target.lockedAxis || gameCamera.Target.lockedMouse;
 		// The OS cursor shows whenever UI is active or hovered, or the game lacks focus; it is
 		// confined only while hidden, unless Global.Debug is set.
-		Cursor.visible = (this.forceCursor || !instance || Helper.IsUIActive() || !GameMenu.instance.IsFocusOnGame() || Helper.GetUIUnderMouse().Count > 0);
+		Cursor.visible = (this.forceCursor || !gameCamera || Helper.IsUIActive() || !GameMenu.instance.IsFocusOnGame() || Helper.GetUIUnderMouse().Count > 0);
 		Cursor.lockState = ((Cursor.visible || Global.Debug) ? CursorLockMode.None : CursorLockMode.Confined);
 		bool radialMenuVisible = RadialMenu.instance && RadialMenu.instance.IsVisible();
 		if (radialMenuVisible)
@@ -63,7 +63,7 @@ public class GameCursor : MonoBehaviour
 			// the cursor stays unlocked.
 			Cursor.visible = false;
 		}
-		bool hideAll = Global.NoHUD || !instance || !GameCamera.instance.enabled;
+		bool hideAll = Global.NoHUD || !gameCamera || !GameCamera.instance.enabled;
 		if (hideAll)
 		{
 			this._SetCursor(false);
@@ -92,11 +92,11 @@ public class GameCursor : MonoBehaviour
 		}
 		// Cleared each frame so a muzzle hit from a previous frame cannot keep hiding the line.
 		this.muzzleCollided = false;
-		bool hasTarget = instance && instance.Target;
+		bool hasTarget = gameCamera && gameCamera.Target;
 		if (hasTarget)
 		{
-			this.gostekWeapon = instance.Target.gameObject.GetComponent<GostekWeapon>();
-			Vector3 muzzle = (this.gostekWeapon != null && this.gostekWeapon.aimOrigin != null) ? this.gostekWeapon.GetWeaponMuzzle() : instance.Target.transform.position;
+			this.gostekWeapon = gameCamera.Target.gameObject.GetComponent<GostekWeapon>();
+			Vector3 muzzle = (this.gostekWeapon != null && this.gostekWeapon.aimOrigin != null) ? this.gostekWeapon.GetWeaponMuzzle() : gameCamera.Target.transform.position;
 			// The mouse is projected onto the plane at the muzzle's depth, keeping the aim vector
 			// in the muzzle's z plane.
 			Vector3 aimDirection = Helper.GetWorldPositionOnPlane(Input.mousePosition, muzzle.z) - muzzle;
