@@ -63,11 +63,11 @@ public class MainMenuScreens : MonoBehaviour
 	private void Start()
 	{
 		Screen[] array = screens;
-		foreach (Screen obj in array)
+		foreach (Screen screen in array)
 		{
-			if ((bool)obj.button)
+			if ((bool)screen.button)
 			{
-				obj.button.onClick.AddListener(OnClickButton);
+				screen.button.onClick.AddListener(OnClickButton);
 			}
 		}
 		if (string.IsNullOrEmpty(lastScreen))
@@ -140,24 +140,24 @@ public class MainMenuScreens : MonoBehaviour
 	{
 		// A null button counts as EXIT; clicking EXIT or the current screen's button returns to
 		// home unless already on home or exiting.
-		string text = (button ? button.name.ToUpper() : "EXIT");
-		if (text == "EXIT" || currentScreenName == text)
+		string screenName = (button ? button.name.ToUpper() : "EXIT");
+		if (screenName == "EXIT" || currentScreenName == screenName)
 		{
 			if (currentScreenName != "EXIT" && currentScreenName != Global.HomeMenuScreen.ToUpper())
 			{
-				text = Global.HomeMenuScreen.ToUpper();
+				screenName = Global.HomeMenuScreen.ToUpper();
 			}
 		}
 		// Screen content is not switched here; the animator trigger is expected to call
 		// SubtitleOut, which does the swap.
-		if (!(currentScreenName == text))
+		if (!(currentScreenName == screenName))
 		{
-			Screen screenByName = GetScreenByName(text);
+			Screen screenByName = GetScreenByName(screenName);
 			if (screenByName != null)
 			{
 				if (!screenByName.requiresLogin || Net.IsAuthenticated)
 				{
-					currentScreenName = (lastScreen = text);
+					currentScreenName = (lastScreen = screenName);
 					currentScreenCamera = screenByName.camera;
 					animator.SetTrigger(animationTrigger);
 					if ((bool)playerAnimator)

@@ -114,11 +114,11 @@ public class PlayerIndicator : MonoBehaviour
 		}
 
 		// Clears the secondary Text so a reused follow object does not keep stale subtext.
-		Text text1 = follow.GetComponentInChildren<Text>();
-		if (text1)
+		Text subText = follow.GetComponentInChildren<Text>();
+		if (subText)
 		{
-			text1.text = "";
-			text1.enabled = true;
+			subText.text = "";
+			subText.enabled = true;
 		}
 
 		follow.gameObject.SetActive(true);
@@ -128,10 +128,10 @@ public class PlayerIndicator : MonoBehaviour
 
 	public static void SetIndicatorSubText(UIFollow follow, string text)
 	{
-		Text text1 = follow.GetComponentInChildren<Text>();
-		if (text1)
+		Text subText = follow.GetComponentInChildren<Text>();
+		if (subText)
 		{
-			text1.text = text;
+			subText.text = text;
 		}
 	}
 }

@@ -93,14 +93,14 @@ public class Pump : MonoBehaviour
 			state.WriteUShort(stateCounter);
 			stateCounter ++;
 		}
-		foreach (KeyValuePair<int, PumpObject> obj in objs) {
-			PumpObject obj2 = obj.Value;
-			if (obj2.net.enabled && !obj2.IsDead() && Time.time - obj2.timeSinceCreated > 0.15f) {
+		foreach (KeyValuePair<int, PumpObject> entry in objs) {
+			PumpObject pumpObject = entry.Value;
+			if (pumpObject.net.enabled && !pumpObject.IsDead() && Time.time - pumpObject.timeSinceCreated > 0.15f) {
 				int writebyteindex = 0, writebitindex = 0;
 				state.SaveWritePos(ref writebyteindex, ref writebitindex);
 				state.WriteByte((byte)Events.Object);
-				state.WriteInt(obj2.net.Id, state.ints["ushort"]);
-				if (!obj2.SendPumps(state)) {
+				state.WriteInt(pumpObject.net.Id, state.ints["ushort"]);
+				if (!pumpObject.SendPumps(state)) {
 					state.LoadWritePos(writebyteindex, writebitindex);
 				}
 			}

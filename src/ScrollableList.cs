@@ -25,33 +25,33 @@ public class ScrollableList : MonoBehaviour
 	{
 		float itemHeight = GetItemHeight();
 		// An existing object can be reused instead of cloning the template.
-		GameObject gameObject = ((!(old != null)) ? Object.Instantiate(item.gameObject) : old);
-		gameObject.transform.SetParent(content, worldPositionStays: true);
-		gameObject.transform.localScale = Vector3.one;
+		GameObject row = ((!(old != null)) ? Object.Instantiate(item.gameObject) : old);
+		row.transform.SetParent(content, worldPositionStays: true);
+		row.transform.localScale = Vector3.one;
 		// The name doubles as the key for Remove(string), so duplicate texts remove only the first
 		// match.
-		gameObject.name = ((text != null) ? text : "Item");
-		Vector3 position = gameObject.transform.position;
+		row.name = ((text != null) ? text : "Item");
+		Vector3 position = row.transform.position;
 		// Offset comes from the count, so removing a middle item leaves a gap and later adds can
 		// overlap remaining items.
 		position.y -= itemHeight * (float)items.Count;
-		gameObject.transform.position = position;
+		row.transform.position = position;
 		if (text != null)
 		{
-			Text[] componentsInChildren = gameObject.GetComponentsInChildren<Text>();
-			foreach (Text text2 in componentsInChildren)
+			Text[] componentsInChildren = row.GetComponentsInChildren<Text>();
+			foreach (Text label in componentsInChildren)
 			{
-				text2.text = text;
+				label.text = text;
 			}
-			TMP_Text[] componentsInChildren2 = gameObject.GetComponentsInChildren<TMP_Text>();
-			foreach (TMP_Text tMP_Text in componentsInChildren2)
+			TMP_Text[] componentsInChildren2 = row.GetComponentsInChildren<TMP_Text>();
+			foreach (TMP_Text tmpText in componentsInChildren2)
 			{
-				tMP_Text.text = text;
+				tmpText.text = text;
 			}
 		}
-		items.Add(gameObject.GetComponent<RectTransform>());
-		gameObject.SetActive(value: true);
-		return gameObject;
+		items.Add(row.GetComponent<RectTransform>());
+		row.SetActive(value: true);
+		return row;
 	}
 
 	public bool Remove(string text)
