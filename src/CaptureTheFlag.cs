@@ -128,7 +128,7 @@ public class CaptureTheFlag : Modifiable
     {
         // Unity overloads == for destroyed objects, so this catches a listener firing after the
         // component was destroyed.
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         GlobalPlayerEvent ev = e as GlobalPlayerEvent;
@@ -141,7 +141,7 @@ public class CaptureTheFlag : Modifiable
 
     void OnFlagCaptured(IGameEvent ev)
     {
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         Flag flag = ev.Sender.GetComponentInChildren<Flag>();
@@ -203,7 +203,7 @@ public class CaptureTheFlag : Modifiable
 
     void OnFlagReturned(IGameEvent ev)
     {
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         if ((UberAudio.AudioManager.Instance == null) || HUD.instance == null)
@@ -227,7 +227,7 @@ public class CaptureTheFlag : Modifiable
 
     void OnFlagGrabbed(IGameEvent ev)
     {
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         Flag flag = ev.Sender.GetComponentInChildren<Flag>();
@@ -258,7 +258,7 @@ public class CaptureTheFlag : Modifiable
 
     public void OnCreateGameObject(IGameEvent ev)
     {
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         if (ev.Sender.HasTag("Flag"))
@@ -269,7 +269,7 @@ public class CaptureTheFlag : Modifiable
 
     public void OnDestroyedGameObject(IGameEvent ev)
     {
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         if (ev.Sender.HasTag("Flag"))

@@ -183,7 +183,7 @@ public class Deathmatch : Modifiable
 
 	void OnImpact(IGameEvent e)
 	{
-        if ((Object)this == null)
+        if (this == null)
             return;
 
         GlobalImpactEvent ev = e as GlobalImpactEvent;

@@ -65,7 +65,7 @@ public class MainMenuScreens : MonoBehaviour
 		Screen[] array = screens;
 		foreach (Screen screen in array)
 		{
-			if ((bool)screen.button)
+			if (screen.button)
 			{
 				screen.button.onClick.AddListener(OnClickButton);
 			}
@@ -83,7 +83,7 @@ public class MainMenuScreens : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		if ((bool)Authenticator.instance && Authenticator.instance.OnAuthenticated != null)
+		if (Authenticator.instance && Authenticator.instance.OnAuthenticated != null)
 		{
 			Authenticator.instance.OnAuthenticated.RemoveListener(OnAuthenticated);
 		}
@@ -92,7 +92,7 @@ public class MainMenuScreens : MonoBehaviour
 	private void Update()
 	{
 		Camera main = Camera.main;
-		if ((bool)currentScreenCamera && (bool)main)
+		if (currentScreenCamera && main)
 		{
 			Vector3 position = main.transform.position;
 			Quaternion rotation = main.transform.rotation;
@@ -160,11 +160,11 @@ public class MainMenuScreens : MonoBehaviour
 					currentScreenName = (lastScreen = screenName);
 					currentScreenCamera = screenByName.camera;
 					animator.SetTrigger(animationTrigger);
-					if ((bool)playerAnimator)
+					if (playerAnimator)
 					{
 						playerAnimator.SetTrigger(screenByName.playerAnimatorTrigger);
 					}
-					if ((bool)underline)
+					if (underline)
 					{
 						// Assumes a non-null button whenever an underline is assigned.
 						underline.position = button.GetComponent<RectTransform>().position;
@@ -186,7 +186,7 @@ public class MainMenuScreens : MonoBehaviour
 
 	public Button GetClickedButton()
 	{
-		if ((bool)EventSystem.current.currentSelectedGameObject)
+		if (EventSystem.current.currentSelectedGameObject)
 		{
 			return EventSystem.current.currentSelectedGameObject.GetComponent<Button>();
 		}
@@ -230,7 +230,7 @@ public class MainMenuScreens : MonoBehaviour
 		Screen[] array = screens;
 		foreach (Screen screen in array)
 		{
-			if ((bool)screen.camera && screen.camera.gameObject.name.ToUpper() == name.ToUpper())
+			if (screen.camera && screen.camera.gameObject.name.ToUpper() == name.ToUpper())
 			{
 				currentScreenCamera = screen.camera;
 				break;
@@ -240,7 +240,7 @@ public class MainMenuScreens : MonoBehaviour
 
 	private void OnAuthenticated()
 	{
-		if ((bool)clickButtonAfterLogin)
+		if (clickButtonAfterLogin)
 		{
 			ClickButton(clickButtonAfterLogin);
 			clickButtonAfterLogin = null;

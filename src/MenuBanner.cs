@@ -39,7 +39,7 @@ public class MenuBanner : MonoBehaviour
 	{
 		yield return Timing.WaitForSeconds(delay);
 		// The banner may be destroyed during the delay, so both it and the animator are checked.
-		if (this != null && (bool)anim)
+		if (this != null && anim)
 		{
 			anim.SetBool("visible", value: true);
 		}

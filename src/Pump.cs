@@ -117,7 +117,7 @@ public class Pump : MonoBehaviour
 		if (Net.IsServer) {
 			foreach (Player player in Players.instance.players) {
 				if (player.levelLoaded && !player.IsBot()) {
-					GameServer.instance.Send((Net.Events)((ushort)Net.Events.Pump_State), statebytes, player.id, Net.SendFlags.None);
+					GameServer.instance.Send(Net.Events.Pump_State, statebytes, player.id, Net.SendFlags.None);
 				}
 			}
 		}

@@ -88,7 +88,7 @@ public class ScrollableList : MonoBehaviour
 		foreach (RectTransform item in items)
 		{
 			// Entries may already be destroyed elsewhere, so only live objects are destroyed.
-			if ((bool)item)
+			if (item)
 			{
 				Object.Destroy(item.gameObject);
 			}
