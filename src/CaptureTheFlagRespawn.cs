@@ -41,7 +41,7 @@ public class CaptureTheFlagRespawn : Modifiable
 
     void OnPlayerJoined(IGameEvent e)
     {
-        if (this == null || !base.gameObject.activeInHierarchy)
+        if (this == null || !gameObject.activeInHierarchy)
             return;
 
         RespawningCommon.PlayerJoin((e as GlobalPlayerEvent).Player, joinDelaySecs);
@@ -49,7 +49,7 @@ public class CaptureTheFlagRespawn : Modifiable
 
     void OnLevelLoaded(IGameEvent e)
     {
-        if (this == null || !base.gameObject.activeInHierarchy)
+        if (this == null || !gameObject.activeInHierarchy)
             return;
 
         // This handler assumes the level-loaded event carries a GlobalPlayerEvent.
@@ -58,7 +58,7 @@ public class CaptureTheFlagRespawn : Modifiable
 
     void OnDied(IGameEvent e)
     {
-        if (this == null || !base.gameObject.activeInHierarchy)
+        if (this == null || !gameObject.activeInHierarchy)
             return;
 
         Controls controls = e.Sender.GetComponent<Controls>();

@@ -23,8 +23,8 @@ public class GameCursor : MonoBehaviour
 
 	private void Start()
 	{
-		this.line = base.GetComponent<LineRenderer>();
-		this.crosshair = base.transform.root.GetComponentInChildren<bl_UCrosshair>();
+		this.line = GetComponent<LineRenderer>();
+		this.crosshair = transform.root.GetComponentInChildren<bl_UCrosshair>();
 		this.crosshair.Change(this.crosshairId);
 		this.crosshair.SetColor(this.crosshairColor);
 	}

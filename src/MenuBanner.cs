@@ -31,7 +31,7 @@ public class MenuBanner : MonoBehaviour
 		this.buttonText.text = buttonText;
 		text.text = descriptionText;
 		url = buttonURL;
-		base.gameObject.SetActive(true);
+		gameObject.SetActive(true);
 		Timing.RunCoroutine(DelayedShow(delay));
 	}
 

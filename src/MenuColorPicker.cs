@@ -47,7 +47,7 @@ public class MenuColorPicker : MonoBehaviour, IPointerEnterHandler, IEventSystem
 		{
 			background.gameObject.SetActive(true);
 			// Moved last so the open panel draws above its siblings.
-			base.transform.SetAsLastSibling();
+			transform.SetAsLastSibling();
 		}
 		else
 		{
