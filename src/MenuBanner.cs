@@ -41,13 +41,13 @@ public class MenuBanner : MonoBehaviour
 		// The banner may be destroyed during the delay, so both it and the animator are checked.
 		if (this != null && anim)
 		{
-			anim.SetBool("visible", value: true);
+			anim.SetBool("visible", true);
 		}
 	}
 
 	public void Hide()
 	{
-		anim.SetBool("visible", value: false);
+		anim.SetBool("visible", false);
 	}
 
 	private void OnClick()

@@ -22,7 +22,7 @@ public class MenuColorPicker : MonoBehaviour, IPointerEnterHandler, IEventSystem
 
 	private void Start()
 	{
-		background.gameObject.SetActive(value: false);
+		background.gameObject.SetActive(false);
 	}
 
 	[Beebyte.Obfuscator.SkipRename]
@@ -51,7 +51,7 @@ public class MenuColorPicker : MonoBehaviour, IPointerEnterHandler, IEventSystem
 		}
 		else
 		{
-			background.gameObject.SetActive(value: false);
+			background.gameObject.SetActive(false);
 		}
 	}
 
@@ -60,7 +60,7 @@ public class MenuColorPicker : MonoBehaviour, IPointerEnterHandler, IEventSystem
 		yield return new WaitForSeconds(waitTilHideSecs);
 		if (!hovering)
 		{
-			background.gameObject.SetActive(value: false);
+			background.gameObject.SetActive(false);
 		}
 	}
 }

@@ -79,8 +79,8 @@ public class Popup : MonoBehaviour
 
 	private void Start()
 	{
-		popupWindow.SetActive(value: false);
-		inputWindow.SetActive(value: false);
+		popupWindow.SetActive(false);
+		inputWindow.SetActive(false);
 	}
 
 	private void Update()
@@ -141,7 +141,7 @@ public class Popup : MonoBehaviour
 			// NegativeInfinity makes the coroutine resume on the next frame.
 			yield return float.NegativeInfinity;
 		}
-		popupWindow.SetActive(value: false);
+		popupWindow.SetActive(false);
 		onDurationEnd?.Invoke();
 	}
 
@@ -153,13 +153,13 @@ public class Popup : MonoBehaviour
 		{
 			yield return float.NegativeInfinity;
 		}
-		popupWindow.SetActive(value: false);
+		popupWindow.SetActive(false);
 	}
 
 	private void PopupInit(string text, bool OK, bool YESNO)
 	{
 		ClearPopup();
-		popupWindow.SetActive(value: true);
+		popupWindow.SetActive(true);
 		popupText.text = text;
 		// Callbacks are reset so a new dialog never fires an old one's handler; Show, ShowOK and
 		// ShowYesNo set theirs after this.
@@ -175,7 +175,7 @@ public class Popup : MonoBehaviour
 	public void ClearPopup()
 	{
 		Timing.KillCoroutines(lastPopopWaitFunc);
-		popupWindow.SetActive(value: false);
+		popupWindow.SetActive(false);
 		lastEscTime = Time.realtimeSinceStartup;
 	}
 
@@ -226,7 +226,7 @@ public class Popup : MonoBehaviour
 	{
 		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
-			popupWindow.SetActive(value: false);
+			popupWindow.SetActive(false);
 			PopupOKEvent?.Invoke();
 		}
 	}
@@ -236,7 +236,7 @@ public class Popup : MonoBehaviour
 	{
 		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
-			popupWindow.SetActive(value: false);
+			popupWindow.SetActive(false);
 			PopupYesEvent?.Invoke();
 		}
 	}
@@ -246,7 +246,7 @@ public class Popup : MonoBehaviour
 	{
 		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
-			popupWindow.SetActive(value: false);
+			popupWindow.SetActive(false);
 			PopupNoEvent?.Invoke();
 		}
 	}
@@ -261,7 +261,7 @@ public class Popup : MonoBehaviour
 	private void InputInit(string text, string defalt)
 	{
 		ClearPopup();
-		inputWindow.SetActive(value: true);
+		inputWindow.SetActive(true);
 		inputText.text = text;
 		// An empty or null default keeps whatever text the field already had.
 		if (!string.IsNullOrEmpty(defalt))
@@ -283,7 +283,7 @@ public class Popup : MonoBehaviour
 	{
 		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
-			inputWindow.SetActive(value: false);
+			inputWindow.SetActive(false);
 			InputOKEvent?.Invoke(input.text);
 		}
 	}
@@ -293,7 +293,7 @@ public class Popup : MonoBehaviour
 	{
 		if (!(Time.realtimeSinceStartup - lastEscTime < doubleKeyDelay))
 		{
-			inputWindow.SetActive(value: false);
+			inputWindow.SetActive(false);
 			InputBackEvent?.Invoke();
 		}
 	}

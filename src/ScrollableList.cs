@@ -18,7 +18,7 @@ public class ScrollableList : MonoBehaviour
 
 	private void Start()
 	{
-		item.gameObject.SetActive(value: false);
+		item.gameObject.SetActive(false);
 	}
 
 	public GameObject Add(string text = null, GameObject old = null)
@@ -26,7 +26,7 @@ public class ScrollableList : MonoBehaviour
 		float itemHeight = GetItemHeight();
 		// An existing object can be reused instead of cloning the template.
 		GameObject row = ((!(old != null)) ? Object.Instantiate(item.gameObject) : old);
-		row.transform.SetParent(content, worldPositionStays: true);
+		row.transform.SetParent(content);
 		row.transform.localScale = Vector3.one;
 		// The name doubles as the key for Remove(string), so duplicate texts remove only the first
 		// match.
@@ -50,7 +50,7 @@ public class ScrollableList : MonoBehaviour
 			}
 		}
 		items.Add(row.GetComponent<RectTransform>());
-		row.SetActive(value: true);
+		row.SetActive(true);
 		return row;
 	}
 
