@@ -41,8 +41,8 @@ public class GameChat : MonoBehaviour
 		this.familyFilter = UnityEngine.Object.FindObjectOfType<FamilyFriendly>();
 		// Each instance subscribes to both client and server events; OnDestroy removes the same
 		// handlers.
-		GameClient.instance.Messaged.AddListener(new UnityAction<Net.Events, byte[]>(this.OnMessageFromServer));
-		GameServer.instance.Messaged.AddListener(new UnityAction<Net.Events, byte[], ushort>(this.OnMessageFromClient));
+		GameClient.instance.Messaged.AddListener(this.OnMessageFromServer);
+		GameServer.instance.Messaged.AddListener(this.OnMessageFromClient);
 	}
 
 	private void Start()
@@ -62,8 +62,8 @@ public class GameChat : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		GameClient.instance.Messaged.RemoveListener(new UnityAction<Net.Events, byte[]>(this.OnMessageFromServer));
-		GameServer.instance.Messaged.RemoveListener(new UnityAction<Net.Events, byte[], ushort>(this.OnMessageFromClient));
+		GameClient.instance.Messaged.RemoveListener(this.OnMessageFromServer);
+		GameServer.instance.Messaged.RemoveListener(this.OnMessageFromClient);
 	}
 
 	private void Update()
@@ -106,8 +106,7 @@ public class GameChat : MonoBehaviour
 					this.DeselectChat();
 					GameMenu.instance.lastEscTime = Time.time;
 				}
-				bool keyDown = Input.GetKeyDown(KeyCode.UpArrow);
-				if (keyDown)
+				if (Input.GetKeyDown(KeyCode.UpArrow))
 				{
 					// Up arrow recalls the last text passed to SendChat, including text that was
 					// blocked as flooding.
@@ -119,8 +118,7 @@ public class GameChat : MonoBehaviour
 			{
 				// Reaching here with chatOpen set means focus left the field some other way, so
 				// state is reset.
-				bool isOpen = this.chatOpen;
-				if (isOpen)
+				if (this.chatOpen)
 				{
 					this.DeselectChat();
 				}

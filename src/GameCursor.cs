@@ -70,8 +70,7 @@ public class GameCursor : MonoBehaviour
 		}
 		else
 		{
-			bool crosshairEnabled = this.crosshairEnabled;
-			if (crosshairEnabled)
+			if (this.crosshairEnabled)
 			{
 				this._SetCursor(!Cursor.visible);
 				bool hideCrosshair = Cursor.visible || notLocalControl;

@@ -62,8 +62,7 @@ public class MainMenuScreens : MonoBehaviour
 
 	private void Start()
 	{
-		Screen[] array = screens;
-		foreach (Screen screen in array)
+		foreach (Screen screen in screens)
 		{
 			if (screen.button)
 			{
@@ -118,8 +117,7 @@ public class MainMenuScreens : MonoBehaviour
 
 	private Screen GetScreenByName(string name)
 	{
-		Screen[] array = screens;
-		foreach (Screen screen in array)
+		foreach (Screen screen in screens)
 		{
 			// Names are compared upper-cased, so screen names must be unique regardless of case.
 			if (screen.name.ToUpper() == name.ToUpper())
@@ -208,8 +206,7 @@ public class MainMenuScreens : MonoBehaviour
 	public void ChangeScreenTo(string name)
 	{
 		currentScreenName = name.ToUpper();
-		Screen[] array = screens;
-		foreach (Screen screen in array)
+		foreach (Screen screen in screens)
 		{
 			screen.screen.SetActive(screen.name.ToUpper() == currentScreenName);
 			if (screen.screen.activeInHierarchy)
@@ -227,8 +224,7 @@ public class MainMenuScreens : MonoBehaviour
 
 	public void ChangeCameraTo(string name)
 	{
-		Screen[] array = screens;
-		foreach (Screen screen in array)
+		foreach (Screen screen in screens)
 		{
 			if (screen.camera && screen.camera.gameObject.name.ToUpper() == name.ToUpper())
 			{

@@ -67,8 +67,7 @@ public class Popup : MonoBehaviour
 	private void OnDestroy()
 	{
 		instance = null;
-		Popup[] array = UnityEngine.Object.FindObjectsOfType<Popup>();
-		foreach (Popup popup in array)
+		foreach (Popup popup in UnityEngine.Object.FindObjectsOfType<Popup>())
 		{
 			if (popup != this)
 			{

@@ -38,13 +38,11 @@ public class ScrollableList : MonoBehaviour
 		row.transform.position = position;
 		if (text != null)
 		{
-			Text[] componentsInChildren = row.GetComponentsInChildren<Text>();
-			foreach (Text label in componentsInChildren)
+			foreach (Text label in row.GetComponentsInChildren<Text>())
 			{
 				label.text = text;
 			}
-			TMP_Text[] componentsInChildren2 = row.GetComponentsInChildren<TMP_Text>();
-			foreach (TMP_Text tmpText in componentsInChildren2)
+			foreach (TMP_Text tmpText in row.GetComponentsInChildren<TMP_Text>())
 			{
 				tmpText.text = text;
 			}
