@@ -148,7 +148,7 @@ public class MainMenuScreens : MonoBehaviour
 		}
 		// Screen content is not switched here; the animator trigger is expected to call
 		// SubtitleOut, which does the swap.
-		if (!(currentScreenName == screenName))
+		if (currentScreenName != screenName)
 		{
 			Screen screenByName = GetScreenByName(screenName);
 			if (screenByName != null)

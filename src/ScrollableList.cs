@@ -25,7 +25,7 @@ public class ScrollableList : MonoBehaviour
 	{
 		float itemHeight = GetItemHeight();
 		// An existing object can be reused instead of cloning the template.
-		GameObject row = ((!(old != null)) ? Object.Instantiate(item.gameObject) : old);
+		GameObject row = ((old == null) ? Object.Instantiate(item.gameObject) : old);
 		row.transform.SetParent(content);
 		row.transform.localScale = Vector3.one;
 		// The name doubles as the key for Remove(string), so duplicate texts remove only the first
