@@ -432,12 +432,12 @@ public class GameChat : MonoBehaviour
 	/// 65535 means broadcast to all; the sender id written is also ushort.MaxValue, which
 	/// GetPlayerByID is expected not to match, giving a system message.
 	/// </summary>
-	public void ServerChat(string chat, ushort toclient = 65535)
+	public void ServerChat(string chat, ushort toclient = Net.All)
 	{
 		Pump.temp.Clear();
 		Pump.temp.WriteStringUTF8(chat);
 		Pump.temp.WriteUShort(ushort.MaxValue);
-		bool toSingleClient = toclient != 65535;
+		bool toSingleClient = toclient != Net.All;
 		if (toSingleClient)
 		{
 			GameServer.instance.Send(Net.Events.Chat, Pump.temp.Pack(), toclient, Net.SendFlags.Reliable);

@@ -29,7 +29,7 @@ public class GameMenu : MonoBehaviour {
     [HideInInspector]
     public float lastEscTime;
 
-    public string menuScene = "MainMenu";
+    public string menuScene = Global.MainMenuScene;
     bool connectionFail = false;
     GameChat chat;
     Popup popup;

@@ -198,7 +198,7 @@ public class Pump : MonoBehaviour
 		byte code;
 		byte lastCode = 255;
 		PumpObject lastObject = null;
-		ushort lastObjectId = 65535;
+		ushort lastObjectId = ushort.MaxValue;
 		do {
 			code = temp.ReadByte();
 			if (code == (byte)Events.Object) {
@@ -272,7 +272,7 @@ public class Pump : MonoBehaviour
 		BitPacker bits = new BitPacker(8, 128, 2, 1);
 		bits.ints.Add("id", new ZionBandwidthOptimizer.Compression.CompressorInt(0, 1023));
 		bits.ints.Add("byte", new ZionBandwidthOptimizer.Compression.CompressorInt(-128, 127));
-		bits.ints.Add("ushort", new ZionBandwidthOptimizer.Compression.CompressorInt(0, 65535));
+		bits.ints.Add("ushort", new ZionBandwidthOptimizer.Compression.CompressorInt(0, ushort.MaxValue));
 		bits.ints.Add("short", new ZionBandwidthOptimizer.Compression.CompressorInt(-32768, 32767));
 		bits.floats.Add("pos", new ZionBandwidthOptimizer.Compression.CompressorFloat(-10000, 10000, 0.01f));
 		bits.floats.Add("vel", new ZionBandwidthOptimizer.Compression.CompressorFloat(-1000, 1000, 0.01f));
