@@ -153,7 +153,7 @@ public class GameServer : MonoBehaviour
 	/* id 65535 means all valid clients */
 	public void Send(Net.Events tag, byte[] data, ushort id, Net.SendFlags flags)
 	{
-		if (id == 65535)
+		if (id == Net.All)
 		{
 			Send(tag, data, flags);
 			return;

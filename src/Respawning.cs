@@ -51,7 +51,7 @@ public class Respawning : Modifiable {
                 Player ownerPlayer = null;
                 // 65535 marks an entry with no owning player; only owned entries are dropped when
                 // their player has left.
-                if (r.ownerId != 65535) {
+                if (r.ownerId != Net.All) {
                     ownerPlayer = Players.instance.GetPlayerByID(r.ownerId);
                     if (ownerPlayer == null) {
                         queue.RemoveAt(i);
@@ -101,7 +101,7 @@ public class Respawning : Modifiable {
         // A new request for the same owning player replaces any pending one, keeping at most one
         // queued entry per owning player.
         for (var i = queue.Count - 1; i >= 0; i--) {
-            if (ownerId != 65535 && queue[i].ownerId == ownerId) {
+            if (ownerId != Net.All && queue[i].ownerId == ownerId) {
                 queue.RemoveAt(i);
             }
         }

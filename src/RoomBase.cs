@@ -359,7 +359,7 @@ public class RoomBase : ButtonsItem {
 					grab.Master_Grab(newObject.GetComponent<Rigidbody2D>(), false);
 				}
 			},
-			ownerId = 65535,
+			ownerId = Net.All,
 		});
 	}
 }

@@ -133,7 +133,7 @@ public class StandardHit : Modifiable
             Pump.temp.WriteFloat(data.velocity.x);
             Pump.temp.WriteFloat(data.velocity.y);
             // 0xFFFF stands for no damage owner.
-            Pump.temp.WriteUShort(data.damageOwner ? data.damageOwner.id : (ushort)0xFFFF);
+            Pump.temp.WriteUShort(data.damageOwner ? data.damageOwner.id : Net.All);
             Pump.temp.WriteInt((int)data.effectMask);
             Pump.temp.WriteInt(data.bulletId);
             Pump.temp.WriteBool(data.penetrate);
