@@ -120,7 +120,7 @@ public class Caches : MonoBehaviour {
 		Debug.LogWarning("Cached string not found "+str);
 		// 65535 marks a missing string; GetStringFromId treats it as out of range unless there are
 		// 65536 or more strings.
-		return 65535;
+		return ushort.MaxValue;
 	}
 
 	public string GetStringFromId(ushort id) {

@@ -63,7 +63,7 @@ public class StandardHit : Modifiable
         if (!net)
         {
             // 0xFFFF means no id and suppresses the hit message.
-            if (!cbody) return 0xFFFF;
+            if (!cbody) return ushort.MaxValue;
             return cbody.constraint.refId;
         }
         return net.Id;
@@ -118,7 +118,7 @@ public class StandardHit : Modifiable
         }
 
         var id = GetId();
-        if (id != 0xFFFF)
+        if (id != ushort.MaxValue)
         {
             // Field order must match the reader of Net.Events.Hit; the bool says whether the id is
             // a construct refId or a network id.
