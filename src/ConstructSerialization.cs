@@ -159,7 +159,7 @@ public static class ConstructSerialization
             if (controls)
                 continue;
 
-            if (networkObject.Id == 0)
+            if (networkObject.Id == NetworkObject.INVALID_ID)
                 continue;
 
 

@@ -194,7 +194,7 @@ public class GostekGrab : Seats
                 return;
             }
         }
-        else if (viewId != 0)
+        else if (viewId != NetworkObject.INVALID_ID)
         {
             Debug.LogWarning("RPC_Grab: Object not found " + viewId);
         }
@@ -238,7 +238,7 @@ public class GostekGrab : Seats
                 return;
             }
         }
-        else if (viewId != 0)
+        else if (viewId != NetworkObject.INVALID_ID)
         {
             Debug.LogWarning("RPC_GrabDrop: Object not found " + viewId);
         }

@@ -177,7 +177,7 @@ public class GostekPickup : Modifiable
         if (!controls.IsLocalAuthority())
             return;
 
-        ushort itemId = 0;
+        ushort itemId = NetworkObject.INVALID_ID;
 
         // firstDropSlot -1 disables the fixed slot; otherwise that slot's item is dropped first
         // whenever it holds one.
@@ -198,7 +198,7 @@ public class GostekPickup : Modifiable
         }
 
         // Id 0 means nothing was chosen to drop.
-        if (itemId > 0)
+        if (itemId != NetworkObject.INVALID_ID)
             NetworkRPC.Call(this, "RPC_GostekDrop", itemId, body.velocity);
 
     }

@@ -194,7 +194,7 @@ public class ItemPickup : MonoBehaviour
         {
             // Only items that are still free and that fit some slot go through. A zero id, or sync
             // set to false, picks up locally without an RPC.
-            if (sync && netId != 0)
+            if (sync && netId != NetworkObject.INVALID_ID)
             {
                 NetworkRPC.Call( this, "RPC_Pickup", netId );
             }
@@ -218,7 +218,7 @@ public class ItemPickup : MonoBehaviour
             if (item)
                 Pickup( item );
         }
-        else if ( itemId != 0 )
+        else if ( itemId != NetworkObject.INVALID_ID )
             Debug.LogWarning("RPC_Pick: Item not found "+itemId );        
     }
 

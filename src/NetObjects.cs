@@ -31,7 +31,7 @@ public class NetworkObject : MonoBehaviour {
                 return;
             }
             id = debug_id = value;
-            if (id != 0) {
+            if (id != INVALID_ID) {
                 objs.Add(id, this);
                 EventAggregator.Publish(EventAggregator.Events.RegisterPacker, new BaseGameEvent(gameObject));
             }
@@ -51,7 +51,7 @@ public class NetworkObject : MonoBehaviour {
         }
     }
     private void OnDestroy() {
-        if (id != 0) {
+        if (id != INVALID_ID) {
             objs.Remove(id);
         }
     }
@@ -87,7 +87,7 @@ public class NetworkObject : MonoBehaviour {
         return net.gameObject;
     }
     public static NetworkObject GetNetworkObjectFromId(ushort id) {
-        if(id == 0) {
+        if(id == INVALID_ID) {
             return null;
         }
         NetworkObject net;

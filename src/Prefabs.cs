@@ -160,7 +160,7 @@ public class Prefabs : MonoBehaviour {
 
             temp.WriteUShort(ns.Id);
 
-            if (ns.Id == 0) {
+            if (ns.Id == NetworkObject.INVALID_ID) {
                 Debug.LogWarning("trying to destroy debug obj id 0?" + ns.gameObject);
             }
 
