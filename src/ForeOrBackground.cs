@@ -59,6 +59,6 @@ public class ForeOrBackground : MonoBehaviour
 
     public bool IsBackground()
     {
-        return gameObject.layer == 17;
+        return gameObject.layer == (int)Layer.BackPlatform;
     }
 }

@@ -65,7 +65,7 @@ public class GraphicSettings : ClientSettingsComponent
     /// <summary>
     /// 0x20000 is bit 17, so by default only layer 17 counts as background.
     /// </summary>
-    public LayerMask backgroundLayer = 0x20000;
+    public LayerMask backgroundLayer = 1 << (int)Layer.BackPlatform;
 
     HashSet<Transform> backgrounds = new HashSet<Transform>();
     HashSet<Transform> particles = new HashSet<Transform>();

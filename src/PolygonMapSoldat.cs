@@ -380,7 +380,7 @@ public static class PolygonMapSoldat
             shapeObject.transform.localScale = Vector3.one;
             // Layer 9 and the "Platform" tag are what other systems use to recognise level
             // geometry.
-            shapeObject.layer = 9; // World
+            shapeObject.layer = (int)Layer.Platform; // World
             shapeObject.tag = "Platform";
 
             // Shape, collider, mesh collider
