@@ -153,6 +153,6 @@ public class DesignerFile : MonoBehaviour
         Popup.instance.Show("Returning to menu...", MainMenuAuth.HandleConnectPopUp);
         // The short wait lets the popup show before the main menu scene replaces this one.
         yield return Timing.WaitForSeconds(0.05f);
-        SceneManager.LoadScene("MainMenu");
+        SceneManager.LoadScene(Global.MainMenuScene);
     }
 }

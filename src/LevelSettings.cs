@@ -20,7 +20,7 @@ public class LevelSettings : ObjectSerializer
 
     string GetFile()
     {
-        return Helper.GetFilenameInBasePath("Modifiers/" + defaultPath + "levels.json");
+        return Helper.GetFilenameInBasePath(Modifiers.ModifiersPath + defaultPath + "levels.json");
     }
 
     public override void Init()
