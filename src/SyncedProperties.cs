@@ -159,25 +159,14 @@ public class SyncedProperties : MonoBehaviour
         }
     }
 
-    public void Unpack(BitPacker packer)
+    /// <summary>From a client, only the properties that sender owns are taken; from the server (Net.All), all.</summary>
+    public void Unpack(BitPacker packer, ushort senderId = Net.All)
     {
         foreach (KeyValuePair<string, Property> p in props)
         {
             object unpacked = Pump.UnpackObject(p.Value.value.GetType(), packer);
-            if (!IsMine(p.Value))
+            if ((senderId == Net.All || p.Value.ownerId == senderId) && !IsMine(p.Value))
             { 
-                Set(p.Value, unpacked);
-            }
-        }
-    }
-
-    private void UnpackFrom(BitPacker packer, ushort senderId)
-    {
-        foreach (KeyValuePair<string, Property> p in props)
-        {
-            object unpacked = Pump.UnpackObject(p.Value.value.GetType(), packer);
-            if (p.Value.ownerId == senderId && !IsMine(p.Value))
-            {
                 Set(p.Value, unpacked);
             }
         }
@@ -218,13 +207,13 @@ public class SyncedProperties : MonoBehaviour
         needsClientSync = false;
     }
 
-    public static bool Receive_Sync(byte[] data)
+    public static bool Receive_Sync(byte[] data, ushort senderId = Net.All)
     {
         Pump.temp.Unpack(data, data.Length);
         int objectId = Pump.temp.ReadInt();
         if (SyncedProperties.all.TryGetValue(objectId, out SyncedProperties sp))
         {
-            sp.Unpack(Pump.temp);
+            sp.Unpack(Pump.temp, senderId);
             return true;
         } else
         {
@@ -253,15 +242,7 @@ public class SyncedProperties : MonoBehaviour
             case Net.Events.PlayerProperty:
                 {
                     Pump.temp.Unpack(data, data.Length);
-                    int objectId = Pump.temp.ReadInt();
-                    if (all.TryGetValue(objectId, out SyncedProperties sp))
-                    {
-                        sp.UnpackFrom(Pump.temp, senderId);
-                    }
-                    else
-                    {
-                        Debug.LogError("Synced properties not found id " + objectId);
-                    }
+                    Receive_Sync(data, senderId);
                 }
                 break;
         }
