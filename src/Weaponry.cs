@@ -176,7 +176,7 @@ public class Weaponry : MonoBehaviour
                 string wep = available.primaryWeapons[i];
                 // Entries that are empty or have no prefab are skipped, and ClickWeapon skips
                 // them the same way when it maps the radial index back to primaryWeapons.
-                if (!string.IsNullOrEmpty(wep) && Prefabs.instance.objects.ContainsKey(wep))
+                if (IsShown(wep))
                 {
                     Tran tran = new Tran()
                     {
@@ -283,6 +283,9 @@ public class Weaponry : MonoBehaviour
     }
 
     [Beebyte.Obfuscator.SkipRename]
+    /// <summary>Whether the radial menu shows an entry of primaryWeapons: empty ones and ones without a prefab are skipped.</summary>
+    static bool IsShown(string wep) => !string.IsNullOrEmpty(wep) && Prefabs.instance.objects.ContainsKey(wep);
+
     private void ClickWeapon()
     {
         if (TooFast())
@@ -302,7 +305,7 @@ public class Weaponry : MonoBehaviour
             for (int k = 0, n = 0; k < available.primaryWeapons.Count; ++k)
             {
                 string wep = available.primaryWeapons[k];
-                if (!string.IsNullOrEmpty(wep) && Prefabs.instance.objects.ContainsKey(wep) && n++ == i)
+                if (IsShown(wep) && n++ == i)
                 {
                     picked = wep;
                     break;
