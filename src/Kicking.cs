@@ -46,12 +46,12 @@ public class Kicking : MonoBehaviour {
         if (!Net.IsServer) {
             return;
         }
-        if (secs > 0 && !string.IsNullOrEmpty(id) && !kicked.ContainsKey(id)) {
-            kicked.Add(id, new KickData {
+        if (secs > 0 && !string.IsNullOrEmpty(id) && !IsKicked(id)) {
+            kicked[id] = new KickData {
                 timeOfKick = Time.realtimeSinceStartup,
                 kickDuration = secs,
                 kickReason = reason
-            });
+            };
         }
         Pump.temp2.Clear();
         Pump.temp2.WriteByte((byte)reason);

@@ -283,6 +283,23 @@ public class NetworkTests : IClassFixture<LoopbackServer> {
     }
 
     [Fact]
+    public void AnAccountKickedAgainAfterItsKickRanOutIsKeptOutForTheNewTime() {
+        GameServer.Address = "127.0.0.1";
+        GameServer.Port = (ushort)FreePort();
+        Run.Start("MainMenu", "-batchmode");
+        try {
+            Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<Match>()));
+            Kicking.instance.Master_Kick("account", Kicking.Reason.Kicked, (byte)Kicking.By.Master, 0.05f);
+            Thread.Sleep(100);
+            Assert.False(Kicking.instance.IsKicked("account"));   // that kick is over
+            Kicking.instance.Master_Kick("account", Kicking.Reason.Kicked, (byte)Kicking.By.Master, 60f);
+            Assert.True(Kicking.instance.IsKicked("account"));
+        } finally {
+            Global.NoHUD = false;   // set by the dedicated server's HUD for its process
+        }
+    }
+
+    [Fact]
     public void ServerAtMaxPlayersRefusesTheNextClient() {
         using (var full = new DedicatedServer("127.0.0.1", "MaxPlayers = 1\n"))
         using (var first = new TcpClient()) {
