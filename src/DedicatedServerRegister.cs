@@ -43,8 +43,8 @@ public class DedicatedServerRegister : MonoBehaviour
     {
         if (Time.realtimeSinceStartup - lastHeartbeatTime > heartbeatFrequencySecs)
         {
-            UpdateHeartbeat();
             lastHeartbeatTime = Time.realtimeSinceStartup;
+            UpdateHeartbeat();
         }
     }
 
