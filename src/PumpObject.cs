@@ -96,13 +96,13 @@ public class PumpObject : Modifiable
 	public virtual bool ReceivePumps(BitPacker packer)
 	{
 		foreach (PumpObject obj in pumpObjects) {
-			if (obj.IsMine()) {
-				if (Net.IsServer) {
-					Debug.LogWarning("Received non-authorized pump. Dropping... "+ obj.gameObject.name +" id "+obj.net.Id);
-					return false;
-				}
-			}
 			if (packer.ReadBool()) {
+				if (obj.IsMine()) {
+					if (Net.IsServer) {
+						Debug.LogWarning("Received non-authorized pump. Dropping... "+ obj.gameObject.name +" id "+obj.net.Id);
+						return false;
+					}
+				}
 				obj.ReceivePump(packer);
 				if (Net.IsServer) {
 					obj.relay = true;
