@@ -256,7 +256,7 @@ public class StandardBrain : Brain
 
     public void Update()
     {
-        if (globals == null || dontShoot)
+        if (globals == null)
             return;
         
         globals.CriticalUpdate();

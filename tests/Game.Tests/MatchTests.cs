@@ -203,9 +203,12 @@ public class MatchTests {
         Vector2 near = (Vector2)soldier.transform.position + new Vector2(6f, 1f);
         if (!Map.instance.GetComponent<MapBarriers>().IsPointWithin(near + new Vector2(3f, 0f)))
             near.x -= 12f;
+        var brain = bot.GetComponent<GostekBot>().brain;
+        brain.dontShoot = true;   // a bot that holds its fire still moves
         bot.transform.position = near;
         bot.GetComponent<Rigidbody2D>().position = near;
         Assert.True(Run.Until(() => !bot || ((Vector2)bot.transform.position - near).magnitude > 2f, 1800));
+        brain.dontShoot = false;
         Assert.True(Run.Until(() => health.Health < 1f   // hit, or at least shot at
             || Object.FindObjectsOfType<StandardBullet>().Any(b => b.damagePlayer && b.damagePlayer.IsBot()), 3600));
     }
