@@ -187,6 +187,7 @@ public class WeaponsMenu : MonoBehaviour
 	private void SelectWeapon(string name)
 	{
 		HideWeaponsMenu();
+		SetWeaponChoice(name, GameClient.instance.cl.ID);
 
 		// Sound lookup order: the weapon's pump event, then its clip-in event, then the shared
 		// default.
