@@ -355,6 +355,7 @@ public class ConstructAttachment : ButtonsItem
 		transform.rotation = Quaternion.Euler(0f, 0f, angle);
 		body.velocity = Vector2.zero;
 		body.angularVelocity = 0f;
+		freezeRotation = body.freezeRotation;
 		body.constraints = RigidbodyConstraints2D.None;
 		if (type != Type.None)
 		{
@@ -393,9 +394,8 @@ public class ConstructAttachment : ButtonsItem
 		{
 			colliders[0].enabled = false;
 		}
-		// freezeRotation and the layer are saved here so Detach can restore them; attaching twice
-		// without a Detach would overwrite the saved values.
-		freezeRotation = body.freezeRotation;
+		// freezeRotation (saved before the constraints are cleared) and the layer are saved so Detach
+		// can restore them; attaching twice without a Detach would overwrite the saved values.
 		body.freezeRotation = false;
 		originalLayer = gameObject.layer;
 		if (attachmentLayer)
