@@ -860,8 +860,8 @@ public class CustomBattleSettings : MonoBehaviour
 
         foreach (string dir in dirs)
         {
-            // Folders with "_" in their path are hidden, matching the rule in IsValidPresetName.
-            if (dir.Contains("_"))
+            // Folders whose name starts with "_" are hidden, matching the rule in IsValidPresetName.
+            if (Path.GetFileName(dir).StartsWith("_"))
             {
                 continue;
             }

@@ -148,6 +148,13 @@ public class ModesTests {
             cb.dummy.GetComponent<StandardObject>().defaultHealth = 2.5f;   // edited in the inspector
             cb.saveGlobalPresetButton.onClick.Invoke();   // a new user's first global preset
             Assert.Equal(new[] { "Default", CustomBattleSettings.newPresetName }, cb.globalPresets.options.Select(o => o.text));
+            cb.renameGlobalPresetButton.onClick.Invoke();   // an inner "_" is a valid name: it stays listed
+            Run.Frames(15);
+            System.Threading.Thread.Sleep(250);
+            Popup.instance.input.text = "My_Modifier";
+            Popup.instance.inputOKButton.onClick.Invoke();
+            cb.saveGlobalPresetButton.onClick.Invoke();
+            Assert.Equal(new[] { "Default", "My_Modifier" }, cb.globalPresets.options.Select(o => o.text));
             Pick(cb.menu.transform.Find("Rules").GetComponent<Toggle>());
         });
         Run.Frames(2);
