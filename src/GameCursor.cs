@@ -45,7 +45,7 @@ public class GameCursor : MonoBehaviour
 	{
 		// Custom crosshairs are reset to default every frame, so callers of ChangeCursor must
 		// reapply theirs each frame after this Update.
-		GameCursor.instance.ChangeCursorToDefault();
+		this.ChangeCursorToDefault();
 	}
 
 	private void LateUpdate()
