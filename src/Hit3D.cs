@@ -119,10 +119,8 @@ public static class Hit3D
             var limbs = go.GetComponentsInChildren<Ragdoll3DLimb>();
             foreach (var limb in limbs)
             {
-                // For explosions the doubling compounds from limb to limb, so 1 damage gives 2, 4,
-                // 8 and so on down the list.
-                damage *= 2;
-                limb.HealthHit(damage, hitPos);
+                // For explosions every limb takes double the damage.
+                limb.HealthHit(damage * 2, hitPos);
             }
         }
     }
