@@ -67,13 +67,13 @@ public class VerletRopeSegment : MonoBehaviour {
             // When one end is pinned, the free end takes the full push and keeps half its
             // velocity.
             if (constraint.p1.immovable) {
-                n2 = 1;
+                n1 = 1;
                 m1 = 0;
                 m2 = 0.5f;
             }
 
             if (constraint.p2.immovable) {
-                n1 = 1;
+                n2 = 1;
                 m1 = 0.5f;
                 m2 = 0;
             }
