@@ -15,6 +15,7 @@ public class GostekGlow : MonoBehaviour {
 
 	private Controls controls;
 	List<ColorMaterial> materials = new List<ColorMaterial>();
+	MaterialPropertyBlock props = new MaterialPropertyBlock();
 
 	private void Awake() {
 		_targetColor = GlowColor;
@@ -80,5 +81,10 @@ public class GostekGlow : MonoBehaviour {
 	private void SetColor(Color color) {
 		if (currentColor == color) return;
 		currentColor = color;
+		foreach (ColorMaterial mat in materials) {
+			mat.render.GetPropertyBlock(props);
+			props.SetColor("_GlowColor", color);
+			mat.render.SetPropertyBlock(props);
+		}
 	}
 }
