@@ -86,8 +86,8 @@ public class Ladder : MonoBehaviour
 			segments.Add(copy);
 		}
 		this.remainder = remainder;
-		// The last segment moves back by the remainder, so a negative value from GenerateInHeight
-		// pushes it forward along the axis.
+		// The last segment moves back by a positive remainder; the negative one from
+		// GenerateInHeight leaves it in place.
 		if (remainder > 0f)
 		{
 			GameObject last = segments[segments.Count - 1];
