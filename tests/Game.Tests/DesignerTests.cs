@@ -30,15 +30,6 @@ public class DesignerTests {
         Run.Frames(1);
     }
 
-    /// <summary>A name typed into the popup's input and confirmed (after the popup's guard time).</summary>
-    static void Answer(string text) {
-        Run.Frames(15);
-        System.Threading.Thread.Sleep(250);
-        Popup.instance.input.text = text;
-        Popup.instance.inputOKButton.onClick.Invoke();
-        Run.Frames(5);
-    }
-
     /// <summary>A point well inside a tile (the tools pick the nearest tile, the chunk by floor).</summary>
     static Vector3 Tile(int x, int y) {
         var v = Map.instance.voxels;
@@ -157,13 +148,13 @@ public class DesignerTests {
             Click("fileButton");
             Run.Frames(1);
             Click("saveButton");
-            Answer("designer_test");
+            Run.Answer("designer_test");
             Assert.True(File.Exists(file));
 
             Click("newButton");
             Run.Frames(3);
             Click("loadButton");   // in the same session
-            Answer("designer_test");
+            Run.Answer("designer_test");
             Assert.True(Run.Until(() => Map.instance.voxels.tilemap.tiles[7, 40] == 1, 60));
             Assert.Equal(tiles, Tiles());
             Assert.Equal(curve.Select(k => k.value), Map.instance.terrain.lengthAddCurve.keys.Select(k => k.value), (a, b) => Mathf.Abs(a - b) < 1e-3f);
@@ -196,7 +187,7 @@ public class DesignerTests {
         Run.Frames(1);
         Click("importPMSButton");
         Assert.Equal("ctf_ash", Popup.instance.input.text);
-        Answer("ctf_ash");
+        Run.Answer("ctf_ash");
         var shapes = Object.FindObjectsOfType<ProtoShape2D>();
         Assert.Equal(3, shapes.Length);
         Assert.All(shapes, s => Assert.Equal(3, s.GetComponent<PolygonCollider2D>().points.Length));
@@ -209,11 +200,11 @@ public class DesignerTests {
         Click("fileButton");
         Run.Frames(1);
         Click("loadButton");
-        Answer("no_such_level");
+        Run.Answer("no_such_level");
         Assert.Equal("Level no_such_level not found", Popup.instance.popupText.text);
         Assert.Equal(tiles, Tiles());
         Click("importPMSButton");
-        Answer("no_such_map");
+        Run.Answer("no_such_map");
         Assert.Equal("PMS file Levels/no_such_map.pms not found", Popup.instance.popupText.text);
         Assert.Empty(Object.FindObjectsOfType<ProtoShape2D>());
     }

@@ -149,10 +149,7 @@ public class ModesTests {
             cb.saveGlobalPresetButton.onClick.Invoke();   // a new user's first global preset
             Assert.Equal(new[] { "Default", CustomBattleSettings.newPresetName }, cb.globalPresets.options.Select(o => o.text));
             cb.renameGlobalPresetButton.onClick.Invoke();   // an inner "_" is a valid name: it stays listed
-            Run.Frames(15);
-            System.Threading.Thread.Sleep(250);
-            Popup.instance.input.text = "My_Modifier";
-            Popup.instance.inputOKButton.onClick.Invoke();
+            Answer("My_Modifier");
             cb.saveGlobalPresetButton.onClick.Invoke();
             Assert.Equal(new[] { "Default", "My_Modifier" }, cb.globalPresets.options.Select(o => o.text));
             Pick(cb.menu.transform.Find("Rules").GetComponent<Toggle>());

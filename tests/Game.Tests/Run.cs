@@ -42,6 +42,15 @@ static class Run {
         Frames(2);
     }
 
+    /// <summary>A name typed into the popup's input and confirmed (after the popup's guard time).</summary>
+    public static void Answer(string text) {
+        Frames(15);
+        System.Threading.Thread.Sleep(250);
+        Popup.instance.input.text = text;
+        Popup.instance.inputOKButton.onClick.Invoke();
+        Frames(5);
+    }
+
     public static void Frames(int count) {
         for (int i = 0; i < count; i++) {
             Engine.Step();
